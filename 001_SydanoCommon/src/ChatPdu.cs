@@ -1,0 +1,76 @@
+using System;
+using System.Xml;
+
+namespace Sydano.Common
+{
+	/// <summary>
+	/// The chat pdu
+	/// </summary>
+	public class ChatPdu : PDU
+	{
+        public ChatPdu(PDU msg):base(msg.ToString())
+        {
+            if(Action != "chat") 
+                throw new Exception("Can't create ChatPdu. The msg action is invalid");
+        }
+        public ChatPdu(string msg):base(msg)
+        {
+            if(Action != "chat") 
+                throw new Exception("Can't create ChatPdu. The msg action is invalid");
+        }
+
+        public static ChatPdu createRequestPDU(string userGuid, ChatRange range, ChatMessage msg)
+        {
+            string   param;
+            param   = "<range>" + (int)range + "</range>" + msg.ToString();
+            
+            PDU pdu = PDU.createRequestPDU(userGuid, "chat", param);
+            ChatPdu chatPdu = new ChatPdu(pdu);
+
+            return chatPdu;
+        }
+
+        public static ChatPdu createResponsePDU(string userGuid, ErrorCode ret, 
+            string retmsg, ChatRange range, ChatMessage msg)
+        {
+            string   param;
+            param   = "<range>" + (int)range + "</range>" + msg.ToString();
+
+            PDU pdu = PDU.createResponsePDU(userGuid, "chat", ret, retmsg, param);
+            ChatPdu chatPdu = new ChatPdu(pdu);
+
+            return chatPdu;
+        }
+
+        public ChatMessage MessageContent
+        {
+            get
+            {
+                XmlNode node   = domBody.SelectSingleNode("body/params/message");
+
+                ChatMessage msg     = new ChatMessage(node);
+
+                return msg;
+            }
+        }
+
+        public ChatRange Range
+        {
+            get
+            {
+                XmlNode node   = domBody.SelectSingleNode("body/params/range");
+
+                return (ChatRange)int.Parse(node.InnerText);
+            }
+        }
+
+        public bool IsResponse
+        {
+            get
+            {
+                return i;
+            }
+        }
+
+	}
+}

@@ -1,0 +1,26 @@
+using System.Threading;
+
+namespace Others
+{
+	public class AnimationManualEvent
+	{
+		private bool bInWait;
+
+		public AnimationManualEvent ()
+		{
+			bInWait = true;
+		}
+
+		public void Set ()
+		{
+			bInWait = false;
+		}
+
+		public void WaitOne ()
+		{
+			while (bInWait) {
+				Thread.Sleep(100);
+			}
+		}
+	}
+}

@@ -1,0 +1,74 @@
+using System;
+using System.Xml;
+
+namespace Sydano.Common.Client
+{
+	/// <summary>
+	/// Loads the server's building-cost table once, when the object is built, and answers cost
+	/// queries from that XML.
+	/// </summary>
+	public class CityBuildingCost
+	{
+		public class Resource
+		{
+			private int[] materialId;
+			private int[] buildingCost;
+
+			public Resource ()
+			{
+				materialId = new int[3];
+				buildingCost = new int[3];
+			}
+		}
+		
+		private XmlDocument dom;
+		
+		public CityBuildingCost ()
+		{
+
+			string url = CommonGlobals.serverRouter.getBuildingCost_Url;
+			string data = string.Empty;
+            string result = Utils.PostWebRequest(url, data, CommonGlobals.commKey, CommonGlobals.token);
+            // On an "invalid" or "error" reply, dom stays null. Any later GetBuildingCost call
+            // then fails on the null document.
+            if (result.Contains("invalid") || result.Contains("error"))
+            {
+                Utils.WriteLog("Init CityBuildingCost returns:" + result, LogLevel.WARN);
+                return;
+            }
+
+			dom = new XmlDocument ();
+			dom.LoadXml (result);
+		}
+		
+		/// <summary>
+		/// Returns row 0 = material ids and row 1 = amounts, one column per res node. Returns null
+		/// when the level is not listed.
+		/// </summary>
+		public int[,] GetBuildingCost (BuildingType bt, int level)
+		{
+			int b_id = (int)bt;
+		
+			XmlNode node = dom.SelectSingleNode ("costs/item[@id='" + b_id + "']");
+			// Throws if the building id itself is not in the table, because node is not
+			// null-checked.
+			XmlNode node2 = node.SelectSingleNode ("level[@id='" + level + "']");
+			if (node2 == null) {
+				return null;
+			}
+			XmlNodeList resNodes = node2.SelectNodes ("res");
+				
+			// Room for exactly three res entries. A fourth would go out of range.
+			int[,] result = new int[2, 3];
+			int i = 0;				
+			foreach (XmlNode n in resNodes) {
+				result [0, i] = int.Parse (n.SelectSingleNode ("@id").Value);
+				result [1, i] = int.Parse (n.InnerText);
+				i++;
+
+			}
+			
+			return result;
+		}
+	}
+}
