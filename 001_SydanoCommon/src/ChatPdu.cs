@@ -68,7 +68,7 @@ namespace Sydano.Common
         {
             get
             {
-                return i;
+                return isResponse;
             }
         }
 

@@ -37,13 +37,13 @@ namespace Sydano.Common
             return qcs;
         }
         /// <summary>
-        /// Exposes the base isResp flag so callers can check before reading response-only fields.
+        /// Exposes the base isResponse flag so callers can check before reading response-only fields.
         /// </summary>
-        public bool isResponse
+        public new bool isResponse
         {
             get
             {
-                return isResp;
+                return base.isResponse;
             }
         }
         public string CombatId

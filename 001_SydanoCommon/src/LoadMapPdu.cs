@@ -18,7 +18,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(!i)
+                if(!isResponse)
                 {
                     XmlNode tempNode = domBody.SelectSingleNode("body/params/zoom");
                     return int.Parse(tempNode.InnerText) ;

@@ -15,7 +15,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(i)
+                if(isResponse)
                 {
                     ArrayList  arrayCities = new ArrayList();
 
@@ -53,7 +53,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(i)
+                if(isResponse)
                 {
                     ArrayList  arrayMonsters = new ArrayList();
 
@@ -91,7 +91,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(i)
+                if(isResponse)
                 {
                     ArrayList  arrayMaterials = new ArrayList();
                     try
@@ -128,7 +128,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(i)
+                if(isResponse)
                 {
                     ArrayList  arrayGates = new ArrayList();
                     try
@@ -173,7 +173,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(i)
+                if(isResponse)
                 {
                     XmlNode ownerId = domBody.SelectSingleNode("body/params/ownerid");
                     return ownerId.InnerText;
@@ -189,7 +189,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(i)
+                if(isResponse)
                 {
                     XmlNode raceId = domBody.SelectSingleNode("body/params/raceid");
                     int race = int.Parse(raceId.InnerText);
@@ -206,7 +206,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(i)
+                if(isResponse)
                 {
                     XmlNode levelnode = domBody.SelectSingleNode("body/params/level");
                     return int.Parse(levelnode.InnerText);
@@ -220,7 +220,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(i)
+                if(isResponse)
                 {
                     XmlNode levelnode = domBody.SelectSingleNode("body/params/name");
                     return levelnode.InnerText;
@@ -236,7 +236,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(i)
+                if(isResponse)
                 {
                     XmlNode node = domBody.SelectSingleNode("body/params/province");
                     return node.InnerText;
@@ -252,7 +252,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(i)
+                if(isResponse)
                 {
                     XmlNode node = domBody.SelectSingleNode("body/params/city");
                     return node.InnerText;
@@ -268,7 +268,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(i)
+                if(isResponse)
                 {
                     XmlNode node = domBody.SelectSingleNode("body/params/district");
                     return node.InnerText;
@@ -284,7 +284,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(!i)
+                if(!isResponse)
                 {
                     XmlNode typeNode = domBody.SelectSingleNode("body/params/restype");
                     return int.Parse(typeNode.InnerText);

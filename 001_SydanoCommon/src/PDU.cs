@@ -11,7 +11,7 @@ namespace Sydano.Common
         private   string      message ;
         protected string      method ;
         private   string      key ;
-        protected bool        i         = false; // is this pdu a response ?
+        protected bool        isResponse = false; // is this pdu a response ?
         protected string      body ;
 
         public string Action
@@ -27,7 +27,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(i)
+                if(isResponse)
                 {
                     XmlNode tempNode = domBody.SelectSingleNode("/body/ret");
                     return (ErrorCode)(int.Parse(tempNode.InnerText));
@@ -41,7 +41,7 @@ namespace Sydano.Common
         {
             get
             {
-                if(i)
+                if(isResponse)
                 {
                     XmlNode tempNode = domBody.SelectSingleNode("/body/retmsg");
                     return tempNode.InnerText;
@@ -76,9 +76,9 @@ namespace Sydano.Common
             if (tempNode != null)
             {
                 if(tempNode.InnerText == "response")
-                    i = true ;
+                    isResponse = true ;
                 else
-                    i = false ;
+                    isResponse = false ;
             }
             else
             {
@@ -218,8 +218,8 @@ namespace Sydano.Common
             string  secret = "";
             string  action = Action;
 
-            if((action == "createcombatsession" && i) ||
-               (action == "herofight" && i) ||
+            if((action == "createcombatsession" && isResponse) ||
+               (action == "herofight" && isResponse) ||
                action == "updatecombatherostatus")
                 secret    = CommonGlobals.commKey;
             else

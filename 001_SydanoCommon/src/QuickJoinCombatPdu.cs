@@ -36,7 +36,7 @@ namespace Sydano.Common
         public static QuickJoinCombatPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, 
             string combatid, string mapid, long heroid, int targetid, CombatType type, string ip, int port)
         {
-            // combatid, ip and port exist only in responses; their getters guard on isResp.
+            // combatid, ip and port exist only in responses; their getters guard on isResponse.
             string attachInfo = "<combatid>" + SecurityElement.Escape(combatid) + "</combatid>" +
                 "<mapid>" + SecurityElement.Escape(mapid) + "</mapid>" +
                 "<heroid>" + heroid + "</heroid>" +
@@ -89,7 +89,7 @@ namespace Sydano.Common
             {
                 // Requests carry no combatid, so this throws instead of dereferencing a missing
                 // node.
-                if(isResp)
+                if(isResponse)
                 {
                     System.Xml.XmlNode combatid = this.domBody.SelectSingleNode("body/params/combatid");
                     return combatid.InnerText;
@@ -102,7 +102,7 @@ namespace Sydano.Common
             get
             {
                 // Same response-only guard as CombatId.
-                if (isResp)
+                if (isResponse)
                 {
                     System.Xml.XmlNode Ip = this.domBody.SelectSingleNode("body/params/ip");
                     return Ip.InnerText;
@@ -115,7 +115,7 @@ namespace Sydano.Common
             get
             {
                 // Same response-only guard; port parses as int.
-                if (isResp)
+                if (isResponse)
                 {
                     System.Xml.XmlNode port = this.domBody.SelectSingleNode("body/params/port");
                     return int.Parse(port.InnerText);
