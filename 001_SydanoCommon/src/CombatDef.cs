@@ -17,6 +17,9 @@ namespace Sydano.Common
         Armor = 1,
         Tools = 2,
         END = 3,
+        TBox = 4,
+        Magic = 5,
+        ANY = -1,
     }
 
     public enum CombatCardType
@@ -49,5 +52,9 @@ namespace Sydano.Common
         AttackFortifiedPoint,//攻击工事
         AttackHero, //攻击英雄
         Compete, //竞跑
+        BOSS,
+        ROB,
+        Arena,
+        NEWPLAYER,
     }
 }

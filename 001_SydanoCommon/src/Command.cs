@@ -166,6 +166,8 @@ namespace Sydano.Common
         Status,
         Commands,
         Damage,
+        Exp,
+        effect,
     }
 
     public enum CommandEffect //技能作用 

@@ -96,5 +96,6 @@ namespace Sydano.Common
         ImmuneDeath,//免疫死亡判定
         Reflect, //反馈
         HitMiss,//miss
+        resultdodge,
     }
 }

@@ -19,6 +19,8 @@ namespace Sydano.Common
         goldKuang,
 
         END,
+        FOOD,
+        resource,
     }
 
     /// <summary>
@@ -39,5 +41,6 @@ namespace Sydano.Common
         GoldBox,
 
         None,
+        food,
     }
 }

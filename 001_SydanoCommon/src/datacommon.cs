@@ -175,6 +175,8 @@ namespace Sydano.Common
             WM_BATTLE_CHAT,
             WM_VOICE_UPLOAD,
             WM_VOICE_PLAY,
+            WM_CLIENT_MAPINFO,
+            WM_CLIENT_LEAVECITY,
 			WM_END 
 		}
 

@@ -197,10 +197,10 @@ public class CardCommandResultAnimation : AnimationObj{
 		
 		Color cr ;
 		
-		if(cmdResult.type == Sydano.Common.ResultType.resultimmune || cmdResult.type == Sydano.Common.ResultType.resultdodge){
+		if(cmdResult.type == Sydano.Common.ResultType.Immune || cmdResult.type == Sydano.Common.ResultType.resultdodge){
 			cr = Color.green;
 			strCmdName = Globals.locHelper.ToLoc("Immune");
-		}else if(cmdResult.type == Sydano.Common.ResultType.resultmiss){
+		}else if(cmdResult.type == Sydano.Common.ResultType.HitMiss){
 			cr = Color.green;
 			strCmdName = Globals.locHelper.ToLoc("HitMiss");
 		}else if(!strCmdVal.Contains("-")){

@@ -24,7 +24,7 @@ public class GPSHelper : MonoBehaviour {
         string[] lots = loc.Split('#');
         double longitude = double.Parse(lots[0]);
         double latitude = double.Parse(lots[1]);
-        Utils.WriteLog("UpdateGPS=" + loc, LogLevel.INFO);
+        Utils.WriteLog("UpdateGPS=" + loc, LogLevel.Info);
         Utils.LonLat2MapIdxPos(longitude, latitude, out mapid, out xpos, out ypos);
 
         Hero h = Globals.Me.PlayerHero;
@@ -33,7 +33,7 @@ public class GPSHelper : MonoBehaviour {
             // within the current tile sends nothing.
             if (mapid != h.mapid) {
                 Globals.mapAgent.SetHeroPosition(h.id, mapid, xpos, ypos);
-                Utils.WriteLog("UpdateGPS->SetHeroPosition:mapid=" + mapid + ",xpos=" + xpos + ",ypos=" + ypos, LogLevel.INFO);
+                Utils.WriteLog("UpdateGPS->SetHeroPosition:mapid=" + mapid + ",xpos=" + xpos + ",ypos=" + ypos, LogLevel.Info);
             }
         }
     }
@@ -57,7 +57,7 @@ public class GPSHelper : MonoBehaviour {
             if (h != null) {
                 if (mapid != h.mapid) {
                     Globals.mapAgent.SetHeroPosition(h.id, mapid, xpos, ypos);
-                    Utils.WriteLog("GPSHelper call SetHeroPosition:mapid=" + mapid + ",xpos=" + xpos + ",ypos=" + ypos, LogLevel.INFO);
+                    Utils.WriteLog("GPSHelper call SetHeroPosition:mapid=" + mapid + ",xpos=" + xpos + ",ypos=" + ypos, LogLevel.Info);
                 }
             }
         }

@@ -61,7 +61,7 @@ public class GameLoader : MonoBehaviour {
 		Screen.sleepTimeout = SleepTimeout.NeverSleep;
 		//GameCenter通讯相关变量
 		if(Application.isEditor){
-			gameCenterUrl = "https://127.0.0.1";//本地测试开发模式related，需要改动
+			gameCenterUrl = System.Environment.GetEnvironmentVariable("SYDANO_GAMECENTER") ?? "https://127.0.0.1";//本地测试开发模式related，需要改动
 		}
 		else{
 			gameCenterUrl = "https://www.gamecenter.example";

@@ -60,12 +60,12 @@ public class MessageBox : MonoBehaviour
         Rect rcMsgBox = new Rect((Screen.width - boxWidth) / 2, (Screen.height - boxHeight) / 2, boxWidth, boxHeight);
         switch (msg.message)
         {
-            case MessageQueue.MessageType.MSG_MSGBOX:
+            case MessageQueue.MessageType.WM_SHOW_MSGBOX:
                 {
                     showMsgBox(msg, rcMsgBox);
                 }
                 break;
-            case MessageQueue.MessageType.MSG_BUY_CONFIRM:
+            case MessageQueue.MessageType.WM_SHOW_BUYCONFIRMBOX:
                 {
                     // Narrow screens, under 500 pixels wide, get a box 70% of the screen in each
                     // direction instead of 50%, so the card and the buttons still fit.
@@ -76,18 +76,18 @@ public class MessageBox : MonoBehaviour
                     showBuyConfirmBox(msg, rcMsgBox);
                 }
                 break;
-            case MessageQueue.MessageType.MSG_CONFIRM_BOX:
+            case MessageQueue.MessageType.WM_SHOW_CONFIRMMSGBOX:
                 {
                     showConfirmMsgBox(msg, rcMsgBox);
                 }
                 break;
-            case MessageQueue.MessageType.MSG_TASK_AWARD:
+            case MessageQueue.MessageType.WM_SHOW_TASKAWARD:
                 {
                     rcMsgBox = new Rect(Screen.width * 0.5f - 225, Screen.height * 0.5f - 110, 450, 220);
                     showTaskAward(msg, rcMsgBox);
                 }
                 break;
-            case MessageQueue.MessageType.MSG_TBOX_AWARD:
+            case MessageQueue.MessageType.WM_SHOW_TBOXAWARD:
                 {
                     rcMsgBox = new Rect(Screen.width * 0.5f - 225, Screen.height * 0.5f - 150, 450, 300);
                     showTBoxAward(msg, rcMsgBox);
@@ -364,7 +364,7 @@ public class MessageBox : MonoBehaviour
     public static void Show(string message)
     {
         MessageQueue.Message msg = new MessageQueue.Message();
-        msg.message = MessageQueue.MessageType.MSG_MSGBOX;
+        msg.message = MessageQueue.MessageType.WM_SHOW_MSGBOX;
         msg.wparam = message;
         MsgQueue.PostMessage(msg);
         // Every plain message is also written to the log.
@@ -374,7 +374,7 @@ public class MessageBox : MonoBehaviour
     public static void ShowBuyConfirm(CardOnSale c, DialogCallback callbackYes)
     {
         MessageQueue.Message msg = new MessageQueue.Message();
-        msg.message = MessageQueue.MessageType.MSG_BUY_CONFIRM;
+        msg.message = MessageQueue.MessageType.WM_SHOW_BUYCONFIRMBOX;
         msg.wparam = c;
         msg.lparam = callbackYes;
         MsgQueue.PostMessage(msg);
@@ -382,7 +382,7 @@ public class MessageBox : MonoBehaviour
     public static void Show(string message, DialogCallback callbackYes, object arg)
     {
         MessageQueue.Message msg = new MessageQueue.Message();
-        msg.message = MessageQueue.MessageType.MSG_CONFIRM_BOX;
+        msg.message = MessageQueue.MessageType.WM_SHOW_CONFIRMMSGBOX;
         msg.wparam = message;
 
         CallbackState state = new CallbackState();
@@ -399,7 +399,7 @@ public class MessageBox : MonoBehaviour
         if (Globals.Me.sysTaskHelper.TaskGoal(task) - Globals.Me.Tasks[(int)task] <= 1)
         {
             MessageQueue.Message msg = new MessageQueue.Message();
-            msg.message = MessageQueue.MessageType.MSG_TASK_AWARD;
+            msg.message = MessageQueue.MessageType.WM_SHOW_TASKAWARD;
             msg.wparam = task;
             MsgQueue.PostMessage(msg);
         }
@@ -416,7 +416,7 @@ public class MessageBox : MonoBehaviour
     public static void ShowTBoxAward(string tp, string val)
     {
         MessageQueue.Message msg = new MessageQueue.Message();
-        msg.message = MessageQueue.MessageType.MSG_TBOX_AWARD;
+        msg.message = MessageQueue.MessageType.WM_SHOW_TBOXAWARD;
         msg.wparam = tp;
         msg.lparam = val;
         MsgQueue.PostMessage(msg);

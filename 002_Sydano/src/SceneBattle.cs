@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Sydano.Common;
 using Sydano.Common.Client;
-using Sydano.Common.MessageQueue;
+using static Sydano.Common.MessageQueue;
 
 public class SceneBattle : MonoBehaviour
 {
@@ -225,18 +225,18 @@ public class SceneBattle : MonoBehaviour
     {
         switch (combatType)
         {
-            case CombatType.DreamTeam:
+            case CombatType.NEWPLAYER:
                 return 150;
-            case CombatType.MapBlock:
+            case CombatType.AttackFortifiedPoint:
                 // Map blocks above level 0 give much more experience than level-0 blocks.
                 if (Globals.mapAgent.CurrentMapBlock.level > 0)
                     return 2000;
                 return 150;
-            case CombatType.CompeteWith:
+            case CombatType.Compete:
                 return 200;
-            case CombatType.Monster:
+            case CombatType.AttackMonster:
                 return 120;
-            case CombatType.Pk:
+            case CombatType.AttackHero:
                 if (Globals.battleAgent.TargetHero != null)
                 {
                     // A Pk win scales with the target hero's rank, 20 experience per rank, so rank
@@ -508,7 +508,7 @@ public class SceneBattle : MonoBehaviour
 
         //绘制对手
         Rect rcSecond = new Rect(pr.x + pr.width * 0.38f, pr.y + pr.height * 0.2f, pr.width * 0.5f, pr.height * 0.65f);
-        if (Globals.battleAgent.combatType == CombatType.CompeteWith)
+        if (Globals.battleAgent.combatType == CombatType.Compete)
         {
             drawInviteCompeteHeroList(rcSecond);
         }
@@ -534,8 +534,8 @@ public class SceneBattle : MonoBehaviour
 
         // Starting needs at least one other participant, except CompeteWith, which needs at least
         // four, matching the four rows of its hero list.
-        bool bEnabled = (Globals.battleAgent.Others.Count > 0 && Globals.battleAgent.combatType != CombatType.CompeteWith) ||
-            (Globals.battleAgent.Others.Count > 3 && Globals.battleAgent.combatType == CombatType.CompeteWith);
+        bool bEnabled = (Globals.battleAgent.Others.Count > 0 && Globals.battleAgent.combatType != CombatType.Compete) ||
+            (Globals.battleAgent.Others.Count > 3 && Globals.battleAgent.combatType == CombatType.Compete);
         rcBtn.x = pr.x + pr.width * 0.67f;
         // The button is drawn even when disabled; the readiness notice is sent only when enabled
         // and the player's own combat hero exists.
@@ -583,7 +583,7 @@ public class SceneBattle : MonoBehaviour
                     string szTip = null;
                     // Attack cards ask for an enemy; every other card type asks for a general
                     // target.
-                    if (Globals.battleAgent.selectedCard.combatCardType == CombatCardType.Atk)
+                    if (Globals.battleAgent.selectedCard.combatCardType == CombatCardType.Attack)
                     {
                         szTip = Globals.locHelper.ToLoc("SelectEnemy");
                     }
@@ -609,7 +609,7 @@ public class SceneBattle : MonoBehaviour
         {
             // In CompeteWith auto-fight toggles both ways; in other combat types it can only be
             // turned on, and clicking again does nothing.
-            if (Globals.battleAgent.combatType == CombatType.CompeteWith)
+            if (Globals.battleAgent.combatType == CombatType.Compete)
             {
                 Globals.battleAgent.SetAutoFight(!autofight);
             }
@@ -783,7 +783,7 @@ public class SceneBattle : MonoBehaviour
 
         // Clicking your own hero can target yourself with a card that needs a target, otherwise it
         // opens its details.
-        if (Globals.battleAgent.My.UI_DrawHeroCombat(rcIcon))
+        if (Globals.battleAgent.My.UI_DrawHeroCombat(rcIcon, false))
         {
             if (Globals.battleAgent.selectedCard != null)
             {
@@ -867,7 +867,7 @@ public class SceneBattle : MonoBehaviour
                 if (i < arrSkillCards.Count)
                 {
                     Card card = (Card)arrSkillCards[i];
-                    if (card.combatCardType == Sydano.Common.CombatCardType.Atk && bFindCard)
+                    if (card.combatCardType == Sydano.Common.CombatCardType.Attack && bFindCard)
                     {
                         rcFinger = r;
                         bFindCard = false;
@@ -991,7 +991,7 @@ public class SceneBattle : MonoBehaviour
             // With any other count fewer slots than participants exist, and indexing heroRect
             // below can throw for the extra entries.
             UnityEngine.Debug.Log("Unexpected Others count:" + others.Count);
-            Utils.WriteLog("Unexpected Others count:" + others.Count, LogLevel.WARNING);
+            Utils.WriteLog("Unexpected Others count:" + others.Count, LogLevel.Warning);
         }
 
         for (int i = 0; i < others.Count; ++i)
@@ -1001,7 +1001,7 @@ public class SceneBattle : MonoBehaviour
             Rect rcHeroPos = (Rect)heroRect[i];
             // A click with a selected card that needs a target picks this hero as the target; with
             // no card selected it opens the hero details and remembers the screen to return to.
-            if (combatHero.UI_DrawHeroCombat(rcHeroPos))
+            if (combatHero.UI_DrawHeroCombat(rcHeroPos, false))
             {
                 if (Globals.battleAgent.selectedCard != null)
                 {
@@ -1033,7 +1033,7 @@ public class SceneBattle : MonoBehaviour
         if (Globals.battleAgent.Enemies.Count > 0)
         {
             ClientCombatHero combatHero = (ClientCombatHero)Globals.battleAgent.Enemies[0];
-            if (combatHero.UI_DrawHeroCombat(rcHeroPos))
+            if (combatHero.UI_DrawHeroCombat(rcHeroPos, false))
             {
                 if (Globals.battleAgent.selectedCard != null)
                 {
@@ -1085,11 +1085,11 @@ public class SceneBattle : MonoBehaviour
         {
             switch (message.message)
             {
-                case MessageType.CS_ACK_COMBAT_STEP:
+                case MessageType.WM_BATTLE_COMBAT:
                     {
                     }
                     break;
-                case MessageType.CS_ASK_COMBAT_STEP:
+                case MessageType.WM_BATTLE_GETACTION:
                     {
                         // The server asking for a combat step is what enables card selection,
                         // casting and the turn timer; the flag is cleared again only when the
@@ -1097,22 +1097,22 @@ public class SceneBattle : MonoBehaviour
                         bGetAction = true;
                     }
                     break;
-                case MessageType.CS_NTF_COMBAT_RESULT:
+                case MessageType.WM_BATTLE_AWARDHERO:
                     {
                         idSubWindow = SubWindowType.Result;
                         break;
                     }
-                case MessageType.CS_NTF_NETWORK_PROBLEM:
+                case MessageType.WM_BATTLE_NETWORKDISCONNECT:
                     {
                         idSubWindow = SubWindowType.NetworkError;
                         break;
                     }
-                case MessageType.CS_REQ_COMABT:
+                case MessageType.WM_BATTLE_INITSESSION:
                     {
                         idSubWindow = SubWindowType.Combat;
                         break;
                     }
-                case MessageType.CS_NTF_QUIT_COMBAT:
+                case MessageType.WM_BATTLE_QUITSESSION:
                     {
                         // wparam carries whether the local player is the one who quit and lparam
                         // carries the combat type as a boxed int, hence the double cast to reach
@@ -1123,7 +1123,7 @@ public class SceneBattle : MonoBehaviour
                         // quit by someone else, or any quit in CompeteWith or Pk, shows the
                         // neutral quit-session screen instead.
                         if (isYou && 
-                            combatType != CombatType.CompeteWith && combatType != CombatType.Pk)
+                            combatType != CombatType.Compete && combatType != CombatType.AttackHero)
                         {
                             idSubWindow = SubWindowType.RunAway;
                         }
@@ -1139,7 +1139,7 @@ public class SceneBattle : MonoBehaviour
         }
         catch (Exception ex)
         {
-            Utils.WriteLog("An error occurs in HandleMessage:" + ex, LogLevel.ERROR);
+            Utils.WriteLog("An error occurs in HandleMessage:" + ex, LogLevel.Error);
         }
     }
 }

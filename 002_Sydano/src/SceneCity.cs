@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using Sydano.Common;
-using Sydano.Common.Mapper;
 using Sydano.Common.Client;
 
 public class SceneCity : GameScene
@@ -843,7 +842,7 @@ public class SceneCity : GameScene
 		                          rcCardItem.height / 2 - offset/2);
         GUI.Label(rcDetails, c.name);
         
-        if (c.cardType != CardType.CARD_TYPE_TOOL)
+        if (c.cardType != CardType.Tools)
         {
 	        Rect rcStars = new Rect(rcDetails.x, rcDetails.y + rcDetails.height, 
 	                                rcDetails.width - 2 * offset,
@@ -861,7 +860,7 @@ public class SceneCity : GameScene
     /// </summary>
     void drawCardItem(Rect rcCardItem, Card c)
     {
-        bool bSelected = (c.cardType == CardType.CARD_TYPE_TOOL) ? arrayLuckyTool.Contains(c) : arrayLuckyCard.Contains(c);
+        bool bSelected = (c.cardType == CardType.Tools) ? arrayLuckyTool.Contains(c) : arrayLuckyCard.Contains(c);
         GUI.BeginGroup(rcCardItem);
         
         //////////////////////////////////////
@@ -899,7 +898,7 @@ public class SceneCity : GameScene
         //////////////////////////////////////
         Rect rcRank = new Rect(rcCardName.x, rcCardName.y + rcCardName.height + offset/2, 40, 30);
         Rect rcStars = new Rect(rcRank.x + rcRank.width, rcRank.y, 100, 20);
-        if (c.cardType != CardType.CARD_TYPE_TOOL)
+        if (c.cardType != CardType.Tools)
         {
 			GUI.Label(rcRank, Globals.locHelper.ToLoc("CardRank") + ":  ");
 			
@@ -929,7 +928,7 @@ public class SceneCity : GameScene
         {
             if (bSelected)
             {
-                if (c.cardType != CardType.CARD_TYPE_TOOL)
+                if (c.cardType != CardType.Tools)
                 {
                     arrayLuckyCard.Remove(c);
                 }
@@ -940,7 +939,7 @@ public class SceneCity : GameScene
             }
             else
             {
-                if (c.cardType != CardType.CARD_TYPE_TOOL)
+                if (c.cardType != CardType.Tools)
                 {
                     arrayLuckyCard.Add(c);
                 }
@@ -1000,7 +999,7 @@ public class SceneCity : GameScene
 			GUI.DrawTexture(rects[i] , img);
 			if (i < arrayLuckyCard.Count)
 			{
-				Card.drawCardSimple((Card)arrayLuckyCard[i], rects[i], true);
+				CardOnSale.drawCardSimple((Card)arrayLuckyCard[i], rects[i], true);
 			}
 		}
 	}
@@ -1020,7 +1019,7 @@ public class SceneCity : GameScene
 	        
 	        if ( i < arrayLuckyTool.Count)
 			{
-				Card.drawCardSimple((Card)(arrayLuckyTool[i]), rcCard, true);
+				CardOnSale.drawCardSimple((Card)(arrayLuckyTool[i]), rcCard, true);
 			}
 		}
     }
@@ -1139,7 +1138,7 @@ public class SceneCity : GameScene
 				{
                     NewerWizard.DrawTaskFinger(TaskName.MergePiece, TaskTipFinger.BlackSmithPieceMerge, rcImg);
 				}
-				bool clicked = Card.drawCardSimple(cp, rcImg, true, true);
+				bool clicked = CardOnSale.drawCardSimple(cp, rcImg, true, true);
 				if( clicked )
 				{
 					if(selectedCardPiece == cp)
@@ -1203,7 +1202,7 @@ public class SceneCity : GameScene
 			}
 			else
 			{
-				bool clicked = Card.drawCardSimple(card, rcImg, true);
+				bool clicked = CardOnSale.drawCardSimple(card, rcImg, true);
 				if( clicked )
 				{
 					if(arrayLuckyCard.Contains(card))
@@ -1348,7 +1347,7 @@ public class SceneCity : GameScene
 		
 		if (newCard != null)
 		{
-			Card.drawCardSimple(newCard, rcNewCard, true);
+			CardOnSale.drawCardSimple(newCard, rcNewCard, true);
 		}
 
 		Rect rcMaterials = new Rect(rcMerge.width * 0.02f, rcMerge.height * 0.62f, rcMerge.width * 0.07f, rcMerge.height * 0.15f);
@@ -1366,7 +1365,7 @@ public class SceneCity : GameScene
 		{
 			Rect rcCard = new Rect(rcToolSelect.x + offset/2, rcToolSelect.y + offset/2, rcToolSelect.width - offset, rcToolSelect.height - offset);
 			Card card = (Card)arrayLuckyTool[0];
-			Card.drawCardSimple(card, rcCard, true);
+			CardOnSale.drawCardSimple(card, rcCard, true);
 		}
 		
 		rcToolSelect.x = rcMerge.width * 0.42f;
@@ -1379,7 +1378,7 @@ public class SceneCity : GameScene
 		{
 			Rect rcCard = new Rect(rcToolSelect.x + offset/2, rcToolSelect.y + offset/2, rcToolSelect.width - offset, rcToolSelect.height - offset);
 			Card card = (Card)arrayLuckyTool[1];
-			Card.drawCardSimple(card, rcCard, true);
+			CardOnSale.drawCardSimple(card, rcCard, true);
 		}
 		
 		rcToolSelect.x = rcMerge.width * 0.72f;
@@ -1392,7 +1391,7 @@ public class SceneCity : GameScene
 		{
 			Rect rcCard = new Rect(rcToolSelect.x + offset/2, rcToolSelect.y + offset/2, rcToolSelect.width - offset, rcToolSelect.height - offset);
 			Card card = (Card)arrayLuckyTool[2];
-			Card.drawCardSimple(card, rcCard, true);
+			CardOnSale.drawCardSimple(card, rcCard, true);
 		}
 		
 		Rect rcRate = new Rect(rcMerge.width * 0.02f, rcToolSelect.y + rcToolSelect.height, rcMerge.width * 0.2f, rcMerge.height * 0.08f);
@@ -1523,7 +1522,7 @@ public class SceneCity : GameScene
 		{
 			Rect rcCard = new Rect(rcToolSelect.x + offset/2, rcToolSelect.y + offset/2, rcToolSelect.width - offset, rcToolSelect.height - offset);
 			Card card = (Card)arrayLuckyTool[0];
-			Card.drawCardSimple(card, rcCard, true);
+			CardOnSale.drawCardSimple(card, rcCard, true);
 		}
 		
 		rcToolSelect.x = rcEnhance.width * 0.42f;
@@ -1536,7 +1535,7 @@ public class SceneCity : GameScene
 		{
 			Rect rcCard = new Rect(rcToolSelect.x + offset/2, rcToolSelect.y + offset/2, rcToolSelect.width - offset, rcToolSelect.height - offset);
 			Card card = (Card)arrayLuckyTool[1];
-			Card.drawCardSimple(card, rcCard, true);
+			CardOnSale.drawCardSimple(card, rcCard, true);
 		}
 		
 		rcToolSelect.x = rcEnhance.width * 0.72f;
@@ -1549,7 +1548,7 @@ public class SceneCity : GameScene
 		{
 			Rect rcCard = new Rect(rcToolSelect.x + offset/2, rcToolSelect.y + offset/2, rcToolSelect.width - offset, rcToolSelect.height - offset);
 			Card card = (Card)arrayLuckyTool[2];
-			Card.drawCardSimple(card, rcCard, true);
+			CardOnSale.drawCardSimple(card, rcCard, true);
 		}
 		
 		Rect rcRate = new Rect(rcEnhance.width * 0.02f, rcToolSelect.y + rcToolSelect.height, rcEnhance.width * 0.2f, rcEnhance.height * 0.08f);
@@ -1722,7 +1721,7 @@ public class SceneCity : GameScene
         {
             Card card = (Card)Globals.Me.Cards[i];
             // Tool cards and armed cards (armed == 1) are never offered as merge material.
-            if (card.cardType == CardType.CARD_TYPE_TOOL || card.armed == 1)
+            if (card.cardType == CardType.Tools || card.armed == 1)
             {
                 continue;
             }
@@ -1860,7 +1859,7 @@ public class SceneCity : GameScene
             
             float heightIcon = rcItem.height - offset;
             Rect rcImg = new Rect(rcItem.x + (rcItem.width - heightIcon/1.1f) / 2, rcItem.y + offset / 2, heightIcon/1.1f, heightIcon);
-			if (Card.drawCardSimple(card, rcImg, true))
+			if (CardOnSale.drawCardSimple(card, rcImg, true))
 			{
 				if (bTool)
 				{
@@ -3151,7 +3150,7 @@ public class SceneCity : GameScene
         {
         	Card cardItem = (Card)detail.defaultTroop.Cards[i];
             Rect rcCardPos = new Rect(rcCard.x + deltaX * i, rcCard.y, deltaX * 0.9f, len);
-            if (Card.drawCardSimple(cardItem, rcCardPos, true))
+            if (CardOnSale.drawCardSimple(cardItem, rcCardPos, true))
             {
                 stackWindow.Push(idSubWindow);
                 idSubWindow = SubWindowType.CardDetails;

@@ -195,7 +195,7 @@ public class SceneCreate : MonoBehaviour {
         // an integer hero id to count as success.
         if (msg.Contains("invalid") || msg.Contains("error"))
         {
-            Utils.WriteLog("CreateHero occurs error:" + msg + "\ndata=name=" + name + "&raceid=" + raceid + "&typeid=" + typeid , LogLevel.ERROR);
+            Utils.WriteLog("CreateHero occurs error:" + msg + "\ndata=name=" + name + "&raceid=" + raceid + "&typeid=" + typeid , LogLevel.Error);
             return false;  
         }
         

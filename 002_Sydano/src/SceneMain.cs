@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 using Sydano.Common;
 using Sydano.Common.Client;
-using Sydano.Common.MessageQueue;
+using static Sydano.Common.MessageQueue;
 using UnityEngine;
 
 public class SceneMain : MonoBehaviour
@@ -131,7 +131,7 @@ public class SceneMain : MonoBehaviour
         }
         catch (Exception e)
         {
-            Utils.WriteLog("UploadDebugLog occurs error:" + e, LogLevel.ERROR);
+            Utils.WriteLog("UploadDebugLog occurs error:" + e, LogLevel.Error);
         }
 
         if(buf == null) {
@@ -150,12 +150,12 @@ public class SceneMain : MonoBehaviour
         // "error" reply keeps it for a later attempt.
         if (w.error != null)
         {
-            Utils.WriteLog("UploadDebugLog returns " + w.error, LogLevel.ERROR);
+            Utils.WriteLog("UploadDebugLog returns " + w.error, LogLevel.Error);
             File.Delete(Utils.LogFilePath);
         }
         else if (w.text.Contains("invalid") || w.text.Contains("error"))
         {
-            Utils.WriteLog("UploadDebugLog returns " + w.text, LogLevel.ERROR);
+            Utils.WriteLog("UploadDebugLog returns " + w.text, LogLevel.Error);
         }
         else
         {
@@ -173,7 +173,7 @@ public class SceneMain : MonoBehaviour
         }
         switch (msg.message)
         {
-            case MessageType.COMBAT_START:
+            case MessageType.WM_SHOW_BATTLE:
                 {
                     // The combat object is loaded only when inactive, so repeated COMBAT_START
                     // messages do not load it again.

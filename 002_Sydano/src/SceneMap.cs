@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Sydano.Common;
 using Sydano.Common.Client;
-using Sydano.Common.MessageQueue;
+using static Sydano.Common.MessageQueue;
 public class SceneMap : GameScene
 {
     private const int mapmin = 1;
@@ -693,7 +693,7 @@ public class SceneMap : GameScene
 					int m_z = 0;
 					float x = 0;
 					float z = 0;
-                    Utils.Mapid2ZoomMapPos(lmb.MapId, mapID_bit, ref mapId, ref m_x, ref m_z, ref x, ref z);
+                    Utils.Mapid2ZoomMapPos(lmb.MapId, mapID_bit, out mapId, out m_x, out m_z, out x, out z);
 
                     // Positions from Mapid2ZoomMapPos are in main-map pixels and are rescaled to
                     // fit the smaller zoom rect.
@@ -839,13 +839,13 @@ public class SceneMap : GameScene
             XGUI.Label(rcImg, selectedMB.ownerName, TextAnchor.UpperLeft, Globals.SFont, Color.black);
         }
         Rect rcMaterial = new Rect(rcImg.x + rcImg.width, rcLabel.y, rcLand.width * 0.2f, rcLand.height * 0.25f);
-        XGUI.Label(rcMaterial, Globals.locHelper.ToLoc("woodKuang") + " : " + selectedMB.GetMaterialCount(MaterialType.Wood), TextAlignment.Left, Globals.SFont, Color.black);
+        XGUI.Label(rcMaterial, Globals.locHelper.ToLoc("woodKuang") + " : " + selectedMB.GetMaterialCount(MaterialType.wood), TextAlignment.Left, Globals.SFont, Color.black);
         rcMaterial.y = rcMaterial.y + rcMaterial.height;
-        XGUI.Label(rcMaterial, Globals.locHelper.ToLoc("stoneKuang") + " :    " + selectedMB.GetMaterialCount(MaterialType.Stone), TextAlignment.Left, Globals.SFont, Color.black);
+        XGUI.Label(rcMaterial, Globals.locHelper.ToLoc("stoneKuang") + " :    " + selectedMB.GetMaterialCount(MaterialType.stone), TextAlignment.Left, Globals.SFont, Color.black);
         rcMaterial.y = rcMaterial.y + rcMaterial.height;
-        XGUI.Label(rcMaterial, Globals.locHelper.ToLoc("ironKuang") + " :    " + selectedMB.GetMaterialCount(MaterialType.Iron), TextAlignment.Left, Globals.SFont, Color.black);
+        XGUI.Label(rcMaterial, Globals.locHelper.ToLoc("ironKuang") + " :    " + selectedMB.GetMaterialCount(MaterialType.iron), TextAlignment.Left, Globals.SFont, Color.black);
         rcMaterial.y = rcMaterial.y + rcMaterial.height;
-        XGUI.Label(rcMaterial, Globals.locHelper.ToLoc("crystalKuang") + " : " + selectedMB.GetMaterialCount(MaterialType.Crystal), TextAlignment.Left, Globals.SFont, Color.black);
+        XGUI.Label(rcMaterial, Globals.locHelper.ToLoc("crystalKuang") + " : " + selectedMB.GetMaterialCount(MaterialType.crystal), TextAlignment.Left, Globals.SFont, Color.black);
 	}
 	private void ShowSubWindow4Zoom()
 	{
@@ -1088,15 +1088,15 @@ public class SceneMap : GameScene
 		}
         switch (msg.message)
 		{
-        case MessageType.WM_CLIENT_MAPRESOURCES:
+        case MessageType.WM_CLIENT_FILLRESOURCE:
                 MapBlock mb = (MapBlock)msg.lparam;
                 mb.FillResourceMatrix();
                 break;
-        case MessageType.WM_CLIENT_MAPHEROS:
+        case MessageType.WM_CLIENT_FILLHERO:
                 mb = (MapBlock)msg.lparam;
                 mb.FillHeroMatrix();
                 break;
-        case MessageType.WM_CLIENT_LOADMAPPIC:
+        case MessageType.WM_CLIENT_UPDATEMAP:
                 byte[] bPic = (byte[])msg.lparam;
                 picBackgroundMap.LoadImage(bPic);
                 break;
@@ -1109,7 +1109,7 @@ public class SceneMap : GameScene
                     Resources.UnloadUnusedAssets();
                 }
                 break;
-        case MessageType.WM_CLIENT_ENTERCITYFROMMAP:
+        case MessageType.WM_CLIENT_ENTERCITY:
                 City port = (City)msg.wparam;
                 Globals.Me.activeCityId = port.id;
                 Globals.LoadGameObject("City");
@@ -1119,7 +1119,7 @@ public class SceneMap : GameScene
                 Globals.LoadGameObject("City");
                 
                 break;
-        case MessageType.WM_CLIENT_BUILDCITY:
+        case MessageType.WM_CLIENT_ADDCITY:
                 mb = (MapBlock)msg.lparam;
                 GameCity cp = (GameCity)msg.wparam;
                 // The lock makes the duplicate check and the add one step, so a repeated build
@@ -1145,7 +1145,7 @@ public class SceneMap : GameScene
                     }
                 }
                 break;
-        case MessageType.WM_CLIENT_STARTCOMBATONMAP:
+        case MessageType.WM_CLIENT_STARTBATTLE:
                 object oDF = msg.wparam;
                 long iatHeroId = (long)msg.lparam;
                 Globals.Me.activeCityId = -1;
@@ -1163,7 +1163,7 @@ public class SceneMap : GameScene
 				}
                 Debug.Log("WM_CLIENT_WORLDHEROS is not supported!");
                 break;
-        case MessageType.WM_CLIENT_GATHER:
+        case MessageType.WM_CLIENT_AWARDMATERIAL:
                 MaterialType type = (MaterialType)(int)msg.wparam;
                 int count = (int)msg.lparam;
                 Rect rcTarget = MapBlock.GetMapCellRect(Globals.Me.ActiveHero.xpos, Globals.Me.ActiveHero.ypos);
@@ -1175,7 +1175,7 @@ public class SceneMap : GameScene
                 int z = digpdu.YPos;
                 mapAgent.CurrentMapBlock.FillDig(x, z);
                 DigType digId = digpdu.DigId;
-                if (digpdu.UserGuid == Globals.Me.guidUser && digId != DigType.Empty)
+                if (digpdu.UserGuid == Globals.Me.guidUser && digId != DigType.None)
                 {
                     Rect rcCell = MapBlock.GetMapCellRect(x, z);
                     // The award rect is widened to two cells wide, centred on the dug cell.
@@ -1184,13 +1184,13 @@ public class SceneMap : GameScene
                     // DigType values below BoxWood are materials and are passed on as the material
                     // index. Values from BoxWood upward are treasure boxes, and subtracting
                     // BoxWood gives the box index starting at 0.
-                    if (digId < DigType.BoxWood)
+                    if (digId < DigType.WoodBox)
                     {
                         AnimationHelper.AwardMaterial((int)digId, digpdu.Num, rcCell);
                     }
                     else
                     {
-                        AnimationHelper.AwardTBox((BoxType)(digId - DigType.BoxWood), rcCell);
+                        AnimationHelper.AwardTBox((BoxType)(digId - DigType.WoodBox), rcCell);
                     }
                 }
                 break;
@@ -1223,7 +1223,7 @@ public class SceneMap : GameScene
             if (count > 0 && indexBreifMsg < count)
             {
                 ChatMessage cm = (ChatMessage)Globals.mapAgent.arrayAllMessages[indexBreifMsg];
-                if (cm.Type == ChatType.Role)
+                if (cm.Type == ChatType.Text)
                 {
                     string str = "[" + Globals.locHelper.ToLoc(cm.SpeakerName) + "]:" + cm.Text;
                     XGUI.Label(new Rect(rect.x + offset * 2 , rect.y+offset/2, rect.width - 4 * offset, rect.height - offset), str, TextAlignment.Left, Globals.MFont, Color.white);
@@ -1778,7 +1778,7 @@ public class SceneMap : GameScene
         {
             for(int z = 0; z < CommonGlobals.Y_Desktop; z++)
             {
-                ObjectOnMap res = mapAgent.CurrentMapBlock.Matrix[x,z];
+                ObjectOnMap res = (ObjectOnMap)mapAgent.CurrentMapBlock.Matrix[x,z];
 
                 string strName = string.Empty;
                 Texture img = mapAgent.CurrentMapBlock.GetResourceTextureInPos(x, z);

@@ -60,7 +60,7 @@ namespace Sydano.Common.Client
         {
             get
             {
-                if (My != null && My.Role == CombatRole.SPONSER)
+                if (My != null && My.Role == CombatRole.Zhugong)
                 {
                     return My;
                 }
@@ -69,7 +69,7 @@ namespace Sydano.Common.Client
                     foreach (DictionaryEntry de in Others)
                     {
                         ClientCombatHero h = (ClientCombatHero)de.Value;
-                        if (h.Role == CombatRole.SPONSER)
+                        if (h.Role == CombatRole.Zhugong)
                             return h;
                     }
                 }
@@ -81,7 +81,7 @@ namespace Sydano.Common.Client
         {
             get
             {
-                if (My != null && My.Role == CombatRole.TARGET)
+                if (My != null && My.Role == CombatRole.Fanzhei)
                 {
                     return My;
                 }
@@ -90,7 +90,7 @@ namespace Sydano.Common.Client
                     foreach (DictionaryEntry de in Others)
                     {
                         ClientCombatHero h = (ClientCombatHero)de.Value;
-                        if (h.Role == CombatRole.TARGET)
+                        if (h.Role == CombatRole.Fanzhei)
                             return h;
                     }
                 }
@@ -116,9 +116,9 @@ namespace Sydano.Common.Client
                 // Only the defending side of a ROB fight joins as TARGET; every other fight type,
                 // and the attacker in a ROB fight, joins as SPONSER.
                 if (ct == CombatType.ROB && Me.bAttacker == false)
-                    hType = CombatHeroType.TARGET;
+                    hType = CombatHeroType.Hero;
                 else
-                    hType = CombatHeroType.SPONSER;
+                    hType = CombatHeroType.Hero;
 				
 				String heroName = Me.name;
 
@@ -150,7 +150,7 @@ namespace Sydano.Common.Client
 			}
 			catch( Exception e)
 			{
-				Utils.WriteLog("JoinCombat occurs error:"+e.ToString(), LogLevel.ERROR);
+				Utils.WriteLog("JoinCombat occurs error:"+e.ToString(), LogLevel.Error);
 			}
 		}
 
@@ -180,7 +180,7 @@ namespace Sydano.Common.Client
                 }
                 if (thAgent != null)
                 {
-                    thAgent.Abort();
+                    waitingForReady = false;
                 }
                 thAgent = null;
                 My = null;
@@ -240,20 +240,20 @@ namespace Sydano.Common.Client
                                 break;
                             default:
                                 Utils.WriteLog("InitCombat of Battle Agent - Received unknown action PDU:" + pdu.Action, 
-                                    LogLevel.TRACE);
+                                    LogLevel.Info);
                                 break;
                         }
                     }
                 }
                 catch (Exception ee)
                 {
-                    Utils.WriteLog("InitCombat get an exception:" + ee, LogLevel.ERROR);
+                    Utils.WriteLog("InitCombat get an exception:" + ee, LogLevel.Error);
                     if (buf != null)
                     {
                         // The raw packet is logged as UTF-16 text to help diagnose packets that
                         // failed to parse.
                         string strPdu = System.Text.Encoding.Unicode.GetString(buf);
-                        Utils.WriteLog("pdu=" + strPdu, LogLevel.ERROR);
+                        Utils.WriteLog("pdu=" + strPdu, LogLevel.Error);
                     }
                 }
             }
@@ -282,7 +282,7 @@ namespace Sydano.Common.Client
             {
                 MessageBox.Show(Globals.locHelper.ToLoc("NetworkFailed"));
                 MessageQueue.Message msg = new MessageQueue.Message();
-                msg.message = MessageQueue.MessageType.QUIT_COMBAT;
+                msg.message = MessageQueue.MessageType.WM_BATTLE_QUITSESSION;
                 MsgQueue.PostMessage(msg);
             }
         }
@@ -343,7 +343,7 @@ namespace Sydano.Common.Client
             }
 
             MessageQueue.Message msg = new MessageQueue.Message();
-            msg.message = MessageQueue.MessageType.COMBAT_SESSION_START;
+            msg.message = MessageQueue.MessageType.WM_BATTLE_INITSESSION;
             MsgQueue.PostMessage(msg);
         }
 
@@ -363,7 +363,7 @@ namespace Sydano.Common.Client
             actch.mapid = Me.mapid;
             // Our own hero is always recognised by its SPONSER key, even when it joined as TARGET
             // in a ROB fight.
-            String myKey = CombatHeroType.SPONSER+"_"+Me.id;
+            String myKey = CombatHeroType.Hero+"_"+Me.id;
             if (actch.Key == myKey)
             {
                 this.My = new ClientCombatHero(actch);
@@ -425,19 +425,19 @@ namespace Sydano.Common.Client
                 ChatMessage msg = cpdu.MessageContent;
                 // Only voice chat is played and forwarded to the UI; all other chat types are
                 // dropped.
-                if (msg.Type == ChatType.VOICE)
+                if (msg.Type == ChatType.Voice)
                 {
                     VoiceRecorder.Play(msg.Text);
 
                     MessageQueue.Message mm = new MessageQueue.Message();
-                    mm.message = MessageQueue.MessageType.CHAT_RECVED;
+                    mm.message = MessageQueue.MessageType.WM_BATTLE_CHAT;
                     mm.wparam = msg;
                     MsgQueue.PostMessage(mm);
                 }
             }
             catch (Exception e)
             {
-                Utils.WriteLog("Got an exception in HandleChat:" + e, LogLevel.ERROR);
+                Utils.WriteLog("Got an exception in HandleChat:" + e, LogLevel.Error);
                 UnityEngine.Debug.Log(e);
             }
 		}
@@ -445,7 +445,7 @@ namespace Sydano.Common.Client
         public void Chat(ChatMessage msg)
         {
             ChatPdu cpdu = ChatPdu.createRequestPDU(CommonGlobals.token,
-                    ChatRange.ChatInCombat, msg);
+                    ChatRange.Combat, msg);
             Utils.SendBigPacket(clientCombat, cpdu.ToBytes());
         }
 
@@ -511,20 +511,20 @@ namespace Sydano.Common.Client
                 }
 				catch (SocketException e)
 				{
-                    Utils.WriteLog("Got SE:" + e, LogLevel.ERROR);
+                    Utils.WriteLog("Got SE:" + e, LogLevel.Error);
 					// LINK_FAILED is posted only if the loop was still running, so a socket error
 					// caused by Cleanup or QuitCombat stays silent.
 					if( isRunning )
 					{
 						isRunning = false;
 						MessageQueue.Message msg = new MessageQueue.Message();
-						msg.message = MessageQueue.MessageType.LINK_FAILED;
+						msg.message = MessageQueue.MessageType.WM_BATTLE_NETWORKDISCONNECT;
 						MsgQueue.PostMessage(msg);
 					}
 				}
                 catch (Exception e)
                 {
-                    Utils.WriteLog("BattleAgent ThreadProc occur error:" + e, LogLevel.ERROR);
+                    Utils.WriteLog("BattleAgent ThreadProc occur error:" + e, LogLevel.Error);
                 }
                
             }
@@ -549,7 +549,7 @@ namespace Sydano.Common.Client
             if (h == null)
             {
                 Utils.WriteLog("HandleCombatAward awardedHero is null. heroid=" + (long)awardedId + "\npdu=" + pdu.ToString(),
-                    LogLevel.ERROR);
+                    LogLevel.Error);
                 return;
             }
             if (combatType != CombatType.BOSS)
@@ -584,7 +584,7 @@ namespace Sydano.Common.Client
 
             // set state of broadcast
             MessageQueue.Message msg = new MessageQueue.Message();
-            msg.message = MessageQueue.MessageType.COMBAT_AWARD;
+            msg.message = MessageQueue.MessageType.WM_BATTLE_AWARDHERO;
             MsgQueue.PostMessage(msg);
         }
 
@@ -600,7 +600,7 @@ namespace Sydano.Common.Client
             if (res.Contains("invalid")
                 || res.Contains("error"))
             {
-                Utils.WriteLog("LoadCard returns:" + res + "\ndata=" + data, LogLevel.ERROR);
+                Utils.WriteLog("LoadCard returns:" + res + "\ndata=" + data, LogLevel.Error);
                 return null;
             }
             Card card = new Card(res);
@@ -618,7 +618,7 @@ namespace Sydano.Common.Client
             // The log line reads My.combatId, so it throws if My has not been set yet.
             if (icspdu.CombatId != Me.combatId)
             {
-                Utils.WriteLog("It's other combat's initsession:" + icspdu.CombatId +",My="+My.combatId, LogLevel.ERROR);
+                Utils.WriteLog("It's other combat's initsession:" + icspdu.CombatId +",My="+My.combatId, LogLevel.Error);
                 return;
             }
 
@@ -638,7 +638,7 @@ namespace Sydano.Common.Client
                 // fill magic power to its maximum.
                 if (combatType == CombatType.BOSS)
                 {
-                    if (role == CombatRole.TARGET)
+                    if (role == CombatRole.Fanzhei)
                     {
                         My.HP = 5000;
                     }
@@ -663,7 +663,7 @@ namespace Sydano.Common.Client
 
                             if (combatType == CombatType.BOSS)
                             {
-                                if (role == CombatRole.TARGET)
+                                if (role == CombatRole.Fanzhei)
                                 {
                                     ch.HP = 5000;
                                 }
@@ -711,12 +711,12 @@ namespace Sydano.Common.Client
 
                 pdu = QuitCombatSessionPdu.createRequestPDU(
                     Globals.Me.guidUser,
-                    Me.combatId, Me.id, CombatHeroType.SPONSER);
+                    Me.combatId, Me.id, CombatHeroType.Hero);
                 Utils.SendBigPacket(clientCombat, pdu.ToBytes());
             }
             catch (Exception e)
             {
-                Utils.WriteLog("QuitCombat occur error:" + e, LogLevel.ERROR);
+                Utils.WriteLog("QuitCombat occur error:" + e, LogLevel.Error);
             }
             finally
             {
@@ -745,7 +745,7 @@ namespace Sydano.Common.Client
             if (qch == null || qch.Id == Me.id)
             {
                 MessageQueue.Message msg = new MessageQueue.Message();
-                msg.message = MessageQueue.MessageType.QUIT_COMBAT;
+                msg.message = MessageQueue.MessageType.WM_BATTLE_QUITSESSION;
                 // wparam tells the UI whether the quit happened before the fight had started.
                 msg.wparam = waitingForReady;
                 msg.lparam = combatType;
@@ -807,13 +807,13 @@ namespace Sydano.Common.Client
                     this.bGetAction = true;
 
                     MessageQueue.Message msg = new MessageQueue.Message();
-                    msg.message = MessageQueue.MessageType.COMBAT_TURN_START;
+                    msg.message = MessageQueue.MessageType.WM_BATTLE_GETACTION;
                     MsgQueue.PostMessage(msg);
                 }
                 else
                 {
                     String fromKey = gCombatPdu.HeroType+"_";
-                    if(gCombatPdu.HeroType == CombatHeroType.ENEMY)
+                    if(gCombatPdu.HeroType == CombatHeroType.FortifiedPoint)
                     {
                         // Enemy moves are keyed by map id instead of hero id, giving
                         // "ENEMY_<mapid>".
@@ -831,7 +831,7 @@ namespace Sydano.Common.Client
             }
             catch (Exception e)
             {
-                Utils.WriteLog("Error in HandleGetAction:" + e, LogLevel.ERROR);
+                Utils.WriteLog("Error in HandleGetAction:" + e, LogLevel.Error);
             }
         }        
 
@@ -951,7 +951,7 @@ namespace Sydano.Common.Client
             IPEndPoint ep = CommonGlobals.serverRouter.MapDataEp(mapid);
             HeroFightPdu pdu = HeroFightPdu.createRequestPDU(
                 Globals.Me.guidUser,
-                Me.id, CombatHeroType.SPONSER,
+                Me.id, CombatHeroType.Hero,
                 false/*not in battle any more*/, mapid);
 
             // We send to the map-data server that serves the current block, so the hero can be
@@ -995,10 +995,10 @@ namespace Sydano.Common.Client
 			{
 				GetCombatActionPdu pdu = GetCombatActionPdu.createResponsePDU(		                
 						CommonGlobals.token,
-						ErrorCode.SUCCESS,
+						ErrorCode.Success,
 						"success",
 						Me.combatId,						
-                        Me.id, CombatHeroType.SPONSER,
+                        Me.id, CombatHeroType.Hero,
 						selectedCard.id,
 						targetKey);
 				Utils.SendBigPacket( clientCombat, pdu.ToBytes());
@@ -1009,7 +1009,7 @@ namespace Sydano.Common.Client
 			{
                 UnityEngine.Debug.Log("ResponseGetAction: " + se);
 				MessageQueue.Message msg = new MessageQueue.Message();
-				msg.message = MessageQueue.MessageType.LINK_FAILED;
+				msg.message = MessageQueue.MessageType.WM_BATTLE_NETWORKDISCONNECT;
 				MsgQueue.PostMessage(msg);					
 			}
 		}

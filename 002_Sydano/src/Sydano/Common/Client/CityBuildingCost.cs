@@ -33,7 +33,7 @@ namespace Sydano.Common.Client
             // then fails on the null document.
             if (result.Contains("invalid") || result.Contains("error"))
             {
-                Utils.WriteLog("Init CityBuildingCost returns:" + result, LogLevel.WARN);
+                Utils.WriteLog("Init CityBuildingCost returns:" + result, LogLevel.Warning);
                 return;
             }
 

@@ -75,7 +75,7 @@ namespace Sydano.Common.Client
             {
                 if (imghero == null)
                 {
-                    imghero = Globals.LoadResource(picurl);
+                    imghero = (Texture)Globals.LoadResource(picurl);
                 }
                 return imghero;
             }
@@ -90,7 +90,7 @@ namespace Sydano.Common.Client
             {
                 if (imghp == null)
                 {
-                    imghp = Globals.LoadResource("menus/hp");
+                    imghp = (Texture)Globals.LoadResource("menus/hp");
                 }
                 return imghp;
             }
@@ -105,7 +105,7 @@ namespace Sydano.Common.Client
             {
                 if (imgmp == null)
                 {
-                    imgmp = Globals.LoadResource("menus/mp");
+                    imgmp = (Texture)Globals.LoadResource("menus/mp");
                 }
                 return imgmp;
             }
@@ -213,23 +213,23 @@ namespace Sydano.Common.Client
         {
 
             Texture img;
-            if (chType == CombatHeroType.Real || (chType == CombatHeroType.NPC && Id > 0))
+            if (chType == CombatHeroType.Hero || (chType == CombatHeroType.Monster && Id > 0))
             {
                 if (bCard)
                 {
 
-                    img = Globals.LoadResource(cardPic);
+                    img = (Texture)Globals.LoadResource(cardPic);
 
 
                 }
                 else
                 {
-                    img = Globals.LoadResource(iconPic);
+                    img = (Texture)Globals.LoadResource(iconPic);
                 }
             }
             else
             {
-                img = Globals.LoadResource(picurl);
+                img = (Texture)Globals.LoadResource(picurl);
             }
             bool ret = XGUI.Button(rcPos, img);
 
@@ -254,11 +254,11 @@ namespace Sydano.Common.Client
 
             if (bCard)
             {
-                img = Globals.LoadResource(h.cardPic);
+                img = (Texture)Globals.LoadResource(h.cardPic);
             }
             else
             {
-                img = Globals.LoadResource(h.iconPic);
+                img = (Texture)Globals.LoadResource(h.iconPic);
             }
 
             bool ret = XGUI.Button(rcPos, img);
@@ -318,7 +318,7 @@ namespace Sydano.Common.Client
 
             Rect rcName = new Rect(rcHero.x + rcHero.width + 5, rcHero.y, rcPos.width - width - 15, lineH);
             XGUI.Label(rcName, name, TextAlignment.Left, Globals.MFont, Color.black);
-            Texture timg = Globals.LoadResource("menus/txtbg1");
+            Texture timg = (Texture)Globals.LoadResource("menus/txtbg1");
             Color valueColor = new Color(0, 0.5f, 0, 1);
             // For player heroes this branch shows account-wide figures from Globals.Me rather than
             // the hero's own stats.
@@ -414,7 +414,7 @@ namespace Sydano.Common.Client
                 XGUI.Line(rcline);
 
                 Rect rcMainHero = new Rect(rcHero.x + 5, rcline.y + rcline.height, Screen.height * 0.1f, Screen.height * 0.1f);
-                Texture himg = Globals.LoadResource("menus/city/herobox");
+                Texture himg = (Texture)Globals.LoadResource("menus/city/herobox");
                 GUI.DrawTexture(rcMainHero, himg);
 
 
@@ -495,7 +495,7 @@ namespace Sydano.Common.Client
                 XGUI.Label(rcEXP, Globals.locHelper.ToLoc("Exp"), TextAlignment.Left, Globals.SFont, Color.black);
                 // The experience bar runs across the full panel width, less its label.
                 Rect rcEXPValue = new Rect(rcEXP.x + rcEXP.width, rcEXP.y + 5, rcPos.width - rcEXP.width - 10 - lineH * 0.5f, rcHPValue.height);
-                Texture expimg = Globals.LoadResource("menus/exp");
+                Texture expimg = (Texture)Globals.LoadResource("menus/exp");
                 drawXP(rcEXPValue, Exp, Exp4NextLevel, expimg);
 
 
@@ -632,7 +632,7 @@ namespace Sydano.Common.Client
 
             Rect rcName = new Rect(rcHero.x + rcHero.width + 5, rcHero.y, rcPos.width - width - 15, lineH);
             XGUI.Label(rcName, name, TextAlignment.Left, Globals.MFont, Color.black);
-            Texture timg = Globals.LoadResource("menus/txtbg1");
+            Texture timg = (Texture)Globals.LoadResource("menus/txtbg1");
             Color valueColor = new Color(0, 0.5f, 0, 1);
             if (bPlayer)
             {
@@ -751,7 +751,7 @@ namespace Sydano.Common.Client
                 Rect rcEXP = new Rect(rcHP.x, rcHP.y + rcHP.height, rcHP.width, rcHP.height);
                 XGUI.Label(rcEXP, Globals.locHelper.ToLoc("Exp"), TextAlignment.Left, Globals.SFont, Color.black);
                 Rect rcEXPValue = new Rect(rcEXP.x + rcEXP.width, rcEXP.y + 5, rcPos.width - rcEXP.width - 10 - lineH * 0.5f, rcHPValue.height);
-                Texture expimg = Globals.LoadResource("menus/exp");
+                Texture expimg = (Texture)Globals.LoadResource("menus/exp");
                 drawXP(rcEXPValue, Exp, Exp4NextLevel, expimg);
 
 
@@ -943,7 +943,7 @@ namespace Sydano.Common.Client
 
             if (AutoFight)
             {
-                Texture autoimg = Globals.LoadResource("menus/battle/autoicon");
+                Texture autoimg = (Texture)Globals.LoadResource("menus/battle/autoicon");
                 // 20x20 icon in the top-right corner of the image.
                 Rect rcAuto = new Rect(rcPos.x + rcPos.width - 20, rcPos.y, 20, 20);
                 GUI.DrawTexture(rcAuto, autoimg);
@@ -968,7 +968,7 @@ namespace Sydano.Common.Client
                 // Heroes on auto fight are shown as ready as well.
                 if (IsReadyStart || AutoFight)
                 {
-                    Texture tex = Globals.LoadResource("menus/battle/ready");
+                    Texture tex = (Texture)Globals.LoadResource("menus/battle/ready");
                     GUI.DrawTexture(rcHero, tex);
                 }
             }
@@ -980,7 +980,7 @@ namespace Sydano.Common.Client
 
                 Rect rcHeroBg = new Rect(0, 0, width, lineH);
 
-                Texture herobg = Globals.LoadResource("menus/battle/herobg");
+                Texture herobg = (Texture)Globals.LoadResource("menus/battle/herobg");
                 GUI.DrawTexture(rcHeroBg, herobg);
 
                 float barHeight = rcHeroBg.height * 0.1f;
@@ -1007,7 +1007,7 @@ namespace Sydano.Common.Client
                     // The selection marker is sized from the screen height, so it keeps the same
                     // size whatever the panel size.
                     Rect rcSelect = new Rect(rcHeroBg.x, rcHeroBg.y, Screen.height * 0.0625f, Screen.height * 0.0625f);
-                    Texture selectimg = Globals.LoadResource("menus/selected");
+                    Texture selectimg = (Texture)Globals.LoadResource("menus/selected");
                     GUI.DrawTexture(rcSelect, selectimg);
 
                 }
@@ -1018,11 +1018,11 @@ namespace Sydano.Common.Client
                     Texture rolebg = null;
                     // In arena fights only the banker's role, and the roles of the user's own
                     // heroes, are shown. Every other hero gets the generic role background.
-                    if (Role == CombatRole.Banker || ownerId == Globals.Me.guidUser)
-                        rolebg = Globals.LoadResource("menus/battle/" + Role.ToString());
+                    if (Role == CombatRole.Zhugong || ownerId == Globals.Me.guidUser)
+                        rolebg = (Texture)Globals.LoadResource("menus/battle/" + Role.ToString());
                     else
                     {
-                        rolebg = Globals.LoadResource("menus/battle/rolebg");
+                        rolebg = (Texture)Globals.LoadResource("menus/battle/rolebg");
 
                     }
                     GUI.DrawTexture(rcRole, rolebg);
@@ -1033,7 +1033,7 @@ namespace Sydano.Common.Client
                 if (HP <= 0)
                 {
                     Rect rcDead = new Rect(rcCardImage.x, rcCardImage.y + rcCardImage.height - rcCardImage.width / 2, rcCardImage.width, rcCardImage.width / 2);
-                    Texture deadimg = Globals.LoadResource("menus/battle/dead");
+                    Texture deadimg = (Texture)Globals.LoadResource("menus/battle/dead");
                     GUI.DrawTexture(rcDead, deadimg);
                 }
 

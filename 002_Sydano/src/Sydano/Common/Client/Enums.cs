@@ -36,6 +36,11 @@ namespace Sydano.Common.Client {
 		END
 	}
 
+	public enum DropType {
+		BOX = 1,
+		CARD = 2
+	}
+
 	public enum Province {
 		None = 0,
 		HuBei,

@@ -44,7 +44,7 @@ namespace Sydano.Common.Client
             string result = Utils.PostWebRequest(url, data, CommonGlobals.commKey, CommonGlobals.token);
             if (result.Contains("error") || result.Contains("invalid"))
             {
-                Utils.WriteLog("Can't create GameCity. result=" + result + "\ndata=" + data, LogLevel.WARN);
+                Utils.WriteLog("Can't create GameCity. result=" + result + "\ndata=" + data, LogLevel.Warning);
                 throw new NullReferenceException("Can't create GameCity. result=" + result);
             }
 
@@ -61,7 +61,7 @@ namespace Sydano.Common.Client
             string result = Utils.PostWebRequest(url, data, CommonGlobals.commKey, CommonGlobals.token);
             if (result.Contains("error") || result.Contains("invalid"))
             {
-                Utils.WriteLog("Can't create GameCity. result=" + result + "\ndata=" + data, LogLevel.WARN);
+                Utils.WriteLog("Can't create GameCity. result=" + result + "\ndata=" + data, LogLevel.Warning);
                 throw new NullReferenceException("Can't create GameCity. result=" + result);
             }
 
@@ -207,7 +207,7 @@ namespace Sydano.Common.Client
             string ret = Utils.PostWebRequest(url, data, CommonGlobals.commKey, CommonGlobals.token);
             if (ret.Contains("error") || ret.Contains("invalid"))
             {
-                Utils.WriteLog("UpdateCityBuilding returns " + ret + "\ndata=" + data, LogLevel.WARN);
+                Utils.WriteLog("UpdateCityBuilding returns " + ret + "\ndata=" + data, LogLevel.Warning);
                 UnityEngine.Debug.Log("UpdateCityBuilding returns " + ret);
                 return 0;
             }
@@ -247,7 +247,7 @@ namespace Sydano.Common.Client
             }
             catch (Exception ex)
             {
-                Utils.WriteLog("When build " + bt + ", task complete occurs error:" + ex, LogLevel.WARN);
+                Utils.WriteLog("When build " + bt + ", task complete occurs error:" + ex, LogLevel.Warning);
             }
 
             return result;
@@ -407,7 +407,7 @@ namespace Sydano.Common.Client
             if (result.Contains("error") || result.Contains("invalid"))
             {
                 MessageBox.Show(Globals.locHelper.ToLoc("NetworkFailed"));
-                Utils.WriteLog("RecruitTroops returns error:" + result + "\ndata=" + data, LogLevel.WARN);
+                Utils.WriteLog("RecruitTroops returns error:" + result + "\ndata=" + data, LogLevel.Warning);
                 return;
             }
 

@@ -484,7 +484,7 @@ namespace Sydano.Common.Client
             string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (data.Contains("error") || data.Contains("invalid"))
             {
-                Utils.WriteLog("LoadTransfers occurs error:" + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("LoadTransfers occurs error:" + data + "\ndata=" + requestParams, LogLevel.Error);
                 return list;
             }
             XmlDocument document = new XmlDocument();
@@ -516,7 +516,7 @@ namespace Sydano.Common.Client
             string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (data.Contains("error") || data.Contains("invalid"))
             {
-                Utils.WriteLog("LoadRank occurs error:" + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("LoadRank occurs error:" + data + "\ndata=" + requestParams, LogLevel.Error);
                 return list;
             }
             XmlDocument document = new XmlDocument();
@@ -675,7 +675,7 @@ namespace Sydano.Common.Client
             ArrayList list = new ArrayList();
             if (result.Contains("error") || result.Contains("invalid"))
             {
-                Utils.WriteLog("LoadFriends occurs error:" + result + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("LoadFriends occurs error:" + result + "\ndata=" + requestParams, LogLevel.Error);
             }
             else
             {
@@ -708,7 +708,7 @@ namespace Sydano.Common.Client
                     string result = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
                     if (result.Contains("error") || result.Contains("invalid"))
                     {
-                        Utils.WriteLog("AddBuildingItems returns:" + result + "\ndata=" + requestParams, LogLevel.ERROR);
+                        Utils.WriteLog("AddBuildingItems returns:" + result + "\ndata=" + requestParams, LogLevel.Error);
                         MessageBox.Show(Globals.locHelper.ToLoc("NetworkFailed"));
                         return false;
                     }
@@ -723,7 +723,7 @@ namespace Sydano.Common.Client
             }
             catch (Exception exception)
             {
-                Utils.WriteLog("AddBuildingItem occurs error:" + exception, LogLevel.ERROR);
+                Utils.WriteLog("AddBuildingItem occurs error:" + exception, LogLevel.Error);
                 MessageBox.Show(Globals.locHelper.ToLoc("OperationFailed"));
                 return false;
             }
@@ -753,7 +753,7 @@ namespace Sydano.Common.Client
             string result = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (result.Contains("error") || result.Contains("invalid"))
             {
-                Utils.WriteLog("RemoveBuildingItem returns:" + result + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("RemoveBuildingItem returns:" + result + "\ndata=" + requestParams, LogLevel.Error);
             }
             else
             {
@@ -793,7 +793,7 @@ namespace Sydano.Common.Client
                 Debug.Log("result=" + result);
                 if (result.Contains("error") || result.Contains("invalid"))
                 {
-                    Utils.WriteLog("LoadBuidingItems returns :" + result + "\ndata=" + requestParams, LogLevel.ERROR);
+                    Utils.WriteLog("LoadBuidingItems returns :" + result + "\ndata=" + requestParams, LogLevel.Error);
                 }
                 else
                 {
@@ -809,7 +809,7 @@ namespace Sydano.Common.Client
             }
             catch (Exception exception)
             {
-                Utils.WriteLog("LoadBuildingItems occurs error:" + exception, LogLevel.ERROR);
+                Utils.WriteLog("LoadBuildingItems occurs error:" + exception, LogLevel.Error);
             }
             return list;
         }
@@ -878,7 +878,7 @@ namespace Sydano.Common.Client
             string result = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (result.Contains("error") || result.Contains("invalid"))
             {
-                Utils.WriteLog("LoadMessages occurs error:" + result + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("LoadMessages occurs error:" + result + "\ndata=" + requestParams, LogLevel.Error);
             }
             else
             {
@@ -979,7 +979,7 @@ namespace Sydano.Common.Client
                     string result = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
                     if (result.Contains("error") || result.Contains("invalid"))
                     {
-                        Utils.WriteLog("PublishTask returns " + result + "\ndata=" + requestParams, LogLevel.ERROR);
+                        Utils.WriteLog("PublishTask returns " + result + "\ndata=" + requestParams, LogLevel.Error);
                         MessageBox.Show(Globals.locHelper.ToLoc("NetworkFailed"));
                     }
                     else
@@ -993,7 +993,7 @@ namespace Sydano.Common.Client
                 }
                 catch (Exception exception)
                 {
-                    Utils.WriteLog("PublishTask occurs error:" + exception, LogLevel.ERROR);
+                    Utils.WriteLog("PublishTask occurs error:" + exception, LogLevel.Error);
                 }
             }
         }
@@ -1027,7 +1027,7 @@ namespace Sydano.Common.Client
                 }
                 return true;
             }
-            Utils.WriteLog("MakeFriend occurs error:" + result + "\ndata=" + requestParams, LogLevel.ERROR);
+            Utils.WriteLog("MakeFriend occurs error:" + result + "\ndata=" + requestParams, LogLevel.Error);
             return false;
         }
 
@@ -1038,7 +1038,7 @@ namespace Sydano.Common.Client
             string result = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (result.Contains("error") || result.Contains("invalid"))
             {
-                Utils.WriteLog("AddCard returns:" + result + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("AddCard returns:" + result + "\ndata=" + requestParams, LogLevel.Error);
                 return false;
             }
             Card cardAdded = new Card(result);
@@ -1075,7 +1075,7 @@ namespace Sydano.Common.Client
             string result = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (result.Contains("error") || result.Contains("invalid"))
             {
-                Utils.WriteLog("AddCardPiece returns:" + result + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("AddCardPiece returns:" + result + "\ndata=" + requestParams, LogLevel.Error);
                 return false;
             }
             this.PutCardPiece(cardid);
@@ -1114,7 +1114,7 @@ namespace Sydano.Common.Client
                 Debug.Log(result);
                 if (result.Contains("error") || result.Contains("invalid"))
                 {
-                    Utils.WriteLog("AcceptPlayerTask returns " + result + "\ndata=" + requestParams, LogLevel.ERROR);
+                    Utils.WriteLog("AcceptPlayerTask returns " + result + "\ndata=" + requestParams, LogLevel.Error);
                 }
                 else
                 {
@@ -1184,7 +1184,7 @@ namespace Sydano.Common.Client
                 string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
                 if (data.Contains("error") || data.Contains("invalid"))
                 {
-                    Utils.WriteLog("LoadCardsInRep returns error:" + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                    Utils.WriteLog("LoadCardsInRep returns error:" + data + "\ndata=" + requestParams, LogLevel.Error);
                     MessageBox.Show(Globals.locHelper.ToLoc("NetworkFailed"));
                 }
                 else
@@ -1215,7 +1215,7 @@ namespace Sydano.Common.Client
             ArrayList list = new ArrayList();
             if (data.Contains("error") || data.Contains("invalid"))
             {
-                Utils.WriteLog("LoadCardOnSale returns error:" + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("LoadCardOnSale returns error:" + data + "\ndata=" + requestParams, LogLevel.Error);
                 MessageBox.Show(Globals.locHelper.ToLoc("NetworkFailed"));
                 return list;
             }
@@ -1247,7 +1247,7 @@ namespace Sydano.Common.Client
             string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (data.Contains("error") || data.Contains("invalid"))
             {
-                Utils.WriteLog("CancelSellCard return :" + data, LogLevel.ERROR);
+                Utils.WriteLog("CancelSellCard return :" + data, LogLevel.Error);
                 MessageBox.Show(Globals.locHelper.ToLoc("NetworkFailed"));
                 return false;
             }
@@ -1275,7 +1275,7 @@ namespace Sydano.Common.Client
             string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (data.Contains("error") || data.Contains("invalid"))
             {
-                Utils.WriteLog("BuyCard returns:" + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("BuyCard returns:" + data + "\ndata=" + requestParams, LogLevel.Error);
                 MessageBox.Show(Globals.locHelper.ToLoc("NetworkFailed"));
                 return false;
             }
@@ -1309,7 +1309,7 @@ namespace Sydano.Common.Client
                 string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
                 if (data.Contains("error") || data.Contains("invalid"))
                 {
-                    Utils.WriteLog("LoadMyPubTasks returns " + data, LogLevel.ERROR);
+                    Utils.WriteLog("LoadMyPubTasks returns " + data, LogLevel.Error);
                 }
                 else
                 {
@@ -1325,7 +1325,7 @@ namespace Sydano.Common.Client
             }
             catch (Exception exception)
             {
-                Utils.WriteLog("LoadMyPubTask occurs error:" + exception, LogLevel.ERROR);
+                Utils.WriteLog("LoadMyPubTask occurs error:" + exception, LogLevel.Error);
             }
         }
 
@@ -1339,7 +1339,7 @@ namespace Sydano.Common.Client
                 string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
                 if (data.Contains("error") || data.Contains("invalid"))
                 {
-                    Utils.WriteLog("LoadMyAcceptTasks returns " + data, LogLevel.ERROR);
+                    Utils.WriteLog("LoadMyAcceptTasks returns " + data, LogLevel.Error);
                 }
                 else
                 {
@@ -1355,7 +1355,7 @@ namespace Sydano.Common.Client
             }
             catch (Exception exception)
             {
-                Utils.WriteLog("LoadMyAcceptTask occurs error:" + exception, LogLevel.ERROR);
+                Utils.WriteLog("LoadMyAcceptTask occurs error:" + exception, LogLevel.Error);
             }
         }
 
@@ -1388,7 +1388,7 @@ namespace Sydano.Common.Client
                 string result = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
                 if (result.Contains("error") || result.Contains("invalid"))
                 {
-                    Utils.WriteLog("SellCard returns:" + result + "\ndata=" + requestParams, LogLevel.ERROR);
+                    Utils.WriteLog("SellCard returns:" + result + "\ndata=" + requestParams, LogLevel.Error);
                     MessageBox.Show(Globals.locHelper.ToLoc("NetworkFailed"));
                 }
                 else
@@ -1431,7 +1431,7 @@ namespace Sydano.Common.Client
             string result = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (result.Contains("invalid") || result.Contains("error"))
             {
-                Utils.WriteLog("RecruitHeroTroop occurs error: data=" + requestParams + ", result=" + result, LogLevel.ERROR);
+                Utils.WriteLog("RecruitHeroTroop occurs error: data=" + requestParams + ", result=" + result, LogLevel.Error);
                 MessageBox.Show(Globals.locHelper.ToLoc("NetworkFailed"));
                 return false;
             }
@@ -1478,7 +1478,7 @@ namespace Sydano.Common.Client
             string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (data.Contains("invalid") || data.Contains("error"))
             {
-                Utils.WriteLog("BuyHeroTroop occurs error: data=" + requestParams + ", result=" + data, LogLevel.ERROR);
+                Utils.WriteLog("BuyHeroTroop occurs error: data=" + requestParams + ", result=" + data, LogLevel.Error);
                 return false;
             }
             if (h.Troop.monid == troopType)
@@ -1506,7 +1506,7 @@ namespace Sydano.Common.Client
             string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (data.Contains("invalid") || data.Contains("error"))
             {
-                Utils.WriteLog("AddHero returns " + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("AddHero returns " + data + "\ndata=" + requestParams, LogLevel.Error);
                 return null;
             }
             Hero item = new Hero(data);
@@ -1527,7 +1527,7 @@ namespace Sydano.Common.Client
             string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (data.Contains("error") || data.Contains("invalid"))
             {
-                Utils.WriteLog("SetMainHero returns error:" + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("SetMainHero returns error:" + data + "\ndata=" + requestParams, LogLevel.Error);
                 MessageBox.Show(Globals.locHelper.ToLoc("NetworkFailed"));
             }
             lock (base.hashHeros.SyncRoot)
@@ -1550,7 +1550,7 @@ namespace Sydano.Common.Client
             {
                 if (data.Contains("invalid") || data.Contains("error"))
                 {
-                    Utils.WriteLog("RecruitHero returns " + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                    Utils.WriteLog("RecruitHero returns " + data + "\ndata=" + requestParams, LogLevel.Error);
                     return null;
                 }
                 Hero item = new Hero(data);
@@ -1579,7 +1579,7 @@ namespace Sydano.Common.Client
             }
             catch (Exception exception)
             {
-                Utils.WriteLog(string.Concat(new object[] { "RecruitHero occurs error:", exception, ",\ndata=", requestParams, "\nresult=", data }), LogLevel.ERROR);
+                Utils.WriteLog(string.Concat(new object[] { "RecruitHero occurs error:", exception, ",\ndata=", requestParams, "\nresult=", data }), LogLevel.Error);
             }
             return null;
         }
@@ -1606,11 +1606,11 @@ namespace Sydano.Common.Client
                         flag &= this.resources.iron >= amount;
                         break;
 
-                    case MaterialType.material4:
+                    case MaterialType.crystal:
                         flag &= this.resources.crystal >= amount;
                         break;
 
-                    case MaterialType.material5:
+                    case MaterialType.gold:
                         flag &= this.resources.gold >= amount;
                         break;
                 }
@@ -1656,11 +1656,11 @@ namespace Sydano.Common.Client
                         this.resources.iron -= amount;
                         break;
 
-                    case MaterialType.material4:
+                    case MaterialType.crystal:
                         this.resources.crystal -= amount;
                         break;
 
-                    case MaterialType.material5:
+                    case MaterialType.gold:
                         this.resources.gold -= amount;
                         break;
                 }
@@ -1767,15 +1767,15 @@ namespace Sydano.Common.Client
                     this.AllResources.ironKuang += num;
                     break;
 
-                case MaterialType.material4:
+                case MaterialType.crystal:
                     this.AllResources.crystal += num;
                     break;
 
-                case MaterialType.crystallKuang:
+                case MaterialType.crystalKuang:
                     this.AllResources.crystallKuang += num;
                     break;
 
-                case MaterialType.material5:
+                case MaterialType.gold:
                     this.AllResources.gold += num;
                     break;
 
@@ -1803,7 +1803,7 @@ namespace Sydano.Common.Client
             string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (data.Contains("invalid") || data.Contains("error"))
             {
-                Utils.WriteLog("Load piece returns " + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("Load piece returns " + data + "\ndata=" + requestParams, LogLevel.Error);
                 return hashtable;
             }
             XmlDocument document = new XmlDocument();
@@ -1843,7 +1843,7 @@ namespace Sydano.Common.Client
                 data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
                 if (data.Contains("invalid") || data.Contains("error"))
                 {
-                    Utils.WriteLog("getAchievements returns: " + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                    Utils.WriteLog("getAchievements returns: " + data + "\ndata=" + requestParams, LogLevel.Error);
                     return;
                 }
                 XmlDocument document = new XmlDocument();
@@ -1880,7 +1880,7 @@ namespace Sydano.Common.Client
             }
             catch (Exception exception)
             {
-                Utils.WriteLog(string.Concat(new object[] { "LoadAchievements occurs error:", exception, "\nresult=", data }), LogLevel.ERROR);
+                Utils.WriteLog(string.Concat(new object[] { "LoadAchievements occurs error:", exception, "\nresult=", data }), LogLevel.Error);
             }
         }
 
@@ -2088,7 +2088,7 @@ namespace Sydano.Common.Client
             string result = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (result.Contains("error") || result.Contains("invalid"))
             {
-                Utils.WriteLog("CompleteTask occurs error:" + result + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("CompleteTask occurs error:" + result + "\ndata=" + requestParams, LogLevel.Error);
             }
         }
 
@@ -2112,7 +2112,7 @@ namespace Sydano.Common.Client
             if (data.Contains("error") || data.Contains("invalid"))
             {
                 this.AcceptedTasks[(int) tn] = num;
-                Utils.WriteLog("AcceptTask occurs error:" + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("AcceptTask occurs error:" + data + "\ndata=" + requestParams, LogLevel.Error);
             }
         }
 
@@ -2124,7 +2124,7 @@ namespace Sydano.Common.Client
             if (result.Contains("error") || result.Contains("invalid"))
             {
                 Debug.Log(result);
-                Utils.WriteLog("MergePiece occurs error:" + result + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("MergePiece occurs error:" + result + "\ndata=" + requestParams, LogLevel.Error);
                 MessageBox.Show(Globals.locHelper.ToLoc("NetworkFailed"));
             }
             else
@@ -2213,7 +2213,7 @@ namespace Sydano.Common.Client
                 target.InitByTypeRank();
                 return true;
             }
-            Utils.WriteLog("mergeHeros returns " + data + "\ndata=" + requestParams, LogLevel.ERROR);
+            Utils.WriteLog("mergeHeros returns " + data + "\ndata=" + requestParams, LogLevel.Error);
             return false;
         }
 
@@ -2224,7 +2224,7 @@ namespace Sydano.Common.Client
             string result = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (result.Contains("error") || result.Contains("invalid"))
             {
-                Utils.WriteLog("UpdateMagicPower returns error:" + result + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("UpdateMagicPower returns error:" + result + "\ndata=" + requestParams, LogLevel.Error);
             }
         }
 
@@ -2287,7 +2287,7 @@ namespace Sydano.Common.Client
             }
             else
             {
-                Utils.WriteLog("mergeCards returns " + srcStr + "\ndata=" + requestParams, LogLevel.ERROR);
+                Utils.WriteLog("mergeCards returns " + srcStr + "\ndata=" + requestParams, LogLevel.Error);
             }
             return null;
         }
@@ -2330,7 +2330,7 @@ namespace Sydano.Common.Client
                 data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
                 if (data.Contains("invalid") || data.Contains("error"))
                 {
-                    Utils.WriteLog("Login returns:" + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                    Utils.WriteLog("Login returns:" + data + "\ndata=" + requestParams, LogLevel.Error);
                     return false;
                 }
                 Globals.Me = new GamePlayer(data);
@@ -2341,7 +2341,7 @@ namespace Sydano.Common.Client
                 }
                 else
                 {
-                    Utils.WriteLog("MainHero doesn't exist", LogLevel.ERROR);
+                    Utils.WriteLog("MainHero doesn't exist", LogLevel.Error);
                     Globals.Me.activeHeroId = -1L;
                 }
                 string mapid = string.Empty;
@@ -2362,8 +2362,8 @@ namespace Sydano.Common.Client
             }
             catch (Exception exception)
             {
-                Utils.WriteLog("Login occurs error:" + exception, LogLevel.ERROR);
-                Utils.WriteLog(data, LogLevel.ERROR);
+                Utils.WriteLog("Login occurs error:" + exception, LogLevel.Error);
+                Utils.WriteLog(data, LogLevel.Error);
                 return false;
             }
             return true;
@@ -2510,7 +2510,7 @@ namespace Sydano.Common.Client
                 string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
                 if (data.Contains("error") || data.Contains("invalid"))
                 {
-                    Utils.WriteLog("CheckIn occurs an error:" + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                    Utils.WriteLog("CheckIn occurs an error:" + data + "\ndata=" + requestParams, LogLevel.Error);
                 }
                 this.AwardCheckIn(this.checkin);
             }
@@ -2522,20 +2522,20 @@ namespace Sydano.Common.Client
             switch (days)
             {
                 case 1:
-                    Globals.Me.AddResource(MaterialType.material5, 0x1388);
+                    Globals.Me.AddResource(MaterialType.gold, 0x1388);
                     AnimationHelper.AwardMaterial(4, 0x1388, rect);
                     return;
 
                 case 2:
-                    Globals.Me.AddResource(MaterialType.material5, 0x1388);
-                    Globals.Me.AddResource(MaterialType.material4, 0x1388);
+                    Globals.Me.AddResource(MaterialType.gold, 0x1388);
+                    Globals.Me.AddResource(MaterialType.crystal, 0x1388);
                     AnimationHelper.AwardMaterial(4, 0x1388, rect);
                     rect.y += rect.height;
                     AnimationHelper.AwardMaterial(3, 0x1388, rect);
                     return;
 
                 case 3:
-                    Globals.Me.AddResource(MaterialType.material5, 0x1f40);
+                    Globals.Me.AddResource(MaterialType.gold, 0x1f40);
                     Globals.Me.AddResource(MaterialType.stone, 0x1f40);
                     AnimationHelper.AwardMaterial(4, 0x1f40, rect);
                     rect.y += rect.height;
@@ -2543,7 +2543,7 @@ namespace Sydano.Common.Client
                     return;
 
                 case 4:
-                    Globals.Me.AddResource(MaterialType.material5, 0x2ee0);
+                    Globals.Me.AddResource(MaterialType.gold, 0x2ee0);
                     Globals.Me.AddResource(MaterialType.wood, 0x2ee0);
                     AnimationHelper.AwardMaterial(4, 0x2ee0, rect);
                     rect.y += rect.height;
@@ -2551,7 +2551,7 @@ namespace Sydano.Common.Client
                     return;
 
                 case 5:
-                    Globals.Me.AddResource(MaterialType.material5, 0x4650);
+                    Globals.Me.AddResource(MaterialType.gold, 0x4650);
                     Globals.Me.AddResource(MaterialType.iron, 0x4650);
                     AnimationHelper.AwardMaterial(4, 0x4650, rect);
                     rect.y += rect.height;
@@ -2559,7 +2559,7 @@ namespace Sydano.Common.Client
                     return;
 
                 case 6:
-                    Globals.Me.AddResource(MaterialType.material5, 0x61a8);
+                    Globals.Me.AddResource(MaterialType.gold, 0x61a8);
                     Globals.Me.money += 10;
                     AnimationHelper.AwardMaterial(4, 0x61a8, rect);
                     rect.y += rect.height;
@@ -2567,7 +2567,7 @@ namespace Sydano.Common.Client
                     return;
 
                 case 7:
-                    Globals.Me.AddResource(MaterialType.material5, 0x7530);
+                    Globals.Me.AddResource(MaterialType.gold, 0x7530);
                     Globals.Me.money += 20;
                     AnimationHelper.AwardMaterial(4, 0x7530, rect);
                     rect.y += rect.height;
@@ -2590,7 +2590,7 @@ namespace Sydano.Common.Client
                 string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
                 if (data.Contains("error") || data.Contains("invalid"))
                 {
-                    Utils.WriteLog("LoadBattleReports failed:" + data + "\ndata=" + requestParams, LogLevel.ERROR);
+                    Utils.WriteLog("LoadBattleReports failed:" + data + "\ndata=" + requestParams, LogLevel.Error);
                 }
                 else
                 {

@@ -731,7 +731,7 @@ namespace Sydano.Common.Client
 				string postdata = "ownerid=all&page=" + this.currentPage4PlayerTask + "&num=5";
 				string mytask = Utils.PostWebRequest (url, postdata, CommonGlobals.commKey, CommonGlobals.token);
 				if (mytask.Contains ("error") || mytask.Contains ("invalid")) {
-					Utils.WriteLog ("LoadMyPubTasks returns " + mytask, LogLevel.ERR);
+					Utils.WriteLog ("LoadMyPubTasks returns " + mytask, LogLevel.Error);
 					return;
 				}
 				
@@ -746,7 +746,7 @@ namespace Sydano.Common.Client
 					arrayOtherPubTasks.Add (pt);
 				}
 			} catch (Exception ee) {
-				Utils.WriteLog ("LoadMyPubTask occurs error:" + ee, LogLevel.ERR);
+				Utils.WriteLog ("LoadMyPubTask occurs error:" + ee, LogLevel.Error);
 			}
 		}
 		
@@ -1880,7 +1880,7 @@ namespace Sydano.Common.Client
 				{
 					// Tool cards cannot be listed. Selling any other card resets the price and
 					// card, then closes the dialog.
-					if (this.selectedCard4Sell.cardType == CardType.Tool)
+					if (this.selectedCard4Sell.cardType == CardType.Tools)
 					{
 						MessageBox.Show(Globals.locHelper.ToLoc("NotSellTool"));
 					}
@@ -2842,13 +2842,13 @@ namespace Sydano.Common.Client
 			Rect rcDefense = new Rect(rcName.x + rcName.width + offset, rcName.y, rcBar.width*0.2f, rcIcon.height*0.33f);
 			// Building levels are read by BuildingName index. The label named TroopCamp shows the
 			// townGate entry.
-			XGUI.Label(rcDefense, Globals.locHelper.ToLoc("Wall") + ": LV" + gc.CityBuildings[(int)BuildingName.wall], 
+			XGUI.Label(rcDefense, Globals.locHelper.ToLoc("Wall") + ": LV" + gc.CityBuildings[(int)BuildingType.Wall], 
 			           TextAlignment.Left, Globals.SFont, Color.black);
 			rcDefense.y += rcDefense.height;
-			XGUI.Label (rcDefense, Globals.locHelper.ToLoc("Tower")+ ": LV" + gc.CityBuildings[(int)BuildingName.watchTower],
+			XGUI.Label (rcDefense, Globals.locHelper.ToLoc("Tower")+ ": LV" + gc.CityBuildings[(int)BuildingType.Tower],
 			            TextAlignment.Left, Globals.SFont, Color.black);
 			rcDefense.y += rcDefense.height;
-			XGUI.Label (rcDefense, Globals.locHelper.ToLoc("TroopCamp") + ": LV" + gc.CityBuildings[(int)BuildingName.townGate], TextAlignment.Left,
+			XGUI.Label (rcDefense, Globals.locHelper.ToLoc("TroopCamp") + ": LV" + gc.CityBuildings[(int)BuildingType.TroopCamp], TextAlignment.Left,
 			            Globals.SFont, Color.black);
 			
 			Rect rcProduce = new Rect(rcDefense.x + rcDefense.width, rcName.y, rcBar.width*0.25f, 

@@ -188,7 +188,7 @@ namespace Sydano.Common.Client
         {
             if (Me == null)
             {
-                Utils.WriteLog("Globals.Me is null", LogLevel.ERROR);
+                Utils.WriteLog("Globals.Me is null", LogLevel.Error);
                 return true;
             }
 
@@ -237,7 +237,7 @@ namespace Sydano.Common.Client
             }
             catch (Exception ex)
             {
-                Utils.WriteLog("Error occurs in step1. ex=" + ex, LogLevel.ERROR);
+                Utils.WriteLog("Error occurs in step1. ex=" + ex, LogLevel.Error);
                 return false;
             }
             return true;
@@ -272,13 +272,13 @@ namespace Sydano.Common.Client
 
                 if (!GamePlayer.Login())
                 {
-                    Utils.WriteLog("Login failed in step2.", LogLevel.ERROR);
+                    Utils.WriteLog("Login failed in step2.", LogLevel.Error);
                     return false;
                 }
             }
             catch (Exception ex)
             {
-                Utils.WriteLog("Error occurs in step2. ex=" + ex, LogLevel.ERROR);
+                Utils.WriteLog("Error occurs in step2. ex=" + ex, LogLevel.Error);
                 return false;
             }
             return true;
@@ -298,7 +298,7 @@ namespace Sydano.Common.Client
             }
             catch (Exception ex)
             {
-                Utils.WriteLog("Error occurs in step2. ex=" + ex, LogLevel.ERROR);
+                Utils.WriteLog("Error occurs in step2. ex=" + ex, LogLevel.Error);
                 return false;
             }
 

@@ -60,7 +60,7 @@ namespace Sydano.Common.Client
             }
             catch (Exception ex)
             {
-                Utils.WriteLog("InitLoc returns " + ex, LogLevel.ERROR);
+                Utils.WriteLog("InitLoc returns " + ex, LogLevel.Error);
             }
 
             return stringTable;
@@ -79,7 +79,7 @@ namespace Sydano.Common.Client
             // contains them.
             if (content.Contains("error") || content.Contains("invalid"))
             {
-                Utils.WriteLog("LocText.InitFromNetwork failed:" + content, LogLevel.ERROR);
+                Utils.WriteLog("LocText.InitFromNetwork failed:" + content, LogLevel.Error);
                 return;
             }
 

@@ -87,7 +87,6 @@ namespace Sydano.Common.Client
 				// socket unblocks the pending receive. Join then waits for the thread to finish,
 				// so Start must not be called again on this agent, because the thread object has
 				// been used.
-				thAgent.Abort ();	// 不会立刻退出.只有等另一个线程执行完毕才Abort	
 				// Wait until thread is really finished
 				thAgent.Join ();	// 等待thAgent真的退出
 			} 
@@ -170,7 +169,7 @@ namespace Sydano.Common.Client
 			}
 			catch(Exception e)
 			{
-				Utils.WriteLog("MoveHeroToPos occurs error:" + e + ",currentMap=" + currentMapId + ",hero mapid=" + h.mapid, LogLevel.DEBUG);
+				Utils.WriteLog("MoveHeroToPos occurs error:" + e + ",currentMap=" + currentMapId + ",hero mapid=" + h.mapid, LogLevel.Info);
 				Debug.Log(e);
 			}
 		}
@@ -180,7 +179,7 @@ namespace Sydano.Common.Client
 		{
 			if(!Globals.Me.hashHeros.ContainsKey(heroid))
 			{
-                Utils.WriteLog("It's not my hero. Can't move the hero id=" + heroid, LogLevel.INFO);
+                Utils.WriteLog("It's not my hero. Can't move the hero id=" + heroid, LogLevel.Info);
 				return;	//It's not my hero...
 			}
 			Hero h = (Hero)Globals.Me.hashHeros[heroid];
@@ -306,7 +305,7 @@ namespace Sydano.Common.Client
         public void GotoMapBlock(double lat, double lon)
         {
             int index_lat = 0, index_lon = 0;
-            Utils.LonLat2MapIndex(lat, lon, ref index_lat, ref index_lon);
+            Utils.LonLat2MapIndex(lat, lon, out index_lat, out index_lon);
             string mapId = Utils.getMapKey(index_lat, index_lon, 0);
             GotoMapBlock(mapId);
         }
@@ -372,7 +371,7 @@ namespace Sydano.Common.Client
 			catch(Exception e)
 			{
 				ret = false;
-				Utils.WriteLog("RequestHerosFromServer occurs error:" + e, LogLevel.DEBUG);
+				Utils.WriteLog("RequestHerosFromServer occurs error:" + e, LogLevel.Info);
 			}
 			return ret;
 		}
@@ -412,7 +411,7 @@ namespace Sydano.Common.Client
 			catch(Exception e)
 			{
 				ret = false;
-				Utils.WriteLog("RequestResourceFromServer occurs error:" + e, LogLevel.DEBUG);
+				Utils.WriteLog("RequestResourceFromServer occurs error:" + e, LogLevel.Info);
 			}
 			return ret;
 		}
@@ -420,7 +419,7 @@ namespace Sydano.Common.Client
 		private byte[] LoadMapPicFromServerOrCache(double lat, double lon)
 		{
             int index_lat = 0, index_lon = 0;
-            Utils.LonLat2MapIndex(lat, lon, ref index_lat, ref index_lon);
+            Utils.LonLat2MapIndex(lat, lon, out index_lat, out index_lon);
             string mapId = Utils.getMapKey(index_lat, index_lon, 0);
             return LoadMapPicFromServerOrCache(mapId);
 		}
@@ -504,7 +503,7 @@ namespace Sydano.Common.Client
 					PDU[] pdus = PDU.FromMsg(ret);
 					if(pdus == null)
 					{
-						Utils.WriteLog("Received null response in ThreadProc", LogLevel.ERROR);
+						Utils.WriteLog("Received null response in ThreadProc", LogLevel.Error);
 						continue;
 					}
 					for(int i = 0; i < pdus.Length; i++)
@@ -575,7 +574,7 @@ namespace Sydano.Common.Client
                 }
                 catch (Exception e)
                 {
-                    Utils.WriteLog("ThreadProc occur error:" + e, LogLevel.DEBUG);
+                    Utils.WriteLog("ThreadProc occur error:" + e, LogLevel.Info);
                 }
 			}
 		}
@@ -596,7 +595,7 @@ namespace Sydano.Common.Client
 				return;
 			}
 			msg = new MessageQueue.Message ();
-			msg.message = MessageQueue.MessageType.MyDigDone;
+			msg.message = MessageQueue.MessageType.WM_CLIENT_DIG;
 			msg.wparam = dPdu;
 			Globals.msgQueue.PostMessage (msg);
 			if (dPdu.UserGuid != Globals.Me.guidUser) 
@@ -607,35 +606,35 @@ namespace Sydano.Common.Client
 			// Resource add
 			switch(resid) 
 			{
-			case DigType.wood:
-				Globals.Me.AddResource(MaterialType.WOOD, num);
+			case DigType.Wood:
+				Globals.Me.AddResource(MaterialType.wood, num);
 				break;
-			case DigType.stone:
-				Globals.Me.AddResource(MaterialType.STONE, num);
+			case DigType.Stone:
+				Globals.Me.AddResource(MaterialType.stone, num);
 				break;
 			case DigType.food:
 				Globals.Me.AddResource(MaterialType.FOOD, num);
 				break;
-			case DigType.iron:
-				Globals.Me.AddResource(MaterialType.IRON, num);
+			case DigType.Iron:
+				Globals.Me.AddResource(MaterialType.iron, num);
 				break;
-			case DigType.crystal:
-				Globals.Me.AddResource(MaterialType.CRYSTAL, num);
+			case DigType.Crystal:
+				Globals.Me.AddResource(MaterialType.crystal, num);
 				break;
 			// A box adds one box whatever the value of Num. Plain resources add Num.
-			case DigType.woodBox:
+			case DigType.WoodBox:
 				Globals.Me.AddTBox(BoxType.woodBox, 1);
 				break;
-			case DigType.ironBox:
+			case DigType.IronBox:
 				Globals.Me.AddTBox(BoxType.ironBox, 1);
 				break;
-			case DigType.cuprumBox:
+			case DigType.CuprumBox:
 				Globals.Me.AddTBox(BoxType.cuprumBox, 1);
 				break;
-			case DigType.silverBox:
+			case DigType.SilverBox:
 				Globals.Me.AddTBox(BoxType.silverBox, 1);
 				break;
-			case DigType.goldBox:
+			case DigType.GoldBox:
 				Globals.Me.AddTBox(BoxType.goldBox, 1);
 				break;
 			default:
@@ -681,7 +680,7 @@ namespace Sydano.Common.Client
 				}
 				arrayAllMessages.Add (m);
 			}
-			if(cr == ChatRange.MAP1 || cr == ChatRange.ZOOM1)
+			if(cr == ChatRange.World || cr == ChatRange.Map)
 			{
 				lock (arrayWorldMessages.SyncRoot) 
 				{
@@ -703,7 +702,7 @@ namespace Sydano.Common.Client
 			// A private message is filed under the other party, whether this user sent it or
 			// received it. A message in which this user is neither speaker nor target is dropped.
 			// Per-party lists are created lazily under the dictionary lock.
-			if (charPdu.Range == ChatRange.PRIVATE)
+			if (charPdu.Range == ChatRange.Personal)
 			{
 				if(msg.TargetId == Globals.Me.guidUser)
 				{
@@ -734,7 +733,7 @@ namespace Sydano.Common.Client
 				{
 					messages.Add(msg);
 				}
-				if (msg.Type == ChatType.VOICE)
+				if (msg.Type == ChatType.Voice)
 				{
 					VoiceRecorder.Play(msg.Text);
 				}
@@ -770,7 +769,7 @@ namespace Sydano.Common.Client
 				{
 					GetRandomGate(ref xpos, ref ypos);
 					UpdatePositionPdu upPdu = UpdatePositionPdu.createResponsePDU(
-						mhPdu.UserGuid, ErrorCode.SUCCESS, "success", heroid, mapid, xpos, ypos);
+						mhPdu.UserGuid, ErrorCode.Success, "success", heroid, mapid, xpos, ypos);
 					HandleUpdatePosition(upPdu);
 				}
 			}
@@ -820,7 +819,7 @@ namespace Sydano.Common.Client
 			}
 			catch(Exception e)
 			{
-				Utils.WriteLog("StartMoveHero occurs an error:" + e, LogLevel.DEBUG);
+				Utils.WriteLog("StartMoveHero occurs an error:" + e, LogLevel.Info);
 			}
 		}
 		
@@ -851,7 +850,7 @@ namespace Sydano.Common.Client
 				MessageQueue.Message msg = new MessageQueue.Message ();
 				Globals.battleAgent.JoinCombat (h, ct);
 				
-				msg.message = MessageQueue.MessageType.UpdateFighting;
+				msg.message = MessageQueue.MessageType.WM_SHOW_BATTLE;
 				Globals.globalMsg.PostMessage (msg);
 			}
 		}
@@ -883,7 +882,7 @@ namespace Sydano.Common.Client
 					h.SetFightStatus (true, false, icPdu.CombatId, ip, port);
 					Globals.battleAgent.JoinCombat (h, ct);
 
-					msg.message = MessageQueue.MessageType.UpdateFighting;
+					msg.message = MessageQueue.MessageType.WM_SHOW_BATTLE;
 					Globals.globalMsg.PostMessage (msg);
 				}
 			} else {
@@ -899,7 +898,7 @@ namespace Sydano.Common.Client
 			MapBlock mb = (MapBlock)hashMapblocks [mapid];
 			if (!uchsPdu.isWinner)
 			{
-				if (combatHeroType == Sydano.Common.CombatHeroType.CITY) 
+				if (combatHeroType == Sydano.Common.CombatHeroType.City) 
 				{
 					lock (mb.arrayCities.SyncRoot)
 					{
@@ -929,7 +928,7 @@ namespace Sydano.Common.Client
 						}
 					}
 				}
-				if (combatHeroType == Sydano.Common.CombatHeroType.MATERIAL)
+				if (combatHeroType == Sydano.Common.CombatHeroType.MagicMaterial)
 				{
 					lock (mb.arrayMaterials.SyncRoot)
 					{
@@ -955,7 +954,7 @@ namespace Sydano.Common.Client
 						}
 					}
 				}
-				if (combatHeroType == Sydano.Common.CombatHeroType.FORTIFIED) 
+				if (combatHeroType == Sydano.Common.CombatHeroType.FortifiedPoint) 
 				{
 					lock(mb.arrayMaterials.SyncRoot)
 					{
@@ -1000,7 +999,7 @@ namespace Sydano.Common.Client
 						}
 					}
 				}
-				if (combatHeroType == Sydano.Common.CombatHeroType.MONSTER) 
+				if (combatHeroType == Sydano.Common.CombatHeroType.Monster) 
 				{
 					if(uchsPdu.OwnerId == Globals.Me.guidUser)
 					{
@@ -1014,7 +1013,7 @@ namespace Sydano.Common.Client
 					mb.RemoveMonster(heroid);
 				}
 			}
-			if (combatHeroType == CombatHeroType.PLAYER)
+			if (combatHeroType == CombatHeroType.Hero)
 			{
 				lock (Globals.Me.hashHeros.SyncRoot)
 				{
@@ -1030,7 +1029,7 @@ namespace Sydano.Common.Client
 						}
 						// No report is added for COMPETE fights, or when this user has only one
 						// hero.
-						if(uchsPdu.combatType != CombatType.COMPETE
+						if(uchsPdu.combatType != CombatType.Compete
 							&& Globals.Me.hashHeros.Count > 1)
 						{
 							Globals.Me.AddReport(uchsPdu.RetMsg);
@@ -1101,7 +1100,7 @@ namespace Sydano.Common.Client
             string mapid = currentMapBlock.MapId;
 			// A target of "World" sends to range MAP1. Any other target is treated as a private
 			// chat.
-			ChatRange cr = (msg.TargetId == "World") ? ChatRange.MAP1 : ChatRange.PRIVATE;
+			ChatRange cr = (msg.TargetId == "World") ? ChatRange.World : ChatRange.Personal;
 			ChatPdu cPdu = ChatPdu.createRequestPDU(Globals.Me.guidUser, cr, msg);
             Utils.SendBigPacket(Globals.clientMapData, cPdu.ToBytes(), CommonGlobals.serverRouter.MapDataEp(mapid));
         }
@@ -1110,7 +1109,7 @@ namespace Sydano.Common.Client
 		{
             if (!me.bPlayer)
             {
-                Utils.WriteLog("NewPlayerCombat not player. It's unexpected!", LogLevel.INFO);
+                Utils.WriteLog("NewPlayerCombat not player. It's unexpected!", LogLevel.Info);
             }
 			bInNewPlayerCombat = true;
 			CreateNewPlayerCombatSessionPdu cncsPdu = CreateNewPlayerCombatSessionPdu.createRequestPDU (Globals.Me.guidUser, me.id, me.raceId);
@@ -1125,7 +1124,7 @@ namespace Sydano.Common.Client
 				me = Globals.Me.MainHero;
 			}
 			string currentMapId = Globals.mapAgent.CurrentMapBlock.MapId;
-			CombatType combatType = CombatType.COMPETE;
+			CombatType combatType = CombatType.Compete;
 			QuickJoinCombatPdu qjcPdu = QuickJoinCombatPdu.createRequestPDU (Globals.Me.guidUser, me.id, combatType, currentMapId, targetid);
 			System.Net.IPEndPoint battleServer = CommonGlobals.serverRouter.BattleEp;
 			Utils.SendBigPacket (Globals.clientMapData, qjcPdu.ToBytes (), battleServer);
@@ -1140,7 +1139,7 @@ namespace Sydano.Common.Client
             {
                 if (Globals.Me.MainHero == null)
                 {
-                    Utils.WriteLog("Player has no hero, but try to fight", LogLevel.ERROR);
+                    Utils.WriteLog("Player has no hero, but try to fight", LogLevel.Error);
                     return;
                 }
                 me = Globals.Me.MainHero;
@@ -1168,14 +1167,14 @@ namespace Sydano.Common.Client
 			}
 			if (target.GetType() == typeof(City))
 			{
-				combatType = CombatType.CITY;
+				combatType = CombatType.AttackCity;
 			} 
 			else if (target.GetType() == typeof(Monster)) 
 			{
-                combatType = CombatType.MONSTER;
+                combatType = CombatType.AttackMonster;
                 if (!Globals.Me.IsTaskCompleted(TaskName.Combat))
                 {
-					if(Globals.Me.raceid == HeroRace.crastor)
+					if(Globals.Me.raceid == HeroRace.Union)
 						destid = -2;
 					else
                    		destid = -1;
@@ -1183,7 +1182,7 @@ namespace Sydano.Common.Client
 			}
 			else if (target.GetType() == typeof(FortifiedPoint))
 			{
-				combatType = CombatType.FORTIFY;
+				combatType = CombatType.AttackFortifiedPoint;
 				// For fortified points, the id sent is only a flag: 1 once the occupy task is
 				// done, and 0 before it.
 				if (Globals.Me.IsTaskCompleted (TaskName.OccupyFortified)) 
@@ -1199,7 +1198,7 @@ namespace Sydano.Common.Client
 			}
 			else if (target.GetType() == typeof(MagicMaterial))
 			{
-				combatType = CombatType.MATERIAL;
+				combatType = CombatType.AttackMaterial;
 				MagicMaterial mat = (MagicMaterial)target;
 				destid = mat.id;
 				int resid = mat.resid;
@@ -1261,14 +1260,14 @@ namespace Sydano.Common.Client
             if (!Globals.Me.hashHeros.ContainsKey (heroid)) 
 			{
 				Debug.Log ("The combat doesn't occur in my hero. It's heroid=" + heroid);
-				Utils.WriteLog ("HandleCreateNewPlayerCombatSession received unexpected pdu:" + pdu.ToString (), LogLevel.DEBUG);
+				Utils.WriteLog ("HandleCreateNewPlayerCombatSession received unexpected pdu:" + pdu.ToString (), LogLevel.Info);
 				return;
 			}
             MessageQueue.Message msg = new MessageQueue.Message ();
 
             // StopWaiting is called after the branch as well, so the waiting animation ends on
             // both success and failure.
-            if (((PDU)cncsPdu).RetCode == ErrorCode.SUCCESS && Globals.Me.hashHeros.ContainsKey(heroid))
+            if (((PDU)cncsPdu).RetCode == ErrorCode.Success && Globals.Me.hashHeros.ContainsKey(heroid))
             {
                 Globals.battleAgent.Cleanup();
             	AnimationHelper.StopWaiting();
@@ -1276,7 +1275,7 @@ namespace Sydano.Common.Client
                 h.SetFightStatus (true, true, cncsPdu.CombatId, cncsPdu.Ip, cncsPdu.Port);
                 Globals.battleAgent.JoinCombat (h, CombatType.NEWPLAYER);
 
-                msg.message = MessageQueue.MessageType.UpdateFighting;
+                msg.message = MessageQueue.MessageType.WM_SHOW_BATTLE;
                 Globals.globalMsg.PostMessage (msg);
             }
             else
@@ -1296,12 +1295,12 @@ namespace Sydano.Common.Client
 			if (!Globals.Me.hashHeros.ContainsKey (heroid)) 
 			{
 				Debug.Log ("The combat doesn't occur in my hero. It's heroid=" + heroid);
-				Utils.WriteLog ("HandleCreateCombatSession received unexpected pdu:" + pdu.ToString (), LogLevel.DEBUG);
+				Utils.WriteLog ("HandleCreateCombatSession received unexpected pdu:" + pdu.ToString (), LogLevel.Info);
 				return;
 			}
 			MessageQueue.Message msg = new MessageQueue.Message ();
 
-			if (((PDU)ccsPdu).RetCode == ErrorCode.SUCCESS && Globals.Me.hashHeros.ContainsKey(heroid)) 
+			if (((PDU)ccsPdu).RetCode == ErrorCode.Success && Globals.Me.hashHeros.ContainsKey(heroid)) 
             {
 				Globals.battleAgent.Cleanup();
 				AnimationHelper.StopWaiting();
@@ -1309,7 +1308,7 @@ namespace Sydano.Common.Client
 				h.SetFightStatus (true, true, ccsPdu.CombatId, ccsPdu.Ip, ccsPdu.Port);
 				Globals.battleAgent.JoinCombat (h, ccsPdu.Type);
 
-				msg.message = MessageQueue.MessageType.UpdateFighting;
+				msg.message = MessageQueue.MessageType.WM_SHOW_BATTLE;
 				Globals.globalMsg.PostMessage (msg);
             }
             else
@@ -1399,7 +1398,7 @@ namespace Sydano.Common.Client
 					}
 					else
 					{
-						Utils.WriteLog("Error: the mapblock doesn't exist in hash", LogLevel.INFO);
+						Utils.WriteLog("Error: the mapblock doesn't exist in hash", LogLevel.Info);
 					}
 				}
             }
@@ -1455,7 +1454,7 @@ namespace Sydano.Common.Client
 		    // hero table is replaced by MovingHero wrappers while it is locked.
 		    if(mapid == "All")
 		    {
-                msg.message = MessageQueue.MessageType.LoadHeroAround9;
+                msg.message = MessageQueue.MessageType.WM_CLIENT_WORLDHEROS;
                 msg.wparam = hashHeros;
 		    }
 		    else
@@ -1466,7 +1465,7 @@ namespace Sydano.Common.Client
 				    mb.hashHeros.Clear();
 				    mb.hashHeros = hashMHeros;
                 }
-                msg.message = MessageQueue.MessageType.UpdateHeros;
+                msg.message = MessageQueue.MessageType.WM_CLIENT_FILLHERO;
 			    msg.wparam = mapid;
 			    msg.lparam = mb;
             }
@@ -1483,7 +1482,7 @@ namespace Sydano.Common.Client
             // monsters and materials, the block must also be the current one.
             if (!hashMapblocks.ContainsKey(mapid))
             {
-                Utils.WriteLog("HeroFight PDU occurs not in any visible map block. MapId=" + hfPdu.MapId + ",Heroid=" + heroid, LogLevel.DEBUG);
+                Utils.WriteLog("HeroFight PDU occurs not in any visible map block. MapId=" + hfPdu.MapId + ",Heroid=" + heroid, LogLevel.Info);
                 return;
             }
             mb = (MapBlock)hashMapblocks[mapid];
@@ -1491,7 +1490,7 @@ namespace Sydano.Common.Client
             {
                 return;
             }
-            if (combatHeroType == Sydano.Common.CombatHeroType.PLAYER)
+            if (combatHeroType == Sydano.Common.CombatHeroType.Hero)
             {
                 lock (mb.hashHeros.SyncRoot)
                 {
@@ -1511,7 +1510,7 @@ namespace Sydano.Common.Client
                     }
                 }
             }
-            else if (combatHeroType == Sydano.Common.CombatHeroType.CITY && mapid == CurrentMapBlock.MapId)
+            else if (combatHeroType == Sydano.Common.CombatHeroType.City && mapid == CurrentMapBlock.MapId)
             {
                 for (int i = 0; i < CurrentMapBlock.arrayCities.Count; i++)
                 {
@@ -1523,7 +1522,7 @@ namespace Sydano.Common.Client
                     }
                 }
             }
-            else if (combatHeroType == Sydano.Common.CombatHeroType.MONSTER && mapid == CurrentMapBlock.MapId)
+            else if (combatHeroType == Sydano.Common.CombatHeroType.Monster && mapid == CurrentMapBlock.MapId)
             {
                 for (int i = 0; i < CurrentMapBlock.arrayMonsters.Count; i++)
                 {
@@ -1535,7 +1534,7 @@ namespace Sydano.Common.Client
                     }
                 }
             }
-            else if (combatHeroType == Sydano.Common.CombatHeroType.MATERIAL && mapid == CurrentMapBlock.MapId)
+            else if (combatHeroType == Sydano.Common.CombatHeroType.MagicMaterial && mapid == CurrentMapBlock.MapId)
             {
                 for (int i = 0; i < CurrentMapBlock.arrayMaterials.Count; i++)
                 {
@@ -1620,7 +1619,7 @@ namespace Sydano.Common.Client
 		// GetMapBlock returns null only for the "Quit" id.
 		if(targetMB == null)
 		{
-			Utils.WriteLog("targetMB " + mapid + " is null", LogLevel.INFO);
+			Utils.WriteLog("targetMB " + mapid + " is null", LogLevel.Info);
 			return;
 		}
 		if(mbCurrent != null && mbCurrent.MapId == targetMB.MapId)
@@ -1682,10 +1681,10 @@ namespace Sydano.Common.Client
       			RequestResourcesNearbyFromServer (mapid);
 	            byte[] img = LoadMapPicFromServerOrCache(mapid);
 	            MessageQueue.Message msg = new MessageQueue.Message();
-	            msg.message = MessageQueue.MessageType.UpdateZoomMap;
+	            msg.message = MessageQueue.MessageType.WM_CLIENT_UPDATEMAP;
 	            msg.wparam = mapid;
 	            msg.lparam = img;
-				Globals.msgQueue.PostMessage(msg, MessageQueue.MessagePriority.IMMEDIATE);
+				Globals.msgQueue.PostMessage(msg, MessageQueue.MessagePriority.High);
 				//如果是地球地图转换到国家地图，则到此，进入国家地图
 				//如果是国家地图转换到大陆地图，则到此，进入大陆地图
 				if(!Globals.Me.IsTaskCompleted(TaskName.ZoomPalace))
@@ -1696,7 +1695,7 @@ namespace Sydano.Common.Client
 	        }
 	        catch(Exception e)
 	        {
-	            Utils.WriteLog("LoadZoomHeroResource occurs error:" + e + ", mapid=" + mapid, LogLevel.DEBUG);
+	            Utils.WriteLog("LoadZoomHeroResource occurs error:" + e + ", mapid=" + mapid, LogLevel.Info);
 	            MessageBox.Show(Globals.locHelper.ToLoc("NetworkFailed"));
 	        }
 	        finally
@@ -1713,7 +1712,7 @@ namespace Sydano.Common.Client
 			// form "map#x#y". For example, "m1#3#7" sends the hero to cell (3, 7) of m1.
 			if (heroid == Globals.Me.PlayerHero.id && Globals.Me.hashCities.Count > 0) 
 			{
-				Utils.WriteLog("Player try to across gate with player hero", LogLevel.ERROR);
+				Utils.WriteLog("Player try to across gate with player hero", LogLevel.Error);
 				MessageBox.Show(Globals.locHelper.ToLoc("MainHeroNoTransfer"));
 			} 
 			else 
@@ -1800,7 +1799,7 @@ namespace Sydano.Common.Client
 									{
 										msg.wparam = target;
 										msg.lparam = heroid;
-										msg.message = MessageQueue.MessageType.AutoRetreat;
+										msg.message = MessageQueue.MessageType.WM_CLIENT_ENTERCITY;
 										Globals.msgQueue.PostMessage(msg);
 									}
 								}
@@ -1811,7 +1810,7 @@ namespace Sydano.Common.Client
 									{
 										msg.wparam = Globals.Me.hashMapCities[CurrentMapBlock.MapId];
 										msg.lparam = CurrentMapBlock.MapId;
-										msg.message = MessageQueue.MessageType.FortifiedPointTaskDone;
+										msg.message = MessageQueue.MessageType.WM_CLIENT_ENTERMAPCITY;
 										Globals.msgQueue.PostMessage(msg);
 									}
 								}
@@ -1823,7 +1822,7 @@ namespace Sydano.Common.Client
 								{
 									msg.wparam = target;
 									msg.lparam = heroid;
-									msg.message = MessageQueue.MessageType.AutoCombat;	//Request UI
+									msg.message = MessageQueue.MessageType.WM_CLIENT_STARTBATTLE;	//Request UI
 									Globals.msgQueue.PostMessage(msg);
 								}
 							}
@@ -1934,7 +1933,7 @@ namespace Sydano.Common.Client
 				mb.ownerRace = lrPdu.MapOwnerRace;
 			}
 			MessageQueue.Message msg = new MessageQueue.Message ();
-			msg.message = MessageQueue.MessageType.UpdateMapBlock;
+			msg.message = MessageQueue.MessageType.WM_CLIENT_FILLRESOURCE;
 			msg.wparam = mapid;
 			msg.lparam = mb;
 			Globals.msgQueue.PostMessage(msg);
@@ -1972,7 +1971,7 @@ namespace Sydano.Common.Client
 				if (!Globals.Me.hashCities.ContainsKey (gc.id)) 
 				{
 					MessageQueue.Message msg = new MessageQueue.Message ();
-					msg.message = MessageQueue.MessageType.InsCityInScreen;
+					msg.message = MessageQueue.MessageType.WM_CLIENT_ADDCITY;
 					msg.wparam = gc;
 					msg.lparam = currentMapBlock;
 					Globals.msgQueue.PostMessage (msg);

@@ -394,7 +394,7 @@ namespace Sydano.Common.Client
             }
             // The dig mark is set before the request is sent, so a second click on the cell
             // returns early.
-            Texture img = Globals.LoadResource("menus/digged");
+            Texture img = (Texture)Globals.LoadResource("menus/digged");
             matrixTexture[xpos, ypos] = img;
             // Only after the Dig task is completed does a dig go to the map-data server. Before
             // that, each dig grants a local reward of 1000 resource and shows the task award.
@@ -477,7 +477,7 @@ namespace Sydano.Common.Client
         {
             if (matrixTexture[xpos, ypos] == null)
             {
-                Texture img = Globals.LoadResource("menus/digged");
+                Texture img = (Texture)Globals.LoadResource("menus/digged");
                 matrixTexture[xpos, ypos] = img;
             }
         }
@@ -666,7 +666,7 @@ namespace Sydano.Common.Client
                 if (this.MapId == Globals.mapAgent.CurrentMapBlock.MapId)
                 {
                     MessageQueue.Message msg = new MessageQueue.Message();
-                    msg.message = MessageQueue.MessageType.RepaintMapIcon;
+                    msg.message = MessageQueue.MessageType.WM_CLIENT_MAPINFO;
                     msg.wparam = this.MapId;
                     Globals.msgQueue.PostMessage(msg);
                 }
@@ -747,7 +747,7 @@ namespace Sydano.Common.Client
                 else
                 {
                     Utils.WriteLog("matrix cell for city is not empty. mapid="+MapId+";xpos=" + xpos + ";ypos=" + ypos, 
-                                   LogLevel.Warn);
+                                   LogLevel.Warning);
                 }
             }
             // The owner name is fetched on its own thread, so drawing does not wait for it.
@@ -771,7 +771,7 @@ namespace Sydano.Common.Client
                     Debug.Log("matrix cell for gate is not empty. xpos=" + xpos + ";ypos=" + ypos);
                     Utils.WriteLog(
                         "matrix cell for city is not empty. mapid=" + MapId + ";xpos=" + xpos + ";ypos=" + ypos, 
-                                   LogLevel.Warn);
+                                   LogLevel.Warning);
                 }
             }
             for (int i = 0; i < this.arrayMaterials.Count; i++)
@@ -790,7 +790,7 @@ namespace Sydano.Common.Client
                     Debug.Log("matrix cell for material is not empty. xpos=" + xpos + ";ypos=" + ypos);
                     Utils.WriteLog(
                         "matrix cell for city is not empty. mapid=" + MapId + ";xpos=" + xpos + ";ypos=" + ypos, 
-                                   LogLevel.Warn);
+                                   LogLevel.Warning);
                 }
             }
             for (int i = 0; i < this.arrayMonsters.Count; i++)
@@ -812,7 +812,7 @@ namespace Sydano.Common.Client
                     Debug.Log("matrix cell for monster is not empty. xpos=" + xpos + ";ypos=" + ypos);
                     Utils.WriteLog(
                         "matrix cell for city is not empty. mapid=" + MapId + ";xpos=" + xpos + ";ypos=" + ypos,
-                                   LogLevel.Warn);
+                                   LogLevel.Warning);
                 }
             }
             UpdateFortifiedPoint();

@@ -31,7 +31,7 @@ namespace Sydano.Common.Client
             }
             catch (Exception e)
             {
-                Utils.WriteLog("CityOrg occurs error:" + dom.OuterXml + "\nex=" + e, LogLevel.WARN);
+                Utils.WriteLog("CityOrg occurs error:" + dom.OuterXml + "\nex=" + e, LogLevel.Warning);
             }
         }
     }
@@ -60,7 +60,7 @@ namespace Sydano.Common.Client
             }
             catch (Exception e)
             {
-                Utils.WriteLog("CityOrg occurs error:" + dom.OuterXml + "\nex=" + e, LogLevel.WARN);
+                Utils.WriteLog("CityOrg occurs error:" + dom.OuterXml + "\nex=" + e, LogLevel.Warning);
             }
         }
 
@@ -107,7 +107,7 @@ namespace Sydano.Common.Client
             UnityEngine.Debug.Log(result);
             if (result.Contains("error") || result.Contains("invalid"))
             {
-                Utils.WriteLog("Province.LoadCities occurs error:" + result + "\ndata=" + data, LogLevel.WARN);
+                Utils.WriteLog("Province.LoadCities occurs error:" + result + "\ndata=" + data, LogLevel.Warning);
             }
             else
             {
@@ -130,7 +130,7 @@ namespace Sydano.Common.Client
                 }
                 catch (Exception e)
                 {
-                    Utils.WriteLog("Province.LoadCities occurs error:" + result + "\nex=" + e, LogLevel.WARN);
+                    Utils.WriteLog("Province.LoadCities occurs error:" + result + "\nex=" + e, LogLevel.Warning);
                 }
             }
 

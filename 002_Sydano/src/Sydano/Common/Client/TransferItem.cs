@@ -48,7 +48,7 @@ namespace Sydano.Common.Client
             // A failed save is only logged, and the local fields keep the new values.
             if (result.Contains("error") || result.Contains("invalid"))
             {
-                Utils.WriteLog("TransferItem->Save occurs error:" + result + "\ndata=" + data, LogLevel.WARN);
+                Utils.WriteLog("TransferItem->Save occurs error:" + result + "\ndata=" + data, LogLevel.Warning);
             }
         }
     }

@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections;
 using Sydano.Common;
-using Sydano.Common.Geometry;
 using Sydano.Common.Client;
 
 namespace Sydano.Common.Client
