@@ -2,6 +2,7 @@
 // load, and a loop thread that runs frames in real time (about 30 a second) while the caller
 // clicks, types and waits. Tests drive the game through this class.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
 using System.Threading;
@@ -147,15 +148,29 @@ namespace Sydano.Player
 		public string Screen()
 		{
 			StringBuilder sb = new StringBuilder();
-			sb.Append("scene ").Append(PlayerLoop.LoadedLevel).Append(", ").Append(PlayerLoop.LastFrame.ToString());
+			sb.Append("ALLOC " + GC.GetTotalAllocatedBytes() / 1000000 + "MB\n"); sb.Append("scene ").Append(PlayerLoop.LoadedLevel).Append(", ").Append(PlayerLoop.LastFrame.ToString());
+			// Each new error once, with how often it came (scripts may throw every frame).
+			List<string> firstLines = new List<string>();
+			Dictionary<string, int> counts = new Dictionary<string, int>();
 			lock (PlayerLoop.Errors)
 			{
 				for (; errorsShown < PlayerLoop.Errors.Count; errorsShown++)
 				{
 					string e = PlayerLoop.Errors[errorsShown];
 					int nl = e.IndexOf('\n');
-					sb.Append("error   ").Append(nl > 0 ? e.Substring(0, nl).TrimEnd() : e).Append('\n');
+					e = nl > 0 ? e.Substring(0, nl).TrimEnd() : e;
+					int n;
+					counts.TryGetValue(e, out n);
+					if (n == 0)
+					{
+						firstLines.Add(e);
+					}
+					counts[e] = n + 1;
 				}
+			}
+			foreach (string e in firstLines)
+			{
+				sb.Append("error   ").Append(e).Append(counts[e] > 1 ? " (x" + counts[e] + ")" : string.Empty).Append('\n');
 			}
 			return sb.ToString();
 		}
