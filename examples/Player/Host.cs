@@ -148,7 +148,7 @@ namespace Sydano.Player
 		public string Screen()
 		{
 			StringBuilder sb = new StringBuilder();
-			sb.Append("ALLOC " + GC.GetTotalAllocatedBytes() / 1000000 + "MB\n"); sb.Append("scene ").Append(PlayerLoop.LoadedLevel).Append(", ").Append(PlayerLoop.LastFrame.ToString());
+			sb.Append("scene ").Append(PlayerLoop.LoadedLevel).Append(", ").Append(PlayerLoop.LastFrame.ToString());
 			// Each new error once, with how often it came (scripts may throw every frame).
 			List<string> firstLines = new List<string>();
 			Dictionary<string, int> counts = new Dictionary<string, int>();

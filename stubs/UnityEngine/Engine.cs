@@ -254,7 +254,11 @@ namespace UnityEngine
 	{
 		public static uint usedHeapSize
 		{
-			get { return (uint)Math.Min(GC.GetTotalMemory(false), uint.MaxValue); }
+			get
+			{
+				long size = GC.GetGCMemoryInfo().HeapSizeBytes;
+				return (uint)Math.Min(size > 0 ? size : GC.GetTotalMemory(false), uint.MaxValue);
+			}
 		}
 	}
 

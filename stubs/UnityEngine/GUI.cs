@@ -361,7 +361,8 @@ namespace UnityEngine
 		{
 			if (GUIState.evt.kind == EventType.Repaint && image != null)
 			{
-				GUIState.Record("texture", position, null, image.name ?? string.Empty);
+				// A picture made in code (e.g. a map picture from LoadImage) has no name: show its size.
+				GUIState.Record("texture", position, null, string.IsNullOrEmpty(image.name) ? "(image " + image.width + "x" + image.height + ")" : image.name);
 			}
 		}
 
@@ -541,6 +542,8 @@ namespace UnityEngine
 		internal static GUIFrame recording;
 		internal static List<WindowCall> windows = new List<WindowCall>();
 		static List<WindowCall> lastWindows = new List<WindowCall>();
+		/// <summary>Window ids back to front.</summary>
+		static List<int> zorder = new List<int>();
 		internal static Vector2 offset;
 		static Rect clip;
 		static readonly Stack<KeyValuePair<Vector2, Rect>> groups = new Stack<KeyValuePair<Vector2, Rect>>();
@@ -687,6 +690,15 @@ namespace UnityEngine
 			}
 			if (repaint)
 			{
+				// As in Unity, a window shown for the first time comes in front of those already open.
+				foreach (WindowCall w in windows)
+					if (!zorder.Contains(w.id))
+						zorder.Add(w.id);
+				zorder.RemoveAll(id => !windows.Exists(w => w.id == id));
+				List<WindowCall> sorted = new List<WindowCall>();
+				foreach (int id in zorder)
+					sorted.AddRange(windows.FindAll(w => w.id == id));
+				windows = sorted;
 				for (int i = 0; i < windows.Count; i++)
 				{
 					RunWindow(windows[i]);
