@@ -37,6 +37,9 @@ namespace Sydano.GameServer
 		public class Request
 		{
 			public string Token;
+			/// <summary>The body's bytes and content type (multipart uploads).</summary>
+			public byte[] Raw;
+			public string ContentType;
 			public Dictionary<string, string> Form = new Dictionary<string, string>();
 
 			public string this[string key]
@@ -74,6 +77,8 @@ namespace Sydano.GameServer
 		private readonly World world;
 		private readonly Data data;
 		private readonly int port, mapPort, picPort, battlePort;
+		/// <summary>init.php's UploadLog: the client then uploads its debug log on pause and quit (--upload-log).</summary>
+		public bool UploadLog;
 		private readonly HttpListener listener = new HttpListener();
 		private readonly Dictionary<string, Func<Request, string>> handlers = new Dictionary<string, Func<Request, string>>();
 
@@ -163,9 +168,13 @@ namespace Sydano.GameServer
 				else
 				{
 					Request r = new Request();
-					string body;
-					using (StreamReader sr = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
-						body = sr.ReadToEnd();
+					using (MemoryStream ms = new MemoryStream())
+					{
+						ctx.Request.InputStream.CopyTo(ms);
+						r.Raw = ms.ToArray();
+					}
+					r.ContentType = ctx.Request.ContentType;
+					string body = Encoding.UTF8.GetString(r.Raw);
 					foreach (string pair in body.Split('&'))
 					{
 						int eq = pair.IndexOf('=');
@@ -237,7 +246,7 @@ namespace Sydano.GameServer
 			set.Add(new[] { "monsterversion", data.MonsterVersion });
 			set.Add(new[] { "heroversion", data.HeroVersion });
 			set.Add(new[] { "tipversion", data.TipsVersion });
-			set.Add(new[] { "UploadLog", "False" });
+			set.Add(new[] { "UploadLog", UploadLog ? "True" : "False" });
 			set.Add(new[] { "LogLevel", "0" });
 			foreach (string k in UrlKeys)
 				set.Add(new[] { k, Url(k) });

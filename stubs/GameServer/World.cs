@@ -41,6 +41,11 @@ namespace Sydano.GameServer
 		/// <summary>Where this player's map datagrams come from, and the block it looks at.</summary>
 		public IPEndPoint MapEp;
 		public string ViewMapId;
+		/// <summary>The player's own cities (buildcity adds them here and on their block).</summary>
+		public List<MapCity> Cities = new List<MapCity>();
+		/// <summary>The building queue and battle reports (CityJobs.cs).</summary>
+		public List<BuildItem> BuildQueue = new List<BuildItem>();
+		public List<Report> Reports = new List<Report>();
 	}
 
 	/// <summary>A city on the map with the troop that defends it.</summary>
@@ -48,6 +53,12 @@ namespace Sydano.GameServer
 	{
 		public int TroopType;
 		public int TroopNum;
+		/// <summary>An own city's building levels by BuildingType (all 1 in a new city, as the client
+		/// makes it), defender (-1 none) and troop batch in production (CityJobs.cs).</summary>
+		public int[] Buildings = { 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 };
+		public long HeroId = -1;
+		public DateTime RecruitTime;
+		public int RecruitNum;
 	}
 
 	public class Block
@@ -127,6 +138,11 @@ namespace Sydano.GameServer
 			}
 			owner = null;
 			return null;
+		}
+
+		public long NextHeroId()
+		{
+			return nextHeroId++;
 		}
 
 		public Card NewCard(Player p, long heroid, int cardid, int armed)
@@ -221,7 +237,7 @@ namespace Sydano.GameServer
 			sb.Append("<raceid>" + p.RaceId + "</raceid><heros>");
 			foreach (Hero h in p.Heroes.Values)
 				sb.Append(HeroXml(h));
-			sb.Append("</heros></user>");
+			sb.Append("</heros>" + CityJobs.CitiesXml(p) + "</user>");
 			return sb.ToString();
 		}
 

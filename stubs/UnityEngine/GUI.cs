@@ -226,13 +226,13 @@ namespace UnityEngine
 			return BeginScrollView(position, scrollPosition, viewRect, false, false);
 		}
 
-		/// <summary>Content is drawn in viewRect's space, shifted by the (clamped) scroll position and clipped to position.</summary>
+		/// <summary>Content is drawn in viewRect's space (its top left at position's), shifted by the (clamped) scroll position and clipped to position.</summary>
 		public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
 		{
 			scrollPosition.x = Math.Max(0, Math.Min(scrollPosition.x, viewRect.width - position.width));
 			scrollPosition.y = Math.Max(0, Math.Min(scrollPosition.y, viewRect.height - position.height));
 			Vector2 origin = new Vector2(position.x, position.y) + GUIState.offset;
-			GUIState.Push(origin - scrollPosition, new Rect(origin.x, origin.y, position.width, position.height));
+			GUIState.Push(origin - scrollPosition - new Vector2(viewRect.x, viewRect.y), new Rect(origin.x, origin.y, position.width, position.height));
 			return scrollPosition;
 		}
 

@@ -29,7 +29,7 @@ namespace Sydano.Tests
         public readonly string DataPath;
         readonly Process server;
 
-        public JobWorld(string location = "28.86833,121.54399", string gameCenterPath = "")
+        public JobWorld(string location = "28.86833,121.54399", string gameCenterPath = "", string serverArgs = "")
         {
             Port = FreePorts();
             Device = "dev" + Environment.ProcessId + "x" + Interlocked.Increment(ref nextDevice);
@@ -37,7 +37,7 @@ namespace Sydano.Tests
             if (Directory.Exists(DataPath))
                 Directory.Delete(DataPath, true);
             string dll = Path.Combine(AppContext.BaseDirectory, "GameServer.dll");
-            server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port " + Port)
+            server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port " + Port + " " + serverArgs)
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = false,
