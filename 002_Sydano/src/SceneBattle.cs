@@ -286,11 +286,13 @@ public class SceneBattle : MonoBehaviour
             Globals.LoadGameObject("Map");
             idSubWindow = SubWindowType.Invite;
 
-            // The generic combat task award is skipped for the scripted new-player fight, and the
-            // flag is reset so later fights show it again.
+            // The generic combat task award is skipped for the scripted new-player fight, which
+            // completes its own task when won, and the flag is reset so later fights show it again.
             if (Globals.mapAgent.bInNewPlayerCombat)
             {
                 Globals.mapAgent.bInNewPlayerCombat = false;
+                if (awardPdu.IsWin)
+                    Globals.Me.CompleteTask(TaskName.CombatInDream);
             }
             else if (!Globals.Me.IsTaskCompleted(TaskName.Combat))
             {

@@ -125,6 +125,7 @@ namespace Sydano.Tests
                 w.Host.Click("Click2Quit");
                 Assert.True(w.Host.WaitFor("animations/TroopMove/green", 30), w.Host.Screen());
                 Assert.Equal(ServerTroop(w, Globals.Me.PlayerHero.id), Globals.Me.PlayerHero.Troop.num);
+                Assert.True(Globals.Me.IsTaskCompleted(TaskName.CombatInDream));
                 Assert.Contains("<tasks>1", w.Web("getachievements", "ownerid=" + w.Device));
             }
         }
