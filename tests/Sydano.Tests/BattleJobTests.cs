@@ -26,6 +26,8 @@ namespace Sydano.Tests
         static BattleAgent StartFight(JobWorld w)
         {
             Assert.True(w.Host.WaitFor("CombatWaiting", 30), w.Host.Screen());
+            // Start takes a click only once both records are in (joincombatsession).
+            Assert.True(JobWorld.Until(() => Globals.battleAgent.My != null && Globals.battleAgent.Others.Count > 0, 30), w.Host.Screen());
             CloseWindows(w);
             w.Host.Click("Start");
             Assert.True(w.Host.WaitFor("SelectCard", 30), w.Host.Screen());
@@ -70,7 +72,8 @@ namespace Sydano.Tests
                 w.Host.Click("CastCard");
                 Assert.True(JobWorld.Until(() => ba.Turns == 2, 30), w.Host.Screen());
                 Assert.Equal(mp - 10, my.MagicPower);
-                // cooling down: refused
+                // cooling down: refused (at the next prompt, when the cards take clicks)
+                Assert.True(w.Host.WaitFor("SelectCard", 30), w.Host.Screen());
                 w.Host.Click("cards/2");
                 Assert.Null(ba.selectedCard);
                 w.Host.Click("AutoFight");
@@ -118,9 +121,16 @@ namespace Sydano.Tests
                 w.Host.Click("menus/step2");
                 BattleAgent ba = StartFight(w);
                 Assert.Equal(CombatType.NEWPLAYER, ba.combatType);
-                w.Host.Click("cards/1");
-                w.Host.Click(((ClientCombatHero)ba.Enemies[0]).picurl);
-                w.Host.Click("CastCard");
+                // Card 1 hits with a chance of 0.9 (one fight in five outlives the first cast):
+                // it is cast on each prompt until the fight's result.
+                for (int turn = 1; ba.combatAward == null; turn++)
+                {
+                    w.Host.Click("cards/1");
+                    w.Host.Click(((ClientCombatHero)ba.Enemies[0]).picurl);
+                    w.Host.Click("CastCard");
+                    Assert.True(JobWorld.Until(() => ba.combatAward != null ||
+                        ba.Turns > turn && PlayerLoop.LastFrame.AllText().Contains("SelectCard"), 30), w.Host.Screen());
+                }
                 Assert.True(Result(w).IsWin);
                 w.Host.Click("Click2Quit");
                 Assert.True(w.Host.WaitFor("animations/TroopMove/green", 30), w.Host.Screen());
