@@ -71,18 +71,13 @@ namespace Sydano.GameServer
 			map.Data.On("removehero", (pdu, from) => RemoveHero(map, pdu, from));
 		}
 
-		private static string E(string s)
-		{
-			return SecurityElement.Escape(s ?? "");
-		}
-
 		// ---- cities ----
 
 		public static string CityXml(MapCity c)
 		{
 			StringBuilder sb = new StringBuilder("<city>");
-			sb.Append("<id>" + c.id + "</id><raceid>" + (int)c.raceid + "</raceid><ownerid>" + E(c.ownerid) + "</ownerid><name>"
-				+ E(c.name) + "</name><mapid>" + c.mapid + "</mapid><xpos>" + c.xpos + "</xpos><ypos>" + c.ypos + "</ypos><heroid>"
+			sb.Append("<id>" + c.id + "</id><raceid>" + (int)c.raceid + "</raceid><ownerid>" + World.E(c.ownerid) + "</ownerid><name>"
+				+ World.E(c.name) + "</name><mapid>" + c.mapid + "</mapid><xpos>" + c.xpos + "</xpos><ypos>" + c.ypos + "</ypos><heroid>"
 				+ c.HeroId + "</heroid>");
 			for (int i = 0; i < BuildingNames.Length; i++)
 				sb.Append("<" + BuildingNames[i] + ">" + c.Buildings[i] + "</" + BuildingNames[i] + ">");
@@ -631,7 +626,7 @@ namespace Sydano.GameServer
 				return "invalid ownerid";
 			StringBuilder sb = new StringBuilder("<reports>");
 			foreach (Report rep in p.Reports)
-				sb.Append("<report><id>" + rep.Id + "</id><message>" + E(rep.Message) + "</message><read>" + (rep.Read ? 1 : 0)
+				sb.Append("<report><id>" + rep.Id + "</id><message>" + World.E(rep.Message) + "</message><read>" + (rep.Read ? 1 : 0)
 					+ "</read><updatetime>" + rep.Time.ToString("yyyy-MM-dd HH:mm:ss") + "</updatetime></report>");
 			return sb.Append("</reports>").ToString();
 		}
@@ -660,7 +655,7 @@ namespace Sydano.GameServer
 			all.Sort((a, b) => score(b).CompareTo(score(a)));
 			StringBuilder sb = new StringBuilder("<ranks>");
 			for (int i = 0; i < all.Count && i < 10; i++)
-				sb.Append("<rank><no>" + (i + 1) + "</no><name>" + E(all[i].Name) + "</name><nobility>" + all[i].Nobility + "</nobility><raceid>"
+				sb.Append("<rank><no>" + (i + 1) + "</no><name>" + World.E(all[i].Name) + "</name><nobility>" + all[i].Nobility + "</nobility><raceid>"
 					+ all[i].RaceId + "</raceid><score>" + score(all[i]) + "</score></rank>");
 			return sb.Append("</ranks>").ToString();
 		}

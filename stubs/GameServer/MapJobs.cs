@@ -50,11 +50,6 @@ namespace Sydano.GameServer
 			web.On("makefriend", MakeFriend);
 		}
 
-		private static string E(string s)
-		{
-			return SecurityElement.Escape(s ?? "");
-		}
-
 		private static void Log(string s)
 		{
 			Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " map " + s);
@@ -274,7 +269,7 @@ namespace Sydano.GameServer
 				return "invalid ownerid";
 			StringBuilder sb = new StringBuilder("<transfers>");
 			foreach (Transfer t in Transfers(p))
-				sb.Append("<transfer><id>" + t.Id + "</id><mapid>" + E(t.MapId) + "</mapid><name>" + E(t.Name) + "</name><xpos>"
+				sb.Append("<transfer><id>" + t.Id + "</id><mapid>" + World.E(t.MapId) + "</mapid><name>" + World.E(t.Name) + "</name><xpos>"
 					+ t.X + "</xpos><ypos>" + t.Y + "</ypos></transfer>");
 			return sb.Append("</transfers>").ToString();
 		}
@@ -333,13 +328,13 @@ namespace Sydano.GameServer
 				string province, city, district, street;
 				world.Address(clat << 4, clon << 4, out province, out city, out district, out street);
 				sb.Append("<city><ownerid></ownerid><ownername></ownername><mapid>" + Utils.getMapKey((clat << 4) + 8, (clon << 4) + 8)
-					+ "</mapid><name>" + E(city) + "</name><districts>");
+					+ "</mapid><name>" + World.E(city) + "</name><districts>");
 				for (int di = 0; di < 16; di++)
 				{
 					int dlat = (clat << 2) + di / 4, dlon = (clon << 2) + di % 4;
 					world.Address(dlat << 2, dlon << 2, out province, out city, out district, out street);
 					sb.Append("<district><ownerid></ownerid><ownername></ownername><mapid>" + Utils.getMapKey((dlat << 2) + 2, (dlon << 2) + 2)
-						+ "</mapid><name>" + E(district) + "</name></district>");
+						+ "</mapid><name>" + World.E(district) + "</name></district>");
 				}
 				sb.Append("</districts></city>");
 			}

@@ -144,11 +144,6 @@ namespace Sydano.GameServer
 			pictures.Stop();
 		}
 
-		private static string E(string s)
-		{
-			return SecurityElement.Escape(s ?? "");
-		}
-
 		/// <summary>The sender's player (by guid = deviceid = token), remembering where it talks from.</summary>
 		private Player Sender(PDU pdu, IPEndPoint from)
 		{
@@ -224,14 +219,14 @@ namespace Sydano.GameServer
 			Block b = world.GetBlock(lr.MapId);
 			if (b == null)
 				return;
-			string info = "<ownerid>" + E(b.OwnerId) + "</ownerid><raceid>" + b.OwnerRace + "</raceid><level>" + b.Level
-				+ "</level><province>" + E(b.Province) + "</province><city>" + E(b.City) + "</city><district>"
-				+ E(b.District) + "</district><name>" + E(b.Name) + "</name>";
+			string info = "<ownerid>" + World.E(b.OwnerId) + "</ownerid><raceid>" + b.OwnerRace + "</raceid><level>" + b.Level
+				+ "</level><province>" + World.E(b.Province) + "</province><city>" + World.E(b.City) + "</city><district>"
+				+ World.E(b.District) + "</district><name>" + World.E(b.Name) + "</name>";
 			StringBuilder c = new StringBuilder(), m1 = new StringBuilder(), m2 = new StringBuilder(), g = new StringBuilder();
 			if (lr.isCity)
 				foreach (MapCity o in b.Cities)
-					c.Append("<city><id>" + o.id + "</id><raceid>" + (int)o.raceid + "</raceid><ownerid>" + E(o.ownerid)
-						+ "</ownerid><name>" + E(o.name) + "</name><mapid>" + o.mapid + "</mapid><xpos>" + o.xpos
+					c.Append("<city><id>" + o.id + "</id><raceid>" + (int)o.raceid + "</raceid><ownerid>" + World.E(o.ownerid)
+						+ "</ownerid><name>" + World.E(o.name) + "</name><mapid>" + o.mapid + "</mapid><xpos>" + o.xpos
 						+ "</xpos><ypos>" + o.ypos + "</ypos><inbattle>" + o.bInBattle + "</inbattle></city>");
 			if (lr.isMonster)
 				foreach (Monster o in b.Monsters)
@@ -241,12 +236,12 @@ namespace Sydano.GameServer
 			if (lr.isMaterial)
 				foreach (MagicMaterial o in b.Materials)
 					m2.Append("<material><id>" + o.id + "</id><mapid>" + o.mapid + "</mapid><xpos>" + o.xpos + "</xpos><ypos>"
-						+ o.ypos + "</ypos><ownerid>" + E(o.ownerid) + "</ownerid><resid>" + o.resid + "</resid><inbattle>"
+						+ o.ypos + "</ypos><ownerid>" + World.E(o.ownerid) + "</ownerid><resid>" + o.resid + "</resid><inbattle>"
 						+ o.bInBattle + "</inbattle></material>");
 			if (lr.isGate)
 				foreach (Gate o in b.Gates)
-					g.Append("<gate><id>" + o.id + "</id><mapid>" + o.mapid + "</mapid><target>" + E(o.target) + "</target><xpos>"
-						+ o.xpos + "</xpos><ypos>" + o.ypos + "</ypos><ownerid>" + E(o.ownerid) + "</ownerid><used>" + o.used
+					g.Append("<gate><id>" + o.id + "</id><mapid>" + o.mapid + "</mapid><target>" + World.E(o.target) + "</target><xpos>"
+						+ o.xpos + "</xpos><ypos>" + o.ypos + "</ypos><ownerid>" + World.E(o.ownerid) + "</ownerid><used>" + o.used
 						+ "</used><cost>" + o.cost + "</cost></gate>");
 			Data.Send(LoadResourcePdu.createResponsePDU(pdu.UserGuid, ErrorCode.Success, "success", b.MapId, info,
 				c.ToString(), m1.ToString(), m2.ToString(), g.ToString()), from);

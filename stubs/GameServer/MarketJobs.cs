@@ -62,11 +62,6 @@ namespace Sydano.GameServer
 			web.On("uploaddebuglog", UploadDebugLog);
 		}
 
-		private static string E(string s)
-		{
-			return SecurityElement.Escape(s ?? "");
-		}
-
 		/// <summary>Items page*num.. of the list; num -1 = all.</summary>
 		private static List<T> Page<T>(List<T> list, int page, int num)
 		{
@@ -88,7 +83,7 @@ namespace Sydano.GameServer
 				&& (type < 0 || (int)s.Card.cardType == type) && (star == 0 || s.Card.levelInternal == star));
 			StringBuilder sb = new StringBuilder("<cards>");
 			foreach (Sale s in Page(list, r.Int("page"), r.Int("num")))
-				sb.Append("<card><id>" + s.Id + "</id><ownerid>" + E(s.OwnerId) + "</ownerid><ownername>" + E(s.OwnerName)
+				sb.Append("<card><id>" + s.Id + "</id><ownerid>" + World.E(s.OwnerId) + "</ownerid><ownername>" + World.E(s.OwnerName)
 					+ "</ownername><price>" + s.Price + "</price><cardid>" + s.Card.cardId + "</cardid></card>");
 			return sb.Append("</cards>").ToString();
 		}
@@ -184,10 +179,10 @@ namespace Sydano.GameServer
 		{
 			StringBuilder sb = new StringBuilder("<playertasks>");
 			foreach (Bounty b in list)
-				sb.Append("<task><id>" + b.Id + "</id><ownerid>" + E(b.OwnerId) + "</ownerid><name>" + E(b.Name) + "</name><award>"
-					+ b.Award + "</award><createdate>" + b.Created.ToString("yyyy-MM-dd HH:mm:ss") + "</createdate><mapid>" + E(b.MapId)
+				sb.Append("<task><id>" + b.Id + "</id><ownerid>" + World.E(b.OwnerId) + "</ownerid><name>" + World.E(b.Name) + "</name><award>"
+					+ b.Award + "</award><createdate>" + b.Created.ToString("yyyy-MM-dd HH:mm:ss") + "</createdate><mapid>" + World.E(b.MapId)
 					+ "</mapid><xpos>" + b.X + "</xpos><ypos>" + b.Y + "</ypos><level>" + b.Level + "</level><attends>"
-					+ b.Attenders.Count + "</attends><bigmapid>" + E(b.BigMapId) + "</bigmapid></task>");
+					+ b.Attenders.Count + "</attends><bigmapid>" + World.E(b.BigMapId) + "</bigmapid></task>");
 			return sb.Append("</playertasks>").ToString();
 		}
 

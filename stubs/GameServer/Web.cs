@@ -220,11 +220,6 @@ namespace Sydano.GameServer
 			Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " web " + s);
 		}
 
-		private static string E(string s)
-		{
-			return SecurityElement.Escape(s ?? "");
-		}
-
 		private string Url(string key)
 		{
 			return "http://127.0.0.1:" + port + "/" + key;
@@ -252,7 +247,7 @@ namespace Sydano.GameServer
 				set.Add(new[] { k, Url(k) });
 			StringBuilder sb = new StringBuilder("<settings>");
 			foreach (string[] kv in set)
-				sb.Append("<set><key>" + kv[0] + "</key><value>" + E(kv[1]) + "</value></set>");
+				sb.Append("<set><key>" + kv[0] + "</key><value>" + World.E(kv[1]) + "</value></set>");
 			return sb.Append("</settings>").ToString();
 		}
 
@@ -492,7 +487,7 @@ namespace Sydano.GameServer
 		private string VoiceStorage(Request r)
 		{
 			string data = world.FindVoice(r["id"]);
-			return data != null ? "<voice><id>" + E(r["id"]) + "</id><data>" + data + "</data></voice>" : "invalid voice id";
+			return data != null ? "<voice><id>" + World.E(r["id"]) + "</id><data>" + data + "</data></voice>" : "invalid voice id";
 		}
 
 		// ---- geocoder ----
@@ -515,9 +510,9 @@ namespace Sydano.GameServer
 			world.Address(idxLat, idxLon, out province, out city, out district, out street);
 			return "<GeocoderSearchResponse><status>OK</status><result><location><lat>" + lat.ToString(CultureInfo.InvariantCulture)
 				+ "</lat><lng>" + lon.ToString(CultureInfo.InvariantCulture) + "</lng></location><formatted_address>"
-				+ E(province + city + district + street) + "</formatted_address><addressComponent><city>" + E(city)
-				+ "</city><district>" + E(district) + "</district><province>" + E(province) + "</province><street>"
-				+ E(street) + "</street><street_number></street_number></addressComponent></result></GeocoderSearchResponse>";
+				+ World.E(province + city + district + street) + "</formatted_address><addressComponent><city>" + World.E(city)
+				+ "</city><district>" + World.E(district) + "</district><province>" + World.E(province) + "</province><street>"
+				+ World.E(street) + "</street><street_number></street_number></addressComponent></result></GeocoderSearchResponse>";
 		}
 	}
 }

@@ -198,7 +198,8 @@ namespace Sydano.GameServer
 			return voices.TryGetValue(id, out v) ? v : null;
 		}
 
-		private static string E(string s)
+		/// <summary>Escapes text for the XML replies.</summary>
+		internal static string E(string s)
 		{
 			return SecurityElement.Escape(s ?? "");
 		}

@@ -104,7 +104,7 @@ namespace Sydano.Tests
         }
 
         [Fact]
-        public void J2_TheDreamFightAfterTheStoryRunsToItsResultAndTheGameGoesOnOnTheMap()
+        public void J2_NewPlayerCreatesTheHeroAndTheDreamFightAfterTheStoryRunsToItsResult()
         {
             using (var w = new JobWorld())
             {
@@ -113,13 +113,16 @@ namespace Sydano.Tests
                 Assert.True(w.Host.WaitFor("menus/createhero", 30), w.Host.Screen());
                 w.Host.Click("menus/unionno");
                 w.Host.Click("heros/players/3/card");
+                Assert.Contains("menus/createhero1", w.Host.Screen());
                 var field = PlayerLoop.LastFrame.Items.Find(i => i.Kind == "field");
                 w.Host.Click(field.Rect.x + 5, field.Rect.y + 5);
-                w.Host.Type("Dreamer");
-                w.Host.Click("menus/createhero1");
-                w.Host.Click("menus/step1");
+                Assert.Contains("\"Dreamer\"", w.Host.Type("Dreamerly"));
+                Assert.Contains("menus/step1", w.Host.Click("menus/createhero1"));
+                Assert.Contains("<name>Dreamer</name>", w.Web("login", "deviceid=" + w.Device));
+                Assert.Contains("menus/step2", w.Host.Click("menus/step1"));
                 w.Host.Click("menus/step2");
                 BattleAgent ba = StartFight(w);
+                Assert.Equal(("Dreamer", 3), (Globals.Me.PlayerHero.name, Globals.Me.PlayerHero.typeid));
                 Assert.Equal(CombatType.NEWPLAYER, ba.combatType);
                 // Card 1 hits with a chance of 0.9 (one fight in five outlives the first cast):
                 // it is cast on each prompt until the fight's result.

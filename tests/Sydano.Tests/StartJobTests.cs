@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Sydano.Tests
 {
-    // J1 start-up, J2 new player, J3 map screen: through the scenes and the player loop.
+    // J1 start-up and J3 map screen (J2, with its fight, is in BattleJobTests): through the scenes and the player loop.
     public class StartJobTests
     {
         [Fact]
@@ -29,30 +29,6 @@ namespace Sydano.Tests
                 Assert.True(w.Host.WaitFor("初始化失败", 60), w.Host.Screen());
                 w.Host.Click(400, 240);
                 Assert.True(JobWorld.Until(() => !w.Host.Running, 10));
-            }
-        }
-
-        [Fact]
-        public void J2_NewPlayerChoosesFactionAndPortraitNamesAndCreatesTheHero()
-        {
-            using (var w = new JobWorld())
-            {
-                w.Start();
-                w.Host.Click(400, 240);
-                Assert.True(w.Host.WaitFor("menus/createhero", 30), w.Host.Screen());
-                w.Host.Click("menus/unionno");
-                w.Host.Click("heros/players/3/card");
-                Assert.Contains("menus/createhero1", w.Host.Screen());
-                var field = PlayerLoop.LastFrame.Items.Find(i => i.Kind == "field");
-                w.Host.Click(field.Rect.x + 5, field.Rect.y + 5);
-                Assert.Contains("\"Bobbing\"", w.Host.Type("Bobbington"));
-                Assert.Contains("menus/step1", w.Host.Click("menus/createhero1"));
-                Assert.Contains("<name>Bobbing</name>", w.Web("login", "deviceid=" + w.Device));
-                Assert.Contains("menus/step2", w.Host.Click("menus/step1"));
-                w.Host.Click("menus/step2");
-                Assert.True(w.Host.WaitFor("scene Game", 30), w.Host.Screen());
-                Assert.Equal("Bobbing", Globals.Me.PlayerHero.name);
-                Assert.Equal(3, Globals.Me.PlayerHero.typeid);
             }
         }
 
