@@ -25,7 +25,7 @@ public class GPSHelper : MonoBehaviour {
         double longitude = double.Parse(lots[0]);
         double latitude = double.Parse(lots[1]);
         Utils.WriteLog("UpdateGPS=" + loc, LogLevel.Info);
-        Utils.LonLat2MapIdxPos(longitude, latitude, out mapid, out xpos, out ypos);
+        Utils.LonLat2MapIdxPos(latitude, longitude, out mapid, out xpos, out ypos);
 
         Hero h = Globals.Me.PlayerHero;
         if (h != null) {

@@ -1,7 +1,8 @@
 // Starts the game on the "Loader" scene and reads typed commands, printing the screen after each:
-//   screen | click X Y | click NAME | type TEXT | wait SECONDS | quit
+//   screen | click X Y | click NAME | type TEXT | wait SECONDS | pause | resume | gps LON#LAT | quit
 using System;
 using System.Globalization;
+using UnityEngine;
 
 namespace Sydano.Player
 {
@@ -56,6 +57,23 @@ namespace Sydano.Player
 							Console.WriteLine("usage: wait SECONDS");
 						}
 						break;
+					case "pause":
+					case "resume":
+						Console.Write(host.Pause(command == "pause"));
+						break;
+					case "gps":
+						// The phone's location callback, as the native code sends it to the "Map" object.
+						GameObject map = GameObject.Find("Map");
+						if (map != null && rest.Contains("#"))
+						{
+							((GPSHelper)map.GetComponent("GPSHelper")).UpdateGPS(rest);
+							Console.Write(host.Wait(1));
+						}
+						else
+						{
+							Console.WriteLine("usage, on the map: gps LON#LAT");
+						}
+						break;
 					case "quit":
 						host.Quit();
 						Console.WriteLine("quit");
@@ -63,7 +81,7 @@ namespace Sydano.Player
 						Environment.Exit(0);
 						break;
 					default:
-						Console.WriteLine("commands: screen | click X Y | click NAME | type TEXT | wait SECONDS | quit");
+						Console.WriteLine("commands: screen | click X Y | click NAME | type TEXT | wait SECONDS | pause | resume | gps LON#LAT | quit");
 						break;
 				}
 			}

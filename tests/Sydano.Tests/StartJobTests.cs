@@ -51,7 +51,11 @@ namespace Sydano.Tests
                 // The phone reports a place a few blocks east, as the native GPS callback does.
                 var gps = (GPSHelper)GameObject.Find("Map").GetComponent("GPSHelper");
                 gps.UpdateGPS("121.60#28.86833");
-                Assert.True(JobWorld.Until(() => Globals.Me.PlayerHero.mapid != block, 10));
+                string east;
+                int x, y;
+                Sydano.Common.Utils.LonLat2MapIdxPos(28.86833, 121.60, out east, out x, out y);
+                Assert.NotEqual(block, east);
+                Assert.True(JobWorld.Until(() => Globals.Me.PlayerHero.mapid == east, 10), Globals.Me.PlayerHero.mapid);
                 Assert.Contains("<mapid>" + Globals.Me.PlayerHero.mapid + "</mapid>", w.Web("getheroinfo", "id=" + Globals.Me.PlayerHero.id));
             }
         }
