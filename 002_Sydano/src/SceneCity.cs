@@ -90,6 +90,9 @@ public class SceneCity : GameScene
             case SubWindowType.PlayerTaskDetail:
                 drawSubWindow4PlayerTaskDetail();
                 break;
+            case SubWindowType.MapDetails:
+                drawSubWindow4TaskMapDetails();
+                break;
             case SubWindowType.SortRank:
                 drawSubWindow4SortRank();
                 break;

@@ -133,11 +133,11 @@ namespace Sydano.Tests
                 Assert.Equal(3, Globals.Me.BuildingItems.Count);
                 w.Host.Click("buildings/TroopCamp");
                 Assert.Contains("NotEnoughMoney4Building", upgrade());   // 200 gold left, 400 needed
-                w.Host.Click("buildings/woodKuang");
+                Assert.Contains("\"木材2\"", w.Host.Click("buildings/woodKuang"));   // level 1: 2 wood
                 Assert.Contains("MaxBuildQueue", upgrade());
 
                 w.Host.Click("buildings/CityHall");
-                Assert.Contains("QuickUpgradeDesc", w.Host.Click("QuickUpgrade"));
+                Assert.Contains("花费4钻石", w.Host.Click("QuickUpgrade"));
                 w.Host.Click("menus/ok");
                 Assert.True(JobWorld.Until(() => City(w).Contains("<CityHall>2</CityHall>"), 10));
                 Assert.Equal(96, Globals.Me.money);   // 2 diamonds per target level
@@ -161,7 +161,7 @@ namespace Sydano.Tests
                 w.Host.Type("100");
                 w.Host.Click("menus/ok");
                 Assert.Contains("NowProduce : 100", w.Host.Screen());
-                Assert.Contains("QuickCompleteTroop", w.Host.Click("RemainingTime"));
+                Assert.Contains("花费1钻石", w.Host.Click("RemainingTime"));
                 w.Host.Click("menus/ok");
                 Assert.Contains("AvailableTroop : 100", w.Host.Screen());
                 Assert.Contains("<troopnum>100</troopnum>", City(w));

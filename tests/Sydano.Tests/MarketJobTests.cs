@@ -110,10 +110,13 @@ namespace Sydano.Tests
                 // Another player's task: browse, accept, see it among the accepted ones.
                 Post(w, "other", "login", "deviceid=other");
                 Post(w, "other", "createhero", "name=Other&raceid=1&ownerid=other&typeid=2");
-                Assert.Contains("<name>Bears</name>", Post(w, "other", "publishtask", "ownerid=other&name=Bears&award=5&mapid=1_1_0&xpos=1&ypos=1&bigmapid=1_1_2"));
+                Assert.Contains("<name>Bears</name>", Post(w, "other", "publishtask", "ownerid=other&name=Bears&award=5&mapid=9697_10978_0&xpos=1&ypos=1&bigmapid=9697_10978_2"));
                 w.Host.Click("PlayerTask");
                 Assert.Contains("1. Bears", w.Host.Click("All"));
                 w.Host.Click("1. Bears");
+                Assert.True(w.Host.WaitFor("(image", 10), w.Host.Screen());
+                Assert.Contains("ClickQuit", w.Host.Click("(image"));   // the task's map, full screen
+                Assert.Contains("Name: Bears", w.Host.Click(400, 240));
                 Assert.Contains("Attender: 1", w.Host.Click("接受任务"));
                 Assert.Contains("1. Bears", w.Host.Click("MyAccepted"));
                 Assert.Contains("<attends>1</attends>", w.Web("loadmyaccepttasks", "ownerid=" + w.Device + "&page=0&num=5"));
