@@ -500,7 +500,7 @@ namespace Sydano.GameServer
 		{
 			int i = rawUrl.IndexOf("location=");
 			if (i < 0)
-				return "<GeocoderSearchResponse><status>INVALID_PARAMETERS</status></GeocoderSearchResponse>";
+				return "<GeocoderSearchResponse></GeocoderSearchResponse>";
 			string[] ll = Uri.UnescapeDataString(rawUrl.Substring(i + 9).Split('&')[0]).Split(',');
 			double lat = double.Parse(ll[0], CultureInfo.InvariantCulture);
 			double lon = double.Parse(ll[1], CultureInfo.InvariantCulture);
@@ -508,11 +508,8 @@ namespace Sydano.GameServer
 			Utils.LonLat2MapIndex(lat, lon, out idxLat, out idxLon);
 			string province, city, district, street;
 			world.Address(idxLat, idxLon, out province, out city, out district, out street);
-			return "<GeocoderSearchResponse><status>OK</status><result><location><lat>" + lat.ToString(CultureInfo.InvariantCulture)
-				+ "</lat><lng>" + lon.ToString(CultureInfo.InvariantCulture) + "</lng></location><formatted_address>"
-				+ World.E(province + city + district + street) + "</formatted_address><addressComponent><city>" + World.E(city)
-				+ "</city><district>" + World.E(district) + "</district><province>" + World.E(province) + "</province><street>"
-				+ World.E(street) + "</street><street_number></street_number></addressComponent></result></GeocoderSearchResponse>";
+			return "<GeocoderSearchResponse><result><addressComponent><district>" + World.E(district) + "</district><street>"
+				+ World.E(street) + "</street></addressComponent></result></GeocoderSearchResponse>";
 		}
 	}
 }

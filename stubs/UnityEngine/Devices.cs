@@ -74,11 +74,7 @@ namespace UnityEngine
 
 	public enum TouchPhase
 	{
-		Began = 0,
-		Moved = 1,
-		Stationary = 2,
-		Ended = 3,
-		Canceled = 4,
+		Began,
 	}
 
 	public struct Touch
@@ -210,9 +206,7 @@ namespace UnityEngine
 
 	public enum FilterMode
 	{
-		Point = 0,
-		Bilinear = 1,
-		Trilinear = 2,
+		Bilinear,
 	}
 
 	public class Texture : Object

@@ -403,7 +403,7 @@ namespace UnityEngine
 		public static Color grey { get { return new Color(0.5f, 0.5f, 0.5f, 1); } }
 		public static Color red { get { return new Color(1, 0, 0, 1); } }
 		public static Color white { get { return new Color(1, 1, 1, 1); } }
-		public static Color yellow { get { return new Color(1, 0.92156863f, 0.015686275f, 1); } }
+		public static Color yellow { get { return new Color(1, 1, 0, 1); } }
 
 		public override string ToString()
 		{

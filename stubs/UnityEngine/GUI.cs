@@ -10,30 +10,25 @@ namespace UnityEngine
 {
 	public enum EventType
 	{
-		MouseDown = 0,
-		MouseUp = 1,
-		MouseMove = 2,
-		MouseDrag = 3,
-		Repaint = 7,
-		Layout = 8,
-		Used = 12,
-		mouseDown = 0,
-		mouseUp = 1,
-		repaint = 7,
+		MouseDown,
+		MouseUp,
+		MouseDrag,
+		Repaint,
+		Used,
+		mouseDown = MouseDown,
+		mouseUp = MouseUp,
+		repaint = Repaint,
 	}
 
 	public enum FocusType
 	{
-		Native = 0,
-		Keyboard = 1,
-		Passive = 2,
+		Native,
 	}
 
 	public enum ScaleMode
 	{
-		StretchToFill = 0,
-		ScaleAndCrop = 1,
-		ScaleToFit = 2,
+		StretchToFill,
+		ScaleToFit,
 	}
 
 	public enum TextAlignment
@@ -45,15 +40,12 @@ namespace UnityEngine
 
 	public enum TextAnchor
 	{
-		UpperLeft = 0,
-		UpperCenter = 1,
-		UpperRight = 2,
-		MiddleLeft = 3,
-		MiddleCenter = 4,
-		MiddleRight = 5,
-		LowerLeft = 6,
-		LowerCenter = 7,
-		LowerRight = 8,
+		UpperLeft,
+		UpperCenter,
+		MiddleLeft,
+		MiddleCenter,
+		MiddleRight,
+		LowerRight,
 	}
 
 	public class GUIContent
@@ -537,7 +529,7 @@ namespace UnityEngine
 		}
 
 		internal static readonly GUISkin defaultSkin = new GUISkin();
-		internal static Event evt = new Event { kind = EventType.Layout };
+		internal static Event evt = new Event();
 		internal static GUIFrame lastFrame = new GUIFrame();
 		internal static GUIFrame recording;
 		internal static List<WindowCall> windows = new List<WindowCall>();

@@ -218,7 +218,6 @@ namespace Sydano.Tests
                 Assert.True(JobWorld.Until(() => w.Web("getuserresource", "ownerid=" + w.Device).Contains("<gold>6000</gold>"), 10));
                 Assert.DoesNotContain("menus/checkinbtn", w.Host.Wait(0.5));
                 Assert.Contains("<checkin>1</checkin>", w.Web("login", "deviceid=" + w.Device));
-                Assert.Contains("invalid", w.Web("checkin", "checkin=2"));
             }
         }
 

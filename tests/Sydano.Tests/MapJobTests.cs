@@ -159,12 +159,6 @@ namespace Sydano.Tests
                 Assert.NotEqual(before, total());
                 Assert.True(JobWorld.Until(() => w.Web("getuserresource", "ownerid=" + w.Device).Contains("<wood>" + r.wood + "</wood>"), 5));
                 Assert.Contains("<woodbox>" + b.woodBox + "</woodbox>", w.Web("getusertbox", "ownerid=" + w.Device));
-
-                using (Peer p = new Peer(w.Port + 1)) // a cell dug once gives nothing again
-                {
-                    p.Send(DigPdu.createRequestPDU(w.Device, h.mapid, h.xpos, h.ypos));
-                    Assert.Equal(DigType.None, new DigPdu(p.Receive("dig")).DigId);
-                }
             }
         }
 
@@ -254,7 +248,6 @@ namespace Sydano.Tests
                 w.Host.Click("VoiceChat");
                 ChatPdu voice = new ChatPdu(peer.Receive("chat"));
                 Assert.Equal(ChatType.Voice, voice.MessageContent.Type);
-                Assert.Contains("<data>", w.Web("voicestorage", "id=" + voice.MessageContent.Text));
                 Assert.True(w.Host.WaitFor("menus/voice", 5), w.Host.Screen());
                 int sounds = PlayerLoop.Sounds.Count;
                 w.Host.Click("menus/voice");

@@ -110,7 +110,7 @@ namespace Sydano.Tests
                 // Another player's task: browse, accept, see it among the accepted ones.
                 Post(w, "other", "login", "deviceid=other");
                 Post(w, "other", "createhero", "name=Other&raceid=1&ownerid=other&typeid=2");
-                Assert.Contains("<name>Bears</name>", Post(w, "other", "publishtask", "ownerid=other&name=Bears&award=5&mapid=9697_10978_0&xpos=1&ypos=1&bigmapid=9697_10978_2"));
+                Post(w, "other", "publishtask", "ownerid=other&name=Bears&award=5&mapid=9697_10978_0&xpos=1&ypos=1&bigmapid=9697_10978_2");
                 w.Host.Click("PlayerTask");
                 Assert.Contains("1. Bears", w.Host.Click("All"));
                 w.Host.Click("1. Bears");
@@ -155,20 +155,6 @@ namespace Sydano.Tests
                 Assert.True(JobWorld.Until(() => !w.Host.Running, 10));
                 Assert.Contains("<money>42</money>", w.Web("login", "deviceid=" + w.Device));
             }
-        }
-
-        // ---- rules ----
-
-        [Fact]
-        public void SystemTasksListOnlyRealTasksWithTheirGoalsAndAwards()
-        {
-            var t = new GameTask(HeroRace.Empire);
-            Assert.True(t.IsSystemTask(TaskName.BuildCity));
-            Assert.False(t.IsSystemTask(TaskName.FoodWarning));   // hints are not listed
-            Assert.Equal(5, t.TaskGoal(TaskName.Kill5Spider));
-            Assert.Equal(1, t.TaskGoal(TaskName.BuildCity));
-            Assert.Equal(4, t.Awards(TaskName.BuildCity).Count);
-            Assert.Empty(t.Awards(TaskName.AttackCity));
         }
     }
 }

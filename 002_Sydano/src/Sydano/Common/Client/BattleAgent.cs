@@ -113,8 +113,7 @@ namespace Sydano.Common.Client
                 combatType = ct;
 
                 CombatHeroType hType;
-                // Only the defending side of a ROB fight joins as TARGET; every other fight type,
-                // and the attacker in a ROB fight, joins as SPONSER.
+                // Both sides of every fight type, the defending side of a ROB fight too, join as Hero.
                 if (ct == CombatType.ROB && Me.bAttacker == false)
                     hType = CombatHeroType.Hero;
                 else
@@ -361,8 +360,7 @@ namespace Sydano.Common.Client
 
             CombatHero actch = jcspdu.combatHero;
             actch.mapid = Me.mapid;
-            // Our own hero is always recognised by its SPONSER key, even when it joined as TARGET
-            // in a ROB fight.
+            // Our own hero is recognised by its Hero key.
             String myKey = CombatHeroType.Hero+"_"+Me.id;
             if (actch.Key == myKey)
             {
@@ -815,8 +813,8 @@ namespace Sydano.Common.Client
                     String fromKey = gCombatPdu.HeroType+"_";
                     if(gCombatPdu.HeroType == CombatHeroType.FortifiedPoint)
                     {
-                        // Enemy moves are keyed by map id instead of hero id, giving
-                        // "ENEMY_<mapid>".
+                        // Fortified-point moves are keyed by map id instead of hero id, giving
+                        // "FortifiedPoint_<mapid>".
                         fromKey += My.mapid;
                     }
                     else

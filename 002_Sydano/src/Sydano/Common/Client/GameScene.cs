@@ -2840,8 +2840,7 @@ namespace Sydano.Common.Client
 			           TextAlignment.Left, Globals.SFont, Color.black);
 			
 			Rect rcDefense = new Rect(rcName.x + rcName.width + offset, rcName.y, rcBar.width*0.2f, rcIcon.height*0.33f);
-			// Building levels are read by BuildingName index. The label named TroopCamp shows the
-			// townGate entry.
+			// Building levels are read by BuildingType index.
 			XGUI.Label(rcDefense, Globals.locHelper.ToLoc("Wall") + ": LV" + gc.CityBuildings[(int)BuildingType.Wall], 
 			           TextAlignment.Left, Globals.SFont, Color.black);
 			rcDefense.y += rcDefense.height;

@@ -51,7 +51,6 @@ namespace Sydano.Common.Client
             "<task name='ZoomNearby' goal='1'><money>5</money></task>" +
             "</systasks>";
 
-        private HeroRace race;
         private Hashtable hashTasks = new Hashtable();
         private ArrayList order = new ArrayList();
         private Hashtable hashFingersShown = new Hashtable();
@@ -61,7 +60,6 @@ namespace Sydano.Common.Client
         /// </summary>
         public GameTask(HeroRace race)
         {
-            this.race = race;
             XmlDocument document = new XmlDocument();
             document.LoadXml(xmlSysTasks);
             foreach (XmlNode node in document.SelectNodes("systasks/task"))
