@@ -176,7 +176,6 @@ namespace Sydano.Common
             WM_VOICE_UPLOAD,
             WM_VOICE_PLAY,
             WM_CLIENT_MAPINFO,
-            WM_CLIENT_LEAVECITY,
 			WM_END 
 		}
 

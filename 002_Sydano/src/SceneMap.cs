@@ -1114,7 +1114,7 @@ public class SceneMap : GameScene
                 Globals.Me.activeCityId = port.id;
                 Globals.LoadGameObject("City");
                 break;
-        case MessageType.WM_CLIENT_LEAVECITY:
+        case MessageType.WM_CLIENT_ENTERMAPCITY:
                 Globals.Me.activeCityId = -1;
                 Globals.LoadGameObject("City");
                 
@@ -2032,7 +2032,7 @@ public class SceneMap : GameScene
 		}
 		// A press landing exactly on the screen origin leaves the vector equal to Vector2.zero, so
 		// it is dropped along with frames that had no press at all.
-		if (vtTouchPosition != Vector2.zero && rcMapRegion.Contains(vtTouchPosition))
+		if (vtTouchPosition != Vector2.zero && rcMapRegion.Contains(new Vector2(vtTouchPosition.x, Screen.height - vtTouchPosition.y)))
 		{
             // Input reports positions with the origin at the bottom left, while rcMapRegion uses
             // GUI coordinates with the origin at the top left, so y is flipped before it is made

@@ -317,6 +317,14 @@ namespace Sydano.GameServer
 			string street;
 			Address(lat, lon, out b.Province, out b.City, out b.District, out street);
 			b.Name = street;
+			// One block of each province, city and district is its palace (level 3, 2, 1), each
+			// on a block of its own.
+			if ((lat & 63) == 35 && (lon & 63) == 35)
+				b.Level = 3;
+			else if ((lat & 15) == 6 && (lon & 15) == 6)
+				b.Level = 2;
+			else if ((lat & 3) == 1 && (lon & 3) == 1)
+				b.Level = 1;
 			Random r = new Random(Seed(lat, lon, 1));
 
 			// Edge gates lead to the neighbour's cell next to its opposite gate; the centre (5,2) is

@@ -69,11 +69,11 @@ namespace Sydano.Tests
             }
         }
 
-        // Taps a cell and waits for the hero on mapid's cell tx,ty.
+        // Taps a cell at its upper edge and waits for the hero on mapid's cell tx,ty.
         static void Walk(JobWorld w, Hero h, int x, int y, string mapid, int tx, int ty)
         {
             Rect r = MapBlock.GetMapCellRect(x, y);
-            w.Host.Click(r.x + r.width / 2, r.y + r.height / 2);
+            w.Host.Click(r.x + r.width / 2, r.y + 1);
             Assert.True(JobWorld.Until(() => h.mapid == mapid && h.xpos == tx && h.ypos == ty, 15), w.Host.Screen());
         }
 
@@ -128,10 +128,12 @@ namespace Sydano.Tests
             {
                 Enter(w);
                 Hero h = Globals.Me.ActiveHero;
-                Gate g = (Gate)Globals.mapAgent.CurrentMapBlock.arrayGates[0];
+                Gate g = (Gate)Array.Find(Globals.mapAgent.CurrentMapBlock.arrayGates.ToArray(), o => ((Gate)o).ypos == 0);
                 string[] t = g.target.Split('#');
                 Walk(w, h, g.xpos, g.ypos, t[0], int.Parse(t[1]), int.Parse(t[2]));
                 Assert.True(JobWorld.Until(() => Globals.mapAgent.CurrentMapBlock.MapId == t[0], 10));
+                w.Host.Wait(1);
+                Assert.Matches("<mapid>" + h.mapid + "</mapid>.*<xpos>" + h.xpos + "</xpos><ypos>" + h.ypos + "<", w.Web("getheroinfo", "id=" + h.id));
             }
         }
 
@@ -286,6 +288,8 @@ namespace Sydano.Tests
                 Assert.DoesNotContain("\"0, 0\"", w.Host.Screen());
 
                 w.Host.Click(60, 141);
+                w.Host.Click("menus/palace");
+                Assert.True(Globals.Me.IsTaskCompleted(TaskName.ZoomNearby), w.Host.Screen());
                 Rect mine = PlayerLoop.LastFrame.FindButton("menus/myplace").Rect;
                 w.Host.Click(mine.x + 5, mine.y + 5);
                 Assert.Contains("\"" + Globals.mapAgent.CurrentMapBlock.name + "\"", w.Host.Screen());

@@ -1761,6 +1761,18 @@ namespace Sydano.Common.Client
 					}
 				}
 			}
+			// The arrival is stored before the auto actions, so a gate transfer's server echo
+			// is not overwritten by the old block and the gate cell.
+			lock (Globals.Me.hashHeros.SyncRoot)
+			{
+				if (Globals.Me.hashHeros.ContainsKey(heroid))
+				{
+					Hero hero = (Hero)Globals.Me.hashHeros[heroid];
+					hero.mapid = mapid;
+					hero.xpos = xpos;
+					hero.ypos = ypos;
+				}
+			}
 			// Auto actions run only for the active hero, and only when it stops on an occupied
 			// cell of the same block. The cell's occupant decides what happens: a gate transfers
 			// the hero, an own city triggers an auto retreat, an own fortified point completes its
@@ -1835,9 +1847,6 @@ namespace Sydano.Common.Client
                 if (Globals.Me.hashHeros.ContainsKey(heroid))
                 {
             	    Hero hero = (Hero)Globals.Me.hashHeros[heroid];
-				    hero.mapid = mapid;
-				    hero.xpos = xpos;
-				    hero.ypos = ypos;
     				// The player hero only has its position updated. Other heroes use food on
     				// every arrival. For example, with a maxFoodNum of 100, the warning applies
     				// below 40, and each notice is shown only once because it completes its task.
