@@ -538,11 +538,10 @@ namespace Sydano.GameServer
 
 			string mapid = f.MapId;
 			string report = h.name + (won ? " beat " : " lost to ") + f.Enemy.name;
+			CityJobs.AddReport(p, report);
 			Tell(p, UpdateCombatHeroStatusPdu.createResponsePDU(p.Token, ErrorCode.Success, report, f.Id, h.id, f.Type,
 				CombatHeroType.Hero, won, f.Me.HP + "#" + f.Me.MagicPower, mapid), mapid);
 			Tell(p, HeroFightPdu.createResponsePDU(p.Token, ErrorCode.Success, "success", h.id, CombatHeroType.Hero, false, mapid), mapid);
-			if (f.Type == CombatType.NEWPLAYER && f.Target == null)
-				p.Tasks = "1" + (p.Tasks.Length > 1 ? p.Tasks.Substring(1) : "");
 			if (!won)
 				return;
 			Block b = world.FindBlock(mapid);
@@ -576,7 +575,10 @@ namespace Sydano.GameServer
 					int.Parse(((MagicMaterial)f.Target).ownerid)), mapid);
 		}
 
-		/// <summary>A client leaving a fight (quit, network error): its hero is free again, and the block hears it.</summary>
+		/// <summary>
+		/// A client leaving a fight (quit, network error): its fight ends as a quit (its target is free
+		/// too), its hero is free again, and the block hears it.
+		/// </summary>
 		private void HeroFight(PDU pdu, IPEndPoint from)
 		{
 			HeroFightPdu hf = new HeroFightPdu(pdu);
@@ -585,6 +587,10 @@ namespace Sydano.GameServer
 			if (h == null || owner.Token != pdu.UserGuid)
 				return;
 			owner.MapEp = from;
+			if (!hf.isFight)
+				foreach (Fight f in new List<Fight>(fights.Values))
+					if (f.Hero == h)
+						End(f, null);
 			h.bInBattle = hf.isFight;
 			Tell(owner, HeroFightPdu.createResponsePDU(pdu.UserGuid, ErrorCode.Success, "success", h.id, CombatHeroType.Hero,
 				hf.isFight, hf.MapId), hf.MapId);

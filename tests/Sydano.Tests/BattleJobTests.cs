@@ -84,6 +84,16 @@ namespace Sydano.Tests
                 // the server replayed the same fight: the hero's troop is the HP left on both sides
                 Assert.Equal(ServerTroop(w, hero.id), hero.Troop.num);
 
+                // A fight left with Quit (the cool-down a quit starts is skipped); the next fights
+                // on the same monster below run to its award.
+                CloseWindows(w);
+                w.Host.Click(cell.x + cell.width / 2, cell.y + cell.height / 2);
+                StartFight(w);
+                w.Host.Click("Quit");
+                Assert.True(w.Host.WaitFor("menus/battle/quitcombat", 30), w.Host.Screen());
+                w.Host.Click("Click2Quit");
+                hero.lastCombatTime = DateTime.MinValue;
+
                 // Later fights start clean, until the monster is beaten and gone.
                 for (int i = 0; i < 4 && mb.GetMonster(m.id) != null; i++)
                 {
@@ -100,6 +110,8 @@ namespace Sydano.Tests
                 Assert.Equal(1, Globals.battleAgent.combatAward.AwardType);
                 Assert.True(Globals.Me.MyBoxes.woodBox + Globals.Me.MyBoxes.ironBox > boxes);
                 Assert.Equal(ServerTroop(w, hero.id), hero.Troop.num);
+                // the fights' reports are kept for the report list (J20)
+                Assert.Contains("<message>" + hero.name + " beat ", w.Web("loadreports", "ownerid=" + w.Device));
             }
         }
 

@@ -167,7 +167,7 @@ namespace Sydano.Common.Client
                 if (clientCombat != null)
                 {
                     // Closing the socket also unblocks a pending read on the receive thread before
-                    // it is aborted.
+                    // it is waited for below.
                     clientCombat.Close();
                 }
                 if (Others != null)
@@ -181,6 +181,10 @@ namespace Sydano.Common.Client
                 if (thAgent != null)
                 {
                     waitingForReady = false;
+                    // No Abort on .NET: the thread is interrupted (that ends a wait for an animation)
+                    // and waited for, so it is gone before the next JoinCombat sets the flags again.
+                    thAgent.Interrupt();
+                    thAgent.Join();
                 }
                 thAgent = null;
                 My = null;
