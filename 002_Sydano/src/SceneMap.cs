@@ -141,6 +141,11 @@ public class SceneMap : GameScene
 				break;
         case SubWindowType.Friends:
                 ShowSubWindow4Friends();
+                if (bShowPlayerPopupMenu)
+                {
+                    drawPlayerPopupMenu(new Rect(rcSelectedItem.x + rcSelectedItem.width, rcSelectedItem.y,
+                        rcSelectedItem.height * 2, rcSelectedItem.height * 2));
+                }
                 break;
         case SubWindowType.ManageCity:
 		    drawSubWindow4ManageCity();
@@ -1161,7 +1166,6 @@ public class SceneMap : GameScene
                         others.Add(hero);
                     }
 				}
-                Debug.Log("WM_CLIENT_WORLDHEROS is not supported!");
                 break;
         case MessageType.WM_CLIENT_AWARDMATERIAL:
                 MaterialType type = (MaterialType)(int)msg.wparam;
@@ -1213,7 +1217,14 @@ public class SceneMap : GameScene
         GUI.Box(rect, string.Empty);
         Rect rc = new Rect(rect.x + rect.width, rect.y, 40f, 30f);
         Texture img = (Texture)Globals.LoadResource("menus/qipao");
-        GUI.DrawTexture(rc, img);
+        // The bubble opens chat, as the city's chat button does.
+        if (XGUI.Button(rc, img) && !IsGUIDisabled())
+        {
+            stackWindow.Push(idSubWindow);
+            idSubWindow = SubWindowType.SNS;
+            indexChatClass = 0;
+            bShowPlayerPopupMenu = false;
+        }
         lock (Globals.mapAgent.arrayAllMessages.SyncRoot)
         {
             int count = Globals.mapAgent.arrayAllMessages.Count;

@@ -188,22 +188,26 @@ namespace Sydano.GameServer
 
 		/// <summary>
 		/// Every hero on the block, the sender's own included; for a zoomed id (last digit not 0),
-		/// the heroes within 5 blocks of it.
+		/// the heroes within 5 blocks of it; for "All", the other players' heroes within 5 blocks of
+		/// the sender's current block (the block it loaded last).
 		/// </summary>
 		private void LoadHero(PDU pdu, IPEndPoint from)
 		{
 			LoadHeroPdu lh = new LoadHeroPdu(pdu);
 			Player sender = Sender(pdu, from);
 			string mapid = lh.MapId;
+			bool all = mapid == "All" && sender != null;
+			string around = all ? sender.ViewMapId : mapid;
 			int lat, lon, zoom;
-			if (!World.ParseMapId(mapid, out lat, out lon, out zoom))
+			if (!World.ParseMapId(around, out lat, out lon, out zoom))
 				return;
-			if (sender != null && zoom == 0)
+			if (sender != null && zoom == 0 && !all)
 				sender.ViewMapId = mapid;
 			Hashtable heros = new Hashtable();
 			foreach (Player p in world.Players)
 				foreach (Hero h in p.Heroes.Values)
-					if (zoom == 0 ? h.mapid == mapid : Utils.ContainsMapBlock2(mapid, h.mapid))
+					if (all ? p != sender && Utils.ContainsMapBlock2(around, h.mapid)
+						: zoom == 0 ? h.mapid == mapid : Utils.ContainsMapBlock2(mapid, h.mapid))
 					{
 						h.ownerName = p.Name;
 						heros.Add(h.id, h);

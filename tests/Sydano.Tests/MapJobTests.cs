@@ -237,10 +237,7 @@ namespace Sydano.Tests
                 Enter(w, () => other = Other(w, "Peer"));
                 peer.Send(LoadHeroPdu.createRequestPDU(other, Globals.Me.PlayerHero.mapid));
                 peer.Receive("loadhero");
-                w.Host.Click(CityBtn, PanelY);
-                Assert.True(w.Host.WaitFor("buildings/CityHall", 15), w.Host.Screen());
-                Dismiss(w);
-                w.Host.Click(445, 445);
+                w.Host.Click("menus/qipao");
                 Assert.Contains("VoiceChat", w.Host.Screen());
 
                 // World text and voice reach the other client; the World list plays the voice.
@@ -260,14 +257,36 @@ namespace Sydano.Tests
                 w.Host.Click("menus/voice");
                 Assert.True(JobWorld.Until(() => PlayerLoop.Sounds.Count > sounds, 5));
 
-                // A private text arrives filed under its sender and loads again; follow, unfollow.
+                // The friend list holds the hero around; its menu follows it and picks it for Private.
+                w.Host.Click("Friend");
+                Assert.True(w.Host.WaitFor("heros/2/icon", 5), w.Host.Screen());
+                w.Host.Click("heros/2/icon");
+                w.Host.Click("heros/2/icon");
+                Rect item = PlayerLoop.LastFrame.Items.Find(i => i.Name == "menus/follow").Rect;
+                w.Host.Click(item.x + 5, item.y + 5);
+                Assert.Contains("<ownerid>" + other + "</ownerid>", w.Web("loadfriends", "followerid=" + w.Device));
+                w.Host.Click("heros/2/icon");
+                item = PlayerLoop.LastFrame.Items.Find(i => i.Name == "menus/privatechat").Rect;
+                w.Host.Click(item.x + 5, item.y + 5);
+                w.Host.Click("Close");
+                w.Host.Click("menus/qipao");
+                w.Host.Click("Private");
+                w.Host.Click(field.Rect.x + 5, field.Rect.y + 5);
+                w.Host.Type("just you");
+                w.Host.Click("Send");
+                ChatPdu secret = new ChatPdu(peer.Receive("chat"));
+                Assert.Equal(ChatRange.Personal + ":" + other, secret.Range + ":" + secret.MessageContent.TargetId);
+
+                // A private text arrives filed under its sender, not in World, and loads again; the
+                // Message tab lists the conversation; unfollow.
                 Hero me = Globals.Me.PlayerHero, them = new Hero { ownerid = other, ownerName = "Peer" };
                 peer.Send(ChatPdu.createRequestPDU(other, ChatRange.Personal, new ChatMessage(them, me, "psst", ChatType.Text)));
-                Assert.True(JobWorld.Until(() => Globals.Me.ChatMessages.ContainsKey(other), 5));
+                Assert.True(JobWorld.Until(() => ((ArrayList)Globals.Me.ChatMessages[other]).Count == 2, 5));
+                Assert.Equal(2, Globals.mapAgent.arrayWorldMessages.Count);
                 Assert.Contains("<text>psst</text>", w.Web("loadmessages", "ownerid=" + w.Device));
+                w.Host.Click("Friend");
+                Assert.Contains("MessageCount:2", w.Host.Click("Message"));
 
-                Assert.True(Globals.Me.MakeFriend(them, true));
-                Assert.Contains("<ownerid>" + other + "</ownerid>", w.Web("loadfriends", "followerid=" + w.Device));
                 Assert.True(Globals.Me.MakeFriend(them, false));
                 Assert.DoesNotContain(other, w.Web("loadfriends", "followerid=" + w.Device));
             }

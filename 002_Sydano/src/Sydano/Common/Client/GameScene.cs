@@ -151,7 +151,7 @@ namespace Sydano.Common.Client
 		protected Hero selectedHero4Chat;
 		private Vector2 scrollInteractivePos = new Vector2();
 		private Vector2 scrollChatMsgPos = new Vector2();
-		private Rect rcSelectedItem;
+		protected Rect rcSelectedItem;
 		private string chatText = string.Empty;
 		protected System.Collections.ArrayList others = new System.Collections.ArrayList();
 
@@ -296,10 +296,19 @@ namespace Sydano.Common.Client
 				this.selectedHero4Chat = null;
 			}
 			
-			// FriendBox
+			// FriendBox; the Message tab shows the conversations there.
 			Rect rcFriendsBox = new Rect(rcScreen.width * 0.15f, rcHeader.y + rcHeader.height + offset, 
 			                             rcScreen.width * 0.7f, rcScreen.height * 0.8f - 2 * rcHeader.height);
-			drawFriends (rcFriendsBox);
+			if (indexChatClass == 4)
+			{
+				GUI.BeginGroup(rcFriendsBox);
+				drawMessageLists(rcFriendsBox);
+				GUI.EndGroup();
+			}
+			else
+			{
+				drawFriends (rcFriendsBox);
+			}
 			
 			// Buttons
 			Rect rcButtons = new Rect(rcScreen.width * 0.07f, rcScreen.y + rcScreen.height - offset - rcHeader.height, rcHeader.width, rcHeader.height);
@@ -1482,9 +1491,11 @@ namespace Sydano.Common.Client
 			if (XGUI.DefaultButton(rcFriends, Globals.locHelper.ToLoc("Friend")))
 			{
 				// Switches to Friends without pushing. Close in Friends then pops the window under
-				// chat.
+				// chat. The rows are the heroes around the current block, asked for on each visit.
 				idSubWindow = SubWindowType.Friends;
 				indexChatClass = 3;
+				others.Clear();
+				Globals.mapAgent.RequestHerosFromServer("All");
 			}
 			
 			// Close
