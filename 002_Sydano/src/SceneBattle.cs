@@ -272,7 +272,6 @@ public class SceneBattle : MonoBehaviour
             // Gold and hero experience are applied on the client only when the result screen is
             // clicked, so they are added once per click that leaves the screen.
             Globals.Me.AllResources.gold += gold;
-            Globals.Me.AllResources.Update();
             if (awardPdu.IsWin)
             {
                 Globals.Me.AddHeroExp(Globals.Me.ActiveHero, AwardExp(Globals.battleAgent.combatType));

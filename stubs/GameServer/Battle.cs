@@ -495,8 +495,9 @@ namespace Sydano.GameServer
 
 		/// <summary>
 		/// win null = the player quit or left. Otherwise the award (gold; a box for a monster or the
-		/// dream fight, a card for a city, fortified point or hero; the client adds gold, boxes and
-		/// materials itself and sends its totals), the hero's troop, then the map updates over UDP.
+		/// dream fight, a card for a city, fortified point or hero; the gold is added here too, the client
+		/// adds it, boxes and materials itself and sends its totals), the hero's troop, then the map
+		/// updates over UDP.
 		/// </summary>
 		private void End(Fight f, bool? win)
 		{
@@ -520,6 +521,7 @@ namespace Sydano.GameServer
 			{
 				p.Wins++;
 				gold = Monster.Create(f.Enemy.troop.monid).gold;
+				p.Resources[4] += gold;
 				if (f.Enemy.chType == CombatHeroType.Monster)
 				{
 					awardType = 1;
