@@ -200,7 +200,7 @@ namespace Sydano.Tests
                 Card c = (Card)Globals.Me.MainHero.CardsInHeroUnarmed[0];
                 w.Host.Click("cards/" + c.cardId);
                 w.Host.Click("Put");
-                Assert.True(JobWorld.Until(() => w.Web("loadcardsbyheroid", "id=-1").Contains("<id>" + c.id + "</id>"), 10));
+                Assert.True(JobWorld.Until(() => w.Web("loadcardsbyheroid", "id=-1").Contains("<cardid>" + c.cardId + "</cardid>"), 10));   // the first card of its kind
                 w.Host.Click("tbox/0");
                 Assert.Contains("Congrats4Award", w.Host.Click("OpenTBox"));
                 Assert.Contains("<woodbox>0</woodbox>", w.Web("getusertbox", "ownerid=" + w.Device));
