@@ -96,6 +96,37 @@ namespace Sydano.GameServer
 			return sb.Append("</cities>").ToString();
 		}
 
+		/// <summary>The login reply's map cities: the fortified points the player holds.</summary>
+		public static string MapsXml(Player p)
+		{
+			StringBuilder sb = new StringBuilder("<maps>");
+			foreach (Block b in world.Blocks)
+				if (b.OwnerId == p.Token)
+					sb.Append(CityXml(FortCity(b)));
+			return sb.Append("</maps>").ToString();
+		}
+
+		/// <summary>
+		/// The block's fortified point as a map city (id -1, the client keys it by mapid), made on
+		/// first use and kept; it belongs to whoever holds the point.
+		/// </summary>
+		private static MapCity FortCity(Block b)
+		{
+			if (b.FortCity == null)
+			{
+				b.FortCity = new MapCity();
+				b.FortCity.id = -1;
+				b.FortCity.mapid = b.MapId;
+				b.FortCity.xpos = World.FortX;
+				b.FortCity.ypos = World.FortY;
+				b.FortCity.name = b.Name;
+			}
+			b.FortCity.ownerid = b.OwnerId;
+			b.FortCity.raceid = (HeroRace)b.OwnerRace;
+			b.FortCity.TroopType = b.OwnerRace == 0 ? 10 : 26;
+			return b.FortCity;
+		}
+
 		private static MapCity FindCity(Player p, long id)
 		{
 			if (p != null)
@@ -111,8 +142,12 @@ namespace Sydano.GameServer
 			return p != null && p.Heroes.TryGetValue(id, out h) ? h : null;
 		}
 
+		/// <summary>An own city by id, or (id -1) the map city of the sender's fortified point on mapid.</summary>
 		private static string GetCityInfo(Web.Request r)
 		{
+			Block b = world.FindBlock(r["mapid"]);
+			if (r.Long("id") == -1 && b != null && b.OwnerId == r.Token)
+				return CityXml(FortCity(b));
 			foreach (Player p in world.Players)
 			{
 				MapCity c = FindCity(p, r.Long("id"));

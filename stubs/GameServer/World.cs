@@ -70,6 +70,8 @@ namespace Sydano.GameServer
 		public int Level;
 		public string Province, City, District, Name;
 		public List<MapCity> Cities = new List<MapCity>();
+		/// <summary>The fortified point's map city, made when its owner first asks for it (CityJobs.cs).</summary>
+		public MapCity FortCity;
 		public List<Monster> Monsters = new List<Monster>();
 		public List<MagicMaterial> Materials = new List<MagicMaterial>();
 		public List<Gate> Gates = new List<Gate>();
@@ -238,7 +240,7 @@ namespace Sydano.GameServer
 			sb.Append("<raceid>" + p.RaceId + "</raceid><heros>");
 			foreach (Hero h in p.Heroes.Values)
 				sb.Append(HeroXml(h));
-			sb.Append("</heros>" + CityJobs.CitiesXml(p) + "</user>");
+			sb.Append("</heros>" + CityJobs.CitiesXml(p) + CityJobs.MapsXml(p) + "</user>");
 			return sb.ToString();
 		}
 
@@ -294,6 +296,11 @@ namespace Sydano.GameServer
 			b = Generate(mapid, lat, lon);
 			blocks.Add(mapid, b);
 			return b;
+		}
+
+		public IEnumerable<Block> Blocks
+		{
+			get { return blocks.Values; }
 		}
 
 		public Block FindBlock(string mapid)

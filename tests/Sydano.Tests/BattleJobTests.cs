@@ -100,6 +100,26 @@ namespace Sydano.Tests
                 Assert.Equal(1, Globals.battleAgent.combatAward.AwardType);
                 Assert.True(Globals.Me.MyBoxes.woodBox + Globals.Me.MyBoxes.ironBox > boxes);
                 Assert.Equal(ServerTroop(w, hero.id), hero.Troop.num);
+
+                // The block's fortified point (and what stands on the way), fought until it is the
+                // user's: it becomes a map city, and walked off and on again it opens as one.
+                Rect fort = MapBlock.GetMapCellRect(5, 2), below = MapBlock.GetMapCellRect(5, 3);
+                for (int i = 0; i < 6 && mb.ownerId != w.Device; i++)
+                {
+                    CloseWindows(w);
+                    w.Host.Click(fort.x + fort.width / 2, fort.y + fort.height / 2);
+                    StartFight(w);
+                    w.Host.Click("AutoFight");
+                    Result(w);
+                    CloseWindows(w);
+                    w.Host.Click("Click2Quit");
+                }
+                Assert.True(JobWorld.Until(() => Globals.Me.hashMapCities.Contains(mb.MapId), 10), w.Host.Screen());
+                CloseWindows(w);
+                w.Host.Click(below.x + below.width / 2, below.y + below.height / 2);
+                Assert.True(JobWorld.Until(() => (hero.xpos, hero.ypos) == (5, 3), 15), w.Host.Screen());
+                w.Host.Click(fort.x + fort.width / 2, fort.y + fort.height / 2);
+                Assert.True(w.Host.WaitFor("menus/city/mapcity", 15), w.Host.Screen());
             }
         }
 
