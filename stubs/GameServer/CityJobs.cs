@@ -127,8 +127,12 @@ namespace Sydano.GameServer
 			return b.FortCity;
 		}
 
-		private static MapCity FindCity(Player p, long id)
+		/// <summary>An own city by id, or (id -1) the map city of the player's fortified point on mapid.</summary>
+		private static MapCity FindCity(Player p, long id, string mapid = "")
 		{
+			Block b = world.FindBlock(mapid);
+			if (id == -1 && p != null && b != null && b.OwnerId == p.Token)
+				return FortCity(b);
 			if (p != null)
 				foreach (MapCity c in p.Cities)
 					if (c.id == id)
@@ -145,9 +149,9 @@ namespace Sydano.GameServer
 		/// <summary>An own city by id, or (id -1) the map city of the sender's fortified point on mapid.</summary>
 		private static string GetCityInfo(Web.Request r)
 		{
-			Block b = world.FindBlock(r["mapid"]);
-			if (r.Long("id") == -1 && b != null && b.OwnerId == r.Token)
-				return CityXml(FortCity(b));
+			MapCity m = FindCity(world.FindPlayer(r.Token), r.Long("id"), r["mapid"]);
+			if (m != null)
+				return CityXml(m);
 			foreach (Player p in world.Players)
 			{
 				MapCity c = FindCity(p, r.Long("id"));
@@ -194,7 +198,7 @@ namespace Sydano.GameServer
 		private static string UpdateHeroCity(Web.Request r)
 		{
 			Player p = world.FindPlayer(r.Token);
-			MapCity c = FindCity(p, r.Long("cityid"));
+			MapCity c = FindCity(p, r.Long("cityid"), r["mapid"]);
 			long heroid = r.Long("heroid");
 			if (c == null || (heroid != -1 && OwnHero(p, heroid) == null))
 				return "invalid city or hero";
@@ -310,7 +314,7 @@ namespace Sydano.GameServer
 		private static string RefreshTroops(Web.Request r)
 		{
 			Player p = world.FindPlayer(r.Token);
-			MapCity c = FindCity(p, r.Long("id"));
+			MapCity c = FindCity(p, r.Long("id"), r["mapid"]);
 			int num = r.Int("num");
 			if (c == null)
 				return "invalid city";
@@ -348,7 +352,7 @@ namespace Sydano.GameServer
 		private static string RecruitTroop(Web.Request r)
 		{
 			Player p = world.FindPlayer(r.Token);
-			MapCity c = FindCity(p, r.Long("cityid"));
+			MapCity c = FindCity(p, r.Long("cityid"), r["mapid"]);
 			Hero h = OwnHero(p, r.Long("heroid"));
 			int num = r.Int("troopnum"), food = r.Int("food"), type = r.Int("trooptype");
 			if (c == null || h == null || h.bPlayer || num < 0 || food < 0 || type != c.TroopType)

@@ -132,6 +132,14 @@ namespace Sydano.Tests
                 Assert.True(JobWorld.Until(() => (hero.xpos, hero.ypos) == (5, 3), 15), w.Host.Screen());
                 w.Host.Click(fort.x + fort.width / 2, fort.y + fort.height / 2);
                 Assert.True(w.Host.WaitFor("menus/city/mapcity", 15), w.Host.Screen());
+                // Its troop camp produces (refreshtroops sends id -1 and the block's mapid).
+                CloseWindows(w);
+                w.Host.Click("buildings/TroopCamp");
+                w.Host.Click("Produce");
+                w.Host.Click("menus/ok");
+                GameCity mc = (GameCity)Globals.Me.hashMapCities[mb.MapId];
+                Assert.True(mc.ProduceNum > 0 && w.Host.WaitFor("NowProduce : " + mc.ProduceNum, 5), w.Host.Screen());
+                Assert.Contains("<recruitnum>" + mc.ProduceNum + "<", w.Web("getcityinfo", "id=-1&mapid=" + mb.MapId));
             }
         }
 
