@@ -452,7 +452,7 @@ namespace Sydano.GameServer
 		}
 
 		/// <summary>A card of the player by instance id, with the hero holding it (null = repository).</summary>
-		private static Card FindCard(Player p, int id, out Hero holder)
+		internal static Card FindCard(Player p, int id, out Hero holder)
 		{
 			holder = null;
 			foreach (Card c in p.Repository)

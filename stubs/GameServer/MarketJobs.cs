@@ -100,7 +100,8 @@ namespace Sydano.GameServer
 			int price = r.Int("price");
 			if (price <= 0)
 				return "invalid price";
-			Card c = FindCard(p, r.Int("cid"));
+			Hero holder;
+			Card c = CityJobs.FindCard(p, r.Int("cid"), out holder);
 			if (c == null || c.cardId != r.Int("cardid") || c.armed != 0)
 				return "invalid card";
 			if (c.cardType == CardType.Tools || c.cardType == CardType.TBox)
@@ -112,18 +113,6 @@ namespace Sydano.GameServer
 			Sale s = new Sale { Id = nextSaleId++, OwnerId = p.Token, OwnerName = p.Name, Price = price, Card = c };
 			sales.Add(s);
 			return s.Id.ToString();
-		}
-
-		private static Card FindCard(Player p, int id)
-		{
-			foreach (Card c in p.Repository)
-				if (c.id == id)
-					return c;
-			foreach (Hero h in p.Heroes.Values)
-				foreach (Card c in h.CardsInHeroPacket)
-					if (c.id == id)
-						return c;
-			return null;
 		}
 
 		/// <summary>
