@@ -300,7 +300,11 @@ namespace Sydano.Tests
                 Assert.DoesNotContain("\"0, 0\"", w.Host.Screen());
 
                 w.Host.Click(60, 141);
-                w.Host.Click("menus/palace");
+                // A palace whose centre no arrow covers: the arrows take the presses they cover.
+                var buttons = new System.Collections.Generic.List<GUIItem>(PlayerLoop.LastFrame.Buttons());
+                Vector2 palace = buttons.FindAll(b => b.Name.Contains("menus/palace")).ConvertAll(b => new Vector2(b.Rect.x + b.Rect.width / 2, b.Rect.y + b.Rect.height / 2))
+                    .Find(c => !buttons.Exists(a => a.Name.Contains("btn") && a.Rect.Contains(c)));
+                w.Host.Click(palace.x, palace.y);
                 Assert.True(Globals.Me.IsTaskCompleted(TaskName.ZoomNearby), w.Host.Screen());
                 Rect mine = PlayerLoop.LastFrame.FindButton("menus/myplace").Rect;
                 w.Host.Click(mine.x + 5, mine.y + 5);
