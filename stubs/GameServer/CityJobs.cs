@@ -130,7 +130,7 @@ namespace Sydano.GameServer
 		/// <summary>An own city by id, or (id -1) the map city of the player's fortified point on mapid.</summary>
 		private static MapCity FindCity(Player p, long id, string mapid = "")
 		{
-			Block b = world.FindBlock(mapid);
+			Block b = world.FindBlock(mapid ?? "");
 			if (id == -1 && p != null && b != null && b.OwnerId == p.Token)
 				return FortCity(b);
 			if (p != null)
@@ -246,7 +246,8 @@ namespace Sydano.GameServer
 		private static string UpdateBuildItem(Web.Request r)
 		{
 			Player p = world.FindPlayer(r["ownerid"]);
-			MapCity c = FindCity(p, r.Long("cityid"));
+			// The upgrades send id -1 with no mapid: the map city of the block the sender is on.
+			MapCity c = FindCity(p, r.Long("cityid"), p?.ViewMapId);
 			int bid = r.Int("bid");
 			if (c == null || bid < 0 || bid >= BuildingNames.Length)
 				return "invalid city or building";
@@ -282,7 +283,7 @@ namespace Sydano.GameServer
 		private static string UpdateCityBuilding(Web.Request r)
 		{
 			Player p = world.FindPlayer(r.Token);
-			MapCity c = FindCity(p, r.Long("cityid"));
+			MapCity c = FindCity(p, r.Long("cityid"), p?.ViewMapId);
 			int bid = Array.IndexOf(BuildingNames, r["btype"]);
 			if (c == null || bid < 0)
 				return "invalid city or building";

@@ -50,6 +50,7 @@ namespace Sydano.Tests
                 w.Web("createhero", "name=Fighter&raceid=0&ownerid=" + w.Device + "&typeid=0");
                 Assert.Contains("<ismain>True</ismain>", w.Web("addhero", "ownerid=" + w.Device + "&typeid=4&rank=1"));
                 w.Web("updateachievements", "ownerid=" + w.Device + "&skey=tasks&value=1");
+                w.Web("updateresources", "ownerid=" + w.Device + "&wood=5000&stone=5000&iron=5000&crystal=5000&gold=1000");
                 w.Start();
                 w.Host.Click(400, 240);
                 Assert.True(w.Host.WaitFor("接受任务", 60), w.Host.Screen());
@@ -140,6 +141,21 @@ namespace Sydano.Tests
                 GameCity mc = (GameCity)Globals.Me.hashMapCities[mb.MapId];
                 Assert.True(mc.ProduceNum > 0 && w.Host.WaitFor("NowProduce : " + mc.ProduceNum, 5), w.Host.Screen());
                 Assert.Contains("<recruitnum>" + mc.ProduceNum + "<", w.Web("getcityinfo", "id=-1&mapid=" + mb.MapId));
+                // A mine's upgrade there is queued (its cost taken) and finished for diamonds, on both
+                // sides: updatebuilditem and updatecitybuilding send id -1 and no mapid.
+                w.Host.Click("Return");
+                CloseWindows(w);
+                int wood = Globals.Me.AllResources.wood;
+                w.Host.Click("buildings/woodKuang");
+                w.Host.Click("Upgrade");
+                Assert.True(Globals.Me.AllResources.wood < wood && Globals.Me.BuildingItems.Count == 1, w.Host.Screen());
+                Assert.Contains("<wood>" + Globals.Me.AllResources.wood + "<", w.Web("getuserresource", "ownerid=" + w.Device));
+                CloseWindows(w);
+                w.Host.Click("buildings/woodKuang");
+                w.Host.Click("QuickUpgrade");
+                w.Host.Click("menus/ok");
+                Assert.True(JobWorld.Until(() => w.Web("getcityinfo", "id=-1&mapid=" + mb.MapId).Contains("<woodKuang>2<"), 10), w.Host.Screen());
+                Assert.Equal(2, mc.CityBuildings[(int)BuildingType.woodKuang]);
             }
         }
 

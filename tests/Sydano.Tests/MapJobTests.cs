@@ -169,7 +169,8 @@ namespace Sydano.Tests
         {
             using (var w = new JobWorld())
             {
-                Enter(w);
+                // A recruited hero, so that the city lets the player back onto the map.
+                Enter(w, () => w.Web("recruithero", "ownerid=" + w.Device + "&raceid=0&price=0"));
                 w.Host.Click(CityBtn, PanelY);
                 Assert.True(w.Host.WaitFor("buildings/CityHall", 15), w.Host.Screen());
                 GameCity city = Globals.Me.ActiveCity;
@@ -177,6 +178,15 @@ namespace Sydano.Tests
                 Assert.Contains(city, Globals.mapAgent.CurrentMapBlock.arrayCities.ToArray());
                 Assert.Contains("<name>" + city.name + "</name>", w.Web("login", "deviceid=" + w.Device));
                 Assert.Contains("<wood>1000</wood>", w.Web("getuserresource", "ownerid=" + w.Device));
+
+                // Back on the map, off the city and onto it again: the city built this session opens.
+                Dismiss(w);
+                w.Host.Click(729, PanelY);
+                Assert.True(w.Host.WaitFor("menus/mainframe", 10), w.Host.Screen());
+                Hero h = Globals.Me.ActiveHero;
+                Step(w, h);
+                Walk(w, h, city.xpos, city.ypos, city.mapid, city.xpos, city.ypos);
+                Assert.True(w.Host.WaitFor("buildings/CityHall", 10), w.Host.Screen());
             }
         }
 

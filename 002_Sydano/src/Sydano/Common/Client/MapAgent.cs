@@ -1165,7 +1165,7 @@ namespace Sydano.Common.Client
 					return;
 				}
 			}
-			if (target.GetType() == typeof(City))
+			if (target is City)
 			{
 				combatType = CombatType.AttackCity;
 			} 
@@ -1805,7 +1805,7 @@ namespace Sydano.Common.Client
 							if(target.ownerid == Globals.Me.guidUser)
 							{
 								//自已的民居 or 设防点
-								if(target.GetType() == typeof(City))
+								if(target is City)
 								{
 									if (xpos == mh.h.targetX && ypos == mh.h.targetY)
 									{
@@ -1876,7 +1876,7 @@ namespace Sydano.Common.Client
 		{
 			// Cities and fortified points of the same race are never attackable. An unowned
 			// fortified point always is, and so are monsters and materials with a resid up to 4.
-			if(obj.GetType() == typeof(City)
+			if(obj is City
                 && ((City)obj).ownerid != Globals.Me.guidUser
 				&& ((City)obj).raceid != Globals.Me.raceid)
 			{
