@@ -661,7 +661,8 @@ namespace UnityEngine
 			}
 			else
 			{
-				// Front to back: the windows drawn last, then lower depth first.
+				// Front to back: the windows drawn last, then lower depth first. As in Unity, a window
+				// takes a press inside it: what lies behind never sees that press.
 				order.Sort((a, b) => a.guiDepth != b.guiDepth ? a.guiDepth.CompareTo(b.guiDepth) : b.serial.CompareTo(a.serial));
 				for (int i = lastWindows.Count - 1; i >= 0 && evt.kind == type; i--)
 				{
@@ -669,6 +670,7 @@ namespace UnityEngine
 					if (w.rect.Contains(mouse))
 					{
 						RunWindow(w);
+						evt.Use();
 					}
 				}
 			}

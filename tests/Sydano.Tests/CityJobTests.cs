@@ -96,6 +96,7 @@ namespace Sydano.Tests
                 w.Host.Click("buildings/Bar");
                 Assert.Contains("NoMoney2RecruitHero1", w.Host.Click("menus/misc/gold | 5000"));
                 w.Host.Click("menus/cancel");
+                Dismiss(w);
                 w.Host.Click("menus/diamond | 50");
                 Assert.True(w.Host.WaitFor("\"heros\"", 10), w.Host.Screen());
                 Hero first = Globals.Me.MainHero;
@@ -124,7 +125,7 @@ namespace Sydano.Tests
                 Assert.Contains("\"1600\"", hall);   // level 2 = 4 x the level-1 cost (400 wood, 400 stone, 200 gold)
                 Assert.Contains("\"800\"", hall);
                 Assert.Contains("UpgradeTime : 00:02:00", hall);
-                Func<string> upgrade = () => { string u = w.Host.Click("Upgrade"); w.Host.Click("menus/cancel"); w.Host.Click("Return"); return u; };
+                Func<string> upgrade = () => { string u = w.Host.Click("Upgrade"); w.Host.Click("menus/cancel"); Dismiss(w); w.Host.Click("Return"); return u; };
                 upgrade();
                 Click(w, Wall);
                 upgrade();
@@ -214,6 +215,8 @@ namespace Sydano.Tests
             {
                 EnterCity(w);
                 w.Host.Click("menus/checkinbtn");
+                // The second day, locked, does nothing: the popup owns the press, not the CityHall behind it.
+                Assert.DoesNotContain("\"CityHall\"", w.Host.Click(331, 247));
                 w.Host.Click("menus/getaward");
                 Assert.True(JobWorld.Until(() => w.Web("getuserresource", "ownerid=" + w.Device).Contains("<gold>6000</gold>"), 10));
                 Assert.DoesNotContain("menus/checkinbtn", w.Host.Wait(0.5));

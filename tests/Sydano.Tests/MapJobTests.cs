@@ -304,6 +304,9 @@ namespace Sydano.Tests
             {
                 Enter(w, () => Other(w, "Dan"));
                 Assert.Contains("\"Land\"", w.Host.Click(ZoomBtn, PanelY));
+                // The zoom view offers its task; its window takes the presses until it is accepted.
+                Assert.True(w.Host.WaitFor("接受任务", 10), w.Host.Screen());
+                w.Host.Click("接受任务");
                 w.Host.Click(302, 267);
                 Assert.True(w.Host.WaitFor("西藏", 10), w.Host.Screen());
                 Dismiss(w);
