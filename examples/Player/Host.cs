@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using System.Threading;
 using UnityEngine;
@@ -142,6 +143,21 @@ namespace Sydano.Player
 			PlayerLoop.Pause(paused);
 			WaitFrames(2);
 			return Screen();
+		}
+
+		/// <summary>
+		/// The phone reports a new place, "LON#LAT": its location callback goes to the "Map" object as
+		/// the native code sends it, and the location service reports the same place (lat,lon).
+		/// </summary>
+		public string Gps(string lonlat)
+		{
+			string[] parts = lonlat.Split('#');
+			if (parts.Length == 2 && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out _) && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+			{
+				Environment.SetEnvironmentVariable("UNITY_LOCATION", parts[1] + "," + parts[0]);
+			}
+			PlayerLoop.UnitySendMessage("Map", "UpdateGPS", lonlat);
+			return Wait(1);
 		}
 
 		/// <summary>What the last frame drew, with the scripts' errors since the last call.</summary>

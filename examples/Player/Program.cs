@@ -62,12 +62,9 @@ namespace Sydano.Player
 						Console.Write(host.Pause(command == "pause"));
 						break;
 					case "gps":
-						// The phone's location callback, as the native code sends it to the "Map" object.
-						GameObject map = GameObject.Find("Map");
-						if (map != null && rest.Contains("#"))
+						if (GameObject.Find("Map") != null && rest.Contains("#"))
 						{
-							((GPSHelper)map.GetComponent("GPSHelper")).UpdateGPS(rest);
-							Console.Write(host.Wait(1));
+							Console.Write(host.Gps(rest));
 						}
 						else
 						{

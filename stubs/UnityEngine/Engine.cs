@@ -542,6 +542,27 @@ namespace UnityEngine
 			}
 		}
 
+		/// <summary>
+		/// A message from the phone's native code to the named object's scripts (UnitySendMessage),
+		/// run by the next frame; a script's exception is logged and the game goes on.
+		/// </summary>
+		public static void UnitySendMessage(string objectName, string message, string value)
+		{
+			lock (sync)
+			{
+				inputs.Enqueue(new KeyValuePair<bool, Action>(false, () =>
+				{
+					foreach (MonoBehaviour b in Behaviours())
+					{
+						if (b.owner.name == objectName)
+						{
+							Invoke(b, message, value);
+						}
+					}
+				}));
+			}
+		}
+
 		/// <summary>Quits as Application.Quit does: OnApplicationQuit at the end of the next frame.</summary>
 		public static void Quit()
 		{
@@ -780,7 +801,7 @@ namespace UnityEngine
 					foreach (MethodInfo candidate in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 					{
 						ParameterInfo[] ps = candidate.GetParameters();
-						if (candidate.Name == message && (ps.Length == 0 || (ps.Length == 1 && ps[0].ParameterType == typeof(bool))))
+						if (candidate.Name == message && (ps.Length == 0 || (ps.Length == 1 && (ps[0].ParameterType == typeof(bool) || ps[0].ParameterType == typeof(string)))))
 						{
 							m = candidate;
 							break;

@@ -49,14 +49,17 @@ namespace Sydano.Tests
                 Assert.Equal(block, Globals.mapAgent.CurrentMapBlock.MapId);
 
                 // The phone reports a place a few blocks east, as the native GPS callback does.
-                var gps = (GPSHelper)GameObject.Find("Map").GetComponent("GPSHelper");
-                gps.UpdateGPS("121.60#28.86833");
+                w.Host.Gps("121.60#28.86833");
+                Assert.Equal(121.60, Globals.playerLongitude, 2);   // what the half-minute poll reads
                 string east;
                 int x, y;
                 Sydano.Common.Utils.LonLat2MapIdxPos(28.86833, 121.60, out east, out x, out y);
                 Assert.NotEqual(block, east);
                 Assert.True(JobWorld.Until(() => Globals.Me.PlayerHero.mapid == east, 10), Globals.Me.PlayerHero.mapid);
                 Assert.Contains("<mapid>" + Globals.Me.PlayerHero.mapid + "</mapid>", w.Web("getheroinfo", "id=" + Globals.Me.PlayerHero.id));
+                // A malformed report is a script error: shown, and the game goes on.
+                Assert.Contains("FormatException", w.Host.Gps("abc#def"));
+                Assert.True(w.Host.Running);
             }
         }
     }
