@@ -965,6 +965,7 @@ namespace Sydano.Common
 			{
 				result.type = ResultType.HitMiss;
 				result.commandField = CommandField.HP;
+				result.commandValue = 0;
 				return false;
 			}
 
@@ -1417,6 +1418,10 @@ namespace Sydano.Common
 					break;
 
 				case CommandField.Status:
+
+					// An Immune result changes no status.
+					if ( cr.type == ResultType.Immune )
+						break;
 
 					// An existing status is replaced, not stacked. A false value removes it.
 					bool bAdd = (bool)cr.commandValue;

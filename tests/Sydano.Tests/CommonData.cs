@@ -31,6 +31,12 @@ namespace Sydano.Tests
                 CardXml(1, CardType.Skill, 5, Cmd(CommandTarget.Any, CommandField.Damage, 50, 50, (int)AttackType.Physical, 1) +
                     Cmd(CommandTarget.Me, CommandField.Strength, 5, 0, 0, 3)) +
                 CardXml(2, CardType.Armor, 0, Cmd(CommandTarget.Me, CommandField.PhysicalDefend, 5, 0, 0, 99)) +
+                // cards 3-5: bleeding on the chosen target, the caster immune to bleeding and poison, the chosen
+                // target's damage passed to the caster; card 6: armor, -1 strength to the others on each cast.
+                CardXml(3, CardType.Skill, 0, Cmd(CommandTarget.Any, CommandField.Status, true, 0, (int)HeroStatus.BloodFlow, 2)) +
+                CardXml(4, CardType.Skill, 0, Cmd(CommandTarget.Me, CommandField.Status, true, 0, (int)HeroStatus.UnBloodPoison, 2)) +
+                CardXml(5, CardType.Skill, 0, Cmd(CommandTarget.Any, CommandField.Status, true, 0, (int)HeroStatus.DamageTransfer, 2)) +
+                CardXml(6, CardType.Armor, 0, Cmd(CommandTarget.Others, CommandField.Strength, -1, 0, 0, 3)) +
                 "</cardtype>";
             CommonGlobals.xmlHeroType = "<herotype ver=\"1.0\"><hero id=\"3\"><name>Archer</name><raceid>1</raceid>" +
                 "<strength>10</strength><intelligence>20</intelligence><agile>30</agile><luck>40</luck><magicpower>50</magicpower>" +

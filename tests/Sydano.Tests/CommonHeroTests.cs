@@ -9,11 +9,11 @@ namespace Sydano.Tests
     [Collection("CommonGlobals")]
     public class CommonHeroTests
     {
-        static string CombatHeroXml(int id, CombatRole role, int hp, string cards) =>
+        static string CombatHeroXml(int id, CombatRole role, int hp, string cards, int agile = 0) =>
             $"<combathero><seed>1</seed><id>{id}</id><name>h{id}</name><ismain>False</ismain><ownerid>o{id}</ownerid>" +
             $"<ownername>n</ownername><imgpath>heros/3</imgpath><herotype>{(int)CombatHeroType.Hero}</herotype>" +
             $"<combatrole>{(int)role}</combatrole><combatid>c</combatid><combattype>{(int)CombatType.AttackMonster}</combattype>" +
-            "<strength>10</strength><intelligence>0</intelligence><agile>0</agile><luck>0</luck><magicpower>20</magicpower>" +
+            $"<strength>10</strength><intelligence>0</intelligence><agile>{agile}</agile><luck>0</luck><magicpower>20</magicpower>" +
             $"<rank>1</rank><exp>0</exp><basehp>1000</basehp><hp>{hp}</hp><isready>True</isready><trooptype>10</trooptype>" +
             $"<talentmask>0</talentmask><raceid>0</raceid><cards>{cards}</cards></combathero>";
 
@@ -31,6 +31,16 @@ namespace Sydano.Tests
             // 50 damage * attacker HP/100 (2) * attack (10 strength + 5 troop) / defence 15
             Assert.Equal(300, foe.HP);
             Assert.Equal((15, 15, 200), (me.Strength, me.MagicPower, me.HP));
+
+            // a missed blow (agile 200 misses every one) leaves the HP as it was
+            CombatHero quick = new CombatHero(CombatHeroXml(3, CombatRole.Fanzhei, 400, "", 200));
+            Assert.True(me.ExecuteCard(new Card(1), quick, new ArrayList { me, quick }));
+            Assert.Equal(400, quick.HP);
+
+            // immune to bleeding: a bleeding card adds no status
+            foe.ExecuteCard(new Card(4), null, new ArrayList { me, foe });
+            me.ExecuteCard(new Card(3), foe, new ArrayList { me, foe });
+            Assert.False(foe.hashHeroStatus.ContainsKey(HeroStatus.BloodFlow));
         }
 
         [Fact]
