@@ -1599,6 +1599,7 @@ namespace Sydano.Common
 			if ( al != null )
 			{
 				// 综合装备卡的command到攻击卡之中
+				al = new ArrayList( al );
 				al.AddRange( GetArmorAttackCmds() );
 
 				for ( int i = 0; i < al.Count; i++ )
@@ -1721,8 +1722,8 @@ namespace Sydano.Common
 		}
 
 		/// <summary>
-		/// Attack cards rank above all others, then higher levelInternal. With equal levels this
-		/// never returns 0, because an equal cardId returns 1.
+		/// Attack cards rank above all others, then higher levelInternal, then higher cardId; an equal
+		/// cardId returns 0.
 		/// </summary>
 		private int AttackCompare( Card cx, Card cy )
 		{
@@ -1738,10 +1739,10 @@ namespace Sydano.Common
 			if ( cx.levelInternal < cy.levelInternal )
 				return -1;
 
-				if ( cx.cardId >= cy.cardId )
+				if ( cx.cardId > cy.cardId )
 					return 1;
 
-			return -1;
+			return cx.cardId < cy.cardId ? -1 : 0;
 		}
 
 		// 0.0 在战斗ai中，按照魔法值的消耗从多到少选择攻击卡来发动攻击

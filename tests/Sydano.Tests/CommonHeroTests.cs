@@ -37,6 +37,15 @@ namespace Sydano.Tests
             Assert.True(me.ExecuteCard(new Card(1), quick, new ArrayList { me, quick }));
             Assert.Equal(400, quick.HP);
 
+            // armor on the caster acts once per cast and leaves the card's commands as they are
+            CombatHero armed = new CombatHero(CombatHeroXml(5, CombatRole.Zhugong, 200, CommonData.Card(6, 6, 1)));
+            Card c = new Card(1);
+            armed.ExecuteCard(c, foe, new ArrayList { armed, foe });
+            armed.ExecuteCard(c, foe, new ArrayList { armed, foe });
+            Assert.Equal((8, 2), (foe.Strength, c.arrayCommands.Count));
+            // the AI's order: two cards of one kind rank level
+            Assert.Equal(0, armed.Compare(new Card(1), new Card(1)));
+
             // immune to bleeding: a bleeding card adds no status
             foe.ExecuteCard(new Card(4), null, new ArrayList { me, foe });
             me.ExecuteCard(new Card(3), foe, new ArrayList { me, foe });
