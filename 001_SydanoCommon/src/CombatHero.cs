@@ -1228,7 +1228,7 @@ namespace Sydano.Common
 						CommandResult otherCr = new CommandResult( null );
 
 						otherCr.commandField = CommandField.HP;
-						otherCr.commandValue = -1 * Damage2DeltaHP( (AttackType)cmd.cmdType, damageOther, this, cmd.fromHero );
+						otherCr.commandValue = -1 * Damage2DeltaHP( (AttackType)cmd.cmdType, damageOther, this, otherCh );
 						otherCr.type = ResultType.Success; ;
 						otherCr.targetKey = otherCh.Key;
 						otherCr.effect = cmd.effect;
@@ -1540,7 +1540,7 @@ namespace Sydano.Common
 			return true;
 		}
 
-		protected virtual void ExecuteCommandOnTargets( Card c, Command cmd, ArrayList al )
+		protected virtual void ExecuteCommandOnTargets( Card c, Command cmd, ArrayList al, ArrayList all )
 		{
 			for ( int i = 0; i < al.Count; i++ )
 			{
@@ -1557,7 +1557,7 @@ namespace Sydano.Common
 
 				ArrayList results = toCh.ExecuteCommand( nc );
 
-				ApplyCommandsResults( al, results );
+				ApplyCommandsResults( all, results );
 			}
 		}
 
@@ -1609,7 +1609,7 @@ namespace Sydano.Common
 
 					if ( al2 != null && al2.Count > 0 )
 					{
-						ExecuteCommandOnTargets( c, cmd, al2 );
+						ExecuteCommandOnTargets( c, cmd, al2, all );
 					}
 				}
 			}

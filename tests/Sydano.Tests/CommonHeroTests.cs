@@ -50,6 +50,14 @@ namespace Sydano.Tests
             foe.ExecuteCard(new Card(4), null, new ArrayList { me, foe });
             me.ExecuteCard(new Card(3), foe, new ArrayList { me, foe });
             Assert.False(foe.hashHeroStatus.ContainsKey(HeroStatus.BloodFlow));
+
+            // damage passed on goes to the one who cast the transfer, scored against that one:
+            // 50 * the guarded's HP/100 (4) * attack 15 / the ally's defence 10
+            CombatHero guarded = new CombatHero(CombatHeroXml(6, CombatRole.Fanzhei, 400, ""));
+            CombatHero ally = new CombatHero(CombatHeroXml(4, CombatRole.Fanzhei, 400, ""));
+            ally.ExecuteCard(new Card(5), guarded, new ArrayList { me, guarded, ally });
+            me.ExecuteCard(new Card(1), guarded, new ArrayList { me, guarded, ally });
+            Assert.Equal((400, 100), (guarded.HP, ally.HP));
         }
 
         [Fact]

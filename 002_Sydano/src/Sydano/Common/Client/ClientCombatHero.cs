@@ -182,7 +182,7 @@ namespace Sydano.Common.Client
         /// The target animation starts from the selected card's rectangle before the base class
         /// applies the command to the targets in al.
         /// </summary>
-        protected override void ExecuteCommandOnTargets(Card c, Command cmd, ArrayList al)
+        protected override void ExecuteCommandOnTargets(Card c, Command cmd, ArrayList al, ArrayList all)
         {
 
 
@@ -191,7 +191,7 @@ namespace Sydano.Common.Client
             Rect rcCard = Globals.battleAgent.rcSelectedCard;
             AnimationHelper.CardExecuteOnTarget(c, rcCard, cmd.effect, al);
 
-            base.ExecuteCommandOnTargets(c, cmd, al);
+            base.ExecuteCommandOnTargets(c, cmd, al, all);
         }
 
         /// <summary>
