@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Security;
 using System.Xml;
 
 namespace Sydano.Common
@@ -395,10 +396,10 @@ namespace Sydano.Common
 			info += "<combathero>";
 			info += "<seed>" + seed + "</seed>";
 			info += "<id>" + Id + "</id>";
-			info += "<name>" + name + "</name>";
+			info += "<name>" + SecurityElement.Escape( name ) + "</name>";
 			info += "<ismain>" + bMainHero + "</ismain>";
 			info += "<ownerid>" + ownerId + "</ownerid>";
-			info += "<ownername>" + ownerName + "</ownername>";
+			info += "<ownername>" + SecurityElement.Escape( ownerName ) + "</ownername>";
 			info += "<imgpath>" + picurl + "</imgpath>";
 			info += "<herotype>" + (int)chType + "</herotype>";
 			info += "<combatrole>" + (int)Role + "</combatrole>";

@@ -58,6 +58,12 @@ namespace Sydano.Tests
             ally.ExecuteCard(new Card(5), guarded, new ArrayList { me, guarded, ally });
             me.ExecuteCard(new Card(1), guarded, new ArrayList { me, guarded, ally });
             Assert.Equal((400, 100), (guarded.HP, ally.HP));
+
+            // names with markup come back from the record as they were
+            me.name = "Tom<Jo&";
+            me.ownerName = "<O'Neil>";
+            CombatHero copy = new CombatHero(me.ToString());
+            Assert.Equal(("Tom<Jo&", "<O'Neil>"), (copy.name, copy.ownerName));
         }
 
         [Fact]
