@@ -128,10 +128,11 @@ namespace Sydano.Common
 			public MessageType message;
 			public object wparam;
 			public object lparam;
+			internal ManualResetEvent msgEvent = new ManualResetEvent(false);
 
 			/// <summary>
-			/// This releases a thread blocked in SendMessage. Call it once the message has been
-			/// handled.
+			/// This releases the thread blocked in SendMessage on this message. Call it once the
+			/// message has been handled.
 			/// </summary>
 			public void Done()
 			{
@@ -179,31 +180,25 @@ namespace Sydano.Common
 			WM_END 
 		}
 
-		/// <summary>
-		/// Static, so one event is shared by every MessageQueue instance, and Done on any message
-		/// wakes every waiting SendMessage.
-		/// </summary>
-		protected static ManualResetEvent msgEvent;
 		Queue msgQueue;
 		Queue highQueue;
 		public MessageQueue()
 		{
 			msgQueue = new Queue();
 			highQueue = new Queue();
-			msgEvent = new ManualResetEvent(false);
 		}
 
 		public void SendMessage(ref Message msg)
 		{
             // Reset comes before the enqueue so an earlier Done cannot release this call. The call
-            // then blocks until a consumer calls Done on some message, and it has no timeout.
-            msgEvent.Reset();
+            // then blocks until a consumer calls Done on this message, and it has no timeout.
+            msg.msgEvent.Reset();
             lock (msgQueue.SyncRoot)
 			{
                 // Synchronous messages always go in the normal lane, never the high one.
                 msgQueue.Enqueue(msg);
 			}
-			msgEvent.WaitOne();
+			msg.msgEvent.WaitOne();
 		}
 
 		public void PostMessage(Message msg, MessagePriority priority)

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Ionic.Zlib;
 using Sydano.Common;
 using Xunit;
@@ -37,6 +39,25 @@ namespace Sydano.Tests
             // a loadhero record carries no name or limits: they come from the hero type
             Hero h = (Hero)new LoadHeroPdu(pdus[2]).hashHeros[5L];
             Assert.Equal(("Olga", 3, true, 100, "Archer", 400), (h.ownerName, h.rank, h.bMainHero, h.exp, h.name, h.maxTroopNum));
+        }
+
+        [Fact]
+        public void SendMessageWaitsUntilItsOwnMessageIsDone()
+        {
+            MessageQueue q = new MessageQueue();
+            MessageQueue.Message m1 = new MessageQueue.Message(), m2 = new MessageQueue.Message();
+            Task s1 = Task.Run(() => q.SendMessage(ref m1));
+            Assert.True(JobWorld.Until(() => q.PeekMessage() != null, 5));
+            MessageQueue.Message first = q.GetMessage();
+            Task s2 = Task.Run(() => q.SendMessage(ref m2));
+            Assert.True(JobWorld.Until(() => q.PeekMessage() != null, 5));
+            // another queue made meanwhile (each MessageBox makes one) does not strand the senders
+            new MessageQueue();
+            first.Done();
+            Assert.True(s1.Wait(5000));
+            Assert.False(s2.Wait(300));
+            q.GetMessage().Done();
+            Assert.True(s2.Wait(5000));
         }
 
         [Fact]
