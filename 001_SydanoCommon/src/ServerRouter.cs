@@ -397,6 +397,11 @@ namespace Sydano.Common
                 IPEndPoint ep;
                 lock (arrayBattleServers.SyncRoot)
                 {
+                    if (arrayBattleServers.Count == 0)
+                    {
+                        Utils.WriteLog("Can't find a battle server", LogLevel.Warning);
+                        return null;
+                    }
                     // The index is advanced and read under the same lock, so two concurrent
                     // callers never get the same step.
                     battleEpIdx = (battleEpIdx + 1) % arrayBattleServers.Count;

@@ -100,6 +100,10 @@ namespace Sydano.Tests
                 Assert.Null(r.MapDataEp("38_6000_0"));
                 // svrtype 1 is not a battle server
                 Assert.Equal(new[] { 9005, 9003, 9005 }, new[] { r.BattleEp.Port, r.BattleEp.Port, r.BattleEp.Port });
+                // a failed refresh leaves no server to hand out
+                servers = "invalid key";
+                r.UpdateServers("k");
+                Assert.Null(r.BattleEp);
             }
         }
     }
