@@ -239,6 +239,7 @@ namespace Sydano.Common
             {
                 arrayBattleServers.Clear();
             }
+            arrayChatServers.Clear();
             InitMapServers(commkey);
         }
         
@@ -274,7 +275,10 @@ namespace Sydano.Common
             {
                 item = (System.Xml.XmlNode)o;
                 svr = new MapSvr(item);
-                arrayMapServers.Add(svr);
+                lock (arrayMapServers.SyncRoot)
+                {
+                    arrayMapServers.Add(svr);
+                }
             }
 
             // Get all Battle Servers.
@@ -295,7 +299,12 @@ namespace Sydano.Common
                 // svrtype 0 marks a battle server, and every other value is treated as a chat
                 // server.
                 if (svrType == 0)
-                    arrayBattleServers.Add(ep);
+                {
+                    lock (arrayBattleServers.SyncRoot)
+                    {
+                        arrayBattleServers.Add(ep);
+                    }
+                }
                 else
                     arrayChatServers.Add(ep);
 
@@ -372,14 +381,17 @@ namespace Sydano.Common
             int gridid = int.Parse(strids[1]);
 
             MapSvr svr;
-            for (int i = 0; i < arrayMapServers.Count; ++i)
+            lock (arrayMapServers.SyncRoot)
             {
-                svr = (MapSvr)arrayMapServers[i];
-                if (gridid > svr.left && gridid < svr.right && 
-                    cornerid < svr.bottom && cornerid > svr.top)
+                for (int i = 0; i < arrayMapServers.Count; ++i)
                 {
-                    befib = new IPEndPoint(IPAddress.Parse(svr.ip), svr.picport);
-                    return befib;
+                    svr = (MapSvr)arrayMapServers[i];
+                    if (gridid > svr.left && gridid < svr.right && 
+                        cornerid < svr.bottom && cornerid > svr.top)
+                    {
+                        befib = new IPEndPoint(IPAddress.Parse(svr.ip), svr.picport);
+                        return befib;
+                    }
                 }
             }
             Utils.WriteLog("Can't find the map picture server for MapId:" + mapid, LogLevel.Warning);
