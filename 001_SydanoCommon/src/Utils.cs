@@ -618,8 +618,8 @@ namespace Sydano.Common
 
             Mapid2MapIndex(mapid, out idxLat, out idxLon);
 
-            latitude = pixelToLat(xpos * CommonGlobals.picHeight / CommonGlobals.X_Desktop + idxLat * CommonGlobals.picHeight);
-            longitude = pixelToLng(ypos * CommonGlobals.picWidth / CommonGlobals.Y_Desktop + idxLon * CommonGlobals.picWidth);
+            latitude = pixelToLat(ypos * CommonGlobals.picHeight / CommonGlobals.Y_Desktop + idxLat * CommonGlobals.picHeight);
+            longitude = pixelToLng(xpos * CommonGlobals.picWidth / CommonGlobals.X_Desktop + idxLon * CommonGlobals.picWidth);
         }
 
         public static void LonLat2MapIndex(double latitude, double longitude, out int idxLat, out int idxLon)

@@ -67,6 +67,10 @@ namespace Sydano.Tests
             Assert.Equal(("11650_6553_0", 6, 4), (mapid, x, y));
             Utils.LonLat2MapIdxPos(28.86833, 121.54399, out mapid, out x, out y);
             Assert.Equal(("9697_10978_0", 9, 4), (mapid, x, y));
+            // and back from a cell (column 0, row 4) to a place inside it
+            Utils.MapIdxPos2LonLat("9697_10978_0", 0, 4, out double lat, out double lon);
+            Utils.LonLat2MapIdxPos(lat, lon, out mapid, out x, out y);
+            Assert.Equal(("9697_10978_0", 0, 4), (mapid, x, y));
 
             Assert.Equal("11650_6553_0", Utils.Mapid2ZoomMapid("11650_6553_0", 0));
             Assert.Equal("1456_819_2", Utils.Mapid2ZoomMapid("11650_6553_0", 2));
