@@ -63,6 +63,11 @@ namespace Sydano.Common
             {
                 ret = "";
             }
+            finally
+            {
+                if (stream != null)
+                    stream.Close();
+            }
 
             return ret;
         }
