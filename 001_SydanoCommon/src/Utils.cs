@@ -278,21 +278,21 @@ namespace Sydano.Common
 		{
 			string postData = "lang=chs";
 			string ret = PostWebRequest(url, postData, commkey, token);
-			if (ret.Contains("invalid") || ret.Contains("error"))
+			XmlDocument doc = new XmlDocument();
+			doc.XmlResolver = null;
+			try
+			{
+				doc.LoadXml(ret);
+			}
+			catch (XmlException)
 			{
 				WriteLog("InitProtoTypeFromNetwork returns error:" + ret, LogLevel.Error);
 				return null;
 			}
-			else
-			{
-				//save to file
-				XmlDocument doc = new XmlDocument();
-				doc.XmlResolver = null;
-				doc.LoadXml(ret);
-				doc.Save(protoPath);
-				//save to global
-				return ret;
-			}
+			//save to file
+			doc.Save(protoPath);
+			//save to global
+			return ret;
 		}
 		public static Hashtable InitWebGlobals(string tkey)
 		{

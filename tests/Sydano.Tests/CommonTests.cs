@@ -61,6 +61,25 @@ namespace Sydano.Tests
         }
 
         [Fact]
+        public void PrototypesLoadFromGameCenterOrStayNull()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string cards = "<cardtype ver=\"1.0\"><card id=\"1\"><description>no error</description></card></cardtype>";
+            using (Web web = new Web(path => path == "getcardtype" ? cards : "invalid key"))
+            {
+                CommonGlobals.serverRouter = new ServerRouter { getCardType_Url = web.Url + "getcardtype", getMonsterType_Url = web.Url + "getmonstertype",
+                    getTips_Url = web.Url + "gettips", getHeroType_Url = "http://127.0.0.1:1/getherotype" };
+                Utils.InitProtoType(dir, "k", "t");
+                // card text may say "error"; an error reply or a refused connection leaves its table null
+                Assert.Equal(cards, CommonGlobals.xmlCardType);
+                Assert.Equal((null, null, null), (CommonGlobals.xmlMonsterType, CommonGlobals.xmlTips, CommonGlobals.xmlHeroType));
+            }
+            Directory.Delete(dir, true);
+            CommonData.Init();
+        }
+
+        [Fact]
         public void MapIdMaths()
         {
             Utils.LonLat2MapIdxPos(0, 0, out string mapid, out int x, out int y);
