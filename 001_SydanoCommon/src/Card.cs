@@ -56,7 +56,7 @@ namespace Sydano.Common
             doc.LoadXml(xml);
             id = int.Parse(doc.SelectSingleNode("/card/id").InnerText);
 			ownerId = doc.SelectSingleNode("/card/ownerid").InnerText;
-            heroId = int.Parse(doc.SelectSingleNode("/card/heroid").InnerText);
+            heroId = long.Parse(doc.SelectSingleNode("/card/heroid").InnerText);
             armed = int.Parse(doc.SelectSingleNode("/card/armed").InnerText);
             cardId= int.Parse(doc.SelectSingleNode("/card/cardid").InnerText);
             InitByCardId(cardId);
