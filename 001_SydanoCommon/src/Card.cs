@@ -76,7 +76,10 @@ namespace Sydano.Common
 			doc.LoadXml(CommonGlobals.xmlCardType);
 			XmlNode node = doc.SelectSingleNode("cardtype/card[@id=" + cid + "]");
             if ( null == node )
+            {
 			    Utils.WriteLog("InitByCardId failed with cid=" + cid, LogLevel.Error);
+			    return;
+            }
 
 			name = node.SelectSingleNode("name").InnerText;
 			desc = node.SelectSingleNode("description").InnerText;
