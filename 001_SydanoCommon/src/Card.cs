@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Security;
 using System.Xml;
 
 namespace Sydano.Common
@@ -100,10 +101,10 @@ namespace Sydano.Common
             ret += "<card>";
             ret += "<id>" + id + "</id>";
             ret += "<cardid>" + cardId + "</cardid>";
-			ret += "<ownerid>" + ownerId + "</ownerid>";
+			ret += "<ownerid>" + SecurityElement.Escape(ownerId) + "</ownerid>";
             ret += "<heroid>" + heroId + "</heroid>";
-			ret += "<name>" + name + "</name>";
-			ret += "<desc>" + desc + "</desc>";
+			ret += "<name>" + SecurityElement.Escape(name) + "</name>";
+			ret += "<desc>" + SecurityElement.Escape(desc) + "</desc>";
             ret += "<armed>" + armed + "</armed>";
             ret += "<type>" + (int)cardType + "</type>";
 			ret += "<level>" + levelInternal + "</level>";
