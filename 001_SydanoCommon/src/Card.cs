@@ -128,10 +128,9 @@ namespace Sydano.Common
 				arrayCommands.Add(cmd);
 			}
 		}
+		static Random ran = new Random();
 		public static Card GetRandomCard(int rank)
 		{
-			Random ran = new Random();
-
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml(CommonGlobals.xmlCardType);
 			string xpath = (rank == 0) ? "cardtype/card" : "cardtype/card[level=" + rank + "]";

@@ -358,10 +358,10 @@ namespace Sydano.Common
         public int growRate;
         public int rank;
         public ArrayList Cards;
+        static Random rand = new Random();
         
         public static Monster GetRandomMonster(int rank)
         {
-            Random rand = new Random();
             Monster monster = new Monster();
             XmlDocument doc = new XmlDocument();
             // The catalog is parsed again on every call, and nothing is cached.
