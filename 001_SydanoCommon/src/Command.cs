@@ -100,18 +100,16 @@ namespace Sydano.Common
         /// </summary>
         public string CmdObj2String(object obj)
         {
-            if (obj.GetType() == typeof(float))
+            if (obj is float)
             {
                 return ((float)obj).ToString("0.00");
             }
 
-            return obj.ToString();
+            return Convert.ToString(obj);
         }
 
         /// <summary>
-        /// Rebuilds and stores the snippet, so Clone afterwards reflects the current fields. The
-        /// cast of cmdType to int throws if it holds a boxed AttackType or HeroStatus, because
-        /// unboxing needs the exact type.
+        /// Rebuilds and stores the snippet, so Clone afterwards reflects the current fields.
         /// </summary>
         public override string ToString()
         {
@@ -123,7 +121,7 @@ namespace Sydano.Common
             cmd += "<field>" + ((int)cmdField).ToString() + "</field>";
             cmd += "<value>" + CmdObj2String(cmdValue) + "</value>";
             cmd += "<range>" + CmdObj2String(cmdRange) + "</range>";
-            cmd += "<type>" + ((int)cmdType).ToString() + "</type>";
+            cmd += "<type>" + Convert.ToInt32(cmdType).ToString() + "</type>";
             cmd += "<mode>" + ((int)cmdMode).ToString() + "</mode>";
             // Written with the current culture, while the constructor also parses with it, so both
             // sides must share one culture.
