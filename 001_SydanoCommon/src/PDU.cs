@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Security;
 using System.Xml;
 using Ionic.Zlib;
 
@@ -178,7 +179,7 @@ namespace Sydano.Common
             string body    = "<body><guid>" + userGuid + "</guid>" +
                              "<action>" + action + "</action>" +
                              "<ret>" + ((int)retCode).ToString() + "</ret>"+
-                             "<retmsg>" + retMessage + "</retmsg>" +
+                             "<retmsg>" + SecurityElement.Escape(retMessage) + "</retmsg>" +
                              "<params>" + param + "</params></body>";
             string key     = EncodeKey(body, CommonGlobals.commKey);
             msg            = "<pdu><key>" + key + "</key>" +
