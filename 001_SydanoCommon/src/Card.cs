@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Security;
 using System.Xml;
 
 namespace Sydano.Common
@@ -56,7 +57,7 @@ namespace Sydano.Common
             doc.LoadXml(xml);
             id = int.Parse(doc.SelectSingleNode("/card/id").InnerText);
 			ownerId = doc.SelectSingleNode("/card/ownerid").InnerText;
-            heroId = int.Parse(doc.SelectSingleNode("/card/heroid").InnerText);
+            heroId = long.Parse(doc.SelectSingleNode("/card/heroid").InnerText);
             armed = int.Parse(doc.SelectSingleNode("/card/armed").InnerText);
             cardId= int.Parse(doc.SelectSingleNode("/card/cardid").InnerText);
             InitByCardId(cardId);
@@ -76,7 +77,10 @@ namespace Sydano.Common
 			doc.LoadXml(CommonGlobals.xmlCardType);
 			XmlNode node = doc.SelectSingleNode("cardtype/card[@id=" + cid + "]");
             if ( null == node )
+            {
 			    Utils.WriteLog("InitByCardId failed with cid=" + cid, LogLevel.Error);
+			    return;
+            }
 
 			name = node.SelectSingleNode("name").InnerText;
 			desc = node.SelectSingleNode("description").InnerText;
@@ -97,10 +101,10 @@ namespace Sydano.Common
             ret += "<card>";
             ret += "<id>" + id + "</id>";
             ret += "<cardid>" + cardId + "</cardid>";
-			ret += "<ownerid>" + ownerId + "</ownerid>";
+			ret += "<ownerid>" + SecurityElement.Escape(ownerId) + "</ownerid>";
             ret += "<heroid>" + heroId + "</heroid>";
-			ret += "<name>" + name + "</name>";
-			ret += "<desc>" + desc + "</desc>";
+			ret += "<name>" + SecurityElement.Escape(name) + "</name>";
+			ret += "<desc>" + SecurityElement.Escape(desc) + "</desc>";
             ret += "<armed>" + armed + "</armed>";
             ret += "<type>" + (int)cardType + "</type>";
 			ret += "<level>" + levelInternal + "</level>";
@@ -124,10 +128,9 @@ namespace Sydano.Common
 				arrayCommands.Add(cmd);
 			}
 		}
+		static Random ran = new Random();
 		public static Card GetRandomCard(int rank)
 		{
-			Random ran = new Random();
-
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml(CommonGlobals.xmlCardType);
 			string xpath = (rank == 0) ? "cardtype/card" : "cardtype/card[level=" + rank + "]";

@@ -63,6 +63,11 @@ namespace Sydano.Common
             {
                 ret = "";
             }
+            finally
+            {
+                if (stream != null)
+                    stream.Close();
+            }
 
             return ret;
         }
@@ -273,21 +278,21 @@ namespace Sydano.Common
 		{
 			string postData = "lang=chs";
 			string ret = PostWebRequest(url, postData, commkey, token);
-			if (ret.Contains("invalid") || ret.Contains("error"))
+			XmlDocument doc = new XmlDocument();
+			doc.XmlResolver = null;
+			try
+			{
+				doc.LoadXml(ret);
+			}
+			catch (XmlException)
 			{
 				WriteLog("InitProtoTypeFromNetwork returns error:" + ret, LogLevel.Error);
 				return null;
 			}
-			else
-			{
-				//save to file
-				XmlDocument doc = new XmlDocument();
-				doc.XmlResolver = null;
-				doc.LoadXml(ret);
-				doc.Save(protoPath);
-				//save to global
-				return ret;
-			}
+			//save to file
+			doc.Save(protoPath);
+			//save to global
+			return ret;
 		}
 		public static Hashtable InitWebGlobals(string tkey)
 		{
@@ -618,8 +623,8 @@ namespace Sydano.Common
 
             Mapid2MapIndex(mapid, out idxLat, out idxLon);
 
-            latitude = pixelToLat(xpos * CommonGlobals.picHeight / CommonGlobals.X_Desktop + idxLat * CommonGlobals.picHeight);
-            longitude = pixelToLng(ypos * CommonGlobals.picWidth / CommonGlobals.Y_Desktop + idxLon * CommonGlobals.picWidth);
+            latitude = pixelToLat(ypos * CommonGlobals.picHeight / CommonGlobals.Y_Desktop + idxLat * CommonGlobals.picHeight);
+            longitude = pixelToLng(xpos * CommonGlobals.picWidth / CommonGlobals.X_Desktop + idxLon * CommonGlobals.picWidth);
         }
 
         public static void LonLat2MapIndex(double latitude, double longitude, out int idxLat, out int idxLon)

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Ionic.Zlib;
 using Sydano.Common;
 using Xunit;
@@ -40,12 +42,54 @@ namespace Sydano.Tests
         }
 
         [Fact]
+        public void SendMessageWaitsUntilItsOwnMessageIsDone()
+        {
+            MessageQueue q = new MessageQueue();
+            MessageQueue.Message m1 = new MessageQueue.Message(), m2 = new MessageQueue.Message();
+            Task s1 = Task.Run(() => q.SendMessage(ref m1));
+            Assert.True(JobWorld.Until(() => q.PeekMessage() != null, 5));
+            MessageQueue.Message first = q.GetMessage();
+            Task s2 = Task.Run(() => q.SendMessage(ref m2));
+            Assert.True(JobWorld.Until(() => q.PeekMessage() != null, 5));
+            // another queue made meanwhile (each MessageBox makes one) does not strand the senders
+            new MessageQueue();
+            first.Done();
+            Assert.True(s1.Wait(5000));
+            Assert.False(s2.Wait(300));
+            q.GetMessage().Done();
+            Assert.True(s2.Wait(5000));
+        }
+
+        [Fact]
+        public void PrototypesLoadFromGameCenterOrStayNull()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string cards = "<cardtype ver=\"1.0\"><card id=\"1\"><description>no error</description></card></cardtype>";
+            using (Web web = new Web(path => path == "getcardtype" ? cards : "invalid key"))
+            {
+                CommonGlobals.serverRouter = new ServerRouter { getCardType_Url = web.Url + "getcardtype", getMonsterType_Url = web.Url + "getmonstertype",
+                    getTips_Url = web.Url + "gettips", getHeroType_Url = "http://127.0.0.1:1/getherotype" };
+                Utils.InitProtoType(dir, "k", "t");
+                // card text may say "error"; an error reply or a refused connection leaves its table null
+                Assert.Equal(cards, CommonGlobals.xmlCardType);
+                Assert.Equal((null, null, null), (CommonGlobals.xmlMonsterType, CommonGlobals.xmlTips, CommonGlobals.xmlHeroType));
+            }
+            Directory.Delete(dir, true);
+            CommonData.Init();
+        }
+
+        [Fact]
         public void MapIdMaths()
         {
             Utils.LonLat2MapIdxPos(0, 0, out string mapid, out int x, out int y);
             Assert.Equal(("11650_6553_0", 6, 4), (mapid, x, y));
             Utils.LonLat2MapIdxPos(28.86833, 121.54399, out mapid, out x, out y);
             Assert.Equal(("9697_10978_0", 9, 4), (mapid, x, y));
+            // and back from a cell (column 0, row 4) to a place inside it
+            Utils.MapIdxPos2LonLat("9697_10978_0", 0, 4, out double lat, out double lon);
+            Utils.LonLat2MapIdxPos(lat, lon, out mapid, out x, out y);
+            Assert.Equal(("9697_10978_0", 0, 4), (mapid, x, y));
 
             Assert.Equal("11650_6553_0", Utils.Mapid2ZoomMapid("11650_6553_0", 0));
             Assert.Equal("1456_819_2", Utils.Mapid2ZoomMapid("11650_6553_0", 2));
@@ -79,6 +123,10 @@ namespace Sydano.Tests
                 Assert.Null(r.MapDataEp("38_6000_0"));
                 // svrtype 1 is not a battle server
                 Assert.Equal(new[] { 9005, 9003, 9005 }, new[] { r.BattleEp.Port, r.BattleEp.Port, r.BattleEp.Port });
+                // a failed refresh leaves no server to hand out
+                servers = "invalid key";
+                r.UpdateServers("k");
+                Assert.Null(r.BattleEp);
             }
         }
     }
