@@ -24,7 +24,7 @@ public class AnimationObj
 	protected Sydano.Common.Client.AnimationManualEvent animationDone = new Sydano.Common.Client.AnimationManualEvent();
 	
 	int indexPic=0;
-	ArrayList alPics;  //string array list
+	ArrayList alPics;  //paths, or the texture of a moving animation
 	
 	int interval = 0;
 	protected int animationSpeed = 10;
@@ -93,10 +93,12 @@ public class AnimationObj
 	
 	/// <summary>
 	/// Each read also advances the frame. The index moves on every animationSpeed reads and wraps
-	/// after the last picture, so alPics must not be empty.
+	/// after the last picture; with no picture there is nothing to draw.
 	/// </summary>
 	public virtual Texture Image{
 		get{
+			if(alPics.Count == 0)
+				return null;
 			interval=interval+1;
 			interval = interval % animationSpeed;
 			
@@ -105,7 +107,8 @@ public class AnimationObj
 				indexPic = indexPic %(alPics.Count);
 			}
 			
-			Texture img = (Texture)Globals.LoadResource((string)alPics[indexPic]);
+			object pic = alPics[indexPic];
+			Texture img = (pic is Texture) ? (Texture)pic : (Texture)Globals.LoadResource((string)pic);
 			return img;
 		}
 	}

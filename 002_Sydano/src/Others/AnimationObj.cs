@@ -88,6 +88,8 @@ namespace Others
 		
 		public virtual Texture Image {
 			get {
+				if (alPics.Count == 0)
+					return null;
 				interval++;
 				interval = interval % animationSpeed;
 				if (interval == 0) {
@@ -95,7 +97,8 @@ namespace Others
 					indexPic = indexPic % alPics.Count;
 				}
 				
-				Texture t = (Texture)Resources.Load ((string)alPics [indexPic]);
+				object pic = alPics [indexPic];
+				Texture t = (pic is Texture) ? (Texture)pic : (Texture)Resources.Load ((string)pic);
 
 				return t;
 			}
