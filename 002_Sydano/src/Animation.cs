@@ -130,7 +130,7 @@ public class AnimationObj
 		if(mode ==AnimationMode.PlayOnce)
 			bPlayDone = (indexPic < alPics.Count-1);
 		else if(mode == AnimationMode.PlayTimeout){
-			int timeSpan = DateTime.Now.Subtract(startTime).Seconds;
+			int timeSpan = (int)DateTime.Now.Subtract(startTime).TotalSeconds;
 			if(timeSpan <= secondTimeout){
 				bPlayDone = true;				
 			}else{

@@ -713,10 +713,8 @@ public class SceneBattle : MonoBehaviour
             Rect rcTimer = new Rect(pr.width * 0.45f, rcMyHero.y - pr.height * 0.05f, pr.width * 0.1f, pr.height * 0.05f);
             Texture timerImg = (Texture)Globals.LoadResource("menus/battle/timeout");
             GUI.DrawTexture(rcTimer, timerImg);
-            // TimeSpan.Seconds is only the seconds component (0-59), not the total elapsed
-            // seconds, so after 75 s it yields 15 and the counter reads 15 rather than clamping to
-            // 0; the clamp below only covers the 31-59 second range.
-            int TimeOut = 30 - DateTime.Now.Subtract(Globals.battleAgent.startTime).Seconds;
+            // The counter runs down from 30 over the seconds elapsed since the prompt and stays at 0.
+            int TimeOut = 30 - (int)DateTime.Now.Subtract(Globals.battleAgent.startTime).TotalSeconds;
             if (TimeOut < 0)
             {
                 TimeOut = 0;
