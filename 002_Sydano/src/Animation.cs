@@ -636,7 +636,10 @@ public class AnimationHelper:MonoBehaviour{
 		lock(animationPlayOnce.SyncRoot){
 			if(!animationPlayOnce.ContainsKey(castAnimation.Name))
 				animationPlayOnce.Add(castAnimation.Name, castAnimation);
+			else
+				castAnimation = (CastCardAnimation)animationPlayOnce[castAnimation.Name];
 		}
+		// An earlier cast of the same card still playing is awaited instead, as only it is played.
 		castAnimation.WaitForDone();
 	}
 	
@@ -659,10 +662,13 @@ public class AnimationHelper:MonoBehaviour{
 			lock(animationPlayOnce.SyncRoot){
 				if(!animationPlayOnce.ContainsKey(lastAnimation.Name))
 					animationPlayOnce.Add(lastAnimation.Name, lastAnimation);
+				else
+					lastAnimation = (AnimationObj)animationPlayOnce[lastAnimation.Name];
 			}
 		}
 		
-		// Only the last target's effect is awaited. With no targets the call returns at once.
+		// Only the last target's effect is awaited, or the same effect on that hero still playing.
+		// With no targets the call returns at once.
 		if(lastAnimation!=null)
 			lastAnimation.WaitForDone();
 	}
