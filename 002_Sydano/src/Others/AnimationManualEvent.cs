@@ -4,7 +4,7 @@ namespace Others
 {
 	public class AnimationManualEvent
 	{
-		private bool bInWait;
+		private volatile bool bInWait;
 
 		public AnimationManualEvent ()
 		{

@@ -1,7 +1,7 @@
 using System.Threading;
 namespace Sydano.Common.Client{
 	public class AnimationManualEvent{
-		private bool bInWait;
+		private volatile bool bInWait;
 		public AnimationManualEvent(){
 			bInWait = true;
 		}
