@@ -15,10 +15,10 @@ public class MessageBox : MonoBehaviour
 
     public Texture imgDialog;
     /// <summary>
-    /// Static so the static Show methods can post without an instance, but it is created only in
-    /// Start, so posting or calling isShown before a MessageBox has started hits a null queue.
+    /// Static so the static Show methods can post without an instance. It exists before any
+    /// MessageBox has started; each scene's MessageBox starts it empty again.
     /// </summary>
-    private static MessageQueue MsgQueue;
+    private static MessageQueue MsgQueue = new MessageQueue();
     public delegate void AwardCallback(TaskName tn);
     private const int offset = 10;
 
