@@ -6,6 +6,7 @@ using System.IO;
 using System.Xml;
 using System.Security.Cryptography;
 using System.Reflection;
+using System.Globalization;
 
 public enum LoadingStatus {
 	Init = 0,
@@ -480,6 +481,7 @@ public class GameLoader : MonoBehaviour {
             if(web.error != null)
             {
                 Sydano.Common.Utils.WriteLog("Download Apk error:"+web.error);
+                currentStatus = LoadingStatus.Fail;
             }
             else
             {
@@ -597,8 +599,13 @@ public class GameLoader : MonoBehaviour {
 			Sydano.Common.Utils.WriteLog("InitGPS with web:"+www.error);
 		}else{
 			String[] tmp = www.text.Split('#');
-			lat = Double.Parse(tmp[0]);
-			lon = Double.Parse(tmp[1]);
+			// The reply is "lat#lon" with a point for the decimals whatever the device's locale; any
+			// other reply leaves both at 0.
+			if(tmp.Length < 2 || !Double.TryParse(tmp[0], NumberStyles.Float, CultureInfo.InvariantCulture, out lat)
+				|| !Double.TryParse(tmp[1], NumberStyles.Float, CultureInfo.InvariantCulture, out lon)){
+				lat = 0;
+				Sydano.Common.Utils.WriteLog("InitGPS with web:"+www.text);
+			}
 		}
 	}
 	
