@@ -146,12 +146,11 @@ public class SceneMain : MonoBehaviour
         WWW w = new WWW(url, form);
         yield return w;
 
-        // On a transport error the log file is still deleted, while a server-side "invalid" or
-        // "error" reply keeps it for a later attempt.
+        // A transport error or a server-side "invalid" or "error" reply keeps the log file for a
+        // later attempt.
         if (w.error != null)
         {
             Utils.WriteLog("UploadDebugLog returns " + w.error, LogLevel.Error);
-            File.Delete(Utils.LogFilePath);
         }
         else if (w.text.Contains("invalid") || w.text.Contains("error"))
         {
@@ -160,6 +159,7 @@ public class SceneMain : MonoBehaviour
         else
         {
             File.Delete(Utils.LogFilePath);
+            isUploaded = true;
         }
     }
     private void MessageProc()
