@@ -105,8 +105,8 @@ namespace Sydano.Common.Client
 		/// <param name="ct"></param>
 		public void JoinCombat(Hero me, CombatType ct)
 		{
-			// Any failure while connecting or sending is only logged, so the caller cannot tell
-			// that the join did not happen.
+			// A failure while connecting or sending stops the agent and is posted to the battle screen
+			// as a lost connection.
 			try
 			{						
 				this.Me = me;
@@ -150,6 +150,10 @@ namespace Sydano.Common.Client
 			catch( Exception e)
 			{
 				Utils.WriteLog("JoinCombat occurs error:"+e.ToString(), LogLevel.Error);
+				isRunning = false;
+				MessageQueue.Message msg = new MessageQueue.Message();
+				msg.message = MessageQueue.MessageType.WM_BATTLE_NETWORKDISCONNECT;
+				MsgQueue.PostMessage(msg);
 			}
 		}
 
@@ -876,9 +880,9 @@ namespace Sydano.Common.Client
                 fromCH.ExecuteStatusAttributeCmd();
             }
 
-			// Any id of -1 or more is looked up as a card; smaller ids skip the card step but
+			// Ids above -1 are looked up as a card; -1 (no card) and smaller skip the card step but
 			// cooldowns still advance.
-			if( cid >= -1)
+			if( cid > -1)
             {
                 for (int i = 0; i < fromCH.skillCards.Count; i++)
                 {
