@@ -428,6 +428,7 @@ namespace Sydano.Common.Client
                 {
                     if (UI_DrawHeroSimple(Globals.Me.MainHero, new Rect(rcMainHero.x + 5, rcMainHero.y + 5, rcMainHero.width - 10, rcMainHero.height - 10), false))
                     {
+                        GUI.EndGroup();
                         return 2;
                     }
                     XGUI.Label(rcMainHeroName, Globals.Me.MainHero.name, TextAlignment.Center, Globals.SFont, Color.black);
@@ -448,6 +449,7 @@ namespace Sydano.Common.Client
 
                 if (XGUI.DefaultButton2(rcMainChange, Globals.locHelper.ToLoc("Change")))
                 {
+                    GUI.EndGroup();
                     return 1;
                 }
 
