@@ -82,8 +82,8 @@ namespace Sydano.Common.Client
         {
             get
             {
-                // Loaded once and cached with the facing current at that time. The moving frames
-                // also overwrite this field.
+                // Frame 0, loaded once and cached with the facing current at that time. Each moving
+                // frame clears the cache, so a hero that stops shows frame 0 of its last facing.
                 if (imgStop == null)
                 {
                     imgStop = (Texture)Globals.LoadResource(movingPic + "/" + direction + "/" + "0");
@@ -126,10 +126,11 @@ namespace Sydano.Common.Client
                 else if (h.xpos < targetX)
                     direction = "right";
 
-                imgStop = (Texture)Globals.LoadResource(movingPic + "/" + direction + "/" + imgIndex);
-                imgStop.filterMode = FilterMode.Bilinear;
-                imgStop.mipMapBias = -1f;
-                return imgStop;
+                Texture img = (Texture)Globals.LoadResource(movingPic + "/" + direction + "/" + imgIndex);
+                img.filterMode = FilterMode.Bilinear;
+                img.mipMapBias = -1f;
+                imgStop = null;
+                return img;
             }
         }
 
