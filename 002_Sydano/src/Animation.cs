@@ -24,7 +24,7 @@ public class AnimationObj
 	protected Sydano.Common.Client.AnimationManualEvent animationDone = new Sydano.Common.Client.AnimationManualEvent();
 	
 	int indexPic=0;
-	ArrayList alPics;  //string array list
+	ArrayList alPics;  //paths, or the texture of a moving animation
 	
 	int interval = 0;
 	protected int animationSpeed = 10;
@@ -93,10 +93,12 @@ public class AnimationObj
 	
 	/// <summary>
 	/// Each read also advances the frame. The index moves on every animationSpeed reads and wraps
-	/// after the last picture, so alPics must not be empty.
+	/// after the last picture; with no picture there is nothing to draw.
 	/// </summary>
 	public virtual Texture Image{
 		get{
+			if(alPics.Count == 0)
+				return null;
 			interval=interval+1;
 			interval = interval % animationSpeed;
 			
@@ -105,7 +107,8 @@ public class AnimationObj
 				indexPic = indexPic %(alPics.Count);
 			}
 			
-			Texture img = (Texture)Globals.LoadResource((string)alPics[indexPic]);
+			object pic = alPics[indexPic];
+			Texture img = (pic is Texture) ? (Texture)pic : (Texture)Globals.LoadResource((string)pic);
 			return img;
 		}
 	}
@@ -127,7 +130,7 @@ public class AnimationObj
 		if(mode ==AnimationMode.PlayOnce)
 			bPlayDone = (indexPic < alPics.Count-1);
 		else if(mode == AnimationMode.PlayTimeout){
-			int timeSpan = DateTime.Now.Subtract(startTime).Seconds;
+			int timeSpan = (int)DateTime.Now.Subtract(startTime).TotalSeconds;
 			if(timeSpan <= secondTimeout){
 				bPlayDone = true;				
 			}else{
@@ -633,7 +636,10 @@ public class AnimationHelper:MonoBehaviour{
 		lock(animationPlayOnce.SyncRoot){
 			if(!animationPlayOnce.ContainsKey(castAnimation.Name))
 				animationPlayOnce.Add(castAnimation.Name, castAnimation);
+			else
+				castAnimation = (CastCardAnimation)animationPlayOnce[castAnimation.Name];
 		}
+		// An earlier cast of the same card still playing is awaited instead, as only it is played.
 		castAnimation.WaitForDone();
 	}
 	
@@ -656,10 +662,13 @@ public class AnimationHelper:MonoBehaviour{
 			lock(animationPlayOnce.SyncRoot){
 				if(!animationPlayOnce.ContainsKey(lastAnimation.Name))
 					animationPlayOnce.Add(lastAnimation.Name, lastAnimation);
+				else
+					lastAnimation = (AnimationObj)animationPlayOnce[lastAnimation.Name];
 			}
 		}
 		
-		// Only the last target's effect is awaited. With no targets the call returns at once.
+		// Only the last target's effect is awaited, or the same effect on that hero still playing.
+		// With no targets the call returns at once.
 		if(lastAnimation!=null)
 			lastAnimation.WaitForDone();
 	}
