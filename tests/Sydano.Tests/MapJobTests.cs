@@ -357,6 +357,10 @@ namespace Sydano.Tests
             Assert.NotNull(find(5));
             m[3, 4] = new MagicMaterial { ownerid = "300" };
             Assert.NotNull(find(5));
+            // One finder searches a second time as afresh.
+            AStar again = new AStar("me");
+            again.FindWay(new AStarPoint { x = 1, y = 0 }, new AStarPoint { x = 5, y = 0 }, m);
+            Assert.Equal(2, again.FindWay(new AStarPoint { x = 1, y = 0 }, new AStarPoint { x = 2, y = 0 }, m)?.Count);
         }
 
         [Fact]

@@ -209,6 +209,9 @@ namespace Sydano.Common.Client
             AStarPoint finalPoint = null;
             try
             {
+                // Each search starts from empty lists, so one instance can search again.
+                Open_List.Clear();
+                Close_List.Clear();
                 Open_List.Add(pa);
                 // The search stops once the goal enters the open list, before it is expanded, or
                 // when nothing is left to expand.
