@@ -335,6 +335,12 @@ namespace Sydano.Tests
                 w.Host.Click("menus/cancel");
                 w.Host.Click(60, 299);
                 Assert.True(w.Host.WaitFor("menus/mainframe", 5), w.Host.Screen());
+
+                // Blocks met in the zoom view (ids of zoom 2) leave the full cache as others do.
+                using (var p = new Peer(((IPEndPoint)Globals.clientMapData.Client.LocalEndPoint).Port))
+                    for (int i = 0; i < 600; i++)
+                        p.Send(LoadHeroPdu.createResponsePDU(w.Device, ErrorCode.Success, "", "1_" + i + "_2", null));
+                Assert.True(JobWorld.Until(() => Globals.mapAgent.MapBlocks.Count == 500, 10), "" + Globals.mapAgent.MapBlocks.Count);
             }
         }
 

@@ -285,13 +285,15 @@ namespace Sydano.Common.Client
 				h.ownerid = "test1";
                 h.typeid = rnd.Next(0, 8);
                 h.rank = 2;
-				// A new fake hero spawns at a random gate. This overwrites the target chosen
-				// above, so the move starts from the spawn cell towards a second random gate.
-				GetRandomGate (ref targetX, ref targetY);  //填充heroid的出生点
-				h.xpos = targetX;
-				h.ypos = targetY;
+				// A new fake hero spawns at a random gate, and the move starts from the spawn cell
+				// towards the target chosen above.
+				int spawnX = 0;
+				int spawnY = 0;
+				GetRandomGate (ref spawnX, ref spawnY);  //填充heroid的出生点
+				h.xpos = spawnX;
+				h.ypos = spawnY;
 				h.mapid = CurrentMapBlock.MapId;
-				MovingHero mh = new MovingHero(h, CurrentMapBlock.MapId, targetX, targetY);
+				MovingHero mh = new MovingHero(h, CurrentMapBlock.MapId, spawnX, spawnY);
 				CurrentMapBlock.hashHeros.Add(heroid, mh);
 			}
 			else
@@ -1228,6 +1230,7 @@ namespace Sydano.Common.Client
 				}
 				else
 				{
+					AnimationHelper.StopWaiting();
 					return;
 				}
 			}
@@ -1245,6 +1248,7 @@ namespace Sydano.Common.Client
             else
             {
                 Debug.Log("Unexpected type to attack:" + target.GetType());
+                AnimationHelper.StopWaiting();
                 return;
             }
 			CreateCombatSessionPdu ccsPdu = CreateCombatSessionPdu.createRequestPDU (Globals.Me.guidUser, 
@@ -1323,7 +1327,7 @@ namespace Sydano.Common.Client
         
         /// <summary>
         /// Keeps the map blocks in a most-recently-used list: the head is the block used last, and
-        /// the tail is the first to be evicted. The loop unlinks every node whose MapId matches, so
+        /// the tail is the first to be evicted. The loop unlinks the block where it is listed, so
         /// a block that is already listed is moved to the head rather than added twice.
         /// </summary>
         private void UpdateMapBlockCache (MapBlock mb)
@@ -1331,7 +1335,7 @@ namespace Sydano.Common.Client
             MapBlock tmp = headRecentUsed;
             while (tmp != null) 
             {
-                if (tmp.MapId == mb.MapId) 
+                if (tmp == mb) 
                 {
                     MapBlock tmpPrev = (MapBlock)tmp.Prev;
                     MapBlock tmpNext = (MapBlock)tmp.Next;
@@ -1376,13 +1380,18 @@ namespace Sydano.Common.Client
                 MapBlock tlruPrev = (MapBlock)tailLessRecentUsed.Prev;
                 tlruPrev.Next = null;
                 tailLessRecentUsed = tlruPrev;
-				// The hash key is rebuilt from the block's indices with zoom level 0. A block
-				// stored under a key with another zoom digit is not found, and only a log line is
-				// written.
-				string removedMapId = Utils.getMapKey(mbRemoved.idxLat, mbRemoved.idxLon, 0);
+				// The hash key is the one the block was stored under, whatever its zoom digit.
+				string removedMapId = null;
 				lock (hashMapblocks.SyncRoot) 
 				{
-					if(hashMapblocks.ContainsKey(removedMapId)) 
+					foreach (DictionaryEntry kv in hashMapblocks)
+					{
+						if (kv.Value == mbRemoved)
+						{
+							removedMapId = (string)kv.Key;
+						}
+					}
+					if(removedMapId != null) 
 					{
 						hashMapblocks.Remove(removedMapId);
                         // The cached map picture is deleted together with the block, so the cache
@@ -1430,10 +1439,11 @@ namespace Sydano.Common.Client
 					desMapBlock.idxLon = index_lon;
 					hashMapblocks.Add(mapid, desMapBlock);
 				}
+                // Every lookup, hit or miss, counts as a use and moves the block to the head of the
+                // MRU list. This call runs under the hash lock, as the agent thread and the UI thread
+                // both look blocks up.
+                UpdateMapBlockCache(desMapBlock);
             }
-            // Every lookup, hit or miss, counts as a use and moves the block to the head of the
-            // MRU list. This call runs outside the hash lock.
-            UpdateMapBlockCache(desMapBlock);
             return desMapBlock;
         }
 
