@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using Sydano.Common;
 using Sydano.Common.Client;
 using UnityEngine;
 using Xunit;
@@ -47,6 +50,17 @@ namespace Sydano.Tests
                 string block = Globals.Me.PlayerHero.mapid;
                 Assert.NotNull(Globals.mapAgent.CurrentMapBlock);
                 Assert.Equal(block, Globals.mapAgent.CurrentMapBlock.MapId);
+
+                // A monster the server puts on the centre cell keeps it, as the first object on any cell does.
+                MapBlock mb = Globals.mapAgent.CurrentMapBlock;
+                string monster = "<monster><id>9</id><mapid>" + block + "</mapid><xpos>5</xpos><ypos>2</ypos><monid>"
+                    + ((Monster)mb.arrayMonsters[0]).monid + "</monid><num>10</num><inbattle>False</inbattle></monster>";
+                string info = "<ownerid></ownerid><level>0</level><province></province><city></city><district></district><name>" + mb.name + "</name>";
+                byte[] pdu = LoadResourcePdu.createResponsePDU(Globals.Me.guidUser, ErrorCode.Success, "", block, info, "", monster, "", "").ToBytes();
+                using (var u = new UdpClient())
+                    u.Send(pdu, pdu.Length, new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)Globals.clientMapData.Client.LocalEndPoint).Port));
+                Assert.True(JobWorld.Until(() => mb.Matrix[5, 2] is Monster, 5));
+                Assert.DoesNotContain("InvalidCast", w.Host.Wait(0.5));
 
                 // The phone reports a place a few blocks east, as the native GPS callback does.
                 w.Host.Gps("121.60#28.86833");

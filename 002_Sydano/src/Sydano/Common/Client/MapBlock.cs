@@ -270,6 +270,7 @@ namespace Sydano.Common.Client
                         if (h.Id == m.Id)
                         {
                             arr.Remove(m);
+                            n--;
                         }
                     }
                 }
@@ -485,7 +486,8 @@ namespace Sydano.Common.Client
         public void FillHeroMatrix()
         {
             // CleanupHerosMatrix clears every cell and re-adds the player's own hero when it
-            // stands on this tile. The loop below then rebuilds the other cells from hashHeros.
+            // stands on this tile. The loop below then rebuilds the other cells from hashHeros,
+            // skipping a hero its cell already holds.
             CleanupHerosMatrix();
             lock (this.hashHeros.SyncRoot)
             {
@@ -499,7 +501,10 @@ namespace Sydano.Common.Client
                     ArrayList arr = (ArrayList)matrixHeros[mh.h.xpos, mh.h.ypos];
                     lock (arr.SyncRoot)
                     {
-                        arr.Add(mh);
+                        if (!arr.Contains(mh))
+                        {
+                            arr.Add(mh);
+                        }
                     }
                 }
             }
@@ -825,8 +830,9 @@ namespace Sydano.Common.Client
             // Image 1 is used when level is above 0, otherwise image 0.
             int imgidx = level > 0 ? 1 : 0;
             FortifiedPoint fp = null;
-            // A new fortified point is made only when the centre is empty. The owner fields below
-            // are refreshed on every call, so CanBeAttacked sees the current owner.
+            // A new fortified point is made only when the centre is empty. Another object on the
+            // centre keeps the cell, as the earlier item does on any shared cell. The owner fields
+            // below are refreshed on every call, so CanBeAttacked sees the current owner.
             if (this.matrixContent[xCenter, yCenter] == null)
             {
                 fp = new FortifiedPoint();
@@ -835,7 +841,11 @@ namespace Sydano.Common.Client
             }
             else
             {
-                fp = (FortifiedPoint)this.matrixContent[xCenter, yCenter];
+                fp = this.matrixContent[xCenter, yCenter] as FortifiedPoint;
+                if (fp == null)
+                {
+                    return;
+                }
             }
             fp.xpos = xCenter;
             fp.ypos = yCenter;
