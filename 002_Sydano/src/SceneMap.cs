@@ -861,13 +861,13 @@ public class SceneMap : GameScene
 		drawZoomMenuPanel(rcLeftPanel);
 		drawZoomInfoPanel(rcInfoPanel);
 	}
-    private void drawCardsInBox(Rect rcBox, ArrayList cards, bool bArmed)
+    private void drawCardsInBox(Rect rcBox, Hero h, ArrayList cards, bool bArmed)
 	{
 		int w_count = 5;
 		int h_count = bArmed ? 2 : 4;
-		// Slots are drawn up to the hero's box capacity, not up to the number of cards. Slots past
-		// the card count stay empty, and cards past capacity are not drawn.
-		int total = bArmed? Globals.Me.ActiveHero.maxArmedBox : Globals.Me.ActiveHero.maxInvBox;
+		// Slots are drawn up to the shown hero's box capacity, not up to the number of cards.
+		// Slots past the card count stay empty, and cards past capacity are not drawn.
+		int total = bArmed? h.maxArmedBox : h.maxInvBox;
 		float width = (rcBox.width-offset/2) / w_count;
 		float height = (rcBox.height - offset/2) / h_count;
 		GUI.BeginGroup(rcBox);
@@ -1008,13 +1008,13 @@ public class SceneMap : GameScene
 		Rect rcArmedBox = new Rect(0, rcClient.height * 0.45f, rcClient.width * 0.5f, rcClient.height * 0.3f);
 		Texture imgArmedBox = (Texture)Globals.LoadResource("menus/armedbox");
 		GUI.DrawTexture(rcArmedBox, imgArmedBox);
-        this.drawCardsInBox(rcArmedBox, h.CardsInHeroArmed, true);
+        this.drawCardsInBox(rcArmedBox, h, h.CardsInHeroArmed, true);
 		Rect rcPacket = new Rect(rcClient.width * 0.7f, rcBtn.y, rcClient.width * 0.2f, rcClient.height * 0.1f);
 		XGUI.DefaultButton(rcPacket, Globals.locHelper.ToLoc("Packet"));
 		Rect rcUnArmedBox = new Rect(rcClient.width * 0.5f + offset, rcHero.y, rcClient.width * 0.5f - offset, rcClient.height * 0.64f);
 		Texture imgUnArmedBox = (Texture)Globals.LoadResource("menus/unarmedbox");
 		GUI.DrawTexture(rcUnArmedBox, imgUnArmedBox);
-		this.drawCardsInBox(rcUnArmedBox, h.CardsInHeroUnarmed, false);
+		this.drawCardsInBox(rcUnArmedBox, h, h.CardsInHeroUnarmed, false);
 		Rect rcVerb = new Rect(rcBtn.x, rcClient.height - offset/2 - rcBtn.height, rcBtn.width, rcBtn.height);
 		if (selectedCard4Details != null)
 		{
@@ -1493,8 +1493,11 @@ public class SceneMap : GameScene
         {
             idSubWindow = (SubWindowType)(int)stackWindow.Pop();
             // The main map background is restored when leaving the zoom view, because the zoom
-            // hero view draws over the same texture.
-            picBackgroundMap.LoadImage(mapAgent.CurrentMapBlock.mapPic);
+            // hero view draws over the same texture. A block without a picture keeps it, as in Start.
+            if (mapAgent.CurrentMapBlock.mapPic != null)
+            {
+                picBackgroundMap.LoadImage(mapAgent.CurrentMapBlock.mapPic);
+            }
         }
         GUI.EndGroup();
 	}
