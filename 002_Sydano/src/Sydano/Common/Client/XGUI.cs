@@ -407,8 +407,8 @@ namespace Sydano.Common.Client
 					if (position.Contains(Event.current.mousePosition))
 					{
 						GUIUtility.hotControl = id;
-						// The press point is kept per control id and never removed, so a later
-						// drag inside position still scrolls even after the press has ended.
+						// The pointer's last point is kept per control id and never removed, so a
+						// later drag inside position still scrolls even after the press has ended.
 						hashControls[id] = Event.current.mousePosition;
 					}
 					break;
@@ -428,6 +428,8 @@ namespace Sydano.Common.Client
 					{
 						Vector2 previousPos = (Vector2)hashControls[id];
 						delta = Event.current.mousePosition - previousPos;
+						// Each drag event scrolls by the distance since the previous one.
+						hashControls[id] = Event.current.mousePosition;
 						// Dividing by five slows scrolling, e.g. a 50 pixel drag moves the content
 						// 10 pixels.
 						delta /= 5;
