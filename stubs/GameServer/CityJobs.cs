@@ -220,14 +220,13 @@ namespace Sydano.GameServer
 		}
 
 		/// <summary>
-		/// The upgrade time as the client computes it (BuildingQueueItem.UpgradeTime): "30 minutes
-		/// doubled per level" split into days, hours, minutes and given to TimeSpan as hours,
-		/// minutes, seconds, so level 1 takes 1 minute, level 2 2 minutes, level 7 1 hour 4 minutes.
+		/// The upgrade time as the client computes it (BuildingQueueItem.UpgradeTime): 30 minutes
+		/// doubled per level, so level 1 takes 1 hour, level 2 2 hours, level 7 64 hours.
 		/// </summary>
 		public static TimeSpan UpgradeTime(int level)
 		{
 			int minutes = 30 << level;
-			return new TimeSpan(minutes / 60 / 60, minutes / 60 % 60, minutes % 60);
+			return new TimeSpan(minutes / 60 / 24, minutes / 60 % 24, minutes % 60, 0);
 		}
 
 		private static string LoadBuildItems(Web.Request r)

@@ -124,7 +124,7 @@ namespace Sydano.Tests
                 string hall = w.Host.Click("buildings/CityHall");
                 Assert.Contains("\"1600\"", hall);   // level 2 = 4 x the level-1 cost (400 wood, 400 stone, 200 gold)
                 Assert.Contains("\"800\"", hall);
-                Assert.Contains("UpgradeTime : 00:02:00", hall);
+                Assert.Contains("UpgradeTime : 02:00:00", hall);
                 Func<string> upgrade = () => { string u = w.Host.Click("Upgrade"); w.Host.Click("menus/cancel"); Dismiss(w); w.Host.Click("Return"); return u; };
                 upgrade();
                 Click(w, Wall);
@@ -294,13 +294,15 @@ namespace Sydano.Tests
         [Fact]
         public void UpgradeTimeDoublesPerLevelAndAQueuedItemFinishesWhenItIsUp()
         {
-            Assert.Equal(TimeSpan.FromMinutes(1), BuildingQueueItem.UpgradeTime(BuildingType.CityHall, 1));
-            Assert.Equal(TimeSpan.FromMinutes(2), BuildingQueueItem.UpgradeTime(BuildingType.Wall, 2));
-            Assert.Equal(TimeSpan.FromMinutes(64), BuildingQueueItem.UpgradeTime(BuildingType.Wall, 7));
-            var item = new BuildingQueueItem { bt = BuildingType.Tower, level = 2, buildTime = DateTime.Now.AddSeconds(-119) };
+            Assert.Equal(TimeSpan.FromHours(1), BuildingQueueItem.UpgradeTime(BuildingType.CityHall, 1));
+            Assert.Equal(TimeSpan.FromHours(2), BuildingQueueItem.UpgradeTime(BuildingType.Wall, 2));
+            Assert.Equal(TimeSpan.FromHours(64), BuildingQueueItem.UpgradeTime(BuildingType.Wall, 7));
+            var item = new BuildingQueueItem { bt = BuildingType.Tower, level = 2, buildTime = DateTime.Now.AddMinutes(-119) };
             Assert.False(item.bFinished);
-            item.buildTime = DateTime.Now.AddSeconds(-121);
+            item.buildTime = DateTime.Now.AddMinutes(-121);
             Assert.True(item.bFinished);
+            item.level = 7;   // 64 hours: the remaining time keeps its days
+            Assert.True(item.RemainingTime > TimeSpan.FromDays(2), item.RemainingTime.ToString());
         }
 
         [Fact]

@@ -46,8 +46,8 @@ namespace Sydano.Common.Client
                     return new TimeSpan(0);
 
                 TimeSpan du = UpgradeTime(bt, level) - DateTime.Now.Subtract(buildTime);
-                // Keeps only the hours, minutes and seconds of the remainder.
-                TimeSpan result = new TimeSpan(du.Hours, du.Minutes, du.Seconds);
+                // Keeps the days, hours, minutes and seconds of the remainder.
+                TimeSpan result = new TimeSpan(du.Days, du.Hours, du.Minutes, du.Seconds);
                 return result;
             }
         }
@@ -65,9 +65,9 @@ namespace Sydano.Common.Client
             }
             int hours = minutes / 60;
             minutes = minutes % 60;
-            int days = hours / 60;
-            hours = hours % 60;
-            TimeSpan result = new TimeSpan(days, hours, minutes);
+            int days = hours / 24;
+            hours = hours % 24;
+            TimeSpan result = new TimeSpan(days, hours, minutes, 0);
             return result;
         }
 
