@@ -82,6 +82,11 @@ namespace Sydano.Tests
 
                 w.Host.Click("heros/players/0/icon");
                 Assert.Contains("\"Mayor\"", w.Host.Screen());
+                // Royalty against the next level: level 22 starts at 20007; past the table's end the top level holds.
+                Globals.Me.royalScore = 21000;
+                Assert.Contains("\"21000/22276\"", w.Host.Wait(0.2));
+                Globals.Me.royalScore = 50000;
+                Assert.Contains("\"50000/40083\"", w.Host.Wait(0.2));
                 w.Host.Click("menus/cancel");
                 Assert.Contains("RecruitHeroFirst", Click(w, ToMap));
             }

@@ -51,7 +51,7 @@ namespace Sydano.Common.Client
         private ArrayList alReports;
         private int[] exp4level = new int[] {
             0, 90, 188, 293, 406, 854, 1330, 1834, 2366, 2926, 3976, 5076, 6226, 7426, 8676, 9976, 
-            11326, 12726, 14176, 15676, 17807, 22007, 22276, 24614, 27020, 29495, 32039, 34652, 37333, 400083
+            11326, 12726, 14176, 15676, 17807, 20007, 22276, 24614, 27020, 29495, 32039, 34652, 37333, 40083
          };
 
         public GamePlayer(string xml) : base((IPEndPoint) null, xml)
@@ -2403,7 +2403,7 @@ namespace Sydano.Common.Client
         {
             get
             {
-                return this.exp4level[this.Level + 1];
+                return this.exp4level[this.Level];
             }
         }
 
@@ -2418,7 +2418,7 @@ namespace Sydano.Common.Client
                         return i;
                     }
                 }
-                return 1;
+                return this.exp4level.Length - 1;
             }
         }
 
