@@ -1870,7 +1870,7 @@ public class SceneCity : GameScene
 					{
 						arrayLuckyTool.Remove(card);
 					}
-					else
+					else if (arrayLuckyTool.Count < numOfMaxLuckyTools)
 					{
 						arrayLuckyTool.Add(card);
 					}
@@ -2153,7 +2153,7 @@ public class SceneCity : GameScene
             stackPopup.Pop();
         }
 
-        if (res == XGUI.DialogResult.OK)
+        if (res == XGUI.DialogResult.OK && selectedHero4Single != null)
         {
             // The popup recruits directly when the troop type matches, when zero troops are
             // chosen, or when the hero has no troops yet. Otherwise it asks first, because

@@ -174,6 +174,7 @@ namespace Sydano.Tests
                 Assert.Contains("<money>" + Globals.Me.money + "</money>", w.Web("login", "deviceid=" + w.Device));   // 100 s left: 1 diamond
 
                 w.Host.Click("ZhengBing");
+                Assert.DoesNotContain("Exception", w.Host.Click("menus/ok"));   // no hero chosen yet: OK waits for one
                 w.Host.Click("menus/city/herobox");
                 w.Host.Click("Name:");
                 w.Host.Click("menus/ok");
@@ -236,7 +237,9 @@ namespace Sydano.Tests
             {
                 EnterCity(w, "updatemagicpower", "ownerid=ME&royalscore=2000&money=100&achievescore=0&combats=0&wins=0",
                     "updateresources", "ownerid=ME&wood=1000&stone=1000&iron=1000&crystal=1000&gold=10000",
-                    "digtreasure", "type=1&cardid=1&ownerid=ME&heroid=-1", "digtreasure", "type=1&cardid=1&ownerid=ME&heroid=-1");
+                    "digtreasure", "type=1&cardid=1&ownerid=ME&heroid=-1", "digtreasure", "type=1&cardid=1&ownerid=ME&heroid=-1",
+                    "digtreasure", "type=2&cardid=134&ownerid=ME&heroid=-1", "digtreasure", "type=2&cardid=134&ownerid=ME&heroid=-1",
+                    "digtreasure", "type=2&cardid=134&ownerid=ME&heroid=-1", "digtreasure", "type=2&cardid=134&ownerid=ME&heroid=-1");
                 Recruit(w, "menus/misc/gold | 1000");
                 Recruit(w, "menus/misc/gold | 1000");
                 w.Host.Click("buildings/BlackSmith");
@@ -247,6 +250,10 @@ namespace Sydano.Tests
                 string s = ClickInGrid(w, "heros/");
                 Assert.Contains("\"10%\"", s);   // 10 per material hero
                 Assert.Contains("\" x500\"", s);   // 500 gold per rank-1 hero
+                w.Host.Click("menus/city/tools");
+                foreach (var tool in PlayerLoop.LastFrame.Items.FindAll(i => i.Kind == "control" && i.Name.StartsWith("cards/134")))
+                    w.Host.Click(tool.Rect.x + 5, tool.Rect.y + 5);
+                Assert.Contains("\"40%\"", w.Host.Click("menus/ok"));   // four tools picked, three taken: 10 + 3 x 10
                 w.Host.Click("menus/city/enhance");   // the MergeHero task is open: the merge succeeds
                 Assert.True(JobWorld.Until(() => Globals.Me.hashHeros.Count == 2, 10));
                 Assert.Contains("<rank>2</rank>", w.Web("getheroinfo", "id=" + Globals.Me.MainHero.id));
