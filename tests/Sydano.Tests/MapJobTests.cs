@@ -253,6 +253,11 @@ namespace Sydano.Tests
                 w.Host.Click("Send");
                 ChatMessage got = new ChatPdu(peer.Receive("chat")).MessageContent;
                 Assert.Equal(w.Device + ":hello world", got.SpeakerId + ":" + got.Text);
+                // The field can be emptied again.
+                w.Host.Click(field.Rect.x + 5, field.Rect.y + 5);
+                w.Host.Type("oops");
+                w.Host.Type("");
+                Assert.Equal("", PlayerLoop.LastFrame.Items.Find(i => i.Kind == "field").Text);
 
                 w.Host.Click("VoiceChat");
                 ChatPdu voice = new ChatPdu(peer.Receive("chat"));

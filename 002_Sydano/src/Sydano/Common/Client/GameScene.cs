@@ -1469,9 +1469,9 @@ namespace Sydano.Common.Client
 				szheader = string.Empty;
 			}
 			txtDisplayed = GUI.TextField (rcTextChat, txtDisplayed);
-			// Edits are kept only if under 100 characters and longer than the prefix. Deleting
-			// into the prefix, or going over the limit, is ignored.
-			if (txtDisplayed.Length < 100 && txtDisplayed.Length > szheader.Length)
+			// Edits are kept only if under 100 characters and at least as long as the prefix.
+			// Deleting into the prefix, or going over the limit, is ignored.
+			if (txtDisplayed.Length < 100 && txtDisplayed.Length >= szheader.Length)
 			{
 				chatText = txtDisplayed.Substring(szheader.Length);
 			}
