@@ -110,9 +110,13 @@ namespace Sydano.Tests
                 // Another player's task: browse, accept, see it among the accepted ones.
                 Post(w, "other", "login", "deviceid=other");
                 Post(w, "other", "createhero", "name=Other&raceid=1&ownerid=other&typeid=2");
+                for (int i = 0; i < 4; i++)
+                    Post(w, "other", "publishtask", "ownerid=other&name=Deer" + i + "&award=5&mapid=9697_10978_0&xpos=1&ypos=1&bigmapid=9697_10978_2");
                 Post(w, "other", "publishtask", "ownerid=other&name=Bears&award=5&mapid=9697_10978_0&xpos=1&ypos=1&bigmapid=9697_10978_2");
                 w.Host.Click("PlayerTask");
                 Assert.Contains("1. Bears", w.Host.Click("All"));
+                Assert.Contains("6. Wolves", w.Host.Click("Next"));   // the sixth task, on the second page
+                w.Host.Click("Last");
                 w.Host.Click("1. Bears");
                 Assert.True(w.Host.WaitFor("(image", 10), w.Host.Screen());
                 Assert.Contains("ClickQuit", w.Host.Click("(image"));   // the task's map, full screen

@@ -728,8 +728,9 @@ namespace Sydano.Common.Client
 		}
 		
 		/// <summary>
-		/// Fetches one page of 5 public tasks for all owners. Any reply containing "error" or
-		/// "invalid", and any exception, is logged and leaves the list empty or partly filled.
+		/// Fetches the public tasks of all owners, paged locally five at a time. Any reply
+		/// containing "error" or "invalid", and any exception, is logged and leaves the list empty
+		/// or partly filled.
 		/// </summary>
 		public void LoadOtherPubTasks()
 		{
@@ -737,7 +738,7 @@ namespace Sydano.Common.Client
 			
 			try {
 				string url = CommonGlobals.serverRouter.loadPlayerTasks_Url;
-				string postdata = "ownerid=all&page=" + this.currentPage4PlayerTask + "&num=5";
+				string postdata = "ownerid=all&page=0&num=-1";
 				string mytask = Utils.PostWebRequest (url, postdata, CommonGlobals.commKey, CommonGlobals.token);
 				if (mytask.Contains ("error") || mytask.Contains ("invalid")) {
 					Utils.WriteLog ("LoadMyPubTasks returns " + mytask, LogLevel.Error);
