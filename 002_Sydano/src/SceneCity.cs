@@ -810,7 +810,7 @@ public class SceneCity : GameScene
         Rect rcNum = new Rect(rcIcon.x + rcIcon.width, rcPriceRegion.y, widthItem - heightItem, heightItem);
         int[,] cost = Globals.buildingCost.GetBuildingCost(bt, level);
 
-        for (int i = 0; i < 3; i++)
+        for (int i = 0; cost != null && i < 3; i++)
         {
             Texture img = (Texture)Globals.LoadResource("materials/" + cost[0, i]);
             GUI.DrawTexture(rcIcon, img);

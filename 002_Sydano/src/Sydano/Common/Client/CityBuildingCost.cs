@@ -29,8 +29,8 @@ namespace Sydano.Common.Client
 			string url = CommonGlobals.serverRouter.getBuildingCost_Url;
 			string data = string.Empty;
             string result = Utils.PostWebRequest(url, data, CommonGlobals.commKey, CommonGlobals.token);
-            // On an "invalid" or "error" reply, dom stays null. Any later GetBuildingCost call
-            // then fails on the null document.
+            // On an "invalid" or "error" reply, dom stays null and every level counts as not
+            // listed.
             if (result.Contains("invalid") || result.Contains("error"))
             {
                 Utils.WriteLog("Init CityBuildingCost returns:" + result, LogLevel.Warning);
@@ -43,11 +43,14 @@ namespace Sydano.Common.Client
 		
 		/// <summary>
 		/// Returns row 0 = material ids and row 1 = amounts, one column per res node. Returns null
-		/// when the level is not listed.
+		/// when the level is not listed, or the table did not load.
 		/// </summary>
 		public int[,] GetBuildingCost (BuildingType bt, int level)
 		{
 			int b_id = (int)bt;
+			if (dom == null) {
+				return null;
+			}
 		
 			XmlNode node = dom.SelectSingleNode ("costs/item[@id='" + b_id + "']");
 			// Throws if the building id itself is not in the table, because node is not

@@ -1588,7 +1588,7 @@ namespace Sydano.Common.Client
         {
             bool flag = true;
             int[,] cost = Globals.buildingCost.GetBuildingCost(bt, level);
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; cost != null && i < 3; i++)
             {
                 MaterialType type = (MaterialType) cost[0, i];
                 int amount = cost[1, i];
@@ -1638,7 +1638,7 @@ namespace Sydano.Common.Client
         public void CutResource4Build(BuildingType bt, int level)
         {
             int[,] cost = Globals.buildingCost.GetBuildingCost(bt, level);
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; cost != null && i < 3; i++)
             {
                 MaterialType type = (MaterialType) cost[0, i];
                 int amount = cost[1, i];
