@@ -22,12 +22,10 @@ namespace Sydano.Common.Client
 		
 		public BattleReport( XmlNode node )
 		{
-			// The id is parsed as int, so a value beyond the int range throws even though the
-			// field is long.
-			id = int.Parse( node.SelectSingleNode( "id" ).InnerText );
+			id = long.Parse( node.SelectSingleNode( "id" ).InnerText );
 			message = node.SelectSingleNode( "message" ).InnerText;
 			bRead = 1 == int.Parse( node.SelectSingleNode( "read" ).InnerText );
-			updateTime = DateTime.Parse( node.SelectSingleNode( "updatetime" ).InnerText );
+			updateTime = DateTime.Parse( node.SelectSingleNode( "updatetime" ).InnerText, System.Globalization.CultureInfo.InvariantCulture );
 		}
 		
 		public void Read()

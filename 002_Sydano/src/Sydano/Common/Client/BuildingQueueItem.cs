@@ -22,7 +22,7 @@ namespace Sydano.Common.Client
             cityId = long.Parse(node.SelectSingleNode("cityid").InnerText);
             bt = (BuildingType)int.Parse(node.SelectSingleNode("bid").InnerText);
             level = int.Parse(node.SelectSingleNode("level").InnerText);
-            buildTime = DateTime.Parse(node.SelectSingleNode("buildtime").InnerText);
+            buildTime = DateTime.Parse(node.SelectSingleNode("buildtime").InnerText, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public bool bFinished

@@ -17,8 +17,8 @@ public class PlayerTask
 		name = task.SelectSingleNode( "name" ).InnerText;
 		// award is read as a plain int here.
 		award = int.Parse( task.SelectSingleNode( "award" ).InnerText );
-		// createdate is parsed with the current culture's date format.
-		createdTime = DateTime.Parse( task.SelectSingleNode( "createdate" ).InnerText );
+		// createdate is parsed with the invariant culture's date format, whatever the phone's.
+		createdTime = DateTime.Parse( task.SelectSingleNode( "createdate" ).InnerText, System.Globalization.CultureInfo.InvariantCulture );
 		mapid = task.SelectSingleNode( "mapid" ).InnerText;
 		xpos = int.Parse( task.SelectSingleNode( "xpos" ).InnerText );
 		ypos = int.Parse( task.SelectSingleNode( "ypos" ).InnerText );
