@@ -52,9 +52,9 @@ namespace Sydano.Common.Client
                 foreach(XmlNode n in districtNoeds)
                 {
                     DistrictOrg city = new DistrictOrg(n);
-                    // Districts are keyed by name, and a later district with the same name is
-                    // dropped.
-                    if (!hashDistricts.Contains(city.Name))
+                    // Districts are keyed by name; one without a name is skipped, and a later
+                    // district with the same name is dropped.
+                    if (city.Name != null && !hashDistricts.Contains(city.Name))
                         hashDistricts.Add(city.Name, city);
                 }
             }
@@ -123,8 +123,9 @@ namespace Sydano.Common.Client
                     foreach (XmlNode n in cityNoeds)
                     {
                         CityOrg city = new CityOrg(n);
-                        // Cities are keyed by name, and the first city with a given name wins.
-                        if (!hashCities.Contains(city.Name))
+                        // Cities are keyed by name; one without a name is skipped, and the first
+                        // city with a given name wins.
+                        if (city.Name != null && !hashCities.Contains(city.Name))
                             hashCities.Add(city.Name, city);
                     }
                 }
