@@ -627,6 +627,7 @@ namespace Sydano.Common.Client
                     if (hero.bPlayer)
                     {
                         list.Remove(hero);
+                        i--;
                     }
                 }
             }
