@@ -1681,9 +1681,15 @@ namespace Sydano.Common.Client
                     }
                 }
             }
-            else if (!this.hashMapCities.Contains(gc.mapid))
+            else
             {
-                this.hashMapCities.Add(gc.mapid, gc);
+                lock (this.hashMapCities.SyncRoot)
+                {
+                    if (!this.hashMapCities.Contains(gc.mapid))
+                    {
+                        this.hashMapCities.Add(gc.mapid, gc);
+                    }
+                }
             }
             this.sortedCities = null;
         }

@@ -2334,13 +2334,16 @@ namespace Sydano.Common.Client
 			drawDefendCity(rcBar, Globals.Me.ActiveCity);
 			idx++;
 
-			foreach(DictionaryEntry kvp in Globals.Me.hashMapCities)
+			lock (Globals.Me.hashMapCities.SyncRoot)
 			{
-				GameCity gc = (GameCity)kvp.Value;
-				rcBar = new Rect(0, height*idx, width, height);
-				drawDefendCity(rcBar, gc);
-				
-				idx++;
+				foreach(DictionaryEntry kvp in Globals.Me.hashMapCities)
+				{
+					GameCity gc = (GameCity)kvp.Value;
+					rcBar = new Rect(0, height*idx, width, height);
+					drawDefendCity(rcBar, gc);
+					
+					idx++;
+				}
 			}
 			
 			XGUI.EndScrollView ();
