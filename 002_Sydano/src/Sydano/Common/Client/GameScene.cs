@@ -2952,8 +2952,7 @@ namespace Sydano.Common.Client
 		{
 			TimeSpan maxTSP = TimeSpan.Zero;
 			
-			// The active city counts only when idle. The loop below counts every map city,
-			// including ones already producing.
+			// Only idle cities count, as produce-all starts only those.
 			if (Globals.Me.ActiveCity.IsInProduce == false)
 			{
 				GameCity gcMax = Globals.Me.ActiveCity;
@@ -2971,10 +2970,13 @@ namespace Sydano.Common.Client
 				foreach(DictionaryEntry kvp in Globals.Me.hashMapCities)
 				{
 					GameCity gcMax = (GameCity)kvp.Value;
-					TimeSpan ts = gcMax.GetProduceTime((int)(gcMax.MaxProduceNum*percent));
-					if (ts > maxTSP)
+					if (!gcMax.IsInProduce)
 					{
-						maxTSP = ts;
+						TimeSpan ts = gcMax.GetProduceTime((int)(gcMax.MaxProduceNum*percent));
+						if (ts > maxTSP)
+						{
+							maxTSP = ts;
+						}
 					}
 				}
 			}
