@@ -82,6 +82,11 @@ namespace Sydano.Tests
 
                 w.Host.Click("heros/players/0/icon");
                 Assert.Contains("\"Mayor\"", w.Host.Screen());
+                // Royalty against the next level: level 22 starts at 20007; past the table's end the top level holds.
+                Globals.Me.royalScore = 21000;
+                Assert.Contains("\"21000/22276\"", w.Host.Wait(0.2));
+                Globals.Me.royalScore = 50000;
+                Assert.Contains("\"50000/40083\"", w.Host.Wait(0.2));
                 w.Host.Click("menus/cancel");
                 Assert.Contains("RecruitHeroFirst", Click(w, ToMap));
             }
@@ -124,7 +129,7 @@ namespace Sydano.Tests
                 string hall = w.Host.Click("buildings/CityHall");
                 Assert.Contains("\"1600\"", hall);   // level 2 = 4 x the level-1 cost (400 wood, 400 stone, 200 gold)
                 Assert.Contains("\"800\"", hall);
-                Assert.Contains("UpgradeTime : 00:02:00", hall);
+                Assert.Contains("UpgradeTime : 02:00:00", hall);
                 Func<string> upgrade = () => { string u = w.Host.Click("Upgrade"); w.Host.Click("menus/cancel"); Dismiss(w); w.Host.Click("Return"); return u; };
                 upgrade();
                 Click(w, Wall);
@@ -169,6 +174,7 @@ namespace Sydano.Tests
                 Assert.Contains("<money>" + Globals.Me.money + "</money>", w.Web("login", "deviceid=" + w.Device));   // 100 s left: 1 diamond
 
                 w.Host.Click("ZhengBing");
+                Assert.DoesNotContain("Exception", w.Host.Click("menus/ok"));   // no hero chosen yet: OK waits for one
                 w.Host.Click("menus/city/herobox");
                 w.Host.Click("Name:");
                 w.Host.Click("menus/ok");
@@ -231,7 +237,9 @@ namespace Sydano.Tests
             {
                 EnterCity(w, "updatemagicpower", "ownerid=ME&royalscore=2000&money=100&achievescore=0&combats=0&wins=0",
                     "updateresources", "ownerid=ME&wood=1000&stone=1000&iron=1000&crystal=1000&gold=10000",
-                    "digtreasure", "type=1&cardid=1&ownerid=ME&heroid=-1", "digtreasure", "type=1&cardid=1&ownerid=ME&heroid=-1");
+                    "digtreasure", "type=1&cardid=1&ownerid=ME&heroid=-1", "digtreasure", "type=1&cardid=1&ownerid=ME&heroid=-1",
+                    "digtreasure", "type=2&cardid=134&ownerid=ME&heroid=-1", "digtreasure", "type=2&cardid=134&ownerid=ME&heroid=-1",
+                    "digtreasure", "type=2&cardid=134&ownerid=ME&heroid=-1", "digtreasure", "type=2&cardid=134&ownerid=ME&heroid=-1");
                 Recruit(w, "menus/misc/gold | 1000");
                 Recruit(w, "menus/misc/gold | 1000");
                 w.Host.Click("buildings/BlackSmith");
@@ -242,6 +250,10 @@ namespace Sydano.Tests
                 string s = ClickInGrid(w, "heros/");
                 Assert.Contains("\"10%\"", s);   // 10 per material hero
                 Assert.Contains("\" x500\"", s);   // 500 gold per rank-1 hero
+                w.Host.Click("menus/city/tools");
+                foreach (var tool in PlayerLoop.LastFrame.Items.FindAll(i => i.Kind == "control" && i.Name.StartsWith("cards/134")))
+                    w.Host.Click(tool.Rect.x + 5, tool.Rect.y + 5);
+                Assert.Contains("\"40%\"", w.Host.Click("menus/ok"));   // four tools picked, three taken: 10 + 3 x 10
                 w.Host.Click("menus/city/enhance");   // the MergeHero task is open: the merge succeeds
                 Assert.True(JobWorld.Until(() => Globals.Me.hashHeros.Count == 2, 10));
                 Assert.Contains("<rank>2</rank>", w.Web("getheroinfo", "id=" + Globals.Me.MainHero.id));
@@ -294,13 +306,15 @@ namespace Sydano.Tests
         [Fact]
         public void UpgradeTimeDoublesPerLevelAndAQueuedItemFinishesWhenItIsUp()
         {
-            Assert.Equal(TimeSpan.FromMinutes(1), BuildingQueueItem.UpgradeTime(BuildingType.CityHall, 1));
-            Assert.Equal(TimeSpan.FromMinutes(2), BuildingQueueItem.UpgradeTime(BuildingType.Wall, 2));
-            Assert.Equal(TimeSpan.FromMinutes(64), BuildingQueueItem.UpgradeTime(BuildingType.Wall, 7));
-            var item = new BuildingQueueItem { bt = BuildingType.Tower, level = 2, buildTime = DateTime.Now.AddSeconds(-119) };
+            Assert.Equal(TimeSpan.FromHours(1), BuildingQueueItem.UpgradeTime(BuildingType.CityHall, 1));
+            Assert.Equal(TimeSpan.FromHours(2), BuildingQueueItem.UpgradeTime(BuildingType.Wall, 2));
+            Assert.Equal(TimeSpan.FromHours(64), BuildingQueueItem.UpgradeTime(BuildingType.Wall, 7));
+            var item = new BuildingQueueItem { bt = BuildingType.Tower, level = 2, buildTime = DateTime.Now.AddMinutes(-119) };
             Assert.False(item.bFinished);
-            item.buildTime = DateTime.Now.AddSeconds(-121);
+            item.buildTime = DateTime.Now.AddMinutes(-121);
             Assert.True(item.bFinished);
+            item.level = 7;   // 64 hours: the remaining time keeps its days
+            Assert.True(item.RemainingTime > TimeSpan.FromDays(2), item.RemainingTime.ToString());
         }
 
         [Fact]

@@ -51,7 +51,7 @@ namespace Sydano.Common.Client
         private ArrayList alReports;
         private int[] exp4level = new int[] {
             0, 90, 188, 293, 406, 854, 1330, 1834, 2366, 2926, 3976, 5076, 6226, 7426, 8676, 9976, 
-            11326, 12726, 14176, 15676, 17807, 22007, 22276, 24614, 27020, 29495, 32039, 34652, 37333, 400083
+            11326, 12726, 14176, 15676, 17807, 20007, 22276, 24614, 27020, 29495, 32039, 34652, 37333, 40083
          };
 
         public GamePlayer(string xml) : base((IPEndPoint) null, xml)
@@ -627,6 +627,7 @@ namespace Sydano.Common.Client
                     if (hero.bPlayer)
                     {
                         list.Remove(hero);
+                        i--;
                     }
                 }
             }
@@ -1588,7 +1589,7 @@ namespace Sydano.Common.Client
         {
             bool flag = true;
             int[,] cost = Globals.buildingCost.GetBuildingCost(bt, level);
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; cost != null && i < 3; i++)
             {
                 MaterialType type = (MaterialType) cost[0, i];
                 int amount = cost[1, i];
@@ -1638,7 +1639,7 @@ namespace Sydano.Common.Client
         public void CutResource4Build(BuildingType bt, int level)
         {
             int[,] cost = Globals.buildingCost.GetBuildingCost(bt, level);
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; cost != null && i < 3; i++)
             {
                 MaterialType type = (MaterialType) cost[0, i];
                 int amount = cost[1, i];
@@ -1680,9 +1681,15 @@ namespace Sydano.Common.Client
                     }
                 }
             }
-            else if (!this.hashMapCities.Contains(gc.mapid))
+            else
             {
-                this.hashMapCities.Add(gc.mapid, gc);
+                lock (this.hashMapCities.SyncRoot)
+                {
+                    if (!this.hashMapCities.Contains(gc.mapid))
+                    {
+                        this.hashMapCities.Add(gc.mapid, gc);
+                    }
+                }
             }
             this.sortedCities = null;
         }
@@ -2403,7 +2410,7 @@ namespace Sydano.Common.Client
         {
             get
             {
-                return this.exp4level[this.Level + 1];
+                return this.exp4level[this.Level];
             }
         }
 
@@ -2418,7 +2425,7 @@ namespace Sydano.Common.Client
                         return i;
                     }
                 }
-                return 1;
+                return this.exp4level.Length - 1;
             }
         }
 

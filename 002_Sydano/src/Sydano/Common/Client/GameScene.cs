@@ -728,8 +728,9 @@ namespace Sydano.Common.Client
 		}
 		
 		/// <summary>
-		/// Fetches one page of 5 public tasks for all owners. Any reply containing "error" or
-		/// "invalid", and any exception, is logged and leaves the list empty or partly filled.
+		/// Fetches the public tasks of all owners, paged locally five at a time. Any reply
+		/// containing "error" or "invalid", and any exception, is logged and leaves the list empty
+		/// or partly filled.
 		/// </summary>
 		public void LoadOtherPubTasks()
 		{
@@ -737,7 +738,7 @@ namespace Sydano.Common.Client
 			
 			try {
 				string url = CommonGlobals.serverRouter.loadPlayerTasks_Url;
-				string postdata = "ownerid=all&page=" + this.currentPage4PlayerTask + "&num=5";
+				string postdata = "ownerid=all&page=0&num=-1";
 				string mytask = Utils.PostWebRequest (url, postdata, CommonGlobals.commKey, CommonGlobals.token);
 				if (mytask.Contains ("error") || mytask.Contains ("invalid")) {
 					Utils.WriteLog ("LoadMyPubTasks returns " + mytask, LogLevel.Error);
@@ -1469,9 +1470,9 @@ namespace Sydano.Common.Client
 				szheader = string.Empty;
 			}
 			txtDisplayed = GUI.TextField (rcTextChat, txtDisplayed);
-			// Edits are kept only if under 100 characters and longer than the prefix. Deleting
-			// into the prefix, or going over the limit, is ignored.
-			if (txtDisplayed.Length < 100 && txtDisplayed.Length > szheader.Length)
+			// Edits are kept only if under 100 characters and at least as long as the prefix.
+			// Deleting into the prefix, or going over the limit, is ignored.
+			if (txtDisplayed.Length < 100 && txtDisplayed.Length >= szheader.Length)
 			{
 				chatText = txtDisplayed.Substring(szheader.Length);
 			}
@@ -2333,13 +2334,16 @@ namespace Sydano.Common.Client
 			drawDefendCity(rcBar, Globals.Me.ActiveCity);
 			idx++;
 
-			foreach(DictionaryEntry kvp in Globals.Me.hashMapCities)
+			lock (Globals.Me.hashMapCities.SyncRoot)
 			{
-				GameCity gc = (GameCity)kvp.Value;
-				rcBar = new Rect(0, height*idx, width, height);
-				drawDefendCity(rcBar, gc);
-				
-				idx++;
+				foreach(DictionaryEntry kvp in Globals.Me.hashMapCities)
+				{
+					GameCity gc = (GameCity)kvp.Value;
+					rcBar = new Rect(0, height*idx, width, height);
+					drawDefendCity(rcBar, gc);
+					
+					idx++;
+				}
 			}
 			
 			XGUI.EndScrollView ();
@@ -2948,8 +2952,7 @@ namespace Sydano.Common.Client
 		{
 			TimeSpan maxTSP = TimeSpan.Zero;
 			
-			// The active city counts only when idle. The loop below counts every map city,
-			// including ones already producing.
+			// Only idle cities count, as produce-all starts only those.
 			if (Globals.Me.ActiveCity.IsInProduce == false)
 			{
 				GameCity gcMax = Globals.Me.ActiveCity;
@@ -2967,10 +2970,13 @@ namespace Sydano.Common.Client
 				foreach(DictionaryEntry kvp in Globals.Me.hashMapCities)
 				{
 					GameCity gcMax = (GameCity)kvp.Value;
-					TimeSpan ts = gcMax.GetProduceTime((int)(gcMax.MaxProduceNum*percent));
-					if (ts > maxTSP)
+					if (!gcMax.IsInProduce)
 					{
-						maxTSP = ts;
+						TimeSpan ts = gcMax.GetProduceTime((int)(gcMax.MaxProduceNum*percent));
+						if (ts > maxTSP)
+						{
+							maxTSP = ts;
+						}
 					}
 				}
 			}
