@@ -98,7 +98,7 @@ namespace Sydano.Common
             name = playerXml.SelectSingleNode("/user/name").InnerText;
             money = int.Parse(playerXml.SelectSingleNode("/user/money").InnerText);
             checkin = int.Parse(playerXml.SelectSingleNode("/user/checkin").InnerText);
-            lastCheckIn = DateTime.Parse(playerXml.SelectSingleNode("/user/lastcheckin").InnerText);
+            lastCheckIn = DateTime.Parse(playerXml.SelectSingleNode("/user/lastcheckin").InnerText, System.Globalization.CultureInfo.InvariantCulture);
             royalScore = int.Parse(playerXml.SelectSingleNode("/user/royalscore").InnerText);
             achieveScore = int.Parse(playerXml.SelectSingleNode("/user/achievescore").InnerText);
             nobility = int.Parse(playerXml.SelectSingleNode("/user/nobility").InnerText);

@@ -18,6 +18,7 @@ namespace Others
 			public MessageType message;
 			public object wparam;
 			public object lparam;
+			internal ManualResetEvent msgEvent = new ManualResetEvent (false);
 
 			public Message ()
 			{
@@ -29,24 +30,21 @@ namespace Others
 			}
 		}
 
-		protected static ManualResetEvent msgEvent;
 		Queue msgQueue;
 
 		public MessageQueue ()
 		{
 			msgQueue = new Queue ();
-
-			msgEvent = new ManualResetEvent (false);
 		}
 
 		public void SendMessage (ref Message msg)
 		{
-			msgEvent.Reset ();
+			msg.msgEvent.Reset ();
 			lock (msgQueue.SyncRoot) {
 				msgQueue.Enqueue (msg);
 			}
 
-			msgEvent.WaitOne ();
+			msg.msgEvent.WaitOne ();
 		}
 
 		public void PostMessage (Message msg)

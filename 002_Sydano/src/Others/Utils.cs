@@ -197,14 +197,14 @@ namespace Others
 			string postdata = "lang=chs";
 			string xml = Utils.PostWebRequest (url, postdata, commkey, token);
 			
-			if (xml.Contains ("invalid") || xml.Contains ("error")) {
+			XmlDocument xmldom = new XmlDocument ();
+			xmldom.XmlResolver = null;
+			try {
+				xmldom.LoadXml (xml);
+			} catch (XmlException) {
 				WriteLog ("InitProtoTypeFromNetwork returns error:" + xml);
 				return null;
 			}
-			
-			XmlDocument xmldom = new XmlDocument ();
-			xmldom.XmlResolver = null;
-			xmldom.LoadXml (xml);
 			xmldom.Save (protoPath);
 			return xml;
 		}

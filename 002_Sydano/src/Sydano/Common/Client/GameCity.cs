@@ -285,7 +285,7 @@ namespace Sydano.Common.Client
             }
             else
             {
-                recruitTime = DateTime.Parse(dom.SelectSingleNode("recruittime").InnerText);
+                recruitTime = DateTime.Parse(dom.SelectSingleNode("recruittime").InnerText, System.Globalization.CultureInfo.InvariantCulture);
             }
             recruitNum = int.Parse(dom.SelectSingleNode("recruitnum").InnerText);
         }
