@@ -548,45 +548,45 @@ namespace Sydano.Common
 		{
 		}
 
-		public CombatHero( Hero obj )
+		public CombatHero( Hero hero )
 			: this()
 		{
-			Init( obj );
+			Init( hero );
 
 			// card pack initialization
-			InitHeroArmorSkillCards( obj.CardsInHeroPacket );
+			InitHeroArmorSkillCards( hero.CardsInHeroPacket );
 		}
 
-		protected void Init( Hero obj )
+		protected void Init( Hero hero )
 		{
-			Id = (int)obj.id;
-			ownerId = obj.ownerid;
-			ownerName = obj.ownerName;
+			Id = (int)hero.id;
+			ownerId = hero.ownerid;
+			ownerName = hero.ownerName;
 			chType = CombatHeroType.Hero;
-			picurl = obj.bPlayer ? "heros/players/" + obj.typeid :
-							"heros/" + obj.typeid;
-			name = obj.name;
-			bMainHero = obj.bMainHero;
-			raceId = (int)obj.raceId;
-			strength = obj.strength;
-			intelligence = obj.intelligence;
-			agile = obj.agile;
-			luck = obj.luck;
-			Exp = obj.exp;
-			MagicPower = obj.magicPower;
+			picurl = hero.bPlayer ? "heros/players/" + hero.typeid :
+							"heros/" + hero.typeid;
+			name = hero.name;
+			bMainHero = hero.bMainHero;
+			raceId = (int)hero.raceId;
+			strength = hero.strength;
+			intelligence = hero.intelligence;
+			agile = hero.agile;
+			luck = hero.luck;
+			Exp = hero.exp;
+			MagicPower = hero.magicPower;
 
-			if ( obj.Troop != null )
-				troop = Monster.Create( obj.Troop.monid, obj.Troop.num );
+			if ( hero.Troop != null )
+				troop = Monster.Create( hero.Troop.monid, hero.Troop.num );
 			else
 				troop = Monster.Create( 10, 0 );
 
 			// baseHP is captured once from MaxHP. Poison damage, heal rates and the AI heal
 			// threshold all use it.
 			baseHP = MaxHP;
-			Rank = obj.rank;
-			mapid = obj.mapid;
-			xpos = obj.xpos;
-			ypos = obj.ypos;
+			Rank = hero.rank;
+			mapid = hero.mapid;
+			xpos = hero.xpos;
+			ypos = hero.ypos;
 		}
 
 		public void SetAutoFight( bool bAuto )
@@ -1606,11 +1606,11 @@ namespace Sydano.Common
 				for ( int i = 0; i < al.Count; i++ )
 				{
 					Command cmd = (Command)al[i];
-					ArrayList al2 = GetCmdTargets( toCH, all, cmd.cmdTarget );
+					ArrayList targets = GetCmdTargets( toCH, all, cmd.cmdTarget );
 
-					if ( al2 != null && al2.Count > 0 )
+					if ( targets != null && targets.Count > 0 )
 					{
-						ExecuteCommandOnTargets( c, cmd, al2, all );
+						ExecuteCommandOnTargets( c, cmd, targets, all );
 					}
 				}
 			}

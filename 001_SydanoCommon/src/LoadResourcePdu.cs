@@ -222,8 +222,8 @@ namespace Sydano.Common
             {
                 if(isResponse)
                 {
-                    XmlNode levelnode = domBody.SelectSingleNode("body/params/name");
-                    return levelnode.InnerText;
+                    XmlNode nameNode = domBody.SelectSingleNode("body/params/name");
+                    return nameNode.InnerText;
                 }
                 else
                 {
@@ -363,15 +363,15 @@ namespace Sydano.Common
 
         public static LoadResourcePdu createResponsePDU(string userGuid, ErrorCode retCode, string retMessage,
                                                         string mapid, string xml, 
-                                                        string c, string m1, string m2, string g )
+                                                        string cities, string monsters, string materials, string gates )
         {
             string   param;
             param   = "<mapid>" + mapid + "</mapid>" +
                       xml + 
-                      "<cities>" + c + "</cities>" +
-                      "<monsters>" + m1 + "</monsters>" +
-                      "<materials>" + m2 + "</materials>" +
-                      "<gates>" + g + "</gates>";
+                      "<cities>" + cities + "</cities>" +
+                      "<monsters>" + monsters + "</monsters>" +
+                      "<materials>" + materials + "</materials>" +
+                      "<gates>" + gates + "</gates>";
 
             PDU pdu = PDU.createResponsePDU(userGuid, "loadresource",
                                             retCode, retMessage, param);

@@ -337,7 +337,7 @@ namespace Sydano.Common
         /// <param name="mapid">MapId for the map that we wanna get the client to its data server</param>
         public IPEndPoint MapDataEp(string mapid)
         {
-            IPEndPoint befib = null;
+            IPEndPoint ep = null;
             // mapid is "corner_grid". For example, "12_40" gives cornerid 12 and gridid 40. Fewer
             // than two parts throws IndexOutOfRangeException, and parts after the second are
             // ignored.
@@ -359,8 +359,8 @@ namespace Sydano.Common
                     {
                         // The data endpoint uses dataport, while MapPicEp uses picport on the same
                         // address.
-                        befib = new IPEndPoint(IPAddress.Parse(svr.ip), svr.dataport);
-                        return befib;
+                        ep = new IPEndPoint(IPAddress.Parse(svr.ip), svr.dataport);
+                        return ep;
                     }
                 }
             }
@@ -375,7 +375,7 @@ namespace Sydano.Common
         /// </summary>
         public IPEndPoint MapPicEp(string mapid)
         {
-            IPEndPoint befib = null;
+            IPEndPoint ep = null;
             string[] strids = mapid.Split('_');
             int cornerid = int.Parse(strids[0]);
             int gridid = int.Parse(strids[1]);
@@ -389,8 +389,8 @@ namespace Sydano.Common
                     if (gridid > svr.left && gridid < svr.right && 
                         cornerid < svr.bottom && cornerid > svr.top)
                     {
-                        befib = new IPEndPoint(IPAddress.Parse(svr.ip), svr.picport);
-                        return befib;
+                        ep = new IPEndPoint(IPAddress.Parse(svr.ip), svr.picport);
+                        return ep;
                     }
                 }
             }

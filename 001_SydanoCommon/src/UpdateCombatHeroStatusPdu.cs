@@ -74,8 +74,8 @@ namespace Sydano.Common
         {
             get
             {
-                System.Xml.XmlNode info = this.domBody.SelectSingleNode("body/params/winner");
-                return Boolean.Parse(info.InnerText);
+                System.Xml.XmlNode winner = this.domBody.SelectSingleNode("body/params/winner");
+                return Boolean.Parse(winner.InnerText);
             }
         }
         public int RaceId

@@ -401,9 +401,9 @@ namespace Sydano.Common
 
             while (nHasSent < nLen)
             {
-                int nRecv = s.Client.Send(buf, nHasSent, nRemain, SocketFlags.None);
-                nHasSent += nRecv;
-                nRemain -= nRecv;
+                int nSent = s.Client.Send(buf, nHasSent, nRemain, SocketFlags.None);
+                nHasSent += nSent;
+                nRemain -= nSent;
             }
         }
         public static void SendBigPacket(UdpClient s, byte[] buf,IPEndPoint remote)
@@ -414,13 +414,13 @@ namespace Sydano.Common
 
             while (nHasSent < nLen)
             {
-                int nRecv;
+                int nSent;
                 if ( remote == null )
-                    nRecv = s.Client.Send(buf, nHasSent, nRemain, SocketFlags.None);
+                    nSent = s.Client.Send(buf, nHasSent, nRemain, SocketFlags.None);
                 else
-                    nRecv = s.Client.SendTo(buf, nHasSent, nRemain, SocketFlags.None, remote);
-                nHasSent += nRecv;
-                nRemain -= nRecv;
+                    nSent = s.Client.SendTo(buf, nHasSent, nRemain, SocketFlags.None, remote);
+                nHasSent += nSent;
+                nRemain -= nSent;
             }
         }
         public static byte[] DownloadPic(string url)

@@ -45,7 +45,7 @@ namespace Sydano.Common
         public Hero MainHero 
         {
             get {
-                Hero problemhero = null;
+                Hero fallbackHero = null;
                 Hero hero;
                 lock(hashHeros.SyncRoot)
                 {
@@ -55,16 +55,16 @@ namespace Sydano.Common
                         // Every non-player hero overwrites this, so after the loop it holds the
                         // last one the Hashtable enumerated, and that order is not defined.
                         if (!hero.bPlayer)
-                            problemhero = hero;
+                            fallbackHero = hero;
                         if (hero.bMainHero && !hero.bPlayer)
                             return hero;
                     }
                 }
                 // Getter side effect: with no flagged main hero, the fallback hero is marked
                 // bMainHero and keeps that flag. Returns null only if every hero is a player hero.
-                if (problemhero != null)
-                    problemhero.bMainHero = true;
-                return problemhero;
+                if (fallbackHero != null)
+                    fallbackHero.bMainHero = true;
+                return fallbackHero;
             }
         }
 
@@ -376,8 +376,8 @@ namespace Sydano.Common
                 xpath = "monsters/monster[rank="+rank+"]";
             }
             XmlNodeList nodes = doc.SelectNodes(xpath);
-            int num = rand.Next(nodes.Count);
-            XmlNode node = nodes.Item(num);
+            int index = rand.Next(nodes.Count);
+            XmlNode node = nodes.Item(index);
 
             monster.monid = int.Parse(node.SelectSingleNode("@id").InnerText);
             monster.name = node.SelectSingleNode("name").InnerText;

@@ -73,17 +73,17 @@ namespace Sydano.Common
         /// Each entry's value must be a Hero; any other value type makes the cast throw. A null
         /// table still yields an empty heros element.
         /// </summary>
-        public static LoadHeroPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, string mapid, Hashtable arrayHeros)
+        public static LoadHeroPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, string mapid, Hashtable heros)
         {
             String bodyparams = "<mapid>" + SecurityElement.Escape(mapid) + "</mapid>";
             bodyparams += "<heros>";
-            if (arrayHeros != null)
+            if (heros != null)
             {
                 // The table is locked for the whole loop so other threads that lock SyncRoot
                 // cannot change it while it is enumerated.
-                lock (arrayHeros.SyncRoot)
+                lock (heros.SyncRoot)
                 {
-                    foreach (DictionaryEntry de in arrayHeros)
+                    foreach (DictionaryEntry de in heros)
                     {
                         bodyparams += "<hero>";
                         Hero hero = (Hero)de.Value;
