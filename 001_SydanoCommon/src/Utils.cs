@@ -74,8 +74,6 @@ namespace Sydano.Common
 
         private static string webKeyEncode(string commKey, string data)
         {
-            string timestamp = System.DateTime.Today.Day.ToString();
-
             string key = EncodeMD5(commKey + data);
             return key;
         }
@@ -597,8 +595,8 @@ namespace Sydano.Common
             int wChar = (int)(CommonGlobals.picWidth / width);
             int hChar = (int)(CommonGlobals.picHeight / height);
 
-            ypos = (int)((iLat - iLat2 * CommonGlobals.picHeight) * hChar) / CommonGlobals.picHeight;
-            xpos = (int)((iLon - iLon2 * CommonGlobals.picWidth) * wChar) / CommonGlobals.picWidth;
+            ypos = ((iLat - iLat2 * CommonGlobals.picHeight) * hChar) / CommonGlobals.picHeight;
+            xpos = ((iLon - iLon2 * CommonGlobals.picWidth) * wChar) / CommonGlobals.picWidth;
         }
         // 由经纬度转换为图块和图块中位置
 		public static void LonLat2MapIdxPos(double latitude, double longitude, out string mapid, out int xpos, out int ypos)
@@ -612,8 +610,8 @@ namespace Sydano.Common
             int iLat = (int)latToPixel(latitude);
             int iLon = (int)lngToPixel(longitude);
 
-            ypos = (int)((iLat - idxLat * CommonGlobals.picHeight) * CommonGlobals.Y_Desktop) / CommonGlobals.picHeight;
-            xpos = (int)((iLon - idxLon * CommonGlobals.picWidth) * CommonGlobals.X_Desktop) / CommonGlobals.picWidth;
+            ypos = ((iLat - idxLat * CommonGlobals.picHeight) * CommonGlobals.Y_Desktop) / CommonGlobals.picHeight;
+            xpos = ((iLon - idxLon * CommonGlobals.picWidth) * CommonGlobals.X_Desktop) / CommonGlobals.picWidth;
 
 		}
         // 由图块中位置转换为经纬度
