@@ -29,8 +29,7 @@ namespace Sydano.Common
                 "<herokey>" + SecurityElement.Escape(herokey) + "</herokey>" +
                 "<autofight>" + bAutoFight + "</autofight>";
             PDU sydanoMsg = PDU.createRequestPDU(userGuid, "autocombat", attachInfo);
-            AutoCombatPdu bmsg = new AutoCombatPdu(sydanoMsg);
-            return bmsg;
+            return new AutoCombatPdu(sydanoMsg);
         }
         public static AutoCombatPdu createResponsePDU(string userGuid, ErrorCode rtcode, string msg,
             string combatId, string herokey, bool bAutoFight)
@@ -39,8 +38,7 @@ namespace Sydano.Common
                 "<herokey>" + SecurityElement.Escape(herokey) + "</herokey>" +
                 "<autofight>" + bAutoFight + "</autofight>";
             PDU sydanoMsg = PDU.createResponsePDU(userGuid, "autocombat", rtcode, msg, attachInfo);
-            AutoCombatPdu bmsg = new AutoCombatPdu(sydanoMsg);
-            return bmsg;
+            return new AutoCombatPdu(sydanoMsg);
         }
         public string CombatId
         {

@@ -27,8 +27,7 @@ namespace Sydano.Common
                 "<xpos>" + mm.xpos + "</xpos>" + "<ypos>" + mm.ypos + "</ypos>" +
                 "<resid>" + mm.resid + "</resid>" + "<num>" + num + "</num>";
             PDU msg = PDU.createResponsePDU(userGuid, "awardmaterial", retCode, retMsg, attachInfo);
-            AwardMaterialPdu amp = new AwardMaterialPdu(msg);
-            return amp;
+            return new AwardMaterialPdu(msg);
         }
         public string MapId
         {

@@ -25,9 +25,8 @@ namespace Sydano.Common
             param   = "<range>" + (int)range + "</range>" + msg.ToString();
             
             PDU pdu = PDU.createRequestPDU(userGuid, "chat", param);
-            ChatPdu chatPdu = new ChatPdu(pdu);
 
-            return chatPdu;
+            return new ChatPdu(pdu);
         }
 
         public static ChatPdu createResponsePDU(string userGuid, ErrorCode ret, 
@@ -37,9 +36,8 @@ namespace Sydano.Common
             param   = "<range>" + (int)range + "</range>" + msg.ToString();
 
             PDU pdu = PDU.createResponsePDU(userGuid, "chat", ret, retmsg, param);
-            ChatPdu chatPdu = new ChatPdu(pdu);
 
-            return chatPdu;
+            return new ChatPdu(pdu);
         }
 
         public ChatMessage MessageContent
@@ -48,9 +46,7 @@ namespace Sydano.Common
             {
                 XmlNode node   = domBody.SelectSingleNode("body/params/message");
 
-                ChatMessage msg     = new ChatMessage(node);
-
-                return msg;
+                return new ChatMessage(node);
             }
         }
 

@@ -30,8 +30,7 @@ namespace Sydano.Common
                 "<awardtype>" + awardType + "</awardtype>" +
                 "<awardid>" + awardId + "</awardid>";
             PDU sydanoMsg = PDU.createResponsePDU(userGuid, "combataward", rtcode, msg, attachInfo);
-            CombatAwardPdu bmsg = new CombatAwardPdu(sydanoMsg);
-            return bmsg;
+            return new CombatAwardPdu(sydanoMsg);
         }
         public string CombatId
         {

@@ -39,16 +39,14 @@ namespace Sydano.Common
         {
             String bodyparams = "<combatid>" + SecurityElement.Escape(combatid) + "</combatid><heroid>" + heroid + "</heroid><herotype>" + ((int)cht) + "</herotype>";
             PDU pdu = PDU.createRequestPDU(userGuid, "combatsessionready", bodyparams);
-            CombatSessionReadyPdu combatSessionReadyPdu = new CombatSessionReadyPdu(pdu);
-            return combatSessionReadyPdu;
+            return new CombatSessionReadyPdu(pdu);
         }
 
         public static CombatSessionReadyPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, string combatid, long heroid, CombatHeroType cht)
         {
             String bodyparams = "<combatid>" + SecurityElement.Escape(combatid) + "</combatid><heroid>" + heroid + "</heroid><herotype>" + ((int)cht) + "</herotype>";
             PDU pdu = PDU.createResponsePDU(userGuid, "combatsessionready", ret, retmsg, bodyparams);
-            CombatSessionReadyPdu combatSessionReadyPdu = new CombatSessionReadyPdu(pdu);
-            return combatSessionReadyPdu;
+            return new CombatSessionReadyPdu(pdu);
         }
 
         public string CombatId

@@ -46,16 +46,14 @@ namespace Sydano.Common
         {
             String bodyparams = "<combatid>" + SecurityElement.Escape(combatid) + "</combatid>";
             PDU pdu = PDU.createRequestPDU(userGuid, "combatsessionstart", bodyparams);
-            CombatSessionStartPdu combatSessionStartPdu = new CombatSessionStartPdu(pdu);
-            return combatSessionStartPdu;
+            return new CombatSessionStartPdu(pdu);
         }
 
         public static CombatSessionStartPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, string combatid)
         {
             String bodyparams = "<combatid>" + SecurityElement.Escape(combatid) + "</combatid>";
             PDU pdu = PDU.createResponsePDU(userGuid, "combatsessionstart", ret, retmsg, bodyparams);
-            CombatSessionStartPdu combatSessionStartPdu = new CombatSessionStartPdu(pdu);
-            return combatSessionStartPdu;
+            return new CombatSessionStartPdu(pdu);
         }
 
         public string CombatId

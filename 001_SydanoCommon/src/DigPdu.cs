@@ -24,8 +24,7 @@ namespace Sydano.Common
                 "<xpos>" + xpos + "</xpos>" +
                 "<ypos>" + ypos + "</ypos>";
             PDU msg = PDU.createRequestPDU(userGuid, "dig", attachInfo);
-            DigPdu dig = new DigPdu(msg);
-            return dig;
+            return new DigPdu(msg);
         }
         public static DigPdu createResponsePDU(string userGuid, ErrorCode retCode, string retMsg, 
             string mapid, int xpos, int ypos, DigType dt, int num)
@@ -34,8 +33,7 @@ namespace Sydano.Common
                 "<xpos>" + xpos + "</xpos>" + "<ypos>" + ypos + "</ypos>" + 
                 "<digtype>" + (int)dt + "</digtype>" + "<num>" + num + "</num>";
             PDU msg = PDU.createResponsePDU(userGuid, "dig", retCode, retMsg, attachInfo);
-            DigPdu dig = new DigPdu(msg);
-            return dig;
+            return new DigPdu(msg);
         }
         public string MapId
         {

@@ -23,8 +23,7 @@ namespace Sydano.Common
             string attachInfo = "<combatid>" + SecurityElement.Escape(combatid) + "</combatid>" +
                 "<heroid>" + heroid + "</heroid>" + "<herotype>" + (int)cht + "</herotype>";
             PDU msg = PDU.createRequestPDU(userGuid, "getcombataction", attachInfo);
-            GetCombatActionPdu miv = new GetCombatActionPdu(msg);
-            return miv;
+            return new GetCombatActionPdu(msg);
         }
         public static GetCombatActionPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, 
             string combatid, long heroid, CombatHeroType cht, int cardid, string targetkey)
@@ -33,8 +32,7 @@ namespace Sydano.Common
                 "<heroid>" + heroid + "</heroid>" + "<herotype>" + (int)cht + 
                 "</herotype><cardid>" + cardid + "</cardid><targetkey>" + SecurityElement.Escape(targetkey) + "</targetkey>";
             PDU msg = PDU.createResponsePDU(userGuid, "getcombataction", ret, retmsg, attachInfo);
-            GetCombatActionPdu qcs = new GetCombatActionPdu(msg);
-            return qcs;
+            return new GetCombatActionPdu(msg);
         }
         /// <summary>
         /// Exposes the base isResponse flag so callers can check before reading response-only fields.

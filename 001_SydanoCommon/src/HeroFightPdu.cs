@@ -52,16 +52,14 @@ namespace Sydano.Common
         {
             String bodyparams = "<heroid>" + heroid + "</heroid><herotype>" + ((int)cht) + "</herotype><inbattle>" + IsInBattle + "</inbattle><mapid>" + SecurityElement.Escape(mapid) + "</mapid>";
             PDU pdu = PDU.createRequestPDU(userGuid, "herofight", bodyparams);
-            HeroFightPdu heroFightPdu = new HeroFightPdu(pdu);
-            return heroFightPdu;
+            return new HeroFightPdu(pdu);
         }
 
         public static HeroFightPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, long heroid, CombatHeroType cht, bool IsInBattle, string mapid)
         {
             String bodyparams = "<heroid>" + heroid + "</heroid><herotype>" + ((int)cht) + "</herotype><inbattle>" + IsInBattle + "</inbattle><mapid>" + SecurityElement.Escape(mapid) + "</mapid>";
             PDU pdu = PDU.createResponsePDU(userGuid, "herofight", ret, retmsg, bodyparams);
-            HeroFightPdu heroFightPdu = new HeroFightPdu(pdu);
-            return heroFightPdu;
+            return new HeroFightPdu(pdu);
         }
 
         public long HeroId

@@ -39,8 +39,7 @@ namespace Sydano.Common
             attachInfo += "</cards>";
 
                 PDU sydanoMsg = PDU.createResponsePDU(userGuid, "initcombatsession", rtcode, msg, attachInfo);
-                InitCombatSessionPdu bmsg = new InitCombatSessionPdu(sydanoMsg);
-                return bmsg;
+                return new InitCombatSessionPdu(sydanoMsg);
         }
         public string CombatId
         {

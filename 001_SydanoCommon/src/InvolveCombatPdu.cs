@@ -37,8 +37,7 @@ namespace Sydano.Common
                 "<isattack>" + isAttacker + "</isattack>" + "<must>" + mustJoin + "</must>";
             PDU msg = PDU.createRequestPDU(userGuid, "involvecombat", attachInfo);
             // Going through the constructor re-checks the action name on the built message.
-            InvolveCombatPdu miv = new InvolveCombatPdu(msg);
-            return miv;
+            return new InvolveCombatPdu(msg);
         }
         public static InvolveCombatPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, string combatid,
             string ip, int port, string mapId, long heroid, string sponsorName, string targetName, CombatType ct, 
@@ -50,8 +49,7 @@ namespace Sydano.Common
                 "<target>" + SecurityElement.Escape(targetName) + "</target>" + "<type>" + (int)ct + "</type>" +
                 "<isattack>" + isAttacker + "</isattack>" + "<must>" + mustJoin + "</must>";
             PDU msg = PDU.createResponsePDU(userGuid, "involvecombat", ret, retmsg, attachInfo);
-            InvolveCombatPdu miv = new InvolveCombatPdu(msg);
-            return miv;
+            return new InvolveCombatPdu(msg);
         }
 
         public string MapId

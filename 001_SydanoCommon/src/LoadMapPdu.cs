@@ -46,9 +46,8 @@ namespace Sydano.Common
             param   = "<mapid>" + mapid + "</mapid><zoom>" + zoom + "</zoom>";
             
             PDU pdu = PDU.createRequestPDU(userGuid, "loadmap", param);
-            LoadMapPdu loadMapPdu = new LoadMapPdu(pdu);
 
-            return loadMapPdu;
+            return new LoadMapPdu(pdu);
         }
 	}
 }

@@ -356,9 +356,8 @@ namespace Sydano.Common
             param   = "<mapid>" + mapid + "</mapid><restype>" + restype + "</restype>";
             
             PDU pdu = PDU.createRequestPDU(userGuid, "loadresource", param);
-            LoadResourcePdu loadResPdu = new LoadResourcePdu(pdu);
 
-            return loadResPdu;
+            return new LoadResourcePdu(pdu);
         }
 
         public static LoadResourcePdu createResponsePDU(string userGuid, ErrorCode retCode, string retMessage,
@@ -375,9 +374,8 @@ namespace Sydano.Common
 
             PDU pdu = PDU.createResponsePDU(userGuid, "loadresource",
                                             retCode, retMessage, param);
-            LoadResourcePdu loadResPdu = new LoadResourcePdu(pdu);
 
-            return loadResPdu;
+            return new LoadResourcePdu(pdu);
         }
 	}
 }

@@ -25,9 +25,8 @@ namespace Sydano.Common
             param   = "<heroid>" +  heroid + "</heroid><mapid>" + toMapId + "</mapid><xpos>" + toXPos + "</xpos><ypos>" + toYPos + "</ypos>";
             
             PDU pdu = PDU.createResponsePDU(userGuid, "movehero", retCode, retMsg, param);
-            MoveHeroPdu movePdu = new MoveHeroPdu(pdu);
 
-            return movePdu;
+            return new MoveHeroPdu(pdu);
         }
 
         public static MoveHeroPdu createRequestPDU(string userGuid, long heroid, string MapId, int XPos, int YPos)
@@ -36,9 +35,8 @@ namespace Sydano.Common
             param   = "<heroid>" +  heroid + "</heroid><mapid>" + MapId + "</mapid><xpos>" + XPos + "</xpos><ypos>" + YPos + "</ypos>";
             
             PDU pdu = PDU.createRequestPDU(userGuid, "movehero", param);
-            MoveHeroPdu movePdu = new MoveHeroPdu(pdu);
 
-            return movePdu;
+            return new MoveHeroPdu(pdu);
         }
 
         public string MapId

@@ -186,9 +186,7 @@ namespace Sydano.Common
                              "<type>response</type>" +
                              body + "</pdu>";
 
-            PDU    pdu     = new PDU(msg);
-
-            return pdu;
+            return new PDU(msg);
         }
 
         public static PDU createRequestPDU(string userGuid, string action, string param)
@@ -203,14 +201,12 @@ namespace Sydano.Common
             msg            = "<pdu><key>" + key + "</key>" +
                                   "<type>request</type>" +
                                   body + "</pdu>";
-            PDU    pdu     = new PDU(msg);
-            return pdu;
+            return new PDU(msg);
         }
 
         protected static string EncodeKey(string body, string commKey)
         {
-            string key  = Utils.EncodeMD5(body + commKey);
-            return key;
+            return Utils.EncodeMD5(body + commKey);
         }
 
         public bool IsValidPDU()
@@ -242,9 +238,8 @@ namespace Sydano.Common
         public byte[] ToBytes()
         {
             byte[] b        = System.Text.Encoding.Unicode.GetBytes(message);
-            byte[] compress = ZlibStream.CompressBuffer(b);
 
-            return compress;
+            return ZlibStream.CompressBuffer(b);
         }
 
     }

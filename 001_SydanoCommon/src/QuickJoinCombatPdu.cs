@@ -30,8 +30,7 @@ namespace Sydano.Common
                 "<mapid>" + SecurityElement.Escape(mapid) + "</mapid>" +
                 "<targetid>" + targetid + "</targetid>";
             PDU msg = PDU.createRequestPDU(userGuid, "quickjoincombat", attachInfo);
-            QuickJoinCombatPdu qjc = new QuickJoinCombatPdu(msg);
-            return qjc;
+            return new QuickJoinCombatPdu(msg);
         }
         public static QuickJoinCombatPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, 
             string combatid, string mapid, long heroid, int targetid, CombatType type, string ip, int port)
@@ -45,8 +44,7 @@ namespace Sydano.Common
                 "<ip>" + SecurityElement.Escape(ip) + "</ip>" +
                 "<port>" + port + "</port>";
             PDU msg = PDU.createResponsePDU(userGuid, "quickjoincombat", ret, retmsg, attachInfo);
-            QuickJoinCombatPdu qjc = new QuickJoinCombatPdu(msg);
-            return qjc;
+            return new QuickJoinCombatPdu(msg);
         }
         public long HeroId
         {

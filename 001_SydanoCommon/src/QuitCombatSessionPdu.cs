@@ -25,8 +25,7 @@ namespace Sydano.Common
             string attachInfo = "<combatid>" + SecurityElement.Escape(combatid) + "</combatid>" +
                 "<heroid>" + heroid + "</heroid>" + "<herotype>" + (int)cht + "</herotype>";
             PDU msg = PDU.createRequestPDU(userGuid, "quitcombatsession", attachInfo);
-            QuitCombatSessionPdu miv = new QuitCombatSessionPdu(msg);
-            return miv;
+            return new QuitCombatSessionPdu(msg);
         }
         public static QuitCombatSessionPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg,
             string combatid, long heroid, CombatHeroType cht)
@@ -34,8 +33,7 @@ namespace Sydano.Common
             string attachInfo = "<combatid>" + SecurityElement.Escape(combatid) + "</combatid>" +
                 "<heroid>" + heroid + "</heroid>" + "<herotype>" + (int)cht + "</herotype>";
             PDU msg = PDU.createResponsePDU(userGuid, "quitcombatsession", ret, retmsg, attachInfo);
-            QuitCombatSessionPdu qcs = new QuitCombatSessionPdu(msg);
-            return qcs;
+            return new QuitCombatSessionPdu(msg);
         }
         public string CombatId
         {

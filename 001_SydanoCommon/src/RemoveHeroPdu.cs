@@ -26,9 +26,8 @@ namespace Sydano.Common
             param = "<heroid>" + heroid + "</heroid><mapid>" + MapId + "</mapid>";
 
             PDU pdu = PDU.createResponsePDU(userGuid, "removehero", retCode, retMsg, param);
-            RemoveHeroPdu removePdu = new RemoveHeroPdu(pdu);
 
-            return removePdu;
+            return new RemoveHeroPdu(pdu);
         }
 
         public static RemoveHeroPdu createRequestPDU(string userGuid, long heroid, string MapId)
@@ -37,9 +36,8 @@ namespace Sydano.Common
             param = "<heroid>" + heroid + "</heroid><mapid>" + MapId + "</mapid>";
 
             PDU pdu = PDU.createRequestPDU(userGuid, "removehero", param);
-            RemoveHeroPdu removePdu = new RemoveHeroPdu(pdu);
 
-            return removePdu;
+            return new RemoveHeroPdu(pdu);
         }
 
         public string MapId

@@ -27,8 +27,7 @@ namespace Sydano.Common
                 "<herotype>" + (int)cht + "</herotype>" + "<winner>" + isWinner + "</winner>" + 
                 "<info>" + SecurityElement.Escape(info) + "</info>" + "<mapid>" + SecurityElement.Escape(mapid) + "</mapid>";
             PDU msg = PDU.createResponsePDU(userGuid, "updatecombatherostatus", ret, retmsg, attachInfo);
-            UpdateCombatHeroStatusPdu qcs = new UpdateCombatHeroStatusPdu(msg);
-            return qcs;
+            return new UpdateCombatHeroStatusPdu(msg);
         }
         public string CombatId
         {

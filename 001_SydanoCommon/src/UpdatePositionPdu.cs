@@ -25,9 +25,8 @@ namespace Sydano.Common
             param   = "<heroid>" +  heroid + "</heroid><mapid>" + toMapId + "</mapid><xpos>" + toXPos + "</xpos><ypos>" + toYPos + "</ypos>";
             
             PDU pdu = PDU.createResponsePDU(userGuid, "updateposition", retCode, retMsg, param);
-            UpdatePositionPdu updatePositionPdu = new UpdatePositionPdu(pdu);
 
-            return updatePositionPdu;
+            return new UpdatePositionPdu(pdu);
         }
 
         public static UpdatePositionPdu createRequestPDU(string userGuid, long heroid, string MapId, int XPos, int YPos)
@@ -36,9 +35,8 @@ namespace Sydano.Common
             param   = "<heroid>" +  heroid + "</heroid><mapid>" + MapId + "</mapid><xpos>" + XPos + "</xpos><ypos>" + YPos + "</ypos>";
             
             PDU pdu = PDU.createRequestPDU(userGuid, "updateposition", param);
-            UpdatePositionPdu updatePositionPdu = new UpdatePositionPdu(pdu);
 
-            return updatePositionPdu;
+            return new UpdatePositionPdu(pdu);
         }
 
         public string MapId

@@ -26,8 +26,7 @@ namespace Sydano.Common
             string attachInfo = "<register>" + bRegister +
             "</register><type>" + SecurityElement.Escape(serverType) + "</type><ip>" + SecurityElement.Escape(ip) + "</ip><port>" + port + "</port>";
             PDU msg = PDU.createRequestPDU(userGuid, "updateserver", attachInfo);
-            UpdateServerPdu miv = new UpdateServerPdu(msg);
-            return miv;
+            return new UpdateServerPdu(msg);
         }
         public string IP
         {

@@ -14,8 +14,7 @@ namespace Sydano.Common
 	    {
 	        get
 	        {
-	            string sUrl = Environment.GetEnvironmentVariable("SYDANO_GEOCODER") ?? "http://api.map.baidu.com/geocoder?output=xml&key=YOUR_BAIDU_MAP_KEY";
-    	        return sUrl;
+    	        return Environment.GetEnvironmentVariable("SYDANO_GEOCODER") ?? "http://api.map.baidu.com/geocoder?output=xml&key=YOUR_BAIDU_MAP_KEY";
 	        }
 	    }
 	    /// <summary>
@@ -74,8 +73,7 @@ namespace Sydano.Common
 
         private static string webKeyEncode(string commKey, string data)
         {
-            string key = EncodeMD5(commKey + data);
-            return key;
+            return EncodeMD5(commKey + data);
         }
         public static string EncodeMD5(string source)
         {
@@ -384,9 +382,8 @@ namespace Sydano.Common
         public static byte[] ReceiveBigPacket(UdpClient s)
         {
             IPEndPoint ep = new IPEndPoint( IPAddress.Any,0);
-            byte[] buf = s.Receive(ref ep);
 
-            return buf;
+            return s.Receive(ref ep);
         }
         public static void SendBigPacket(TcpClient s, byte[] buf)
         {
@@ -567,8 +564,7 @@ namespace Sydano.Common
 
             iLat2 = (int)((double)iLat / (double)CommonGlobals.picHeight);
             iLon2 = (int)((double)iLon / (double)CommonGlobals.picWidth);
-            string zoomMapid = getMapKey(iLat2, iLon2, zoom);
-            return zoomMapid;
+            return getMapKey(iLat2, iLon2, zoom);
         }
         // 把一个位置转换为制定zoom级别图块 的 像素位置
         public static void Mapid2ZoomMapPos(string mapid, int zoom, out string zoomMapid, out int xpos, out int ypos, out float width, out float height)

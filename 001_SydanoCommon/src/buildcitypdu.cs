@@ -54,8 +54,7 @@ namespace Sydano.Common
         {
             String bodyparams = "<mapid>" + SecurityElement.Escape(mapid) + "</mapid><xpos>" + xpos + "</xpos><ypos>" + ypos + "</ypos><heroid>" + heroid + "</heroid><count>" + count + "</count>";
             PDU pdu = PDU.createRequestPDU(userGuid, "buildcity", bodyparams);
-            BuildCityPdu buildCityPdu = new BuildCityPdu(pdu);
-            return buildCityPdu;
+            return new BuildCityPdu(pdu);
         }
 
         /// <summary>
@@ -66,8 +65,7 @@ namespace Sydano.Common
         {
             String bodyparams = ("<cityid>" + cityid + "</cityid><raceid>" + raceid + "</raceid><mapid>" + SecurityElement.Escape(mapid) + "</mapid><xpos>" + xpos + "</xpos><ypos>" + ypos + "</ypos><heroid>" + heroid + "</heroid><count>" + count + "</count>");
             PDU pdu = PDU.createResponsePDU(userGuid, "buildcity", ret, retmsg, bodyparams);
-            BuildCityPdu buildCityPdu = new BuildCityPdu(pdu);
-            return buildCityPdu;
+            return new BuildCityPdu(pdu);
         }
 
         public string MapId

@@ -56,8 +56,7 @@ namespace Sydano.Common
         {
             String bodyparams = "<heroid>" + heroid + "</heroid><type>" + ((int)type) + "</type><mapid>" + SecurityElement.Escape(mapid) + "</mapid><targetid>" + targetid + "</targetid>";
             PDU pdu = PDU.createRequestPDU(userGuid, "createcombatsession", bodyparams);
-            CreateCombatSessionPdu createCombatSessionPdu = new CreateCombatSessionPdu(pdu);
-            return createCombatSessionPdu;
+            return new CreateCombatSessionPdu(pdu);
         }
 
         public static CreateCombatSessionPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, string combatid, string mapid, long heroid, long targetid, CombatType type, string ip, int port)
@@ -66,8 +65,7 @@ namespace Sydano.Common
             // ToString.
             String bodyparams = "<combatid>" + SecurityElement.Escape(combatid) + "</combatid><mapid>" + SecurityElement.Escape(mapid) + "</mapid><heroid>" + heroid + "</heroid><type>" + ((int)type) + "</type><targetid>" + targetid + "</targetid><ip>" + SecurityElement.Escape(ip) + "</ip><port>" + port + "</port>";
             PDU pdu = PDU.createResponsePDU(userGuid, "createcombatsession", ret, retmsg, bodyparams);
-            CreateCombatSessionPdu createCombatSessionPdu = new CreateCombatSessionPdu(pdu);
-            return createCombatSessionPdu;
+            return new CreateCombatSessionPdu(pdu);
         }
 
         public long HeroId

@@ -50,16 +50,14 @@ namespace Sydano.Common
         {
             String bodyparams = "<heroid>" + heroid + "</heroid><raceid>" + ((int)raceid) + "</raceid>";
             PDU pdu = PDU.createRequestPDU(userGuid, "createnewplayercombatsession", bodyparams);
-            CreateNewPlayerCombatSessionPdu createCombatSessionPdu = new CreateNewPlayerCombatSessionPdu(pdu);
-            return createCombatSessionPdu;
+            return new CreateNewPlayerCombatSessionPdu(pdu);
         }
 
         public static CreateNewPlayerCombatSessionPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, string combatid, long heroid, HeroRace raceid, string ip, int port)
         {
             string bodyparams = "<combatid>" + SecurityElement.Escape(combatid) + "</combatid><heroid>" + heroid + "</heroid><raceid>" + ((int)raceid) + "</raceid><ip>" + SecurityElement.Escape(ip) + "</ip><port>" + port + "</port>";
             PDU pdu = PDU.createResponsePDU(userGuid, "createnewplayercombatsession", ret, retmsg, bodyparams);
-            CreateNewPlayerCombatSessionPdu createCombatSessionPdu = new CreateNewPlayerCombatSessionPdu(pdu);
-            return createCombatSessionPdu;
+            return new CreateNewPlayerCombatSessionPdu(pdu);
         }
 
         public long HeroId

@@ -425,8 +425,7 @@ namespace Sydano.Common
             XmlNode node = doc.SelectSingleNode("monsters/monster[@id=" + monid + "]");
             if (node == null)
                 return 0;
-            int rank = Int32.Parse(node.SelectSingleNode("rank").InnerText);
-            return rank;
+            return Int32.Parse(node.SelectSingleNode("rank").InnerText);
         }
 
         public static Monster CreateHumanDefault()

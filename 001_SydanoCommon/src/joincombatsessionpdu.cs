@@ -49,8 +49,7 @@ namespace Sydano.Common
         {
             String bodyparams = "<heroid>" + heroid + "</heroid><herotype>" + ((int)type) + "</herotype><combatid>" + SecurityElement.Escape(combatid) + "</combatid><info>" + SecurityElement.Escape(info) + "</info><mapid>" + SecurityElement.Escape(mapid) + "</mapid><auto>" + autocombat + "</auto>";
             PDU pdu = PDU.createRequestPDU(userGuid, "joincombatsession", bodyparams);
-            JoinCombatSessionPdu joinCombatSessionPdu = new JoinCombatSessionPdu(pdu);
-            return joinCombatSessionPdu;
+            return new JoinCombatSessionPdu(pdu);
         }
 
         /// <summary>
@@ -61,8 +60,7 @@ namespace Sydano.Common
         {
             String bodyparams = "<combatid>" + SecurityElement.Escape(combatid) + "</combatid>" + ch.ToString();
             PDU pdu = PDU.createResponsePDU(userGuid, "joincombatsession", ret, retmsg, bodyparams);
-            JoinCombatSessionPdu joinCombatSessionPdu = new JoinCombatSessionPdu(pdu);
-            return joinCombatSessionPdu;
+            return new JoinCombatSessionPdu(pdu);
         }
 
         public long HeroId
@@ -213,8 +211,7 @@ namespace Sydano.Common
                     XmlNode node = domBody.SelectSingleNode("body/params/combathero");
                     // The combathero element's outer XML is handed whole to CombatHero for
                     // parsing; a missing element makes this throw NullReferenceException.
-                    CombatHero ch = new CombatHero(node.OuterXml);
-                    return ch;
+                    return new CombatHero(node.OuterXml);
                 }
                 else
                 {

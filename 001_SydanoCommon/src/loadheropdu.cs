@@ -65,8 +65,7 @@ namespace Sydano.Common
         {
             String bodyparams = "<mapid>" + SecurityElement.Escape(mapid) + "</mapid>";
             PDU pdu = PDU.createRequestPDU(userGuid, "loadhero", bodyparams);
-            LoadHeroPdu loadHeroPdu = new LoadHeroPdu(pdu);
-            return loadHeroPdu;
+            return new LoadHeroPdu(pdu);
         }
 
         /// <summary>
@@ -106,8 +105,7 @@ namespace Sydano.Common
             }
             bodyparams += "</heros>";
             PDU pdu = PDU.createResponsePDU(userGuid, "loadhero", ret, retmsg, bodyparams);
-            LoadHeroPdu loadHeroPdu = new LoadHeroPdu(pdu);
-            return loadHeroPdu;
+            return new LoadHeroPdu(pdu);
         }
 
         public string MapId

@@ -51,16 +51,14 @@ namespace Sydano.Common
         {
             String bodyparams = "<cityid>" + cityId + "</cityid><field>" + SecurityElement.Escape(field) + "</field><value>" + SecurityElement.Escape(val) + "</value>";
             PDU pdu = PDU.createRequestPDU(userGuid, "updatecityinfo", bodyparams);
-            UpdateCityInfoPdu updateCityInfoPdu = new UpdateCityInfoPdu(pdu);
-            return updateCityInfoPdu;
+            return new UpdateCityInfoPdu(pdu);
         }
 
         public static UpdateCityInfoPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, int cityId, string field, string val)
         {
             String bodyparams = "<cityid>" + cityId + "</cityid><field>" + SecurityElement.Escape(field) + "</field><value>" + SecurityElement.Escape(val) + "</value>";
             PDU pdu = PDU.createResponsePDU(userGuid, "updatecityinfo", ret, retmsg, bodyparams);
-            UpdateCityInfoPdu updateCityInfoPdu = new UpdateCityInfoPdu(pdu);
-            return updateCityInfoPdu;
+            return new UpdateCityInfoPdu(pdu);
         }
 
         public string Field
