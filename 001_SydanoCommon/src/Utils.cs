@@ -14,8 +14,7 @@ namespace Sydano.Common
 	    {
 	        get
 	        {
-	            string sUrl = Environment.GetEnvironmentVariable("SYDANO_GEOCODER") ?? "http://api.map.baidu.com/geocoder?output=xml&key=YOUR_BAIDU_MAP_KEY";
-    	        return sUrl;
+    	        return Environment.GetEnvironmentVariable("SYDANO_GEOCODER") ?? "http://api.map.baidu.com/geocoder?output=xml&key=YOUR_BAIDU_MAP_KEY";
 	        }
 	    }
 	    /// <summary>
@@ -74,10 +73,7 @@ namespace Sydano.Common
 
         private static string webKeyEncode(string commKey, string data)
         {
-            string timestamp = System.DateTime.Today.Day.ToString();
-
-            string key = EncodeMD5(commKey + data);
-            return key;
+            return EncodeMD5(commKey + data);
         }
         public static string EncodeMD5(string source)
         {
@@ -386,9 +382,8 @@ namespace Sydano.Common
         public static byte[] ReceiveBigPacket(UdpClient s)
         {
             IPEndPoint ep = new IPEndPoint( IPAddress.Any,0);
-            byte[] buf = s.Receive(ref ep);
 
-            return buf;
+            return s.Receive(ref ep);
         }
         public static void SendBigPacket(TcpClient s, byte[] buf)
         {
@@ -401,9 +396,9 @@ namespace Sydano.Common
 
             while (nHasSent < nLen)
             {
-                int nRecv = s.Client.Send(buf, nHasSent, nRemain, SocketFlags.None);
-                nHasSent += nRecv;
-                nRemain -= nRecv;
+                int nSent = s.Client.Send(buf, nHasSent, nRemain, SocketFlags.None);
+                nHasSent += nSent;
+                nRemain -= nSent;
             }
         }
         public static void SendBigPacket(UdpClient s, byte[] buf,IPEndPoint remote)
@@ -414,13 +409,13 @@ namespace Sydano.Common
 
             while (nHasSent < nLen)
             {
-                int nRecv;
+                int nSent;
                 if ( remote == null )
-                    nRecv = s.Client.Send(buf, nHasSent, nRemain, SocketFlags.None);
+                    nSent = s.Client.Send(buf, nHasSent, nRemain, SocketFlags.None);
                 else
-                    nRecv = s.Client.SendTo(buf, nHasSent, nRemain, SocketFlags.None, remote);
-                nHasSent += nRecv;
-                nRemain -= nRecv;
+                    nSent = s.Client.SendTo(buf, nHasSent, nRemain, SocketFlags.None, remote);
+                nHasSent += nSent;
+                nRemain -= nSent;
             }
         }
         public static byte[] DownloadPic(string url)
@@ -569,8 +564,7 @@ namespace Sydano.Common
 
             iLat2 = (int)((double)iLat / (double)CommonGlobals.picHeight);
             iLon2 = (int)((double)iLon / (double)CommonGlobals.picWidth);
-            string zoomMapid = getMapKey(iLat2, iLon2, zoom);
-            return zoomMapid;
+            return getMapKey(iLat2, iLon2, zoom);
         }
         // 把一个位置转换为制定zoom级别图块 的 像素位置
         public static void Mapid2ZoomMapPos(string mapid, int zoom, out string zoomMapid, out int xpos, out int ypos, out float width, out float height)
@@ -597,8 +591,8 @@ namespace Sydano.Common
             int wChar = (int)(CommonGlobals.picWidth / width);
             int hChar = (int)(CommonGlobals.picHeight / height);
 
-            ypos = (int)((iLat - iLat2 * CommonGlobals.picHeight) * hChar) / CommonGlobals.picHeight;
-            xpos = (int)((iLon - iLon2 * CommonGlobals.picWidth) * wChar) / CommonGlobals.picWidth;
+            ypos = ((iLat - iLat2 * CommonGlobals.picHeight) * hChar) / CommonGlobals.picHeight;
+            xpos = ((iLon - iLon2 * CommonGlobals.picWidth) * wChar) / CommonGlobals.picWidth;
         }
         // 由经纬度转换为图块和图块中位置
 		public static void LonLat2MapIdxPos(double latitude, double longitude, out string mapid, out int xpos, out int ypos)
@@ -612,8 +606,8 @@ namespace Sydano.Common
             int iLat = (int)latToPixel(latitude);
             int iLon = (int)lngToPixel(longitude);
 
-            ypos = (int)((iLat - idxLat * CommonGlobals.picHeight) * CommonGlobals.Y_Desktop) / CommonGlobals.picHeight;
-            xpos = (int)((iLon - idxLon * CommonGlobals.picWidth) * CommonGlobals.X_Desktop) / CommonGlobals.picWidth;
+            ypos = ((iLat - idxLat * CommonGlobals.picHeight) * CommonGlobals.Y_Desktop) / CommonGlobals.picHeight;
+            xpos = ((iLon - idxLon * CommonGlobals.picWidth) * CommonGlobals.X_Desktop) / CommonGlobals.picWidth;
 
 		}
         // 由图块中位置转换为经纬度

@@ -65,25 +65,24 @@ namespace Sydano.Common
         {
             String bodyparams = "<mapid>" + SecurityElement.Escape(mapid) + "</mapid>";
             PDU pdu = PDU.createRequestPDU(userGuid, "loadhero", bodyparams);
-            LoadHeroPdu loadHeroPdu = new LoadHeroPdu(pdu);
-            return loadHeroPdu;
+            return new LoadHeroPdu(pdu);
         }
 
         /// <summary>
         /// Each entry's value must be a Hero; any other value type makes the cast throw. A null
         /// table still yields an empty heros element.
         /// </summary>
-        public static LoadHeroPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, string mapid, Hashtable arrayHeros)
+        public static LoadHeroPdu createResponsePDU(string userGuid, ErrorCode ret, string retmsg, string mapid, Hashtable heros)
         {
             String bodyparams = "<mapid>" + SecurityElement.Escape(mapid) + "</mapid>";
             bodyparams += "<heros>";
-            if (arrayHeros != null)
+            if (heros != null)
             {
                 // The table is locked for the whole loop so other threads that lock SyncRoot
                 // cannot change it while it is enumerated.
-                lock (arrayHeros.SyncRoot)
+                lock (heros.SyncRoot)
                 {
-                    foreach (DictionaryEntry de in arrayHeros)
+                    foreach (DictionaryEntry de in heros)
                     {
                         bodyparams += "<hero>";
                         Hero hero = (Hero)de.Value;
@@ -106,8 +105,7 @@ namespace Sydano.Common
             }
             bodyparams += "</heros>";
             PDU pdu = PDU.createResponsePDU(userGuid, "loadhero", ret, retmsg, bodyparams);
-            LoadHeroPdu loadHeroPdu = new LoadHeroPdu(pdu);
-            return loadHeroPdu;
+            return new LoadHeroPdu(pdu);
         }
 
         public string MapId
