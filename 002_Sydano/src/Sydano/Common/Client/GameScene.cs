@@ -340,7 +340,7 @@ namespace Sydano.Common.Client
 		/// Friend row. The first click selects the hero and a second click on the same hero opens
 		/// the player menu. A null hero draws an empty row that can still be clicked.
 		/// </summary>
-		private void drawHeroItem(Hero cch, Rect rcItem)
+		private void drawHeroItem(Hero hero, Rect rcItem)
 		{
 			Rect rcIcon = new Rect(rcItem.x, rcItem.y + (rcItem.height-20)/2, 20, 20);
 			Texture tex = Globals.LoadResource ("menus/greenball") as Texture;
@@ -351,33 +351,33 @@ namespace Sydano.Common.Client
 			
 			if (XGUI.Button(rcItem))
 			{
-				if (selectedHero4SNS == cch)
+				if (selectedHero4SNS == hero)
 				{
 					this.bShowPlayerPopupMenu = true;
 				}
-				selectedHero4SNS = cch;
+				selectedHero4SNS = hero;
 			}
 			
-			if (cch == null)
+			if (hero == null)
 			{
 				return;
 			}
 			
 			// Icon, Name, Messages
 			GUI.BeginGroup (rcItem);
-			tex = Globals.LoadResource (cch.iconPic) as Texture;
+			tex = Globals.LoadResource (hero.iconPic) as Texture;
 
 			rcIcon = new Rect(offset, 0, rcItem.height/1.2f, rcItem.height - offset/2);
 			GUI.DrawTexture (rcIcon, tex);
 			
 			Rect rcText = new Rect(rcIcon.x + rcIcon.width + offset, rcIcon.y, rcItem.width * 0.4f, rcIcon.height/2);
-			XGUI.Label(rcText, cch.name, TextAlignment.Left, 16, Color.white);
+			XGUI.Label(rcText, hero.name, TextAlignment.Left, 16, Color.white);
 			
 			rcText.y += rcText.height;
 			Rect rcStar = new Rect(rcText.x, rcText.y, rcText.height*5, rcText.height);
-			XGUI.Stars (rcStar, cch.rank);
+			XGUI.Stars (rcStar, hero.rank);
 			
-			if (selectedHero4SNS == cch)
+			if (selectedHero4SNS == hero)
 			{
 				Rect rcP = new Rect(rcIcon.x + 3, rcIcon.y+3, 25, 25);
 				Texture tex1 = Globals.LoadResource ("xgui/selected") as Texture;
@@ -739,14 +739,14 @@ namespace Sydano.Common.Client
 			try {
 				string url = CommonGlobals.serverRouter.loadPlayerTasks_Url;
 				string postdata = "ownerid=all&page=0&num=-1";
-				string mytask = Utils.PostWebRequest (url, postdata, CommonGlobals.commKey, CommonGlobals.token);
-				if (mytask.Contains ("error") || mytask.Contains ("invalid")) {
-					Utils.WriteLog ("LoadMyPubTasks returns " + mytask, LogLevel.Error);
+				string reply = Utils.PostWebRequest (url, postdata, CommonGlobals.commKey, CommonGlobals.token);
+				if (reply.Contains ("error") || reply.Contains ("invalid")) {
+					Utils.WriteLog ("LoadMyPubTasks returns " + reply, LogLevel.Error);
 					return;
 				}
 				
 				XmlDocument xmldoc = new XmlDocument ();
-				xmldoc.LoadXml (mytask);
+				xmldoc.LoadXml (reply);
 				
 				// add the data into our list
 				XmlNodeList tasknodelist = xmldoc.SelectNodes ("playertasks/task");
@@ -2168,10 +2168,8 @@ namespace Sydano.Common.Client
 							this.selectedHero4Single = item;
 						}
 						else{
-							// bNew is true when the hero is already chosen, so the click removes
-							// it. Otherwise the hero is added.
-							bool bNew = selectedHeros4Multple.Contains(item);
-							if (bNew == true)
+							bool bAlreadySelected = selectedHeros4Multple.Contains(item);
+							if (bAlreadySelected == true)
 							{
 								selectedHeros4Multple.Remove(item);
 							}
@@ -2955,10 +2953,10 @@ namespace Sydano.Common.Client
 			// Only idle cities count, as produce-all starts only those.
 			if (Globals.Me.ActiveCity.IsInProduce == false)
 			{
-				GameCity gcMax = Globals.Me.ActiveCity;
+				GameCity gc = Globals.Me.ActiveCity;
 				// The count is truncated to whole troops before the time is looked up. Example:
 				// MaxProduceNum 30 at 0.5 asks for 15.
-				TimeSpan ts = gcMax.GetProduceTime((int)(gcMax.MaxProduceNum*percent));
+				TimeSpan ts = gc.GetProduceTime((int)(gc.MaxProduceNum*percent));
 				if (ts > maxTSP)
 				{
 					maxTSP = ts;
@@ -2969,10 +2967,10 @@ namespace Sydano.Common.Client
 			{
 				foreach(DictionaryEntry kvp in Globals.Me.hashMapCities)
 				{
-					GameCity gcMax = (GameCity)kvp.Value;
-					if (!gcMax.IsInProduce)
+					GameCity gc = (GameCity)kvp.Value;
+					if (!gc.IsInProduce)
 					{
-						TimeSpan ts = gcMax.GetProduceTime((int)(gcMax.MaxProduceNum*percent));
+						TimeSpan ts = gc.GetProduceTime((int)(gc.MaxProduceNum*percent));
 						if (ts > maxTSP)
 						{
 							maxTSP = ts;
@@ -2999,25 +2997,25 @@ namespace Sydano.Common.Client
 			// getProduceAllMaxTime and drawTroopCostAll skip it for the cost too.
 			if (!Globals.Me.ActiveCity.IsInProduce)
 			{
-				GameCity gcMax = Globals.Me.ActiveCity;
-				wood += gcMax.defaultTroop.wood * gcMax.MaxProduceNum;
-				stone += gcMax.defaultTroop.stone * gcMax.MaxProduceNum;
-				iron += gcMax.defaultTroop.iron * gcMax.MaxProduceNum;
-				crystal += gcMax.defaultTroop.crystal * gcMax.MaxProduceNum;
-				gold += gcMax.defaultTroop.gold * gcMax.MaxProduceNum;
+				GameCity gc = Globals.Me.ActiveCity;
+				wood += gc.defaultTroop.wood * gc.MaxProduceNum;
+				stone += gc.defaultTroop.stone * gc.MaxProduceNum;
+				iron += gc.defaultTroop.iron * gc.MaxProduceNum;
+				crystal += gc.defaultTroop.crystal * gc.MaxProduceNum;
+				gold += gc.defaultTroop.gold * gc.MaxProduceNum;
 			}
 			lock (Globals.Me.hashMapCities.SyncRoot)
 			{
 				foreach(DictionaryEntry kvp in Globals.Me.hashMapCities)
 				{
-					GameCity gcMax = (GameCity)kvp.Value;
-					if(!gcMax.IsInProduce)
+					GameCity gc = (GameCity)kvp.Value;
+					if(!gc.IsInProduce)
 					{
-						wood += gcMax.defaultTroop.wood * gcMax.MaxProduceNum;
-						stone += gcMax.defaultTroop.stone * gcMax.MaxProduceNum;
-						iron += gcMax.defaultTroop.iron * gcMax.MaxProduceNum;
-						crystal += gcMax.defaultTroop.crystal * gcMax.MaxProduceNum;
-						gold += gcMax.defaultTroop.gold * gcMax.MaxProduceNum;
+						wood += gc.defaultTroop.wood * gc.MaxProduceNum;
+						stone += gc.defaultTroop.stone * gc.MaxProduceNum;
+						iron += gc.defaultTroop.iron * gc.MaxProduceNum;
+						crystal += gc.defaultTroop.crystal * gc.MaxProduceNum;
+						gold += gc.defaultTroop.gold * gc.MaxProduceNum;
 					}
 				}
 			}
@@ -3177,11 +3175,10 @@ namespace Sydano.Common.Client
 			XGUI.Label (rcText, Globals.locHelper.ToLoc("ProduceNum") + " : ", TextAnchor.LowerRight, 
 			            Globals.MFont, Color.black);
 
-			// In this window the "percent" name holds an absolute troop count, not a percentage.
-			int maxInPercent = GetMaxRecruitTroop();
+			int maxTroops = GetMaxRecruitTroop();
 			Rect rcInputSlider = new Rect(rcText.x +rcText.width+offset, 
 			                              rcText.y, rcPopWin.width*0.3f, rcText.height);
-			this.recruitNum = (int)XGUI.Slider(rcInputSlider, this.recruitNum, 0, maxInPercent);
+			this.recruitNum = (int)XGUI.Slider(rcInputSlider, this.recruitNum, 0, maxTroops);
 			Rect rcInputText = new Rect(rcInputSlider.x + rcInputSlider.width+offset,
 			                            rcText.y, rcText.width, rcText.height);
 			// Text typed into the field replaces the slider value. Text that fails to parse sets
@@ -3191,7 +3188,7 @@ namespace Sydano.Common.Client
 			Rect rcMax = new Rect(rcInputSlider.x, rcInputSlider.y +rcInputSlider.height, 
 			                      rcInputSlider.width,
 			                      rcInputSlider.height*0.7f);
-			XGUI.Label (rcMax, "Max:" + maxInPercent, TextAnchor.UpperCenter, Globals.SFont, Color.black);
+			XGUI.Label (rcMax, "Max:" + maxTroops, TextAnchor.UpperCenter, Globals.SFont, Color.black);
 			
 			Rect rcInfo = new Rect(rcText.x,rcMax.y + rcMax.height,
 			                       rcText.width,rcText.height);
