@@ -777,7 +777,7 @@ namespace Sydano.Common.Client
 			
 			GUI.DrawTexture(new Rect(rcMap.x+offset/2, rcMap.y+offset/2,
 			                         rcMap.width-offset, rcMap.height-offset),
-			                this.imgTaskMap as Texture);
+			                this.imgTaskMap);
 			
 			Hero hero = Globals.Me.ActiveHero;
 			// The map is scaled from desktop coordinates to the preview. Example: a 500 wide
@@ -921,7 +921,7 @@ namespace Sydano.Common.Client
 				this.selectedTaskSubClass = SubTaskClass.MyPublishedTask;
 			}
 			
-			switch((int)this.indexTaskClass)
+			switch(this.indexTaskClass)
 			{
 			case 0:
 				drawSysTasksWindow();
@@ -1897,7 +1897,7 @@ namespace Sydano.Common.Client
 						MessageBox.Show(Globals.locHelper.ToLoc("NotSellTool"));
 					}
 					else{
-						Globals.Me.SellCard(this.selectedCard4Sell, (int)sellPrice);
+						Globals.Me.SellCard(this.selectedCard4Sell, sellPrice);
 						selectedCard4Sell = null;
 						sellPrice = 0;
 						idSubWindow = (SubWindowType)stackWindow.Pop();
@@ -2134,7 +2134,7 @@ namespace Sydano.Common.Client
 				recruitFood = selectedHero4Single.maxFoodNum - selectedHero4Single.food;
 				if (recruitFood >= Globals.Me.AllResources.crystal)
 				{
-					recruitFood = (int)Globals.Me.AllResources.crystal;
+					recruitFood = Globals.Me.AllResources.crystal;
 				}
 				
 				stackPopup.Pop();
@@ -3062,7 +3062,7 @@ namespace Sydano.Common.Client
 				ratemax = 1;
 			}
 			// Example: ratios 0.5, 0.8, 1, 1, 1 give 50.
-			return (float)(100*ratemax);
+			return 100*ratemax;
 		}
 
 		protected void drawPopWin4ProduceAll()
@@ -3375,25 +3375,25 @@ namespace Sydano.Common.Client
 			
 			if (detail.defaultTroop.wood > 0)
 			{
-				// Integer division after the cast rounds down, so the count never costs more than
+				// Integer division rounds down, so the count never costs more than
 				// is held.
-				rate[0] = (int)(Globals.Me.AllResources.wood/detail.defaultTroop.wood);
+				rate[0] = Globals.Me.AllResources.wood/detail.defaultTroop.wood;
 			}
 			if (detail.defaultTroop.stone > 0)
 			{
-				rate[1] = (int)(Globals.Me.AllResources.stone/detail.defaultTroop.stone);
+				rate[1] = Globals.Me.AllResources.stone/detail.defaultTroop.stone;
 			}
 			if (detail.defaultTroop.iron > 0)
 			{
-				rate[2] = (int)(Globals.Me.AllResources.iron/detail.defaultTroop.iron);
+				rate[2] = Globals.Me.AllResources.iron/detail.defaultTroop.iron;
 			}
 			if (detail.defaultTroop.crystal > 0)
 			{
-				rate[3] = (int)(Globals.Me.AllResources.crystal/detail.defaultTroop.crystal);
+				rate[3] = Globals.Me.AllResources.crystal/detail.defaultTroop.crystal;
 			}
 			if (detail.defaultTroop.gold > 0)
 			{
-				rate[4] = (int)(Globals.Me.AllResources.gold/detail.defaultTroop.gold);
+				rate[4] = Globals.Me.AllResources.gold/detail.defaultTroop.gold;
 			}
 			
 			// The minimum is seeded from slot 0 and the loop also checks slot 0, so the order of
