@@ -332,8 +332,7 @@ namespace Sydano.Common.Client
 			Rect rcIcon = new Rect(rcPos.x + offset, rcPos.y, rcPos.width - 2 * offset, rcPos.height);
 			tex = Globals.LoadResource(imgPath) as Texture;
 			
-			bool ret = XGUI.Button(rcIcon, tex);
-			return ret;
+			return XGUI.Button(rcIcon, tex);
 		}
 		
 		/// <summary>
