@@ -182,8 +182,8 @@ public class SceneCity : GameScene
                 Rect rcNumArea = new Rect(rcIcon.x + rcIcon.width, rcIcon.y + rcIcon.height - 30, rcCell.width - rcIcon.width - offset/2, 30);
 				// A card stack shows its list length and a box entry shows its stored count; a
 				// value of any other type would fail this unboxing cast.
-				int num = entry.Value.GetType() == typeof(ArrayList) ? ((ArrayList)entry.Value).Count : (int)entry.Value;
-                XGUI.Label(rcNumArea, "x " + num, TextAlignment.Right, 12, Color.white);
+				int count = entry.Value.GetType() == typeof(ArrayList) ? ((ArrayList)entry.Value).Count : (int)entry.Value;
+                XGUI.Label(rcNumArea, "x " + count, TextAlignment.Right, 12, Color.white);
 
 				index++;
             }
@@ -2653,36 +2653,36 @@ public class SceneCity : GameScene
 		
         string szRank = Globals.locHelper.ToLoc("Nobility") + " : " + Globals.locHelper.ToLoc("Nobility" + Globals.Me.nobility);
         XGUI.Label(rcRank, szRank, TextAlignment.Left, Globals.SFont, Color.black);
-        Rect rcRoyCent = new Rect(rcRank.x + rcRank.width, rcRank.y, rcRank.width, rcRank.height);
-        XGUI.Label(rcRoyCent, Globals.locHelper.ToLoc("Royalty") + " : " + Globals.Me.royalScore, TextAlignment.Left, Globals.SFont, Color.black);
-        Rect rcAchieveCent = new Rect(rcRoyCent.x + rcRoyCent.width, rcRank.y, rcRank.width, rcRank.height);
-        XGUI.Label(rcAchieveCent, Globals.locHelper.ToLoc("AchieveScore") + " : " + Globals.Me.achieveScore, TextAlignment.Left, Globals.SFont, Color.black);
-        Rect rcTotalWin = new Rect(rcRoyCent.x, rcRoyCent.y + rcRoyCent.height, rcRoyCent.width, rcRoyCent.height);
+        Rect rcRoyalty = new Rect(rcRank.x + rcRank.width, rcRank.y, rcRank.width, rcRank.height);
+        XGUI.Label(rcRoyalty, Globals.locHelper.ToLoc("Royalty") + " : " + Globals.Me.royalScore, TextAlignment.Left, Globals.SFont, Color.black);
+        Rect rcAchieveScore = new Rect(rcRoyalty.x + rcRoyalty.width, rcRank.y, rcRank.width, rcRank.height);
+        XGUI.Label(rcAchieveScore, Globals.locHelper.ToLoc("AchieveScore") + " : " + Globals.Me.achieveScore, TextAlignment.Left, Globals.SFont, Color.black);
+        Rect rcTotalWin = new Rect(rcRoyalty.x, rcRoyalty.y + rcRoyalty.height, rcRoyalty.width, rcRoyalty.height);
         XGUI.Label(rcTotalWin, Globals.locHelper.ToLoc("Win") + " : " + Globals.Me.wins, TextAlignment.Left, Globals.SFont, Color.black);
-        Rect rcTotalLose = new Rect(rcAchieveCent.x, rcTotalWin.y, rcAchieveCent.width, rcAchieveCent.height);
+        Rect rcTotalLose = new Rect(rcAchieveScore.x, rcTotalWin.y, rcAchieveScore.width, rcAchieveScore.height);
         XGUI.Label(rcTotalLose, Globals.locHelper.ToLoc("Lose") + " : " + (Globals.Me.combats - Globals.Me.wins), TextAlignment.Left, Globals.SFont, Color.black);
 		// score
-		Rect rcWoodCenter = new Rect(rcRank.x, rcTotalWin.y + rcTotalWin.height, rcUser.width, Screen.height * 0.0625f);
-		XGUI.Label(rcWoodCenter, Globals.locHelper.ToLoc("Power"), TextAlignment.Left, 16, Color.black);
-		rcDescLine.y = rcWoodCenter.y + rcWoodCenter.height;
+		Rect rcPower = new Rect(rcRank.x, rcTotalWin.y + rcTotalWin.height, rcUser.width, Screen.height * 0.0625f);
+		XGUI.Label(rcPower, Globals.locHelper.ToLoc("Power"), TextAlignment.Left, 16, Color.black);
+		rcDescLine.y = rcPower.y + rcPower.height;
 		XGUI.Line(rcDescLine);
 		// resource
-		Rect rcWood = new Rect(rcRank.x, rcDescLine.y + rcDescLine.height + offset, rcRank.width, rcRank.height);
-		XGUI.Label(rcWood, Globals.locHelper.ToLoc("Judian") + " : " + Globals.Me.AllResources.judian, TextAlignment.Left, Globals.SFont, Color.black);
-        Rect rcCrystal = new Rect(rcRoyCent.x, rcWood.y, rcWood.width, rcWood.height);
-        XGUI.Label(rcCrystal, Globals.locHelper.ToLoc("City") + " : " + Globals.Me.hashCities.Count, TextAlignment.Left, Globals.SFont, Color.black);
-        Rect rcStone = new Rect(rcAchieveCent.x, rcWood.y, rcWood.width, rcWood.height);
-        XGUI.Label(rcStone, Globals.locHelper.ToLoc("Hero") + " : " + Globals.Me.hashHeros.Count, TextAlignment.Left, Globals.SFont, Color.black);
+		Rect rcJudian = new Rect(rcRank.x, rcDescLine.y + rcDescLine.height + offset, rcRank.width, rcRank.height);
+		XGUI.Label(rcJudian, Globals.locHelper.ToLoc("Judian") + " : " + Globals.Me.AllResources.judian, TextAlignment.Left, Globals.SFont, Color.black);
+        Rect rcCities = new Rect(rcRoyalty.x, rcJudian.y, rcJudian.width, rcJudian.height);
+        XGUI.Label(rcCities, Globals.locHelper.ToLoc("City") + " : " + Globals.Me.hashCities.Count, TextAlignment.Left, Globals.SFont, Color.black);
+        Rect rcHeros = new Rect(rcAchieveScore.x, rcJudian.y, rcJudian.width, rcJudian.height);
+        XGUI.Label(rcHeros, Globals.locHelper.ToLoc("Hero") + " : " + Globals.Me.hashHeros.Count, TextAlignment.Left, Globals.SFont, Color.black);
 		
 		// kuang production
-		Rect rcIron = new Rect(rcWood.x, rcWood.y + rcWood.height + offset, rcWood.width, Screen.height * 0.052f);
-        XGUI.Label(rcIron, Globals.locHelper.ToLoc("woodKuang") + " : " + Globals.Me.AllResources.woodKuang, TextAlignment.Left, Globals.SFont, Color.black);
-		Rect rcIron1 = new Rect(rcRoyCent.x, rcIron.y, rcWood.width, rcIron.height);
-        XGUI.Label(rcIron1, Globals.locHelper.ToLoc("stoneKuang") + " : " + Globals.Me.AllResources.stoneKuang, TextAlignment.Left, Globals.SFont, Color.black);
-		Rect rcIron2 = new Rect(rcAchieveCent.x, rcIron.y, rcWood.width, rcIron.height);
-        XGUI.Label(rcIron2, Globals.locHelper.ToLoc("ironKuang") + " : " + Globals.Me.AllResources.ironKuang, TextAlignment.Left, Globals.SFont, Color.black);
-		Rect rcIron3 = new Rect(rcWood.x, rcIron.y + rcIron.height, rcWood.width, rcIron.height);
-        XGUI.Label(rcIron3, Globals.locHelper.ToLoc("crystalKuang") + " : " + Globals.Me.AllResources.crystallKuang, TextAlignment.Left, Globals.SFont, Color.black);
+		Rect rcWoodKuang = new Rect(rcJudian.x, rcJudian.y + rcJudian.height + offset, rcJudian.width, Screen.height * 0.052f);
+        XGUI.Label(rcWoodKuang, Globals.locHelper.ToLoc("woodKuang") + " : " + Globals.Me.AllResources.woodKuang, TextAlignment.Left, Globals.SFont, Color.black);
+		Rect rcStoneKuang = new Rect(rcRoyalty.x, rcWoodKuang.y, rcJudian.width, rcWoodKuang.height);
+        XGUI.Label(rcStoneKuang, Globals.locHelper.ToLoc("stoneKuang") + " : " + Globals.Me.AllResources.stoneKuang, TextAlignment.Left, Globals.SFont, Color.black);
+		Rect rcIronKuang = new Rect(rcAchieveScore.x, rcWoodKuang.y, rcJudian.width, rcWoodKuang.height);
+        XGUI.Label(rcIronKuang, Globals.locHelper.ToLoc("ironKuang") + " : " + Globals.Me.AllResources.ironKuang, TextAlignment.Left, Globals.SFont, Color.black);
+		Rect rcCrystalKuang = new Rect(rcJudian.x, rcWoodKuang.y + rcWoodKuang.height, rcJudian.width, rcWoodKuang.height);
+        XGUI.Label(rcCrystalKuang, Globals.locHelper.ToLoc("crystalKuang") + " : " + Globals.Me.AllResources.crystallKuang, TextAlignment.Left, Globals.SFont, Color.black);
        
         Rect rcSortRank = new Rect(rcPos.x, rcPos.y + rcPos.height - offset/2 - buttonHeight, buttonWidth, buttonHeight);
         if (XGUI.DefaultButton(rcSortRank, Globals.locHelper.ToLoc("Sort")))
@@ -2704,22 +2704,22 @@ public class SceneCity : GameScene
     /// </summary>
     void drawRankingRegion(Rect rcRank)
     {
-        ArrayList avaialbes;
+        ArrayList rankItems;
         if (indexRankClass == RankClass.Royalty)
         {
-            avaialbes = Globals.Me.RoyaltyRank;
+            rankItems = Globals.Me.RoyaltyRank;
         }         
         else if (indexRankClass == RankClass.Judian)
         {
-            avaialbes = Globals.Me.JudianRank;
+            rankItems = Globals.Me.JudianRank;
         }         
         else if (indexRankClass == RankClass.Fortune)
         {
-            avaialbes = Globals.Me.FortuneRank;
+            rankItems = Globals.Me.FortuneRank;
         }        
         else
         {
-            avaialbes = Globals.Me.AchieveRank;
+            rankItems = Globals.Me.AchieveRank;
         }
         
         Rect rcPos = new Rect(rcRank.x, rcRank.y, rcRank.width, Screen.height * 0.0625f);
@@ -2737,10 +2737,10 @@ public class SceneCity : GameScene
         rcRank.height = rcRank.height - rcLine.height - offset - rcPos.height;
         GUI.BeginGroup(rcRank);
         float heightItem = rcRank.height / 10;
-        for (int i = 0; i < avaialbes.Count; i++)
+        for (int i = 0; i < rankItems.Count; i++)
         {
             Rect rcRow = new Rect(0, heightItem * i, rcRank.width, heightItem);
-            RankItem ri = (RankItem)avaialbes[i];
+            RankItem ri = (RankItem)rankItems[i];
             if(indexRankClass == RankClass.Fortune){
                 ri.no = (i+1).ToString();
             }
@@ -2875,8 +2875,8 @@ public class SceneCity : GameScene
         {
             indexRankClass = RankClass.AchieveScore;
         }
-        Rect rcMyRank = new Rect(rcPos.x + rcPos.width - buttonWidth, rcAchievement.y, rcAchievement.width, rcAchievement.height);
-        if (XGUI.DefaultButton(rcMyRank, Globals.locHelper.ToLoc("Return")))
+        Rect rcReturn = new Rect(rcPos.x + rcPos.width - buttonWidth, rcAchievement.y, rcAchievement.width, rcAchievement.height);
+        if (XGUI.DefaultButton(rcReturn, Globals.locHelper.ToLoc("Return")))
         {
             idSubWindow = (SubWindowType)stackWindow.Pop();
         }
@@ -2906,23 +2906,23 @@ public class SceneCity : GameScene
 		// Online output counts built mines plus those still under construction; offline output
 		// counts only built ones, except gold, which counts both in each case. Wood and stone give
 		// 2 each, iron and crystal 1, and gold 16.
-		string szOnline = string.Format(Globals.locHelper.ToLoc("KuangProduction"),
+		string szProduction = string.Format(Globals.locHelper.ToLoc("KuangProduction"),
 		                 					2*(Globals.Me.AllResources.woodKuang+Globals.Me.AllResources.woodKuangBuilding),
 		                 					2*(Globals.Me.AllResources.stoneKuang+Globals.Me.AllResources.stoneKuangBuilding),
 		                 					1*(Globals.Me.AllResources.ironKuang+Globals.Me.AllResources.ironKuangBuilding),
 		                 					1*(Globals.Me.AllResources.crystallKuang+Globals.Me.AllResources.crystalKuangBuilding),
 		                 					16*(Globals.Me.AllResources.goldKuang+Globals.Me.AllResources.goldKuangBuilding));
-        XGUI.Label(rcProdNum, szOnline, TextAlignment.Left, Globals.SFont, Color.black);
+        XGUI.Label(rcProdNum, szProduction, TextAlignment.Left, Globals.SFont, Color.black);
         rcProd.y = rcProdNum.height + rcProdNum.y + offset;
         XGUI.Label(rcProd, Globals.locHelper.ToLoc("Offline") + ":", TextAlignment.Right, Globals.MFont, Color.black);
         rcProdNum.y += (rcProdNum.height + offset);
-        szOnline = string.Format(Globals.locHelper.ToLoc("KuangProduction"),
+        szProduction = string.Format(Globals.locHelper.ToLoc("KuangProduction"),
 		                 					2*Globals.Me.AllResources.woodKuang,
 		                 					2*Globals.Me.AllResources.stoneKuang,
 		                 					1*Globals.Me.AllResources.ironKuang,
 		                 					1*Globals.Me.AllResources.crystallKuang,
 		                 					16*(Globals.Me.AllResources.goldKuang+Globals.Me.AllResources.goldKuangBuilding));
-        XGUI.Label(rcProdNum, szOnline, TextAlignment.Left, Globals.SFont, Color.black);
+        XGUI.Label(rcProdNum, szProduction, TextAlignment.Left, Globals.SFont, Color.black);
 
         drawCommonUpgrade4Building(new Rect(rcPos.x, rcPos.y + rcPos.height * 0.45f, rcPos.width, rcPos.height * 0.55f), bt);
 
@@ -2960,8 +2960,8 @@ public class SceneCity : GameScene
             {
                 coin = 50;
             }
-            Rect rcCorner = new Rect(rcPos.x + rcPos.width * 0.2f + (widthItem + offset) * i, rcDescLine.y + rcDescLine.height + offset, widthItem, heightItem);
-            if (XGUI.Button(rcCorner, imgCard))
+            Rect rcRecruitCard = new Rect(rcPos.x + rcPos.width * 0.2f + (widthItem + offset) * i, rcDescLine.y + rcDescLine.height + offset, widthItem, heightItem);
+            if (XGUI.Button(rcRecruitCard, imgCard))
             {
                 if (i <= 1 && Globals.Me.AllResources.gold < coin)
                 {
@@ -2997,13 +2997,13 @@ public class SceneCity : GameScene
             }
             if (i == 0)
             {
-                NewerWizard.DrawTaskFinger(TaskName.RecruitHero, TaskTipFinger.BarRecruitBtn, rcCorner);
+                NewerWizard.DrawTaskFinger(TaskName.RecruitHero, TaskTipFinger.BarRecruitBtn, rcRecruitCard);
             }
             else if (i == 1 && Globals.Me.hashHeros.Count < 3)
             {
-                NewerWizard.DrawTaskFinger(TaskName.DefendFortified, TaskTipFinger.BarRecruitBtn, rcCorner);
+                NewerWizard.DrawTaskFinger(TaskName.DefendFortified, TaskTipFinger.BarRecruitBtn, rcRecruitCard);
             }
-            Rect rcCoin = new Rect(rcCorner.x + offset, rcCorner.y + rcCorner.height - offset - Screen.height * 0.0625f,
+            Rect rcCoin = new Rect(rcRecruitCard.x + offset, rcRecruitCard.y + rcRecruitCard.height - offset - Screen.height * 0.0625f,
                                    Screen.height * 0.0625f, Screen.height * 0.0625f);
             if (i == 2)
             {
@@ -3015,9 +3015,9 @@ public class SceneCity : GameScene
                 GUI.DrawTexture(rcCoin, imgGold);
             }
             rcCoin.x += rcCoin.width + offset;
-            rcCoin.width = rcCorner.width - rcCoin.width - 3 * offset;
+            rcCoin.width = rcRecruitCard.width - rcCoin.width - 3 * offset;
             XGUI.Label(rcCoin, coin.ToString(), TextAlignment.Left, Globals.MFont, Color.white);
-            Rect rcDesc3 = new Rect(rcCorner.x, rcCorner.y + rcCorner.height + offset / 2, rcCorner.width, Screen.height * 0.0625f);
+            Rect rcDesc3 = new Rect(rcRecruitCard.x, rcRecruitCard.y + rcRecruitCard.height + offset / 2, rcRecruitCard.width, Screen.height * 0.0625f);
             XGUI.Label(rcDesc3, Globals.locHelper.ToLoc("RecruitTip" + i), TextAlignment.Center, Globals.SFont, Color.black);
         }
 
