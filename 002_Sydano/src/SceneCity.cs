@@ -137,8 +137,6 @@ public class SceneCity : GameScene
         {
             foreach (DictionaryEntry entry in hashItems)
             {
-				object key = entry.Key;
-                object value = entry.Value;
                 Texture img = null;
                 int row = index / 5;
                 int col = index % 5;
@@ -569,9 +567,8 @@ public class SceneCity : GameScene
         // Setting fingerCode to END clears any tutorial finger target while this popup covers the
         // screen.
         Globals.fingerCode = TaskTipFinger.END;
-        string title_hero_select = "player";
         Rect rcRegion = new Rect(Screen.width * 0.1f, Screen.height * 0.1f, Screen.height * 0.75f, Screen.height * 0.85f);
-        XGUI.DialogResult res = XGUI.PopupWindow(rcRegion, title_hero_select, true, out rcRegion);
+        XGUI.DialogResult res = XGUI.PopupWindow(rcRegion, "player", true, out rcRegion);
 
         if (res == XGUI.DialogResult.Cancel)
         {
