@@ -1984,44 +1984,43 @@ public class SceneCity : GameScene
     }
     
     /// <summary>
-    /// Lays out building hotspots by BuildingType index. The enum has to run from CityHall = 0
-    /// through index 11, because the loop below indexes rcInnerBuilding with (int)bt and stops at
-    /// 12.
+    /// Lays out building hotspots by BuildingType index. The loop below indexes rcInnerBuilding
+    /// with (int)bt for every value from CityHall up to END.
     /// </summary>
     void drawCityWindow()
     {
-		Rect [] rcInnerBuilding = new Rect [12];
-		rcInnerBuilding[9] = new Rect (Screen.width * 0.09f, Screen.height * 0.19f, Screen.width * 0.12f, Screen.height * 0.2f);
-		rcInnerBuilding[10] = new Rect (Screen.width * 0.08f, Screen.height * 0.58f, Screen.width * 0.12f, Screen.height * 0.2f);
-		rcInnerBuilding[4] = new Rect (Screen.width * 0.29f, Screen.height * 0.53f, Screen.width * 0.12f, Screen.height * 0.2f);
-		rcInnerBuilding[5] = new Rect (Screen.width * 0.43f, Screen.height * 0.44f, Screen.width * 0.12f, Screen.height * 0.2f);	// blacksmith
-		rcInnerBuilding[6] = new Rect (Screen.width * 0.63f, Screen.height * 0.38f, Screen.width * 0.13f, Screen.height * 0.19f);	//storehouse
-		rcInnerBuilding[3] = new Rect (Screen.width * 0.58f, Screen.height * 0.59f, Screen.width * 0.12f, Screen.height * 0.2f);	// bar
-		rcInnerBuilding[8] = new Rect (Screen.width * 0.67f, Screen.height * 0.17f, Screen.width * 0.12f, Screen.height * 0.19f);
-		rcInnerBuilding[11] = new Rect (Screen.width * 0.82f, Screen.height * 0.1f, Screen.width * 0.12f, Screen.height * 0.19f);
+		Rect [] rcInnerBuilding = new Rect [(int)BuildingType.END];
+		rcInnerBuilding[(int)BuildingType.stoneKuang] = new Rect (Screen.width * 0.09f, Screen.height * 0.19f, Screen.width * 0.12f, Screen.height * 0.2f);
+		rcInnerBuilding[(int)BuildingType.ironKuang] = new Rect (Screen.width * 0.08f, Screen.height * 0.58f, Screen.width * 0.12f, Screen.height * 0.2f);
+		rcInnerBuilding[(int)BuildingType.RoyalCenter] = new Rect (Screen.width * 0.29f, Screen.height * 0.53f, Screen.width * 0.12f, Screen.height * 0.2f);
+		rcInnerBuilding[(int)BuildingType.BlackSmith] = new Rect (Screen.width * 0.43f, Screen.height * 0.44f, Screen.width * 0.12f, Screen.height * 0.2f);	// blacksmith
+		rcInnerBuilding[(int)BuildingType.Repository] = new Rect (Screen.width * 0.63f, Screen.height * 0.38f, Screen.width * 0.13f, Screen.height * 0.19f);	//storehouse
+		rcInnerBuilding[(int)BuildingType.Bar] = new Rect (Screen.width * 0.58f, Screen.height * 0.59f, Screen.width * 0.12f, Screen.height * 0.2f);	// bar
+		rcInnerBuilding[(int)BuildingType.woodKuang] = new Rect (Screen.width * 0.67f, Screen.height * 0.17f, Screen.width * 0.12f, Screen.height * 0.19f);
+		rcInnerBuilding[(int)BuildingType.crystalKuang] = new Rect (Screen.width * 0.82f, Screen.height * 0.1f, Screen.width * 0.12f, Screen.height * 0.19f);
         
-        // Only the palace, troop camp, and slots 1 and 2 move between the player's own city and a
+        // Only the palace, troop camp, wall and tower move between the player's own city and a
         // map city.
         if (!IsMapCity())
         {
-            rcInnerBuilding[0] = new Rect(Screen.width * 0.25f, Screen.height * 0.22f, Screen.width * 0.20f, Screen.width * 0.18f);   // palace - main city
-            rcInnerBuilding[7] = new Rect(Screen.width * 0.49f, Screen.height * 0.23f, Screen.width * 0.12f, Screen.height * 0.19f);   // troopcamp
-            rcInnerBuilding[2] = new Rect(Screen.width * 0.9f, Screen.height * 0.27f, Screen.width * 0.09f, Screen.height * 0.18f);
-            rcInnerBuilding[1] = new Rect(Screen.width * 0.85f, Screen.height * 0.6f, Screen.width * 0.15f, Screen.height * 0.2f);
+            rcInnerBuilding[(int)BuildingType.CityHall] = new Rect(Screen.width * 0.25f, Screen.height * 0.22f, Screen.width * 0.20f, Screen.width * 0.18f);   // palace - main city
+            rcInnerBuilding[(int)BuildingType.TroopCamp] = new Rect(Screen.width * 0.49f, Screen.height * 0.23f, Screen.width * 0.12f, Screen.height * 0.19f);   // troopcamp
+            rcInnerBuilding[(int)BuildingType.Tower] = new Rect(Screen.width * 0.9f, Screen.height * 0.27f, Screen.width * 0.09f, Screen.height * 0.18f);
+            rcInnerBuilding[(int)BuildingType.Wall] = new Rect(Screen.width * 0.85f, Screen.height * 0.6f, Screen.width * 0.15f, Screen.height * 0.2f);
         }
         else
         {
-            rcInnerBuilding[0] = new Rect(Screen.width * 0.25f, Screen.height * 0.22f, Screen.width * 0.20f, Screen.width * 0.18f);   // palace - main city
-            rcInnerBuilding[7] = new Rect(Screen.width * 0.5f, Screen.height * 0.30f, Screen.width * 0.12f, Screen.height * 0.19f);   // troop camp
-            rcInnerBuilding[2] = new Rect(Screen.width * 0.13f, Screen.height * 0.6f, Screen.width * 0.09f, Screen.height * 0.18f);
-            rcInnerBuilding[1] = new Rect(Screen.width * 0.75f, Screen.height * 0.6f, Screen.width * 0.25f, Screen.height * 0.2f);
+            rcInnerBuilding[(int)BuildingType.CityHall] = new Rect(Screen.width * 0.25f, Screen.height * 0.22f, Screen.width * 0.20f, Screen.width * 0.18f);   // palace - main city
+            rcInnerBuilding[(int)BuildingType.TroopCamp] = new Rect(Screen.width * 0.5f, Screen.height * 0.30f, Screen.width * 0.12f, Screen.height * 0.19f);   // troop camp
+            rcInnerBuilding[(int)BuildingType.Tower] = new Rect(Screen.width * 0.13f, Screen.height * 0.6f, Screen.width * 0.09f, Screen.height * 0.18f);
+            rcInnerBuilding[(int)BuildingType.Wall] = new Rect(Screen.width * 0.75f, Screen.height * 0.6f, Screen.width * 0.25f, Screen.height * 0.2f);
         }
 
         Texture imgInuse = (Texture)Globals.LoadResource("menus/city/inbuild");
         Color color = GUI.color;
 		Color colorGrey = Color.grey;
 		colorGrey.a = 0.6f;
-        for (BuildingType bt = BuildingType.CityHall; (int)bt < 12; bt++)
+        for (BuildingType bt = BuildingType.CityHall; bt < BuildingType.END; bt++)
         {
             BuildingQueueItem queueItem = Globals.Me.GetBuildingQueueItem(detail.id, bt);
             // The wall image is never drawn and unbuilt buildings draw nothing, but every slot
