@@ -1838,11 +1838,11 @@ namespace Sydano.Common.Client
         private void LoadAchievements()
         {
             string data = string.Empty;
-            this.tasks = new int[0x22];
-            this.acceptedtasks = new int[0x22];
-            this.achievements = new int[0x40];
+            this.tasks = new int[NumOfTasks];
+            this.acceptedtasks = new int[NumOfTasks];
+            this.achievements = new int[NumOfAchieves];
             this.collectedcards = new int[this.NumOfCards];
-            this.achieveStatus = new int[8];
+            this.achieveStatus = new int[NumOfAchieveStatus];
             try
             {
                 string requestURI = CommonGlobals.serverRouter.getAchievements_Url;
@@ -1859,7 +1859,7 @@ namespace Sydano.Common.Client
                 string acceptedText = document.SelectSingleNode("achieves/acceptedtasks").InnerText;
                 string achieveText = document.SelectSingleNode("achieves/achievements").InnerText;
                 string collectedText = document.SelectSingleNode("achieves/cardcollected").InnerText;
-                for (int i = 0; (i < achieveText.Length) && (i < 0x40); i++)
+                for (int i = 0; (i < achieveText.Length) && (i < NumOfAchieves); i++)
                 {
                     this.achievements[i] = int.Parse(achieveText.Substring(i, 1));
                 }
@@ -1868,22 +1868,22 @@ namespace Sydano.Common.Client
                 {
                     this.collectedcards[j] = int.Parse(collectedText.Substring(j, 1));
                 }
-                for (int k = 0; (k < taskText.Length) && (k < 0x22); k++)
+                for (int k = 0; (k < taskText.Length) && (k < NumOfTasks); k++)
                 {
                     this.tasks[k] = int.Parse(taskText.Substring(k, 1));
                 }
-                for (int m = 0; (m < acceptedText.Length) && (m < 0x22); m++)
+                for (int m = 0; (m < acceptedText.Length) && (m < NumOfTasks); m++)
                 {
                     this.acceptedtasks[m] = int.Parse(acceptedText.Substring(m, 1));
                 }
-                this.achieveStatus[0] = int.Parse(document.SelectSingleNode("achieves/pkplayers").InnerText);
-                this.achieveStatus[1] = int.Parse(document.SelectSingleNode("achieves/pkmonsters").InnerText);
-                this.achieveStatus[2] = int.Parse(document.SelectSingleNode("achieves/pkcities").InnerText);
-                this.achieveStatus[6] = int.Parse(document.SelectSingleNode("achieves/pkdragons").InnerText);
-                this.achieveStatus[3] = int.Parse(document.SelectSingleNode("achieves/friends").InnerText);
-                this.achieveStatus[4] = int.Parse(document.SelectSingleNode("achieves/mainpkmonsters").InnerText);
-                this.achieveStatus[7] = int.Parse(document.SelectSingleNode("achieves/ownercards").InnerText);
-                this.achieveStatus[5] = int.Parse(document.SelectSingleNode("achieves/weeklytasks").InnerText);
+                this.achieveStatus[(int) AchieveCategory.PKPlayers] = int.Parse(document.SelectSingleNode("achieves/pkplayers").InnerText);
+                this.achieveStatus[(int) AchieveCategory.PKMonsters] = int.Parse(document.SelectSingleNode("achieves/pkmonsters").InnerText);
+                this.achieveStatus[(int) AchieveCategory.PKCities] = int.Parse(document.SelectSingleNode("achieves/pkcities").InnerText);
+                this.achieveStatus[(int) AchieveCategory.PKDragons] = int.Parse(document.SelectSingleNode("achieves/pkdragons").InnerText);
+                this.achieveStatus[(int) AchieveCategory.Friends] = int.Parse(document.SelectSingleNode("achieves/friends").InnerText);
+                this.achieveStatus[(int) AchieveCategory.MainPKMonsters] = int.Parse(document.SelectSingleNode("achieves/mainpkmonsters").InnerText);
+                this.achieveStatus[(int) AchieveCategory.OwnerCards] = int.Parse(document.SelectSingleNode("achieves/ownercards").InnerText);
+                this.achieveStatus[(int) AchieveCategory.WeeklyTasks] = int.Parse(document.SelectSingleNode("achieves/weeklytasks").InnerText);
             }
             catch (Exception exception)
             {
@@ -2109,7 +2109,7 @@ namespace Sydano.Common.Client
             int num = this.AcceptedTasks[(int) tn];
             this.acceptedtasks[(int) tn] = v;
             string tagValue = string.Empty;
-            for (int i = 0; i < 0x22; i++)
+            for (int i = 0; i < NumOfTasks; i++)
             {
                 tagValue = tagValue + this.acceptedtasks[i].ToString();
             }
@@ -2530,45 +2530,45 @@ namespace Sydano.Common.Client
             {
                 case 1:
                     Globals.Me.AddResource(MaterialType.gold, 0x1388);
-                    AnimationHelper.AwardMaterial(4, 0x1388, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x1388, rect);
                     return;
 
                 case 2:
                     Globals.Me.AddResource(MaterialType.gold, 0x1388);
                     Globals.Me.AddResource(MaterialType.crystal, 0x1388);
-                    AnimationHelper.AwardMaterial(4, 0x1388, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x1388, rect);
                     rect.y += rect.height;
-                    AnimationHelper.AwardMaterial(3, 0x1388, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.crystal, 0x1388, rect);
                     return;
 
                 case 3:
                     Globals.Me.AddResource(MaterialType.gold, 0x1f40);
                     Globals.Me.AddResource(MaterialType.stone, 0x1f40);
-                    AnimationHelper.AwardMaterial(4, 0x1f40, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x1f40, rect);
                     rect.y += rect.height;
-                    AnimationHelper.AwardMaterial(1, 0x1f40, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.stone, 0x1f40, rect);
                     return;
 
                 case 4:
                     Globals.Me.AddResource(MaterialType.gold, 0x2ee0);
                     Globals.Me.AddResource(MaterialType.wood, 0x2ee0);
-                    AnimationHelper.AwardMaterial(4, 0x2ee0, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x2ee0, rect);
                     rect.y += rect.height;
-                    AnimationHelper.AwardMaterial(0, 0x2ee0, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.wood, 0x2ee0, rect);
                     return;
 
                 case 5:
                     Globals.Me.AddResource(MaterialType.gold, 0x4650);
                     Globals.Me.AddResource(MaterialType.iron, 0x4650);
-                    AnimationHelper.AwardMaterial(4, 0x4650, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x4650, rect);
                     rect.y += rect.height;
-                    AnimationHelper.AwardMaterial(2, 0x4650, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.iron, 0x4650, rect);
                     return;
 
                 case 6:
                     Globals.Me.AddResource(MaterialType.gold, 0x61a8);
                     Globals.Me.money += 10;
-                    AnimationHelper.AwardMaterial(4, 0x61a8, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x61a8, rect);
                     rect.y += rect.height;
                     AnimationHelper.AwardMaterial(9, 10, rect);
                     return;
@@ -2576,7 +2576,7 @@ namespace Sydano.Common.Client
                 case 7:
                     Globals.Me.AddResource(MaterialType.gold, 0x7530);
                     Globals.Me.money += 20;
-                    AnimationHelper.AwardMaterial(4, 0x7530, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x7530, rect);
                     rect.y += rect.height;
                     AnimationHelper.AwardMaterial(9, 20, rect);
                     return;
