@@ -888,26 +888,26 @@ namespace Sydano.Common.Client
                 XmlNodeList list = document.SelectNodes("/messages/message");
                 foreach (XmlNode node in list)
                 {
-                    string guidUser;
+                    string partnerId;
                     ChatMessage message = new ChatMessage(node);
                     if (message.TargetId == Globals.Me.guidUser)
                     {
-                        guidUser = message.SpeakerId;
+                        partnerId = message.SpeakerId;
                     }
                     else
                     {
-                        guidUser = message.TargetId;
+                        partnerId = message.TargetId;
                     }
-                    if (hashtable.ContainsKey(guidUser))
+                    if (hashtable.ContainsKey(partnerId))
                     {
-                        ArrayList conversation = (ArrayList) hashtable[guidUser];
+                        ArrayList conversation = (ArrayList) hashtable[partnerId];
                         conversation.Add(message);
                     }
                     else
                     {
                         ArrayList newConversation = new ArrayList();
                         newConversation.Add(message);
-                        hashtable.Add(guidUser, newConversation);
+                        hashtable.Add(partnerId, newConversation);
                     }
                 }
                 if (!hashtable.ContainsKey(this.customerServiceId))
@@ -1284,12 +1284,12 @@ namespace Sydano.Common.Client
             Card card = new Card(data);
             if (((card.cardType == CardType.TBox) && (card.cardId >= 0x88)) && (card.cardId <= 0x8a))
             {
-                int num = card.cd * 0x2710;
-                this.AllResources.wood += num;
-                this.AllResources.stone += num;
-                this.AllResources.iron += num;
-                this.AllResources.crystal += num;
-                this.AllResources.gold += num;
+                int amount = card.cd * 0x2710;
+                this.AllResources.wood += amount;
+                this.AllResources.stone += amount;
+                this.AllResources.iron += amount;
+                this.AllResources.crystal += amount;
+                this.AllResources.gold += amount;
                 this.AllResources.Update();
             }
             else
@@ -1418,14 +1418,14 @@ namespace Sydano.Common.Client
 
         public bool RecruitHeroTroop(Hero h, long cityid, string mapid, int troopType, int troopNum, int food)
         {
-            int num = 0;
+            int newTroopNum = 0;
             if (h.Troop.monid == troopType)
             {
-                num = h.Troop.num + troopNum;
+                newTroopNum = h.Troop.num + troopNum;
             }
             else
             {
-                num = troopNum;
+                newTroopNum = troopNum;
             }
             string requestURI = CommonGlobals.serverRouter.recruitTroop_Url;
             string requestParams = "heroid=" + h.id + "&cityid=" + cityid + "&mapid=" + mapid + "&trooptype=" + troopType + "&troopnum=" + troopNum + "&food=" + food;
@@ -1438,11 +1438,11 @@ namespace Sydano.Common.Client
             }
             if (troopType == h.Troop.monid)
             {
-                h.Troop.num = num;
+                h.Troop.num = newTroopNum;
             }
-            else if (num > 0)
+            else if (newTroopNum > 0)
             {
-                h.Troop = Monster.Create(troopType, num);
+                h.Troop = Monster.Create(troopType, newTroopNum);
             }
             Globals.Me.AllResources.crystal -= food;
             h.food += food;
@@ -1587,7 +1587,7 @@ namespace Sydano.Common.Client
 
         public bool HaveEnoughResource(BuildingType bt, int level)
         {
-            bool flag = true;
+            bool enough = true;
             int[,] cost = Globals.buildingCost.GetBuildingCost(bt, level);
             for (int i = 0; cost != null && i < 3; i++)
             {
@@ -1596,32 +1596,32 @@ namespace Sydano.Common.Client
                 switch (type)
                 {
                     case MaterialType.wood:
-                        flag &= this.resources.wood >= amount;
+                        enough &= this.resources.wood >= amount;
                         break;
 
                     case MaterialType.stone:
-                        flag &= this.resources.stone >= amount;
+                        enough &= this.resources.stone >= amount;
                         break;
 
                     case MaterialType.iron:
-                        flag &= this.resources.iron >= amount;
+                        enough &= this.resources.iron >= amount;
                         break;
 
                     case MaterialType.crystal:
-                        flag &= this.resources.crystal >= amount;
+                        enough &= this.resources.crystal >= amount;
                         break;
 
                     case MaterialType.gold:
-                        flag &= this.resources.gold >= amount;
+                        enough &= this.resources.gold >= amount;
                         break;
                 }
             }
-            return flag;
+            return enough;
         }
 
         public void CutResource4BuildCity()
         {
-            int num = Globals.cost4City;
+            int cost = Globals.cost4City;
             lock (this.hashCities.SyncRoot)
             {
                 if (this.hashCities.Count == 0)
@@ -1629,11 +1629,11 @@ namespace Sydano.Common.Client
                     return;
                 }
             }
-            this.AllResources.crystal -= num;
-            this.AllResources.gold -= num;
-            this.AllResources.wood -= num;
-            this.AllResources.stone -= num;
-            this.AllResources.iron -= num;
+            this.AllResources.crystal -= cost;
+            this.AllResources.gold -= cost;
+            this.AllResources.wood -= cost;
+            this.AllResources.stone -= cost;
+            this.AllResources.iron -= cost;
         }
 
         public void CutResource4Build(BuildingType bt, int level)
@@ -1893,12 +1893,12 @@ namespace Sydano.Common.Client
 
         public bool UI_ShowTaskAward(TaskName tn, Rect rcMsgBox)
         {
-            bool flag = false;
+            bool closed = false;
             Rect rect;
             XGUI.DialogResult result = XGUI.PopupWindow(rcMsgBox, "Award", out rect);
             if (result == XGUI.DialogResult.Cancel)
             {
-                flag = true;
+                closed = true;
                 this.AwardTask(tn);
             }
             Rect rcLabel = new Rect(rect.width * 0.05f, rect.height * 0.05f, rect.width * 0.94f, 30f);
@@ -1927,7 +1927,7 @@ namespace Sydano.Common.Client
                 }
             }
             XGUI.EndPopupWindow();
-            return flag;
+            return closed;
         }
 
         private void AwardTask(TaskName tn)
@@ -2025,36 +2025,36 @@ namespace Sydano.Common.Client
 
         public bool IsBuildingEnabled(BuildingType bt)
         {
-            bool flag = true;
+            bool enabled = true;
             int level = this.Level;
             switch (bt)
             {
                 case BuildingType.Repository:
                     if (level < 3)
                     {
-                        flag = false;
+                        enabled = false;
                     }
                     break;
 
                 case BuildingType.BlackSmith:
                     if (level < 5)
                     {
-                        flag = false;
+                        enabled = false;
                     }
                     break;
 
                 case BuildingType.RoyalCenter:
                     if (level < 7)
                     {
-                        flag = false;
+                        enabled = false;
                     }
                     break;
 
                 default:
-                    flag = true;
+                    enabled = true;
                     break;
             }
-            return flag;
+            return enabled;
         }
 
         public void ShowTask(TaskName tn, bool bIgnoreAccept)
@@ -2106,7 +2106,7 @@ namespace Sydano.Common.Client
 
         public void AcceptTask(TaskName tn, int v)
         {
-            int num = this.AcceptedTasks[(int) tn];
+            int previous = this.AcceptedTasks[(int) tn];
             this.acceptedtasks[(int) tn] = v;
             string tagValue = string.Empty;
             for (int i = 0; i < NumOfTasks; i++)
@@ -2118,7 +2118,7 @@ namespace Sydano.Common.Client
             string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (data.Contains("error") || data.Contains("invalid"))
             {
-                this.AcceptedTasks[(int) tn] = num;
+                this.AcceptedTasks[(int) tn] = previous;
                 Utils.WriteLog("AcceptTask occurs error:" + data + "\ndata=" + requestParams, LogLevel.Error);
             }
         }
@@ -2161,17 +2161,17 @@ namespace Sydano.Common.Client
             }
         }
 
-        public bool mergeHeros(Hero target, ArrayList cs, ArrayList tool, int successRate, int cost)
+        public bool mergeHeros(Hero target, ArrayList heros, ArrayList tool, int successRate, int cost)
         {
             string requestParams = string.Empty;
             string requestURI = CommonGlobals.serverRouter.mergeHeros_Url;
             string heroIds = string.Empty;
             string toolIds = string.Empty;
-            for (int i = 0; i < cs.Count; i++)
+            for (int i = 0; i < heros.Count; i++)
             {
-                if (cs[i] != null)
+                if (heros[i] != null)
                 {
-                    heroIds = heroIds + ((Hero) cs[i]).id.ToString() + ",";
+                    heroIds = heroIds + ((Hero) heros[i]).id.ToString() + ",";
                 }
             }
             heroIds = heroIds.TrimEnd(new char[] { ',' });
@@ -2192,13 +2192,13 @@ namespace Sydano.Common.Client
             }
             requestParams = "targethero=" + target.id + "&rate=" + successRate + "&cost=" + cost + "&heros=" + heroIds + "&tools=" + toolIds;
             string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
-            lock (cs.SyncRoot)
+            lock (heros.SyncRoot)
             {
-                for (int k = 0; k < cs.Count; k++)
+                for (int k = 0; k < heros.Count; k++)
                 {
-                    if (cs[k] != null)
+                    if (heros[k] != null)
                     {
-                        this.RemoveHero((Hero) cs[k]);
+                        this.RemoveHero((Hero) heros[k]);
                     }
                 }
             }
@@ -2235,17 +2235,17 @@ namespace Sydano.Common.Client
             }
         }
 
-        public Card mergeCards(ArrayList cs, ArrayList tool, int cost, int successRate)
+        public Card mergeCards(ArrayList cards, ArrayList tool, int cost, int successRate)
         {
             string requestParams = string.Empty;
             string requestURI = CommonGlobals.serverRouter.mergeCards_Url;
             string cardIds = string.Empty;
             string toolIds = string.Empty;
-            for (int i = 0; i < cs.Count; i++)
+            for (int i = 0; i < cards.Count; i++)
             {
-                if (cs[i] != null)
+                if (cards[i] != null)
                 {
-                    cardIds = cardIds + ((Card) cs[i]).id.ToString() + ",";
+                    cardIds = cardIds + ((Card) cards[i]).id.ToString() + ",";
                 }
             }
             cardIds = cardIds.TrimEnd(new char[] { ',' });
@@ -2268,11 +2268,11 @@ namespace Sydano.Common.Client
             string srcStr = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (!srcStr.Contains("error") && !srcStr.Contains("invalid"))
             {
-                for (int k = 0; k < cs.Count; k++)
+                for (int k = 0; k < cards.Count; k++)
                 {
-                    if (cs[k] != null)
+                    if (cards[k] != null)
                     {
-                        this.RemoveCard((Card) cs[k]);
+                        this.RemoveCard((Card) cards[k]);
                     }
                 }
                 for (int m = 0; m < tool.Count; m++)
@@ -2282,7 +2282,7 @@ namespace Sydano.Common.Client
                         this.RemoveCard((Card) tool[m]);
                     }
                 }
-                cs.Clear();
+                cards.Clear();
                 tool.Clear();
                 this.resources.gold -= cost;
                 if (srcStr != string.Empty)
