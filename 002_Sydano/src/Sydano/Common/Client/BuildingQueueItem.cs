@@ -47,8 +47,7 @@ namespace Sydano.Common.Client
 
                 TimeSpan du = UpgradeTime(bt, level) - DateTime.Now.Subtract(buildTime);
                 // Keeps the days, hours, minutes and seconds of the remainder.
-                TimeSpan result = new TimeSpan(du.Days, du.Hours, du.Minutes, du.Seconds);
-                return result;
+                return new TimeSpan(du.Days, du.Hours, du.Minutes, du.Seconds);
             }
         }
 
@@ -67,8 +66,7 @@ namespace Sydano.Common.Client
             minutes = minutes % 60;
             int days = hours / 24;
             hours = hours % 24;
-            TimeSpan result = new TimeSpan(days, hours, minutes, 0);
-            return result;
+            return new TimeSpan(days, hours, minutes, 0);
         }
 
     }

@@ -451,8 +451,7 @@ namespace Sydano.Common.Client
                 {
                     this.sortedCities = this.SortCities();
                 }
-                GameCity city = (GameCity) this.sortedCities[this.indexSortedCities];
-                return city;
+                return (GameCity) this.sortedCities[this.indexSortedCities];
             }
         }
 
@@ -468,8 +467,7 @@ namespace Sydano.Common.Client
                 {
                     foreach (DictionaryEntry entry in this.hashCities)
                     {
-                        GameCity city = (GameCity) entry.Value;
-                        return city;
+                        return (GameCity) entry.Value;
                     }
                 }
                 return null;
@@ -935,8 +933,7 @@ namespace Sydano.Common.Client
             XmlDocument document = new XmlDocument();
             document.LoadXml(str);
             XmlNode node = document.SelectSingleNode("message");
-            ChatMessage message = new ChatMessage(node);
-            return message;
+            return new ChatMessage(node);
         }
 
         public bool IsFriend(string guid)
@@ -1798,8 +1795,7 @@ namespace Sydano.Common.Client
 
         private PlayerResources LoadResources()
         {
-            PlayerResources resources = new PlayerResources(base.guidUser);
-            return resources;
+            return new PlayerResources(base.guidUser);
         }
 
         private Hashtable LoadPieces()
