@@ -54,7 +54,7 @@ namespace Sydano.Common.Client
             11326, 12726, 14176, 15676, 17807, 20007, 22276, 24614, 27020, 29495, 32039, 34652, 37333, 40083
          };
 
-        public GamePlayer(string xml) : base((IPEndPoint) null, xml)
+        public GamePlayer(string xml) : base(null, xml)
         {
             this.hashCities = new Hashtable();
             this.hashMapCities = new Hashtable();
