@@ -45,9 +45,9 @@ namespace Sydano.Common.Client
                 if (DateTime.Now.Subtract(buildTime) >= UpgradeTime(bt, level))
                     return new TimeSpan(0);
 
-                TimeSpan du = UpgradeTime(bt, level) - DateTime.Now.Subtract(buildTime);
+                TimeSpan remaining = UpgradeTime(bt, level) - DateTime.Now.Subtract(buildTime);
                 // Keeps the days, hours, minutes and seconds of the remainder.
-                return new TimeSpan(du.Days, du.Hours, du.Minutes, du.Seconds);
+                return new TimeSpan(remaining.Days, remaining.Hours, remaining.Minutes, remaining.Seconds);
             }
         }
 

@@ -47,19 +47,19 @@ namespace Sydano.Common.Client
 		/// </summary>
 		public int[,] GetBuildingCost (BuildingType bt, int level)
 		{
-			int b_id = (int)bt;
+			int buildingId = (int)bt;
 			if (dom == null) {
 				return null;
 			}
 		
-			XmlNode node = dom.SelectSingleNode ("costs/item[@id='" + b_id + "']");
+			XmlNode node = dom.SelectSingleNode ("costs/item[@id='" + buildingId + "']");
 			// Throws if the building id itself is not in the table, because node is not
 			// null-checked.
-			XmlNode node2 = node.SelectSingleNode ("level[@id='" + level + "']");
-			if (node2 == null) {
+			XmlNode levelNode = node.SelectSingleNode ("level[@id='" + level + "']");
+			if (levelNode == null) {
 				return null;
 			}
-			XmlNodeList resNodes = node2.SelectNodes ("res");
+			XmlNodeList resNodes = levelNode.SelectNodes ("res");
 				
 			// Room for exactly three res entries. A fourth would go out of range.
 			int[,] result = new int[2, 3];

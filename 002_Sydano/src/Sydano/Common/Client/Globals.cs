@@ -136,10 +136,10 @@ namespace Sydano.Common.Client
             // Requires InitStep2 to have set xmlTips; an empty tip list makes Item return null and
             // the next line throw.
             System.Random rnd = new System.Random();
-            XmlDocument xmlTipDs = new XmlDocument();
-            xmlTipDs.XmlResolver = null;
-            xmlTipDs.LoadXml(CommonGlobals.xmlTips);
-            XmlNodeList nodeList = xmlTipDs.SelectNodes("tips/tip");
+            XmlDocument tipsDoc = new XmlDocument();
+            tipsDoc.XmlResolver = null;
+            tipsDoc.LoadXml(CommonGlobals.xmlTips);
+            XmlNodeList nodeList = tipsDoc.SelectNodes("tips/tip");
             // Upper bound is exclusive, so the index is always within the list.
             int tipIndex = rnd.Next(0, nodeList.Count);
             tipString = nodeList.Item(tipIndex).InnerText;
@@ -163,22 +163,22 @@ namespace Sydano.Common.Client
         /// </summary>
         public static UnityEngine.Object LoadResource(string path)
         {
-            UnityEngine.Object obj = null;
+            UnityEngine.Object asset = null;
             if (path.StartsWith("menus"))
-                obj = abMenus != null ? abMenus.Load(path) : Resources.Load(path);
+                asset = abMenus != null ? abMenus.Load(path) : Resources.Load(path);
             else
                 if (path.StartsWith("cards"))
-                    obj = abCards != null ? abCards.Load(path) : Resources.Load(path);
+                    asset = abCards != null ? abCards.Load(path) : Resources.Load(path);
                 else
                     if (path.StartsWith("monsters"))
-                        obj = abMonsters != null ? abMonsters.Load(path) : Resources.Load(path);
+                        asset = abMonsters != null ? abMonsters.Load(path) : Resources.Load(path);
                     else
                         if (path.StartsWith("animations") || path.StartsWith("audio") || path.StartsWith("status"))
-                            obj = abMedia != null ? abMedia.Load(path) : Resources.Load(path);
+                            asset = abMedia != null ? abMedia.Load(path) : Resources.Load(path);
                         else
-                            obj = abMisc != null ? abMisc.Load(path) : Resources.Load(path);
+                            asset = abMisc != null ? abMisc.Load(path) : Resources.Load(path);
 
-            return obj;
+            return asset;
         }
 
         /// <summary>
