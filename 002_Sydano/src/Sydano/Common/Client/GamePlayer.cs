@@ -54,7 +54,7 @@ namespace Sydano.Common.Client
             11326, 12726, 14176, 15676, 17807, 20007, 22276, 24614, 27020, 29495, 32039, 34652, 37333, 40083
          };
 
-        public GamePlayer(string xml) : base((IPEndPoint) null, xml)
+        public GamePlayer(string xml) : base(null, xml)
         {
             this.hashCities = new Hashtable();
             this.hashMapCities = new Hashtable();
@@ -451,8 +451,7 @@ namespace Sydano.Common.Client
                 {
                     this.sortedCities = this.SortCities();
                 }
-                GameCity city = (GameCity) this.sortedCities[this.indexSortedCities];
-                return city;
+                return (GameCity) this.sortedCities[this.indexSortedCities];
             }
         }
 
@@ -468,8 +467,7 @@ namespace Sydano.Common.Client
                 {
                     foreach (DictionaryEntry entry in this.hashCities)
                     {
-                        GameCity city = (GameCity) entry.Value;
-                        return city;
+                        return (GameCity) entry.Value;
                     }
                 }
                 return null;
@@ -888,26 +886,26 @@ namespace Sydano.Common.Client
                 XmlNodeList list = document.SelectNodes("/messages/message");
                 foreach (XmlNode node in list)
                 {
-                    string guidUser;
+                    string partnerId;
                     ChatMessage message = new ChatMessage(node);
                     if (message.TargetId == Globals.Me.guidUser)
                     {
-                        guidUser = message.SpeakerId;
+                        partnerId = message.SpeakerId;
                     }
                     else
                     {
-                        guidUser = message.TargetId;
+                        partnerId = message.TargetId;
                     }
-                    if (hashtable.ContainsKey(guidUser))
+                    if (hashtable.ContainsKey(partnerId))
                     {
-                        ArrayList conversation = (ArrayList) hashtable[guidUser];
+                        ArrayList conversation = (ArrayList) hashtable[partnerId];
                         conversation.Add(message);
                     }
                     else
                     {
                         ArrayList newConversation = new ArrayList();
                         newConversation.Add(message);
-                        hashtable.Add(guidUser, newConversation);
+                        hashtable.Add(partnerId, newConversation);
                     }
                 }
                 if (!hashtable.ContainsKey(this.customerServiceId))
@@ -935,8 +933,7 @@ namespace Sydano.Common.Client
             XmlDocument document = new XmlDocument();
             document.LoadXml(str);
             XmlNode node = document.SelectSingleNode("message");
-            ChatMessage message = new ChatMessage(node);
-            return message;
+            return new ChatMessage(node);
         }
 
         public bool IsFriend(string guid)
@@ -1284,12 +1281,12 @@ namespace Sydano.Common.Client
             Card card = new Card(data);
             if (((card.cardType == CardType.TBox) && (card.cardId >= 0x88)) && (card.cardId <= 0x8a))
             {
-                int num = card.cd * 0x2710;
-                this.AllResources.wood += num;
-                this.AllResources.stone += num;
-                this.AllResources.iron += num;
-                this.AllResources.crystal += num;
-                this.AllResources.gold += num;
+                int amount = card.cd * 0x2710;
+                this.AllResources.wood += amount;
+                this.AllResources.stone += amount;
+                this.AllResources.iron += amount;
+                this.AllResources.crystal += amount;
+                this.AllResources.gold += amount;
                 this.AllResources.Update();
             }
             else
@@ -1418,14 +1415,14 @@ namespace Sydano.Common.Client
 
         public bool RecruitHeroTroop(Hero h, long cityid, string mapid, int troopType, int troopNum, int food)
         {
-            int num = 0;
+            int newTroopNum = 0;
             if (h.Troop.monid == troopType)
             {
-                num = h.Troop.num + troopNum;
+                newTroopNum = h.Troop.num + troopNum;
             }
             else
             {
-                num = troopNum;
+                newTroopNum = troopNum;
             }
             string requestURI = CommonGlobals.serverRouter.recruitTroop_Url;
             string requestParams = "heroid=" + h.id + "&cityid=" + cityid + "&mapid=" + mapid + "&trooptype=" + troopType + "&troopnum=" + troopNum + "&food=" + food;
@@ -1438,11 +1435,11 @@ namespace Sydano.Common.Client
             }
             if (troopType == h.Troop.monid)
             {
-                h.Troop.num = num;
+                h.Troop.num = newTroopNum;
             }
-            else if (num > 0)
+            else if (newTroopNum > 0)
             {
-                h.Troop = Monster.Create(troopType, num);
+                h.Troop = Monster.Create(troopType, newTroopNum);
             }
             Globals.Me.AllResources.crystal -= food;
             h.food += food;
@@ -1587,7 +1584,7 @@ namespace Sydano.Common.Client
 
         public bool HaveEnoughResource(BuildingType bt, int level)
         {
-            bool flag = true;
+            bool enough = true;
             int[,] cost = Globals.buildingCost.GetBuildingCost(bt, level);
             for (int i = 0; cost != null && i < 3; i++)
             {
@@ -1596,32 +1593,32 @@ namespace Sydano.Common.Client
                 switch (type)
                 {
                     case MaterialType.wood:
-                        flag &= this.resources.wood >= amount;
+                        enough &= this.resources.wood >= amount;
                         break;
 
                     case MaterialType.stone:
-                        flag &= this.resources.stone >= amount;
+                        enough &= this.resources.stone >= amount;
                         break;
 
                     case MaterialType.iron:
-                        flag &= this.resources.iron >= amount;
+                        enough &= this.resources.iron >= amount;
                         break;
 
                     case MaterialType.crystal:
-                        flag &= this.resources.crystal >= amount;
+                        enough &= this.resources.crystal >= amount;
                         break;
 
                     case MaterialType.gold:
-                        flag &= this.resources.gold >= amount;
+                        enough &= this.resources.gold >= amount;
                         break;
                 }
             }
-            return flag;
+            return enough;
         }
 
         public void CutResource4BuildCity()
         {
-            int num = Globals.cost4City;
+            int cost = Globals.cost4City;
             lock (this.hashCities.SyncRoot)
             {
                 if (this.hashCities.Count == 0)
@@ -1629,11 +1626,11 @@ namespace Sydano.Common.Client
                     return;
                 }
             }
-            this.AllResources.crystal -= num;
-            this.AllResources.gold -= num;
-            this.AllResources.wood -= num;
-            this.AllResources.stone -= num;
-            this.AllResources.iron -= num;
+            this.AllResources.crystal -= cost;
+            this.AllResources.gold -= cost;
+            this.AllResources.wood -= cost;
+            this.AllResources.stone -= cost;
+            this.AllResources.iron -= cost;
         }
 
         public void CutResource4Build(BuildingType bt, int level)
@@ -1798,8 +1795,7 @@ namespace Sydano.Common.Client
 
         private PlayerResources LoadResources()
         {
-            PlayerResources resources = new PlayerResources(base.guidUser);
-            return resources;
+            return new PlayerResources(base.guidUser);
         }
 
         private Hashtable LoadPieces()
@@ -1838,11 +1834,11 @@ namespace Sydano.Common.Client
         private void LoadAchievements()
         {
             string data = string.Empty;
-            this.tasks = new int[0x22];
-            this.acceptedtasks = new int[0x22];
-            this.achievements = new int[0x40];
+            this.tasks = new int[NumOfTasks];
+            this.acceptedtasks = new int[NumOfTasks];
+            this.achievements = new int[NumOfAchieves];
             this.collectedcards = new int[this.NumOfCards];
-            this.achieveStatus = new int[8];
+            this.achieveStatus = new int[NumOfAchieveStatus];
             try
             {
                 string requestURI = CommonGlobals.serverRouter.getAchievements_Url;
@@ -1859,7 +1855,7 @@ namespace Sydano.Common.Client
                 string acceptedText = document.SelectSingleNode("achieves/acceptedtasks").InnerText;
                 string achieveText = document.SelectSingleNode("achieves/achievements").InnerText;
                 string collectedText = document.SelectSingleNode("achieves/cardcollected").InnerText;
-                for (int i = 0; (i < achieveText.Length) && (i < 0x40); i++)
+                for (int i = 0; (i < achieveText.Length) && (i < NumOfAchieves); i++)
                 {
                     this.achievements[i] = int.Parse(achieveText.Substring(i, 1));
                 }
@@ -1868,22 +1864,22 @@ namespace Sydano.Common.Client
                 {
                     this.collectedcards[j] = int.Parse(collectedText.Substring(j, 1));
                 }
-                for (int k = 0; (k < taskText.Length) && (k < 0x22); k++)
+                for (int k = 0; (k < taskText.Length) && (k < NumOfTasks); k++)
                 {
                     this.tasks[k] = int.Parse(taskText.Substring(k, 1));
                 }
-                for (int m = 0; (m < acceptedText.Length) && (m < 0x22); m++)
+                for (int m = 0; (m < acceptedText.Length) && (m < NumOfTasks); m++)
                 {
                     this.acceptedtasks[m] = int.Parse(acceptedText.Substring(m, 1));
                 }
-                this.achieveStatus[0] = int.Parse(document.SelectSingleNode("achieves/pkplayers").InnerText);
-                this.achieveStatus[1] = int.Parse(document.SelectSingleNode("achieves/pkmonsters").InnerText);
-                this.achieveStatus[2] = int.Parse(document.SelectSingleNode("achieves/pkcities").InnerText);
-                this.achieveStatus[6] = int.Parse(document.SelectSingleNode("achieves/pkdragons").InnerText);
-                this.achieveStatus[3] = int.Parse(document.SelectSingleNode("achieves/friends").InnerText);
-                this.achieveStatus[4] = int.Parse(document.SelectSingleNode("achieves/mainpkmonsters").InnerText);
-                this.achieveStatus[7] = int.Parse(document.SelectSingleNode("achieves/ownercards").InnerText);
-                this.achieveStatus[5] = int.Parse(document.SelectSingleNode("achieves/weeklytasks").InnerText);
+                this.achieveStatus[(int) AchieveCategory.PKPlayers] = int.Parse(document.SelectSingleNode("achieves/pkplayers").InnerText);
+                this.achieveStatus[(int) AchieveCategory.PKMonsters] = int.Parse(document.SelectSingleNode("achieves/pkmonsters").InnerText);
+                this.achieveStatus[(int) AchieveCategory.PKCities] = int.Parse(document.SelectSingleNode("achieves/pkcities").InnerText);
+                this.achieveStatus[(int) AchieveCategory.PKDragons] = int.Parse(document.SelectSingleNode("achieves/pkdragons").InnerText);
+                this.achieveStatus[(int) AchieveCategory.Friends] = int.Parse(document.SelectSingleNode("achieves/friends").InnerText);
+                this.achieveStatus[(int) AchieveCategory.MainPKMonsters] = int.Parse(document.SelectSingleNode("achieves/mainpkmonsters").InnerText);
+                this.achieveStatus[(int) AchieveCategory.OwnerCards] = int.Parse(document.SelectSingleNode("achieves/ownercards").InnerText);
+                this.achieveStatus[(int) AchieveCategory.WeeklyTasks] = int.Parse(document.SelectSingleNode("achieves/weeklytasks").InnerText);
             }
             catch (Exception exception)
             {
@@ -1893,12 +1889,12 @@ namespace Sydano.Common.Client
 
         public bool UI_ShowTaskAward(TaskName tn, Rect rcMsgBox)
         {
-            bool flag = false;
+            bool closed = false;
             Rect rect;
             XGUI.DialogResult result = XGUI.PopupWindow(rcMsgBox, "Award", out rect);
             if (result == XGUI.DialogResult.Cancel)
             {
-                flag = true;
+                closed = true;
                 this.AwardTask(tn);
             }
             Rect rcLabel = new Rect(rect.width * 0.05f, rect.height * 0.05f, rect.width * 0.94f, 30f);
@@ -1927,7 +1923,7 @@ namespace Sydano.Common.Client
                 }
             }
             XGUI.EndPopupWindow();
-            return flag;
+            return closed;
         }
 
         private void AwardTask(TaskName tn)
@@ -2025,36 +2021,36 @@ namespace Sydano.Common.Client
 
         public bool IsBuildingEnabled(BuildingType bt)
         {
-            bool flag = true;
+            bool enabled = true;
             int level = this.Level;
             switch (bt)
             {
                 case BuildingType.Repository:
                     if (level < 3)
                     {
-                        flag = false;
+                        enabled = false;
                     }
                     break;
 
                 case BuildingType.BlackSmith:
                     if (level < 5)
                     {
-                        flag = false;
+                        enabled = false;
                     }
                     break;
 
                 case BuildingType.RoyalCenter:
                     if (level < 7)
                     {
-                        flag = false;
+                        enabled = false;
                     }
                     break;
 
                 default:
-                    flag = true;
+                    enabled = true;
                     break;
             }
-            return flag;
+            return enabled;
         }
 
         public void ShowTask(TaskName tn, bool bIgnoreAccept)
@@ -2106,10 +2102,10 @@ namespace Sydano.Common.Client
 
         public void AcceptTask(TaskName tn, int v)
         {
-            int num = this.AcceptedTasks[(int) tn];
+            int previous = this.AcceptedTasks[(int) tn];
             this.acceptedtasks[(int) tn] = v;
             string tagValue = string.Empty;
-            for (int i = 0; i < 0x22; i++)
+            for (int i = 0; i < NumOfTasks; i++)
             {
                 tagValue = tagValue + this.acceptedtasks[i].ToString();
             }
@@ -2118,7 +2114,7 @@ namespace Sydano.Common.Client
             string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (data.Contains("error") || data.Contains("invalid"))
             {
-                this.AcceptedTasks[(int) tn] = num;
+                this.AcceptedTasks[(int) tn] = previous;
                 Utils.WriteLog("AcceptTask occurs error:" + data + "\ndata=" + requestParams, LogLevel.Error);
             }
         }
@@ -2161,17 +2157,17 @@ namespace Sydano.Common.Client
             }
         }
 
-        public bool mergeHeros(Hero target, ArrayList cs, ArrayList tool, int successRate, int cost)
+        public bool mergeHeros(Hero target, ArrayList heros, ArrayList tool, int successRate, int cost)
         {
             string requestParams = string.Empty;
             string requestURI = CommonGlobals.serverRouter.mergeHeros_Url;
             string heroIds = string.Empty;
             string toolIds = string.Empty;
-            for (int i = 0; i < cs.Count; i++)
+            for (int i = 0; i < heros.Count; i++)
             {
-                if (cs[i] != null)
+                if (heros[i] != null)
                 {
-                    heroIds = heroIds + ((Hero) cs[i]).id.ToString() + ",";
+                    heroIds = heroIds + ((Hero) heros[i]).id.ToString() + ",";
                 }
             }
             heroIds = heroIds.TrimEnd(new char[] { ',' });
@@ -2192,13 +2188,13 @@ namespace Sydano.Common.Client
             }
             requestParams = "targethero=" + target.id + "&rate=" + successRate + "&cost=" + cost + "&heros=" + heroIds + "&tools=" + toolIds;
             string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
-            lock (cs.SyncRoot)
+            lock (heros.SyncRoot)
             {
-                for (int k = 0; k < cs.Count; k++)
+                for (int k = 0; k < heros.Count; k++)
                 {
-                    if (cs[k] != null)
+                    if (heros[k] != null)
                     {
-                        this.RemoveHero((Hero) cs[k]);
+                        this.RemoveHero((Hero) heros[k]);
                     }
                 }
             }
@@ -2235,17 +2231,17 @@ namespace Sydano.Common.Client
             }
         }
 
-        public Card mergeCards(ArrayList cs, ArrayList tool, int cost, int successRate)
+        public Card mergeCards(ArrayList cards, ArrayList tool, int cost, int successRate)
         {
             string requestParams = string.Empty;
             string requestURI = CommonGlobals.serverRouter.mergeCards_Url;
             string cardIds = string.Empty;
             string toolIds = string.Empty;
-            for (int i = 0; i < cs.Count; i++)
+            for (int i = 0; i < cards.Count; i++)
             {
-                if (cs[i] != null)
+                if (cards[i] != null)
                 {
-                    cardIds = cardIds + ((Card) cs[i]).id.ToString() + ",";
+                    cardIds = cardIds + ((Card) cards[i]).id.ToString() + ",";
                 }
             }
             cardIds = cardIds.TrimEnd(new char[] { ',' });
@@ -2268,11 +2264,11 @@ namespace Sydano.Common.Client
             string srcStr = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
             if (!srcStr.Contains("error") && !srcStr.Contains("invalid"))
             {
-                for (int k = 0; k < cs.Count; k++)
+                for (int k = 0; k < cards.Count; k++)
                 {
-                    if (cs[k] != null)
+                    if (cards[k] != null)
                     {
-                        this.RemoveCard((Card) cs[k]);
+                        this.RemoveCard((Card) cards[k]);
                     }
                 }
                 for (int m = 0; m < tool.Count; m++)
@@ -2282,7 +2278,7 @@ namespace Sydano.Common.Client
                         this.RemoveCard((Card) tool[m]);
                     }
                 }
-                cs.Clear();
+                cards.Clear();
                 tool.Clear();
                 this.resources.gold -= cost;
                 if (srcStr != string.Empty)
@@ -2530,45 +2526,45 @@ namespace Sydano.Common.Client
             {
                 case 1:
                     Globals.Me.AddResource(MaterialType.gold, 0x1388);
-                    AnimationHelper.AwardMaterial(4, 0x1388, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x1388, rect);
                     return;
 
                 case 2:
                     Globals.Me.AddResource(MaterialType.gold, 0x1388);
                     Globals.Me.AddResource(MaterialType.crystal, 0x1388);
-                    AnimationHelper.AwardMaterial(4, 0x1388, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x1388, rect);
                     rect.y += rect.height;
-                    AnimationHelper.AwardMaterial(3, 0x1388, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.crystal, 0x1388, rect);
                     return;
 
                 case 3:
                     Globals.Me.AddResource(MaterialType.gold, 0x1f40);
                     Globals.Me.AddResource(MaterialType.stone, 0x1f40);
-                    AnimationHelper.AwardMaterial(4, 0x1f40, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x1f40, rect);
                     rect.y += rect.height;
-                    AnimationHelper.AwardMaterial(1, 0x1f40, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.stone, 0x1f40, rect);
                     return;
 
                 case 4:
                     Globals.Me.AddResource(MaterialType.gold, 0x2ee0);
                     Globals.Me.AddResource(MaterialType.wood, 0x2ee0);
-                    AnimationHelper.AwardMaterial(4, 0x2ee0, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x2ee0, rect);
                     rect.y += rect.height;
-                    AnimationHelper.AwardMaterial(0, 0x2ee0, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.wood, 0x2ee0, rect);
                     return;
 
                 case 5:
                     Globals.Me.AddResource(MaterialType.gold, 0x4650);
                     Globals.Me.AddResource(MaterialType.iron, 0x4650);
-                    AnimationHelper.AwardMaterial(4, 0x4650, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x4650, rect);
                     rect.y += rect.height;
-                    AnimationHelper.AwardMaterial(2, 0x4650, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.iron, 0x4650, rect);
                     return;
 
                 case 6:
                     Globals.Me.AddResource(MaterialType.gold, 0x61a8);
                     Globals.Me.money += 10;
-                    AnimationHelper.AwardMaterial(4, 0x61a8, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x61a8, rect);
                     rect.y += rect.height;
                     AnimationHelper.AwardMaterial(9, 10, rect);
                     return;
@@ -2576,7 +2572,7 @@ namespace Sydano.Common.Client
                 case 7:
                     Globals.Me.AddResource(MaterialType.gold, 0x7530);
                     Globals.Me.money += 20;
-                    AnimationHelper.AwardMaterial(4, 0x7530, rect);
+                    AnimationHelper.AwardMaterial((int) MaterialType.gold, 0x7530, rect);
                     rect.y += rect.height;
                     AnimationHelper.AwardMaterial(9, 20, rect);
                     return;
