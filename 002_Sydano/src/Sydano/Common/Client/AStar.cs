@@ -20,15 +20,15 @@ namespace Sydano.Common.Client
     public class AStar
     {
         private string ownerid;
-        private object[,] R;
+        private object[,] grid;
 
         private ArrayList Open_List = new ArrayList();
 
         private ArrayList Close_List = new ArrayList();
 
-        public AStar(string guidHero)
+        public AStar(string ownerid)
         {
-            ownerid = guidHero;
+            this.ownerid = ownerid;
         }
 
         private AStarPoint GetMinFFromOpenList()
@@ -201,11 +201,11 @@ namespace Sydano.Common.Client
         //求取四相邻节点
         public Stack FindWay(AStarPoint pa, AStarPoint pb, object[,] matrix)
         {
-            R = matrix; //把数组赋给全局变量
+            grid = matrix; //把数组赋给全局变量
             // The goal cell is emptied so the unit standing there does not block the search, and
-            // finally restores it even if the search throws. R is the caller's array, not a copy.
-            object obj = R[pb.x, pb.y];
-            R[pb.x, pb.y] = null;
+            // finally restores it even if the search throws. grid is the caller's array, not a copy.
+            object goalContent = grid[pb.x, pb.y];
+            grid[pb.x, pb.y] = null;
             AStarPoint finalPoint = null;
             try
             {
@@ -224,13 +224,13 @@ namespace Sydano.Common.Client
                     }
                     Open_List.Remove(temp);
                     Close_List.Add(temp);
-                    CheckP8(temp, R, pa, ref pb);
+                    CheckP8(temp, grid, pa, ref pb);
                 }
                 finalPoint = GetAStarPointFromOpenList(pb.x, pb.y);
             }
             finally
             {
-                R[pb.x, pb.y] = obj;
+                grid[pb.x, pb.y] = goalContent;
             }
 
             if (finalPoint == null)

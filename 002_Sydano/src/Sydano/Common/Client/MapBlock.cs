@@ -151,17 +151,17 @@ namespace Sydano.Common.Client
         {
             // Only the centre cell matters here, because UpdateFortifiedPoint places the fortified
             // point there.
-            object job = this.Matrix[CommonGlobals.X_Desktop / 2, CommonGlobals.Y_Desktop / 2];
-            if (job == null)
+            object centre = this.Matrix[CommonGlobals.X_Desktop / 2, CommonGlobals.Y_Desktop / 2];
+            if (centre == null)
             {
                 return false;
             }
             // The tile can be attacked only if the centre holds a FortifiedPoint that either has
             // no owner, or whose owner is neither the player nor of the player's race. Any other
             // object at the centre gives false.
-            if (job.GetType() == typeof(FortifiedPoint)
-                && (string.IsNullOrEmpty(((FortifiedPoint)job).ownerid) || (((FortifiedPoint)job).ownerid != Globals.Me.guidUser
-                         && ((FortifiedPoint)job).raceId != Globals.Me.raceid)))
+            if (centre.GetType() == typeof(FortifiedPoint)
+                && (string.IsNullOrEmpty(((FortifiedPoint)centre).ownerid) || (((FortifiedPoint)centre).ownerid != Globals.Me.guidUser
+                         && ((FortifiedPoint)centre).raceId != Globals.Me.raceid)))
             {
                 return true;
             }
@@ -317,22 +317,22 @@ namespace Sydano.Common.Client
                 {
                     // Matches are collected first and removed afterwards, so the list is not
                     // changed while it is being indexed.
-                    ArrayList arr2 = new ArrayList();
+                    ArrayList matches = new ArrayList();
                     for (int n = 0; n < arr.Count; n++)
                     {
                         MovingHero m = (MovingHero)arr[n];
                         if (m.Id == h.Id)
                         {
-                            arr2.Add(m);
+                            matches.Add(m);
                         }
                     }
 
-                    for (int n = 0; n < arr2.Count; n++)
+                    for (int n = 0; n < matches.Count; n++)
                     {
-                        MovingHero m = (MovingHero)arr2[n];
+                        MovingHero m = (MovingHero)matches[n];
                         arr.Remove(m);
                     }
-                    arr2.Clear();
+                    matches.Clear();
                 }
             }
         }
@@ -451,14 +451,14 @@ namespace Sydano.Common.Client
             if (xpos < CommonGlobals.X_Desktop && ypos < CommonGlobals.Y_Desktop
                 && xpos >= 0 && ypos >= 0)
             {
-                object obj = this.matrixTexture[xpos, ypos];
+                object image = this.matrixTexture[xpos, ypos];
                 // Animated objects such as gates are unwrapped to their current image. Everything
                 // else is stored as a plain Texture.
-                if (obj != null && obj.GetType() == typeof(AnimationObj))
+                if (image != null && image.GetType() == typeof(AnimationObj))
                 {
-                    return ((AnimationObj)obj).Image;
+                    return ((AnimationObj)image).Image;
                 }
-                return (Texture)obj;
+                return (Texture)image;
             }
             return null;
         }
@@ -531,7 +531,7 @@ namespace Sydano.Common.Client
 
         public ArrayList GetOtherHerosInMap()
         {
-            ArrayList herosInBreast = new ArrayList();
+            ArrayList otherHeros = new ArrayList();
             int n = 0;
             // Only the first 30 entries in enumeration order are examined. The player's own heroes
             // count toward those 30 even though they are not returned.
@@ -545,20 +545,20 @@ namespace Sydano.Common.Client
                 //自己不会显示。
                 if (mh.h.ownerid != Globals.Me.guidUser)
                 {
-                    herosInBreast.Add(mh.h);
+                    otherHeros.Add(mh.h);
                 }
                 n++;
             }
-            return herosInBreast;
+            return otherHeros;
         }
 
         public MovingHero GetHeroInPos(int xpos, int ypos)
         {
-            MovingHero targetMof = null;
+            MovingHero found = null;
             ArrayList arr = ((ArrayList)matrixHeros[xpos, ypos]);
             if (arr == null)
             {
-                return targetMof;
+                return found;
             }
             lock (arr.SyncRoot)
             {
@@ -566,15 +566,15 @@ namespace Sydano.Common.Client
                 // last hero in the list is returned, and null if the cell is empty.
                 for (int i = 0; i < arr.Count; i++)
                 {
-                    targetMof = (MovingHero)arr[i];
+                    found = (MovingHero)arr[i];
                     //如果遇到可挑战目标则优先挑战
-                    if (targetMof.h.id == Globals.Me.activeHeroId)
+                    if (found.h.id == Globals.Me.activeHeroId)
                     {
                         break;
                     }
                 }
             }
-            return targetMof;
+            return found;
         }
 
         public void RemoveMaterial(int xpos, int ypos, int resid)

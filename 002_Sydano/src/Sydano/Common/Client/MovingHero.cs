@@ -191,10 +191,10 @@ namespace Sydano.Common.Client
 
         void drawFoodHP(Rect rc)
         {
-            float width = 5;
+            float barHeight = 5;
             //food
 
-            Rect rcProg = new Rect(rc.x, rc.y, rc.width, width);
+            Rect rcProg = new Rect(rc.x, rc.y, rc.width, barHeight);
             Texture img = (Texture)Globals.LoadResource(@"materials/3");
             GUI.DrawTexture(new Rect(rcProg.x + rcProg.width - rcProg.height,rcProg.y,rcProg.height,rcProg.height), img, ScaleMode.ScaleToFit);
 
@@ -207,7 +207,7 @@ namespace Sydano.Common.Client
             GUI.DrawTexture(rcProg, img);
            
             //hp
-            Rect rcHp = new Rect(rc.x, rc.y - width, rc.width, width);
+            Rect rcHp = new Rect(rc.x, rc.y - barHeight, rc.width, barHeight);
             // With no troop the bar has zero width.
             if (h.Troop == null)
                 p = 0f;
