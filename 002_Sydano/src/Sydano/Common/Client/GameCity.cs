@@ -255,10 +255,10 @@ namespace Sydano.Common.Client
 
         private void InitByXml(XmlNode dom)
         {
-            long d_lid;
+            long parsedId;
             // An unparsable id becomes -1 instead of throwing. Every other field uses Parse and
             // throws on bad data.
-            id = (long.TryParse(dom.SelectSingleNode("id").InnerText, out d_lid)) ? (d_lid) : (-1);
+            id = (long.TryParse(dom.SelectSingleNode("id").InnerText, out parsedId)) ? (parsedId) : (-1);
             raceid = (HeroRace)int.Parse(dom.SelectSingleNode("raceid").InnerText);
             ownerid = dom.SelectSingleNode("ownerid").InnerText;
             name = dom.SelectSingleNode("name").InnerText;
@@ -276,10 +276,10 @@ namespace Sydano.Common.Client
             int ttype = int.Parse(dom.SelectSingleNode("trooptype").InnerText);
             int tnum = int.Parse(dom.SelectSingleNode("troopnum").InnerText);
             defaultTroop = Monster.Create(ttype, tnum);
-            string destrs = dom.SelectSingleNode("recruittime").InnerText;
+            string recruitTimeText = dom.SelectSingleNode("recruittime").InnerText;
             // An empty recruittime means nothing is being recruited. It is stored as MinValue, so
             // elapsed-time checks count as finished.
-            if (string.IsNullOrEmpty(destrs))
+            if (string.IsNullOrEmpty(recruitTimeText))
             {
                 recruitTime = DateTime.MinValue;
             }

@@ -51,11 +51,11 @@ namespace Sydano.Common.Client
                 XmlNodeList districtNoeds = dom.SelectNodes("districts/district");
                 foreach(XmlNode n in districtNoeds)
                 {
-                    DistrictOrg city = new DistrictOrg(n);
+                    DistrictOrg district = new DistrictOrg(n);
                     // Districts are keyed by name; one without a name is skipped, and a later
                     // district with the same name is dropped.
-                    if (city.Name != null && !hashDistricts.Contains(city.Name))
-                        hashDistricts.Add(city.Name, city);
+                    if (district.Name != null && !hashDistricts.Contains(district.Name))
+                        hashDistricts.Add(district.Name, district);
                 }
             }
             catch (Exception e)
@@ -100,7 +100,7 @@ namespace Sydano.Common.Client
         /// </summary>
         private Hashtable LoadCities()
         {
-            Hashtable hashCities = new Hashtable();
+            Hashtable cities = new Hashtable();
             string url = CommonGlobals.serverRouter.getChildOrg_Url;
             string data = "name=" + this.Name;
             string result = Utils.PostWebRequest(url, data, CommonGlobals.commKey, CommonGlobals.token);
@@ -125,8 +125,8 @@ namespace Sydano.Common.Client
                         CityOrg city = new CityOrg(n);
                         // Cities are keyed by name; one without a name is skipped, and the first
                         // city with a given name wins.
-                        if (city.Name != null && !hashCities.Contains(city.Name))
-                            hashCities.Add(city.Name, city);
+                        if (city.Name != null && !cities.Contains(city.Name))
+                            cities.Add(city.Name, city);
                     }
                 }
                 catch (Exception e)
@@ -135,7 +135,7 @@ namespace Sydano.Common.Client
                 }
             }
 
-            return hashCities;
+            return cities;
         }
     }
 }
