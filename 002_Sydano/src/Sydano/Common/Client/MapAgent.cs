@@ -1053,7 +1053,7 @@ namespace Sydano.Common.Client
 		{
 			UpdateCityInfoPdu ucPdu = new UpdateCityInfoPdu (pdu);
 			Debug.Log("Received UpdateCityInfo:" + pdu);
-			if (((PDU)ucPdu).RetCode != 0 && ((PDU)ucPdu).UserGuid == Globals.Me.guidUser) 
+			if (ucPdu.RetCode != ErrorCode.Success && ucPdu.UserGuid == Globals.Me.guidUser) 
 			{
 				Debug.Log ("can't update city info");
 				return;
@@ -1271,7 +1271,7 @@ namespace Sydano.Common.Client
 
             // StopWaiting is called after the branch as well, so the waiting animation ends on
             // both success and failure.
-            if (((PDU)cncsPdu).RetCode == ErrorCode.Success && Globals.Me.hashHeros.ContainsKey(heroid))
+            if (cncsPdu.RetCode == ErrorCode.Success && Globals.Me.hashHeros.ContainsKey(heroid))
             {
                 Globals.battleAgent.Cleanup();
             	AnimationHelper.StopWaiting();
@@ -1286,7 +1286,7 @@ namespace Sydano.Common.Client
             {
             	if (Globals.Me.hashHeros.ContainsKey(heroid))
 				{
-                    MessageBox.Show(Globals.locHelper.ToLoc(((PDU)cncsPdu).RetMsg));
+                    MessageBox.Show(Globals.locHelper.ToLoc(cncsPdu.RetMsg));
 				}	
             }
             AnimationHelper.StopWaiting();
@@ -1304,7 +1304,7 @@ namespace Sydano.Common.Client
 			}
 			MessageQueue.Message msg = new MessageQueue.Message ();
 
-			if (((PDU)ccsPdu).RetCode == ErrorCode.Success && Globals.Me.hashHeros.ContainsKey(heroid)) 
+			if (ccsPdu.RetCode == ErrorCode.Success && Globals.Me.hashHeros.ContainsKey(heroid)) 
             {
 				Globals.battleAgent.Cleanup();
 				AnimationHelper.StopWaiting();
@@ -1319,7 +1319,7 @@ namespace Sydano.Common.Client
             {
             	if (Globals.Me.hashHeros.ContainsKey(heroid))
 				{
-                    MessageBox.Show(Globals.locHelper.ToLoc(((PDU)ccsPdu).RetMsg));
+                    MessageBox.Show(Globals.locHelper.ToLoc(ccsPdu.RetMsg));
 				}
             }
 			AnimationHelper.StopWaiting();
@@ -1966,18 +1966,18 @@ namespace Sydano.Common.Client
 			// deducted only for this user's own build, and the city is drawn only if it is not
 			// already known.
 			if(bcPdu.MapId != currentMapBlock.MapId
-			    && ((PDU)bcPdu).UserGuid != Globals.Me.guidUser)
+			    && bcPdu.UserGuid != Globals.Me.guidUser)
 			{
 				return;
 			}
 			GameCity gc = new GameCity();
 			gc.id = bcPdu.CityId;
 			gc.mapid = bcPdu.MapId;
-			gc.ownerid = ((PDU)bcPdu).UserGuid;
+			gc.ownerid = bcPdu.UserGuid;
 			gc.raceid = (HeroRace)bcPdu.RaceId;
 			gc.xpos = bcPdu.XPos;
 			gc.ypos = bcPdu.YPos;
-			gc.name = ((PDU)bcPdu).RetMsg;
+			gc.name = bcPdu.RetMsg;
             // Every new city starts with a default troop of Monster.Create(10, 0).
             gc.defaultTroop = Monster.Create(10, 0);
 			if (gc.ownerid == Globals.Me.guidUser) 
