@@ -231,8 +231,7 @@ namespace Sydano.Common.Client
 		/// </summary>
 		private void GetRandomGate(ref int xpos, ref int ypos)
 		{
-			int num = rnd.Next(4);
-			switch (num)
+			switch (rnd.Next(4))
 			{
 			case 0:
 				xpos = 0;
@@ -588,7 +587,7 @@ namespace Sydano.Common.Client
 			string mapid = dPdu.MapId;
 			int xpos = dPdu.XPos;
 			int ypos = dPdu.YPos;
-			DigType resid = dPdu.DigId;
+			DigType digType = dPdu.DigId;
 			int num = dPdu.Num;
 			// Digs on other maps are ignored. The UI message is posted for any digger on the
 			// current map, but resources are only credited when the digger is this user.
@@ -606,7 +605,7 @@ namespace Sydano.Common.Client
 				return;
 			}
 			// Resource add
-			switch(resid) 
+			switch(digType) 
 			{
 			case DigType.Wood:
 				Globals.Me.AddResource(MaterialType.wood, num);
