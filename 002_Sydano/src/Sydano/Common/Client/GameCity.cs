@@ -21,9 +21,9 @@ namespace Sydano.Common.Client
         {
             // Twelve slots, one per BuildingType value 0 to 11. Every building starts at level 1
             // until the server data overwrites it.
-            CityBuildings = new int[12];
+            CityBuildings = new int[(int)BuildingType.END];
             //init building info.
-            for (BuildingType bt = BuildingType.CityHall; (int)bt < 12; bt++)
+            for (BuildingType bt = BuildingType.CityHall; bt < BuildingType.END; bt++)
             {
                 CityBuildings[(int)bt] = 1;
             }
@@ -266,7 +266,7 @@ namespace Sydano.Common.Client
             xpos = int.Parse(dom.SelectSingleNode("xpos").InnerText);
             ypos = int.Parse(dom.SelectSingleNode("ypos").InnerText);
             heroid = long.Parse(dom.SelectSingleNode("heroid").InnerText);
-            for (BuildingType bt = BuildingType.CityHall; (int)bt < 12; bt++)
+            for (BuildingType bt = BuildingType.CityHall; bt < BuildingType.END; bt++)
             {
                 // Each building level is read from a child element named after the enum member, so
                 // renaming a BuildingType member breaks parsing.

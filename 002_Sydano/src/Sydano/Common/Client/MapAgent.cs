@@ -42,9 +42,9 @@ namespace Sydano.Common.Client
 			hashMapblocks = Hashtable.Synchronized (new Hashtable ());
 			hashProvinces = new Hashtable ();
 			// Fills one ProvinceOrg for every Province value from HuBei up to, but not including,
-			// the value 33. The localized name is used as the key, so two provinces with the same
+			// END. The localized name is used as the key, so two provinces with the same
 			// localized name would make Add throw.
-			for(Province i = Province.HuBei; (int)i < 33; i++)
+			for(Province i = Province.HuBei; i < Province.END; i++)
 			{
 				ProvinceOrg pOrg = new ProvinceOrg(Globals.locHelper.ToLoc(i.ToString()));
 				hashProvinces.Add(Globals.locHelper.ToLoc(i.ToString()), pOrg);
@@ -389,9 +389,9 @@ namespace Sydano.Common.Client
 					string mapid = Utils.getMapKey(i, j);
 					if (mapid != CurrentMapBlock.MapId) 
 					{
-						// The nearby blocks request resource type 4, while a single block goes
+						// The nearby blocks request only MATERIAL resources, while a single block goes
 						// through the overload that uses 15.
-						RequestResourceFromServer (mapid, 4);
+						RequestResourceFromServer (mapid, LoadResourcePdu.MATERIAL);
 					}
 				}
 			}
