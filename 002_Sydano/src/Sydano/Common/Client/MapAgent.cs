@@ -670,7 +670,7 @@ namespace Sydano.Common.Client
 		}
 		/// <summary>
 		/// Each list is trimmed only when it holds more than 100 entries, before the add, so it
-		/// levels off at 101 messages. Only MAP1 and ZOOM1 messages go into the world list.
+		/// levels off at 101 messages. Only World and Map messages go into the world list.
 		/// </summary>
 		private void AddMessageSlider(ChatMessage m, ChatRange cr)
 		{
@@ -1028,7 +1028,7 @@ namespace Sydano.Common.Client
 						{
 							Globals.Me.wins++;
 						}
-						// No report is added for COMPETE fights, or when this user has only one
+						// No report is added for Compete fights, or when this user has only one
 						// hero.
 						if(uchsPdu.combatType != CombatType.Compete
 							&& Globals.Me.hashHeros.Count > 1)
@@ -1099,7 +1099,7 @@ namespace Sydano.Common.Client
         public void Chat(ChatMessage msg)
         {
             string mapid = currentMapBlock.MapId;
-			// A target of "World" sends to range MAP1. Any other target is treated as a private
+			// A target of "World" sends to range World. Any other target is treated as a private
 			// chat.
 			ChatRange cr = (msg.TargetId == "World") ? ChatRange.World : ChatRange.Personal;
 			ChatPdu cPdu = ChatPdu.createRequestPDU(Globals.Me.guidUser, cr, msg);
