@@ -119,8 +119,7 @@ namespace Sydano.Common.Client
         private int GetH(AStarPoint p, AStarPoint pb)
         {
             // Manhattan distance in cells, e.g. from (2,3) to (5,1) it is 3+2=5.
-            int h = (Math.Abs(p.x - pb.x) + Math.Abs(p.y - pb.y));
-            return h;
+            return (Math.Abs(p.x - pb.x) + Math.Abs(p.y - pb.y));
         }
 
         private bool CanBePass(object obj)
@@ -129,9 +128,7 @@ namespace Sydano.Common.Client
 
             // The null test comes first so dyndata.ownerid is read only for an occupied cell.
             // Empty cells, MagicMaterial cells and cells owned by ownerid are passable.
-            bool b = obj==null || obj.GetType() == typeof(MagicMaterial) || ownerid == dyndata.ownerid;
-            
-            return b;
+            return obj==null || obj.GetType() == typeof(MagicMaterial) || ownerid == dyndata.ownerid;
         }
 
         private  void CheckP8(AStarPoint p0, object[,] map, AStarPoint pa, ref AStarPoint pb)

@@ -96,8 +96,7 @@ namespace Sydano.Common.Client
             {
                 if (Globals.Me.hashHeros.Contains(heroid))
                 {
-                    Hero result = (Hero)Globals.Me.hashHeros[heroid];
-                    return result;
+                    return (Hero)Globals.Me.hashHeros[heroid];
                 }
             }
 
@@ -366,8 +365,7 @@ namespace Sydano.Common.Client
                     return TimeSpan.Zero;
 
                 TimeSpan rt = du - DateTime.Now.Subtract(recruitTime);
-                TimeSpan result = new TimeSpan(rt.Hours, rt.Minutes, rt.Seconds);
-                return result;
+                return new TimeSpan(rt.Hours, rt.Minutes, rt.Seconds);
             }
         }
 
@@ -391,8 +389,7 @@ namespace Sydano.Common.Client
 
         public TimeSpan GetProduceTime(int recruitNum)
         {
-            TimeSpan result = new TimeSpan(0, 0, (defaultTroop.growRate * recruitNum / 10));
-            return result;
+            return new TimeSpan(0, 0, (defaultTroop.growRate * recruitNum / 10));
         }
 
         public void RecruitTroops(int num)

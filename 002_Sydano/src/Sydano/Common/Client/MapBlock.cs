@@ -377,9 +377,8 @@ namespace Sydano.Common.Client
 
             float cellWidth = main.width / CommonGlobals.X_Desktop;
             float cellHeight = main.height / CommonGlobals.Y_Desktop;
-            Rect cellRect = new Rect(main.x + xpos * cellWidth, main.y + ypos * cellHeight, cellWidth, cellHeight);
 
-            return cellRect;
+            return new Rect(main.x + xpos * cellWidth, main.y + ypos * cellHeight, cellWidth, cellHeight);
         }
 
         /**
