@@ -20,15 +20,15 @@ namespace Sydano.Common.Client
     public class AStar
     {
         private string ownerid;
-        private object[,] R;
+        private object[,] grid;
 
         private ArrayList Open_List = new ArrayList();
 
         private ArrayList Close_List = new ArrayList();
 
-        public AStar(string guidHero)
+        public AStar(string ownerid)
         {
-            ownerid = guidHero;
+            this.ownerid = ownerid;
         }
 
         private AStarPoint GetMinFFromOpenList()
@@ -119,8 +119,7 @@ namespace Sydano.Common.Client
         private int GetH(AStarPoint p, AStarPoint pb)
         {
             // Manhattan distance in cells, e.g. from (2,3) to (5,1) it is 3+2=5.
-            int h = (Math.Abs(p.x - pb.x) + Math.Abs(p.y - pb.y));
-            return h;
+            return (Math.Abs(p.x - pb.x) + Math.Abs(p.y - pb.y));
         }
 
         private bool CanBePass(object obj)
@@ -129,9 +128,7 @@ namespace Sydano.Common.Client
 
             // The null test comes first so dyndata.ownerid is read only for an occupied cell.
             // Empty cells, MagicMaterial cells and cells owned by ownerid are passable.
-            bool b = obj==null || obj.GetType() == typeof(MagicMaterial) || ownerid == dyndata.ownerid;
-            
-            return b;
+            return obj==null || obj.GetType() == typeof(MagicMaterial) || ownerid == dyndata.ownerid;
         }
 
         private  void CheckP8(AStarPoint p0, object[,] map, AStarPoint pa, ref AStarPoint pb)
@@ -201,11 +198,11 @@ namespace Sydano.Common.Client
         //求取四相邻节点
         public Stack FindWay(AStarPoint pa, AStarPoint pb, object[,] matrix)
         {
-            R = matrix; //把数组赋给全局变量
+            grid = matrix; //把数组赋给全局变量
             // The goal cell is emptied so the unit standing there does not block the search, and
-            // finally restores it even if the search throws. R is the caller's array, not a copy.
-            object obj = R[pb.x, pb.y];
-            R[pb.x, pb.y] = null;
+            // finally restores it even if the search throws. grid is the caller's array, not a copy.
+            object goalContent = grid[pb.x, pb.y];
+            grid[pb.x, pb.y] = null;
             AStarPoint finalPoint = null;
             try
             {
@@ -224,13 +221,13 @@ namespace Sydano.Common.Client
                     }
                     Open_List.Remove(temp);
                     Close_List.Add(temp);
-                    CheckP8(temp, R, pa, ref pb);
+                    CheckP8(temp, grid, pa, ref pb);
                 }
                 finalPoint = GetAStarPointFromOpenList(pb.x, pb.y);
             }
             finally
             {
-                R[pb.x, pb.y] = obj;
+                grid[pb.x, pb.y] = goalContent;
             }
 
             if (finalPoint == null)

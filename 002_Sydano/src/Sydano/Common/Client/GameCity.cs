@@ -21,9 +21,9 @@ namespace Sydano.Common.Client
         {
             // Twelve slots, one per BuildingType value 0 to 11. Every building starts at level 1
             // until the server data overwrites it.
-            CityBuildings = new int[12];
+            CityBuildings = new int[(int)BuildingType.END];
             //init building info.
-            for (BuildingType bt = BuildingType.CityHall; (int)bt < 12; bt++)
+            for (BuildingType bt = BuildingType.CityHall; bt < BuildingType.END; bt++)
             {
                 CityBuildings[(int)bt] = 1;
             }
@@ -96,8 +96,7 @@ namespace Sydano.Common.Client
             {
                 if (Globals.Me.hashHeros.Contains(heroid))
                 {
-                    Hero result = (Hero)Globals.Me.hashHeros[heroid];
-                    return result;
+                    return (Hero)Globals.Me.hashHeros[heroid];
                 }
             }
 
@@ -255,10 +254,10 @@ namespace Sydano.Common.Client
 
         private void InitByXml(XmlNode dom)
         {
-            long d_lid;
+            long parsedId;
             // An unparsable id becomes -1 instead of throwing. Every other field uses Parse and
             // throws on bad data.
-            id = (long.TryParse(dom.SelectSingleNode("id").InnerText, out d_lid)) ? (d_lid) : (-1);
+            id = (long.TryParse(dom.SelectSingleNode("id").InnerText, out parsedId)) ? (parsedId) : (-1);
             raceid = (HeroRace)int.Parse(dom.SelectSingleNode("raceid").InnerText);
             ownerid = dom.SelectSingleNode("ownerid").InnerText;
             name = dom.SelectSingleNode("name").InnerText;
@@ -266,7 +265,7 @@ namespace Sydano.Common.Client
             xpos = int.Parse(dom.SelectSingleNode("xpos").InnerText);
             ypos = int.Parse(dom.SelectSingleNode("ypos").InnerText);
             heroid = long.Parse(dom.SelectSingleNode("heroid").InnerText);
-            for (BuildingType bt = BuildingType.CityHall; (int)bt < 12; bt++)
+            for (BuildingType bt = BuildingType.CityHall; bt < BuildingType.END; bt++)
             {
                 // Each building level is read from a child element named after the enum member, so
                 // renaming a BuildingType member breaks parsing.
@@ -276,10 +275,10 @@ namespace Sydano.Common.Client
             int ttype = int.Parse(dom.SelectSingleNode("trooptype").InnerText);
             int tnum = int.Parse(dom.SelectSingleNode("troopnum").InnerText);
             defaultTroop = Monster.Create(ttype, tnum);
-            string destrs = dom.SelectSingleNode("recruittime").InnerText;
+            string recruitTimeText = dom.SelectSingleNode("recruittime").InnerText;
             // An empty recruittime means nothing is being recruited. It is stored as MinValue, so
             // elapsed-time checks count as finished.
-            if (string.IsNullOrEmpty(destrs))
+            if (string.IsNullOrEmpty(recruitTimeText))
             {
                 recruitTime = DateTime.MinValue;
             }
@@ -366,8 +365,7 @@ namespace Sydano.Common.Client
                     return TimeSpan.Zero;
 
                 TimeSpan rt = du - DateTime.Now.Subtract(recruitTime);
-                TimeSpan result = new TimeSpan(rt.Hours, rt.Minutes, rt.Seconds);
-                return result;
+                return new TimeSpan(rt.Hours, rt.Minutes, rt.Seconds);
             }
         }
 
@@ -391,8 +389,7 @@ namespace Sydano.Common.Client
 
         public TimeSpan GetProduceTime(int recruitNum)
         {
-            TimeSpan result = new TimeSpan(0, 0, (defaultTroop.growRate * recruitNum / 10));
-            return result;
+            return new TimeSpan(0, 0, (defaultTroop.growRate * recruitNum / 10));
         }
 
         public void RecruitTroops(int num)

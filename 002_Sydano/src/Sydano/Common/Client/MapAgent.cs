@@ -42,9 +42,9 @@ namespace Sydano.Common.Client
 			hashMapblocks = Hashtable.Synchronized (new Hashtable ());
 			hashProvinces = new Hashtable ();
 			// Fills one ProvinceOrg for every Province value from HuBei up to, but not including,
-			// the value 33. The localized name is used as the key, so two provinces with the same
+			// END. The localized name is used as the key, so two provinces with the same
 			// localized name would make Add throw.
-			for(Province i = Province.HuBei; (int)i < 33; i++)
+			for(Province i = Province.HuBei; i < Province.END; i++)
 			{
 				ProvinceOrg pOrg = new ProvinceOrg(Globals.locHelper.ToLoc(i.ToString()));
 				hashProvinces.Add(Globals.locHelper.ToLoc(i.ToString()), pOrg);
@@ -231,8 +231,7 @@ namespace Sydano.Common.Client
 		/// </summary>
 		private void GetRandomGate(ref int xpos, ref int ypos)
 		{
-			int num = rnd.Next(4);
-			switch (num)
+			switch (rnd.Next(4))
 			{
 			case 0:
 				xpos = 0;
@@ -390,9 +389,9 @@ namespace Sydano.Common.Client
 					string mapid = Utils.getMapKey(i, j);
 					if (mapid != CurrentMapBlock.MapId) 
 					{
-						// The nearby blocks request resource type 4, while a single block goes
+						// The nearby blocks request only MATERIAL resources, while a single block goes
 						// through the overload that uses 15.
-						RequestResourceFromServer (mapid, 4);
+						RequestResourceFromServer (mapid, LoadResourcePdu.MATERIAL);
 					}
 				}
 			}
@@ -588,7 +587,7 @@ namespace Sydano.Common.Client
 			string mapid = dPdu.MapId;
 			int xpos = dPdu.XPos;
 			int ypos = dPdu.YPos;
-			DigType resid = dPdu.DigId;
+			DigType digType = dPdu.DigId;
 			int num = dPdu.Num;
 			// Digs on other maps are ignored. The UI message is posted for any digger on the
 			// current map, but resources are only credited when the digger is this user.
@@ -606,7 +605,7 @@ namespace Sydano.Common.Client
 				return;
 			}
 			// Resource add
-			switch(resid) 
+			switch(digType) 
 			{
 			case DigType.Wood:
 				Globals.Me.AddResource(MaterialType.wood, num);
@@ -671,7 +670,7 @@ namespace Sydano.Common.Client
 		}
 		/// <summary>
 		/// Each list is trimmed only when it holds more than 100 entries, before the add, so it
-		/// levels off at 101 messages. Only MAP1 and ZOOM1 messages go into the world list.
+		/// levels off at 101 messages. Only World and Map messages go into the world list.
 		/// </summary>
 		private void AddMessageSlider(ChatMessage m, ChatRange cr)
 		{
@@ -1029,7 +1028,7 @@ namespace Sydano.Common.Client
 						{
 							Globals.Me.wins++;
 						}
-						// No report is added for COMPETE fights, or when this user has only one
+						// No report is added for Compete fights, or when this user has only one
 						// hero.
 						if(uchsPdu.combatType != CombatType.Compete
 							&& Globals.Me.hashHeros.Count > 1)
@@ -1053,7 +1052,7 @@ namespace Sydano.Common.Client
 		{
 			UpdateCityInfoPdu ucPdu = new UpdateCityInfoPdu (pdu);
 			Debug.Log("Received UpdateCityInfo:" + pdu);
-			if (((PDU)ucPdu).RetCode != 0 && ((PDU)ucPdu).UserGuid == Globals.Me.guidUser) 
+			if (ucPdu.RetCode != ErrorCode.Success && ucPdu.UserGuid == Globals.Me.guidUser) 
 			{
 				Debug.Log ("can't update city info");
 				return;
@@ -1100,7 +1099,7 @@ namespace Sydano.Common.Client
         public void Chat(ChatMessage msg)
         {
             string mapid = currentMapBlock.MapId;
-			// A target of "World" sends to range MAP1. Any other target is treated as a private
+			// A target of "World" sends to range World. Any other target is treated as a private
 			// chat.
 			ChatRange cr = (msg.TargetId == "World") ? ChatRange.World : ChatRange.Personal;
 			ChatPdu cPdu = ChatPdu.createRequestPDU(Globals.Me.guidUser, cr, msg);
@@ -1271,7 +1270,7 @@ namespace Sydano.Common.Client
 
             // StopWaiting is called after the branch as well, so the waiting animation ends on
             // both success and failure.
-            if (((PDU)cncsPdu).RetCode == ErrorCode.Success && Globals.Me.hashHeros.ContainsKey(heroid))
+            if (cncsPdu.RetCode == ErrorCode.Success && Globals.Me.hashHeros.ContainsKey(heroid))
             {
                 Globals.battleAgent.Cleanup();
             	AnimationHelper.StopWaiting();
@@ -1286,7 +1285,7 @@ namespace Sydano.Common.Client
             {
             	if (Globals.Me.hashHeros.ContainsKey(heroid))
 				{
-                    MessageBox.Show(Globals.locHelper.ToLoc(((PDU)cncsPdu).RetMsg));
+                    MessageBox.Show(Globals.locHelper.ToLoc(cncsPdu.RetMsg));
 				}	
             }
             AnimationHelper.StopWaiting();
@@ -1304,7 +1303,7 @@ namespace Sydano.Common.Client
 			}
 			MessageQueue.Message msg = new MessageQueue.Message ();
 
-			if (((PDU)ccsPdu).RetCode == ErrorCode.Success && Globals.Me.hashHeros.ContainsKey(heroid)) 
+			if (ccsPdu.RetCode == ErrorCode.Success && Globals.Me.hashHeros.ContainsKey(heroid)) 
             {
 				Globals.battleAgent.Cleanup();
 				AnimationHelper.StopWaiting();
@@ -1319,7 +1318,7 @@ namespace Sydano.Common.Client
             {
             	if (Globals.Me.hashHeros.ContainsKey(heroid))
 				{
-                    MessageBox.Show(Globals.locHelper.ToLoc(((PDU)ccsPdu).RetMsg));
+                    MessageBox.Show(Globals.locHelper.ToLoc(ccsPdu.RetMsg));
 				}
             }
 			AnimationHelper.StopWaiting();
@@ -1966,18 +1965,18 @@ namespace Sydano.Common.Client
 			// deducted only for this user's own build, and the city is drawn only if it is not
 			// already known.
 			if(bcPdu.MapId != currentMapBlock.MapId
-			    && ((PDU)bcPdu).UserGuid != Globals.Me.guidUser)
+			    && bcPdu.UserGuid != Globals.Me.guidUser)
 			{
 				return;
 			}
 			GameCity gc = new GameCity();
 			gc.id = bcPdu.CityId;
 			gc.mapid = bcPdu.MapId;
-			gc.ownerid = ((PDU)bcPdu).UserGuid;
+			gc.ownerid = bcPdu.UserGuid;
 			gc.raceid = (HeroRace)bcPdu.RaceId;
 			gc.xpos = bcPdu.XPos;
 			gc.ypos = bcPdu.YPos;
-			gc.name = ((PDU)bcPdu).RetMsg;
+			gc.name = bcPdu.RetMsg;
             // Every new city starts with a default troop of Monster.Create(10, 0).
             gc.defaultTroop = Monster.Create(10, 0);
 			if (gc.ownerid == Globals.Me.guidUser) 
