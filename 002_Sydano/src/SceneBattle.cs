@@ -239,7 +239,7 @@ public class SceneBattle : MonoBehaviour
             case CombatType.AttackHero:
                 if (Globals.battleAgent.TargetHero != null)
                 {
-                    // A Pk win scales with the target hero's rank, 20 experience per rank, so rank
+                    // An AttackHero win scales with the target hero's rank, 20 experience per rank, so rank
                     // 5 gives 100; with no target it falls back to 20.
                     return Globals.battleAgent.TargetHero.Rank * 20;
                 }
@@ -353,12 +353,12 @@ public class SceneBattle : MonoBehaviour
             Texture imgCard = null;
             // awardType 2 is a card shown from the cards folder; 1 shows an item from the tbox
             // folder, whose resource index is one less than the award id.
-            if (awardType == 2)
+            if (awardType == (int)DropType.CARD)
             {
                 strDesc += Globals.locHelper.ToLoc("Card");
                 imgCard = (Texture)Globals.LoadResource("cards/" + cardId);
             }
-            else if (awardType == 1 && cardId > 0)
+            else if (awardType == (int)DropType.BOX && cardId > 0)
             {
                 strDesc += "+1";
                 imgCard = (Texture)Globals.LoadResource("tbox/" + (cardId - 1));
@@ -449,17 +449,17 @@ public class SceneBattle : MonoBehaviour
             Rect rcHP = new Rect(rcHeroImg.x, rcHeroImg.height + rcHeroImg.y + 5, rcHeroImg.width, 20);
             target.drawXP(rcHP, target.HP, target.baseHP, (Texture)Globals.LoadResource("menus/HP"));
 
-            Rect gp = new Rect(rcHP.x, rcHP.y + rcHP.height, rcHP.width * 0.5f, (rcArea.height * hrf - 20) * 0.5f);
-            XGUI.Label(gp, Globals.locHelper.ToLoc("PhysicalAttack") + ": " + target.PhysicalAttack,
+            Rect rcPhysicalAttack = new Rect(rcHP.x, rcHP.y + rcHP.height, rcHP.width * 0.5f, (rcArea.height * hrf - 20) * 0.5f);
+            XGUI.Label(rcPhysicalAttack, Globals.locHelper.ToLoc("PhysicalAttack") + ": " + target.PhysicalAttack,
             TextAlignment.Left, Globals.SFont, Color.black);
-            Rect mfandp = new Rect(gp.x + gp.width, gp.y, gp.width, gp.height);
-            XGUI.Label(mfandp, Globals.locHelper.ToLoc("PhysicalDefend") + ": " + target.PhysicalDefend,
+            Rect rcPhysicalDefend = new Rect(rcPhysicalAttack.x + rcPhysicalAttack.width, rcPhysicalAttack.y, rcPhysicalAttack.width, rcPhysicalAttack.height);
+            XGUI.Label(rcPhysicalDefend, Globals.locHelper.ToLoc("PhysicalDefend") + ": " + target.PhysicalDefend,
             TextAlignment.Left, Globals.SFont, Color.black);
-            Rect wp = new Rect(gp.x, gp.y + gp.height, gp.width, gp.height);
-            XGUI.Label(wp, Globals.locHelper.ToLoc("MagicAttack") + ": " + target.MagicAttack,
+            Rect rcMagicAttack = new Rect(rcPhysicalAttack.x, rcPhysicalAttack.y + rcPhysicalAttack.height, rcPhysicalAttack.width, rcPhysicalAttack.height);
+            XGUI.Label(rcMagicAttack, Globals.locHelper.ToLoc("MagicAttack") + ": " + target.MagicAttack,
             TextAnchor.UpperLeft, Globals.SFont, Color.black);
-            Rect rp = new Rect(mfandp.x, wp.y, gp.width, gp.height);
-            XGUI.Label(rp, Globals.locHelper.ToLoc("MagicDefend") + ": " + target.MagicDefend,
+            Rect rcMagicDefend = new Rect(rcPhysicalDefend.x, rcMagicAttack.y, rcPhysicalAttack.width, rcPhysicalAttack.height);
+            XGUI.Label(rcMagicDefend, Globals.locHelper.ToLoc("MagicDefend") + ": " + target.MagicDefend,
             TextAnchor.UpperLeft, Globals.SFont, Color.black);
         }
 
@@ -489,20 +489,20 @@ public class SceneBattle : MonoBehaviour
             Rect rcHP = new Rect(rcFirst.x, rcFirst.height + rcFirst.y + 5, rcFirst.width, 20);
             heroMy.drawXP(rcHP, heroMy.HP, heroMy.baseHP, (Texture)Globals.LoadResource("menus/HP"));
 
-            Rect gp = new Rect(rcHP.x,
+            Rect rcPhysicalAttack = new Rect(rcHP.x,
                 rcHP.y + rcHP.height,
                 rcHP.width * 0.5f, (pr.height * 0.65f * 0.3f - 20) * 0.5f);
 
-            XGUI.Label(gp, Globals.locHelper.ToLoc("PhysicalAttack") + ": " + heroMy.PhysicalAttack,
+            XGUI.Label(rcPhysicalAttack, Globals.locHelper.ToLoc("PhysicalAttack") + ": " + heroMy.PhysicalAttack,
                 TextAlignment.Left, Globals.SFont, Color.black);
-            Rect mfandp = new Rect(gp.x + gp.width, gp.y, gp.width, gp.height);
-            XGUI.Label(mfandp, Globals.locHelper.ToLoc("PhysicalDefend") + ": " + heroMy.PhysicalDefend,
+            Rect rcPhysicalDefend = new Rect(rcPhysicalAttack.x + rcPhysicalAttack.width, rcPhysicalAttack.y, rcPhysicalAttack.width, rcPhysicalAttack.height);
+            XGUI.Label(rcPhysicalDefend, Globals.locHelper.ToLoc("PhysicalDefend") + ": " + heroMy.PhysicalDefend,
                 TextAlignment.Left, Globals.SFont, Color.black);
-            Rect wp = new Rect(gp.x, gp.y + gp.height, gp.width, gp.height);
-            XGUI.Label(wp, Globals.locHelper.ToLoc("MagicAttack") + ": " + heroMy.MagicAttack,
+            Rect rcMagicAttack = new Rect(rcPhysicalAttack.x, rcPhysicalAttack.y + rcPhysicalAttack.height, rcPhysicalAttack.width, rcPhysicalAttack.height);
+            XGUI.Label(rcMagicAttack, Globals.locHelper.ToLoc("MagicAttack") + ": " + heroMy.MagicAttack,
                 TextAnchor.UpperLeft, Globals.SFont, Color.black);
-            Rect rp = new Rect(mfandp.x, wp.y, gp.width, gp.height);
-            XGUI.Label(rp, Globals.locHelper.ToLoc("MagicDefend") + ": " + heroMy.MagicDefend,
+            Rect rcMagicDefend = new Rect(rcPhysicalDefend.x, rcMagicAttack.y, rcPhysicalAttack.width, rcPhysicalAttack.height);
+            XGUI.Label(rcMagicDefend, Globals.locHelper.ToLoc("MagicDefend") + ": " + heroMy.MagicDefend,
                 TextAnchor.UpperLeft, Globals.SFont, Color.black);
         }
 
@@ -520,21 +520,21 @@ public class SceneBattle : MonoBehaviour
         }
 
         //绘制按钮
-        float btnMargin = rcFirst.width - 20;
+        float btnWidth = rcFirst.width - 20;
         float btnHeight = Screen.height * 0.104f;
-        Rect rcBtn = new Rect(rcFirst.x + 10, pr.y + pr.height - 10 - btnHeight, btnMargin, btnHeight);
+        Rect rcBtn = new Rect(rcFirst.x + 10, pr.y + pr.height - 10 - btnHeight, btnWidth, btnHeight);
         // Until the CombatInDream tutorial task is completed the Quit button is drawn grey and
         // ignores clicks.
-        bool bOKBtnDisabled = !Globals.Me.IsTaskCompleted(TaskName.CombatInDream);
+        bool bQuitBtnDisabled = !Globals.Me.IsTaskCompleted(TaskName.CombatInDream);
 
-        if (XGUI.DefaultButton(rcBtn, Globals.locHelper.ToLoc("Quit"), bOKBtnDisabled ? Color.grey : Color.yellow) &&
-            !bOKBtnDisabled)
+        if (XGUI.DefaultButton(rcBtn, Globals.locHelper.ToLoc("Quit"), bQuitBtnDisabled ? Color.grey : Color.yellow) &&
+            !bQuitBtnDisabled)
         {
             Globals.battleAgent.UnlockCombatHero();
             Globals.battleAgent.QuitCombat();
         }
 
-        // Starting needs at least one other participant, except CompeteWith, which needs at least
+        // Starting needs at least one other participant, except Compete, which needs at least
         // four, matching the four rows of its hero list.
         bool bEnabled = (Globals.battleAgent.Others.Count > 0 && Globals.battleAgent.combatType != CombatType.Compete) ||
             (Globals.battleAgent.Others.Count > 3 && Globals.battleAgent.combatType == CombatType.Compete);
@@ -609,7 +609,7 @@ public class SceneBattle : MonoBehaviour
         bool autofight = Globals.battleAgent.My.AutoFight;
         if (XGUI.Button(rcAuto) && Globals.battleAgent.My != null)
         {
-            // In CompeteWith auto-fight toggles both ways; in other combat types it can only be
+            // In Compete auto-fight toggles both ways; in other combat types it can only be
             // turned on, and clicking again does nothing.
             if (Globals.battleAgent.combatType == CombatType.Compete)
             {
@@ -714,12 +714,12 @@ public class SceneBattle : MonoBehaviour
             Texture timerImg = (Texture)Globals.LoadResource("menus/battle/timeout");
             GUI.DrawTexture(rcTimer, timerImg);
             // The counter runs down from 30 over the seconds elapsed since the prompt and stays at 0.
-            int TimeOut = 30 - (int)DateTime.Now.Subtract(Globals.battleAgent.startTime).TotalSeconds;
-            if (TimeOut < 0)
+            int secondsLeft = 30 - (int)DateTime.Now.Subtract(Globals.battleAgent.startTime).TotalSeconds;
+            if (secondsLeft < 0)
             {
-                TimeOut = 0;
+                secondsLeft = 0;
             }
-            XGUI.Label(rcTimer, TimeOut.ToString(), TextAlignment.Center, Globals.MFont + 2, Color.white);
+            XGUI.Label(rcTimer, secondsLeft.ToString(), TextAlignment.Center, Globals.MFont + 2, Color.white);
         }
 
         // HeroInfo draws the full combat screen first and then the details window over it.
@@ -758,16 +758,16 @@ public class SceneBattle : MonoBehaviour
         Texture imgChat = (Texture)Globals.LoadResource("menus/battle/chat");
         // A negative mip bias makes the chat icon sample sharper mip levels when scaled down.
         imgChat.mipMapBias = -0.5f;
-        XGUI.PressButtonStatus bStatus = XGUI.PressButton(rcPos, imgChat);
-        if (bStatus == XGUI.PressButtonStatus.Down)
+        XGUI.PressButtonStatus status = XGUI.PressButton(rcPos, imgChat);
+        if (status == XGUI.PressButtonStatus.Down)
         {
             VoiceRecorder.Record();
         }
-        else if (bStatus == XGUI.PressButtonStatus.Up)
+        else if (status == XGUI.PressButtonStatus.Up)
         {
             // The voice clip is posted under a fixed owner marked as battle, not under the
             // player's own hero.
-            ChatMessage msg = VoiceRecorder.StopAndPostData(new Hero { ownerid = "Battle", ownerName = "Battle" });
+            VoiceRecorder.StopAndPostData(new Hero { ownerid = "Battle", ownerName = "Battle" });
         }
     }
 
@@ -1120,7 +1120,7 @@ public class SceneBattle : MonoBehaviour
                         bool isYou = (bool)message.wparam;
                         CombatType combatType = (CombatType)(int)message.lparam;
                         // Leaving a non-PvP fight yourself shows the run-away penalty screen; a
-                        // quit by someone else, or any quit in CompeteWith or Pk, shows the
+                        // quit by someone else, or any quit in Compete or AttackHero, shows the
                         // neutral quit-session screen instead.
                         if (isYou && 
                             combatType != CombatType.Compete && combatType != CombatType.AttackHero)
