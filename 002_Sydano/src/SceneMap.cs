@@ -311,7 +311,7 @@ public class SceneMap : GameScene
 	private void drawHeroLand4ZoomMapBlock(Rect rcPos, MapBlock mb)
 	{
 
-		string strOwner = string.Empty;
+		string strColor = string.Empty;
         if (mb.level > 0)
         {
             Texture imgKing = (Texture)Globals.LoadResource("menus/palace");
@@ -321,19 +321,19 @@ public class SceneMap : GameScene
         {
             if (mb.ownerId == Globals.Me.guidUser)
             {
-                strOwner = "green";
+                strColor = "green";
             }
             else if (mb.ownerRace == Globals.Me.raceid)
             {
-                strOwner = "blue";
+                strColor = "blue";
             }
             else
             {
-                strOwner = "red";
+                strColor = "red";
             }
             if (currentZoomMode == ZoomMode.City)
             {
-                Texture imgCity = (Texture)Globals.LoadResource("menus/" + strOwner + "city");
+                Texture imgCity = (Texture)Globals.LoadResource("menus/" + strColor + "city");
                 GUI.DrawTexture(new Rect(rcPos.x, rcPos.y, rcPos.width * 0.5f, rcPos.height * 0.5f), imgCity, ScaleMode.ScaleToFit);
             }
         }
@@ -574,53 +574,53 @@ public class SceneMap : GameScene
 	}
 	private void NavigateZoomMap(Rect rcMap)
 	{
-		int x_index = 0;
-		int z_index = 0;
+		int targetX = 0;
+		int targetZ = 0;
         // Until the ZoomNearby task is done, the target index is worked out from the deepest level
         // the player is in: district, then city, then province, then the current zoom map. Once
         // the task is done the target stays at 0,0, and the hint arrow points toward the origin.
         if (!Globals.Me.IsTaskCompleted(TaskName.ZoomNearby))
         {
-            string tmp = currentZoomMapId;
+            string targetMapId = currentZoomMapId;
             ProvinceOrg po = (ProvinceOrg)mapAgent.hashProvinces[currentProvince];
             if (po != null)
             {
-                tmp = po.MapId;
+                targetMapId = po.MapId;
                 CityOrg co = (CityOrg)po.Cities[currentCity];
                 if (co != null)
                 {
-                    tmp = co.MapId;
+                    targetMapId = co.MapId;
                     DistrictOrg districtOrg = (DistrictOrg)co.Districts[currentDistrict];
                     if (districtOrg != null)
                     {
-                        tmp = districtOrg.MapId;
+                        targetMapId = districtOrg.MapId;
                     }
                 }
             }
-            string zoomTmp = Utils.Mapid2ZoomMapid(tmp, 2);
-            Utils.Mapid2MapIndex(zoomTmp, out x_index, out z_index);
+            string targetZoomMapId = Utils.Mapid2ZoomMapid(targetMapId, 2);
+            Utils.Mapid2MapIndex(targetZoomMapId, out targetX, out targetZ);
         }
-		int fixed_x_index, fixed_z_index;
-		Utils.Mapid2MapIndex(currentZoomMapId, out fixed_x_index, out fixed_z_index);
+		int currentX, currentZ;
+		Utils.Mapid2MapIndex(currentZoomMapId, out currentX, out currentZ);
 		Rect rcLeft = new Rect(rcMap.x, rcMap.y + rcMap.height * 0.4f, rcMap.width * 0.1f, rcMap.height * 0.2f);
 		Rect rcTop = new Rect(rcMap.x + rcMap.width * 0.45f, rcMap.y, rcLeft.width, rcLeft.height);
 		Rect rcRight = new Rect(rcMap.x + rcMap.width - rcLeft.width, rcLeft.y, rcLeft.width, rcLeft.height);
 		Rect rcBottom = new Rect(rcTop.x, rcMap.y + rcMap.height - rcLeft.height, rcLeft.width, rcLeft.height);
 		// The arrow hint follows the x index first and the z index only after that. A smaller x
 		// means the target is above, so the top button is hinted.
-		if (fixed_x_index > x_index)
+		if (currentX > targetX)
 		{
 			NewerWizard.DrawTaskFinger(TaskName.ZoomNearby, TaskTipFinger.ZoomNav, new Rect(rcTop.x, rcTop.y + rcTop.height * 0.5f, rcTop.width, rcTop.height));
 		}
-		else if (fixed_x_index < x_index)
+		else if (currentX < targetX)
 		{
 			NewerWizard.DrawTaskFinger(TaskName.ZoomNearby, TaskTipFinger.ZoomNav, rcBottom);
 		}
-		else if (fixed_z_index > z_index)
+		else if (currentZ > targetZ)
 		{
 			NewerWizard.DrawTaskFinger(TaskName.ZoomNearby, TaskTipFinger.ZoomNav, rcLeft);
 		}
-		else if (fixed_z_index < z_index)
+		else if (currentZ < targetZ)
 		{
 			NewerWizard.DrawTaskFinger(TaskName.ZoomNearby, TaskTipFinger.ZoomNav, rcRight);
 		}
@@ -629,34 +629,34 @@ public class SceneMap : GameScene
 		{
 			// Left and right change the z index, and up and down change the x index. This matches
 			// the z, x order used when coordinates are shown.
-			fixed_z_index--;
+			currentZ--;
 			// Each move rebuilds the key at zoom level 2, clears the selected block because it may
 			// no longer be in view, and starts loading heroes for the new area.
-			currentZoomMapId = Utils.getMapKey(fixed_x_index, fixed_z_index, 2);
+			currentZoomMapId = Utils.getMapKey(currentX, currentZ, 2);
             selectedMB = null;
             mapAgent.AsyncLoadZoomHeroResource(currentZoomMapId);
 		}
         img = (Texture)Globals.LoadResource("menus/upbtn");
         if (XGUI.Button(rcTop, img))
 		{
-			fixed_x_index--;
-			currentZoomMapId = Utils.getMapKey(fixed_x_index, fixed_z_index, 2);
+			currentX--;
+			currentZoomMapId = Utils.getMapKey(currentX, currentZ, 2);
             selectedMB = null;
             mapAgent.AsyncLoadZoomHeroResource(currentZoomMapId);
 		}
         img = (Texture)Globals.LoadResource("menus/rightbtn");
         if (XGUI.Button(rcRight, img))
 		{
-			fixed_z_index++;
-			currentZoomMapId = Utils.getMapKey(fixed_x_index, fixed_z_index, 2);
+			currentZ++;
+			currentZoomMapId = Utils.getMapKey(currentX, currentZ, 2);
             selectedMB = null;
             mapAgent.AsyncLoadZoomHeroResource(currentZoomMapId);
 		}
         img = (Texture)Globals.LoadResource("menus/downbtn");
         if (XGUI.Button(rcBottom, img))
 		{
-			fixed_x_index++;
-			currentZoomMapId = Utils.getMapKey(fixed_x_index, fixed_z_index, 2);
+			currentX++;
+			currentZoomMapId = Utils.getMapKey(currentX, currentZ, 2);
             selectedMB = null;
             mapAgent.AsyncLoadZoomHeroResource(currentZoomMapId);
 		}
@@ -684,8 +684,8 @@ public class SceneMap : GameScene
 		GUI.DrawTexture(rcMap, picBackgroundMap);
 		
 		NavigateZoomMap(rcMap);
-        int m_l, m_r, mapID_bit;
-        Utils.Mapid2MapIndex(currentZoomMapId, out m_l, out m_r, out mapID_bit);
+        int idxLat, idxLon, zoom;
+        Utils.Mapid2MapIndex(currentZoomMapId, out idxLat, out idxLon, out zoom);
         lock (mapAgent.MapBlocks.SyncRoot)
 		{
 			foreach (DictionaryEntry de in mapAgent.MapBlocks)
@@ -696,15 +696,15 @@ public class SceneMap : GameScene
                     string mapId = null;
 					int m_x = 0;
 					int m_z = 0;
-					float x = 0;
-					float z = 0;
-                    Utils.Mapid2ZoomMapPos(lmb.MapId, mapID_bit, out mapId, out m_x, out m_z, out x, out z);
+					float width = 0;
+					float height = 0;
+                    Utils.Mapid2ZoomMapPos(lmb.MapId, zoom, out mapId, out m_x, out m_z, out width, out height);
 
-                    // Positions from Mapid2ZoomMapPos are in main-map pixels and are rescaled to
+                    // Sizes from Mapid2ZoomMapPos are in main-map pixels and are rescaled to
                     // fit the smaller zoom rect.
-                    x = x * rcMap.width / rcMapRegion.width;
-                    z = z * rcMap.height / rcMapRegion.height;
-                    Rect rcPos = new Rect(rcMap.x + m_x * x, rcMap.y + m_z * z, x, z);
+                    width = width * rcMap.width / rcMapRegion.width;
+                    height = height * rcMap.height / rcMapRegion.height;
+                    Rect rcPos = new Rect(rcMap.x + m_x * width, rcMap.y + m_z * height, width, height);
                     drawHeroLand4ZoomMapBlock(rcPos, lmb);
                 }
 			}
@@ -981,28 +981,28 @@ public class SceneMap : GameScene
         rcChip.x = rcChip.x + rcChip.width;
         XGUI.Label(rcChip, Globals.locHelper.ToLoc("HitMissRate") + ":", TextAlignment.Center, Font, Color.black);
         rcChip.x = rcChip.x + rcChip.width;
-		float original = currentHero.HitMissRate;
-		float delta = h.agile * 0.005f;
+		float rate = currentHero.HitMissRate;
+		float baseRate = h.agile * 0.005f;
 		// A rate is shown in blue when it equals the value from stats alone (agile or luck times a
 		// fixed factor), and in green when cards change it. This uses exact float equality.
-		Color c1 = original == delta ? Color.blue : Color.green;
+		Color c1 = rate == baseRate ? Color.blue : Color.green;
         XGUI.Label(rcChip, currentHero.HitMissRate * 100 + "%", TextAlignment.Left, Font, c1);
         
         rcChip.x = rcHero.x + rcHero.width + offset;
         rcChip.y = rcChip.y + rcChip.height;
         XGUI.Label(rcChip, Globals.locHelper.ToLoc("StrongHitRate") + ":", TextAlignment.Center, Font, Color.black);
         rcChip.x = rcChip.x + rcChip.width;
-        original = currentHero.StrongHitRate;
-		delta = h.luck * 0.005f;
-		c1 = original == delta ? Color.blue : Color.green;
+        rate = currentHero.StrongHitRate;
+		baseRate = h.luck * 0.005f;
+		c1 = rate == baseRate ? Color.blue : Color.green;
         XGUI.Label(rcChip, currentHero.StrongHitRate * 100 + "%", TextAlignment.Left, Font, c1);
 
         rcChip.x = rcChip.x + rcChip.width;
         XGUI.Label(rcChip, Globals.locHelper.ToLoc("ExtraBenefitRate") + ":", TextAlignment.Center, Font, Color.black);
         rcChip.x = rcChip.x + rcChip.width;
-        original = currentHero.ExtraBenefitRate;
-		delta = h.luck * 0.001f;
-		c1 = original == delta ? Color.blue : Color.green;
+        rate = currentHero.ExtraBenefitRate;
+		baseRate = h.luck * 0.001f;
+		c1 = rate == baseRate ? Color.blue : Color.green;
         XGUI.Label(rcChip, currentHero.ExtraBenefitRate * 100 + "%", TextAlignment.Left, Font, c1);
         
 		Rect rcArmedBox = new Rect(0, rcClient.height * 0.45f, rcClient.width * 0.5f, rcClient.height * 0.3f);
@@ -1115,8 +1115,8 @@ public class SceneMap : GameScene
                 }
                 break;
         case MessageType.WM_CLIENT_ENTERCITY:
-                City port = (City)msg.wparam;
-                Globals.Me.activeCityId = port.id;
+                City city = (City)msg.wparam;
+                Globals.Me.activeCityId = city.id;
                 Globals.LoadGameObject("City");
                 break;
         case MessageType.WM_CLIENT_ENTERMAPCITY:
@@ -1151,11 +1151,11 @@ public class SceneMap : GameScene
                 }
                 break;
         case MessageType.WM_CLIENT_STARTBATTLE:
-                object oDF = msg.wparam;
-                long iatHeroId = (long)msg.lparam;
+                object target = msg.wparam;
+                long heroId = (long)msg.lparam;
                 Globals.Me.activeCityId = -1;
-                Globals.Me.activeHeroId = iatHeroId;
-                Globals.mapAgent.StartCombatOnMap(Globals.Me.ActiveHero, oDF);
+                Globals.Me.activeHeroId = heroId;
+                Globals.mapAgent.StartCombatOnMap(Globals.Me.ActiveHero, target);
                 break;
         case MessageType.WM_CLIENT_WORLDHEROS:
                 lock (others.SyncRoot)
@@ -1185,9 +1185,9 @@ public class SceneMap : GameScene
                     // The award rect is widened to two cells wide, centred on the dug cell.
                     rcCell.x = rcCell.x - rcCell.width  / 2;
                     rcCell.width = rcCell.width * 2;
-                    // DigType values below BoxWood are materials and are passed on as the material
-                    // index. Values from BoxWood upward are treasure boxes, and subtracting
-                    // BoxWood gives the box index starting at 0.
+                    // DigType values below WoodBox are materials and are passed on as the material
+                    // index. Values from WoodBox upward are treasure boxes, and subtracting
+                    // WoodBox gives the box index starting at 0.
                     if (digId < DigType.WoodBox)
                     {
                         AnimationHelper.AwardMaterial((int)digId, digpdu.Num, rcCell);
@@ -1442,10 +1442,10 @@ public class SceneMap : GameScene
 		int z;
 		Utils.Mapid2MapIndex(mapid, out x, out z);
 		GUI.BeginGroup(rcLocationText);
-		Rect rcB = new Rect(0f, 0f, rcLocationText.width, rcLocationText.height / 2f);
-		XGUI.Label(rcB, mapAgent.CurrentMapBlock.name, TextAlignment.Left, Globals.SFont, Color.red);
-		Rect rcA = new Rect(rcB.x, rcB.y + rcB.height, rcB.width, rcB.height);
-		XGUI.Label(rcA, z + ", " + x, TextAlignment.Left, Globals.SFont, Color.red);
+		Rect rcName = new Rect(0f, 0f, rcLocationText.width, rcLocationText.height / 2f);
+		XGUI.Label(rcName, mapAgent.CurrentMapBlock.name, TextAlignment.Left, Globals.SFont, Color.red);
+		Rect rcCoords = new Rect(rcName.x, rcName.y + rcName.height, rcName.width, rcName.height);
+		XGUI.Label(rcCoords, z + ", " + x, TextAlignment.Left, Globals.SFont, Color.red);
 		GUI.EndGroup();
 	}
     private bool IsGUIDisabled()
@@ -1468,28 +1468,28 @@ public class SceneMap : GameScene
 		Rect rcText = new Rect(rcClient.width * 0.15f, 0, rcClient.width - rcLeftPanel.width, rcClient.height * 0.05f);
         XGUI.Label(rcText, Globals.locHelper.ToLoc(currentZoomMode.ToString()), TextAlignment.Center, Globals.MFont, Color.yellow);
 		GUI.BeginGroup(rcLeftPanel);
-        Rect rcBtn21 = new Rect(rcLeftPanel.width * 0.1f, rcLeftPanel.height * 0.08f, rcLeftPanel.width * 0.8f, rcLeftPanel.height * 0.22f);
-        if (XGUI.Button(rcBtn21))
+        Rect rcLandBtn = new Rect(rcLeftPanel.width * 0.1f, rcLeftPanel.height * 0.08f, rcLeftPanel.width * 0.8f, rcLeftPanel.height * 0.22f);
+        if (XGUI.Button(rcLandBtn))
         {
             currentZoomMode = ZoomMode.Land;
         }
         // 城池信息按钮
-        Rect rcBtn2 = new Rect(rcBtn21.x, rcLeftPanel.height * 0.31f, rcBtn21.width, rcBtn21.height);
-        if (XGUI.Button(rcBtn2))
+        Rect rcCityBtn = new Rect(rcLandBtn.x, rcLeftPanel.height * 0.31f, rcLandBtn.width, rcLandBtn.height);
+        if (XGUI.Button(rcCityBtn))
         {
             currentZoomMode = ZoomMode.City;
             Globals.Me.sysTaskHelper.MarkTaskFingerShown(TaskName.ZoomNearby, TaskTipFinger.ZoomCity);
         }
         if(!Globals.Me.sysTaskHelper.IsTaskFingerShown(TaskName.ZoomNearby, TaskTipFinger.ZoomCity))
-            NewerWizard.DrawTaskFinger(TaskName.ZoomNearby, TaskTipFinger.ZoomCity, rcBtn2);
+            NewerWizard.DrawTaskFinger(TaskName.ZoomNearby, TaskTipFinger.ZoomCity, rcCityBtn);
         // 英雄信息按钮
-        Rect rcBtn22 = new Rect(rcBtn2.x, rcLeftPanel.height * 0.55f, rcBtn2.width, rcBtn2.height);
-        if (XGUI.Button(rcBtn22))
+        Rect rcHeroBtn = new Rect(rcCityBtn.x, rcLeftPanel.height * 0.55f, rcCityBtn.width, rcCityBtn.height);
+        if (XGUI.Button(rcHeroBtn))
         {
             currentZoomMode = ZoomMode.Hero;
         }
-        Rect rcBtn3 = new Rect(rcBtn22.x, rcLeftPanel.height * 0.78f, rcBtn22.width, rcBtn22.height);
-        if (XGUI.Button(rcBtn3))
+        Rect rcReturnBtn = new Rect(rcHeroBtn.x, rcLeftPanel.height * 0.78f, rcHeroBtn.width, rcHeroBtn.height);
+        if (XGUI.Button(rcReturnBtn))
         {
             idSubWindow = (SubWindowType)(int)stackWindow.Pop();
             // The main map background is restored when leaving the zoom view, because the zoom
@@ -1516,14 +1516,14 @@ public class SceneMap : GameScene
             return;
         }
 		GUI.BeginGroup(rcPanelRegion);
-        Rect rcBtn21 = new Rect(rcPanelRegion.width * 0.03f, offset, rcPanelRegion.width * 0.08f, rcPanelRegion.height - offset);
-		if (XGUI.Button(rcBtn21) && !IsGUIDisabled())
+        Rect rcSettingsBtn = new Rect(rcPanelRegion.width * 0.03f, offset, rcPanelRegion.width * 0.08f, rcPanelRegion.height - offset);
+		if (XGUI.Button(rcSettingsBtn) && !IsGUIDisabled())
 		{
             stackPopup.Push(SubWindowType.Settings);
             Utils.WriteLog("Settings");
         }
-		Rect rcBtn23 = new Rect(rcBtn21.x + rcBtn21.width + rcPanelRegion.width * 0.036f, rcBtn21.y, rcBtn21.width, rcBtn21.height);
-		if (XGUI.Button(rcBtn23) && !IsGUIDisabled())
+		Rect rcCityBtn = new Rect(rcSettingsBtn.x + rcSettingsBtn.width + rcPanelRegion.width * 0.036f, rcSettingsBtn.y, rcSettingsBtn.width, rcSettingsBtn.height);
+		if (XGUI.Button(rcCityBtn) && !IsGUIDisabled())
 		{
             if (Globals.Me.hashCities.Count > 0)
             {
@@ -1554,17 +1554,17 @@ public class SceneMap : GameScene
         }
         if (Globals.Me.sysTaskHelper.IsTaskFingerShown(TaskName.BuildCity, TaskTipFinger.EmptyMap))
         {
-            NewerWizard.DrawTaskFinger(TaskName.BuildCity, TaskTipFinger.CityBtn, rcBtn23);
+            NewerWizard.DrawTaskFinger(TaskName.BuildCity, TaskTipFinger.CityBtn, rcCityBtn);
         }
-        NewerWizard.DrawTaskFinger(TaskName.ArmCard, TaskTipFinger.CityBtn, rcBtn23);
-        NewerWizard.DrawTaskFinger(TaskName.OpenTBox, TaskTipFinger.CityBtn, rcBtn23);
-        NewerWizard.DrawTaskFinger(TaskName.BuildCityHall2, TaskTipFinger.CityBtn, rcBtn23);
+        NewerWizard.DrawTaskFinger(TaskName.ArmCard, TaskTipFinger.CityBtn, rcCityBtn);
+        NewerWizard.DrawTaskFinger(TaskName.OpenTBox, TaskTipFinger.CityBtn, rcCityBtn);
+        NewerWizard.DrawTaskFinger(TaskName.BuildCityHall2, TaskTipFinger.CityBtn, rcCityBtn);
         if (!Globals.Me.sysTaskHelper.IsTaskFingerShown(TaskName.CityManagement, TaskTipFinger.CityBtn))
         {
-            NewerWizard.DrawTaskFinger(TaskName.CityManagement, TaskTipFinger.CityBtn, rcBtn23);
+            NewerWizard.DrawTaskFinger(TaskName.CityManagement, TaskTipFinger.CityBtn, rcCityBtn);
         }
-		Rect rcBtn25 = new Rect(rcBtn23.x + rcBtn23.width + rcPanelRegion.width * 0.036f, rcBtn21.y, rcBtn21.width, rcBtn21.height);
-        if (XGUI.Button(rcBtn25) && !IsGUIDisabled())
+		Rect rcZoomBtn = new Rect(rcCityBtn.x + rcCityBtn.width + rcPanelRegion.width * 0.036f, rcSettingsBtn.y, rcSettingsBtn.width, rcSettingsBtn.height);
+        if (XGUI.Button(rcZoomBtn) && !IsGUIDisabled())
         {
             // Moves still waiting for the active hero are dropped before zooming, so none of them
             // start while the map is hidden.
@@ -1583,10 +1583,10 @@ public class SceneMap : GameScene
         }
         if (!Globals.Me.sysTaskHelper.IsTaskFingerShown(TaskName.ZoomPalace, TaskTipFinger.MapZoomBtn))
         {
-            NewerWizard.DrawTaskFinger(TaskName.ZoomPalace, TaskTipFinger.MapZoomBtn, rcBtn25);
+            NewerWizard.DrawTaskFinger(TaskName.ZoomPalace, TaskTipFinger.MapZoomBtn, rcZoomBtn);
         }
-        Rect rcBtn27 = new Rect(rcBtn25.x + rcBtn25.width + rcPanelRegion.width * 0.036f, rcBtn21.y, rcBtn21.width, rcBtn21.height);
-        if (XGUI.Button(rcBtn27) && !IsGUIDisabled())
+        Rect rcBagBtn = new Rect(rcZoomBtn.x + rcZoomBtn.width + rcPanelRegion.width * 0.036f, rcSettingsBtn.y, rcSettingsBtn.width, rcSettingsBtn.height);
+        if (XGUI.Button(rcBagBtn) && !IsGUIDisabled())
         {
             currentHero = null;
 			// The bag shows the main hero in place of a player hero. If there is no main hero the
@@ -1608,11 +1608,11 @@ public class SceneMap : GameScene
                 return;
             }
         }
-        NewerWizard.DrawTaskFinger(TaskName.ArmCard, TaskTipFinger.MapBagBtn, rcBtn27);
+        NewerWizard.DrawTaskFinger(TaskName.ArmCard, TaskTipFinger.MapBagBtn, rcBagBtn);
 
         
-        Rect rcBtn29 = new Rect(rcBtn27.x + rcBtn27.width + rcPanelRegion.width * 0.06f, rcBtn21.y, rcBtn21.width, rcBtn21.height);
-        if (XGUI.Button(rcBtn29) && !IsGUIDisabled())
+        Rect rcHeroBtn = new Rect(rcBagBtn.x + rcBagBtn.width + rcPanelRegion.width * 0.06f, rcSettingsBtn.y, rcSettingsBtn.width, rcSettingsBtn.height);
+        if (XGUI.Button(rcHeroBtn) && !IsGUIDisabled())
         {
             currentHero = new ClientCombatHero(Globals.Me.ActiveHero);
             stackPopup.Push(SubWindowType.SwitchHeros);
@@ -1622,34 +1622,34 @@ public class SceneMap : GameScene
                 Globals.Me.sysTaskHelper.MarkTaskFingerShown(TaskName.FoodWarning, TaskTipFinger.MapSelectHeroSwitch);
             }
         }
-        Rect rcHero = new Rect(rcBtn29.x + rcBtn29.width*0.15f, rcBtn27.y, rcBtn29.width * 0.8f, rcBtn29.height*0.8f);
+        Rect rcHero = new Rect(rcHeroBtn.x + rcHeroBtn.width*0.15f, rcBagBtn.y, rcHeroBtn.width * 0.8f, rcHeroBtn.height*0.8f);
         ClientCombatHero.UI_DrawHeroSimple(Globals.Me.ActiveHero, rcHero, false);
-        NewerWizard.DrawTaskFinger(TaskName.FoodWarning, TaskTipFinger.MapSelectHeroSwitch, rcBtn29);
+        NewerWizard.DrawTaskFinger(TaskName.FoodWarning, TaskTipFinger.MapSelectHeroSwitch, rcHeroBtn);
         
-		Rect rcBtn22 = new Rect(rcBtn29.x + rcBtn29.width + rcPanelRegion.width * 0.036f, rcBtn21.y, rcBtn21.width, rcBtn21.height);
+		Rect rcCompeteBtn = new Rect(rcHeroBtn.x + rcHeroBtn.width + rcPanelRegion.width * 0.036f, rcSettingsBtn.y, rcSettingsBtn.width, rcSettingsBtn.height);
         Texture imgCompete = (Texture)Globals.LoadResource("menus/compete");
-		if (XGUI.Button(rcBtn22) && !IsGUIDisabled())
+		if (XGUI.Button(rcCompeteBtn) && !IsGUIDisabled())
 		{
             MessageBox.Show(Globals.locHelper.ToLoc("CompeteNotOpen"));
 			Utils.WriteLog("Compete from Map");
         }
 
-        Rect rcBtn24 = new Rect(rcBtn22.x + rcBtn22.width + rcPanelRegion.width * 0.036f, rcBtn21.y, rcBtn21.width, rcBtn21.height);
-        if (XGUI.Button(rcBtn24) && !IsGUIDisabled())
+        Rect rcTransferBtn = new Rect(rcCompeteBtn.x + rcCompeteBtn.width + rcPanelRegion.width * 0.036f, rcSettingsBtn.y, rcSettingsBtn.width, rcSettingsBtn.height);
+        if (XGUI.Button(rcTransferBtn) && !IsGUIDisabled())
         {
             stackPopup.Push(SubWindowType.Transfer);
 			Utils.WriteLog("Transfer from map");
 			Globals.Me.sysTaskHelper.MarkTaskFingerShown(TaskName.ReturnCity, TaskTipFinger.TransferBtn);
         }
-		NewerWizard.DrawTaskFinger(TaskName.ReturnCity, TaskTipFinger.TransferBtn, rcBtn24);
-		Rect rcBtn26 = new Rect(rcBtn24.x + rcBtn24.width + rcPanelRegion.width * 0.05f, rcBtn21.y, rcBtn21.width, rcBtn21.height);
-		if (XGUI.Button(rcBtn26) && !IsGUIDisabled())
+		NewerWizard.DrawTaskFinger(TaskName.ReturnCity, TaskTipFinger.TransferBtn, rcTransferBtn);
+		Rect rcDigBtn = new Rect(rcTransferBtn.x + rcTransferBtn.width + rcPanelRegion.width * 0.05f, rcSettingsBtn.y, rcSettingsBtn.width, rcSettingsBtn.height);
+		if (XGUI.Button(rcDigBtn) && !IsGUIDisabled())
 		{
 			Hero h = Globals.Me.ActiveHero;
 			mapAgent.CurrentMapBlock.Dig(h.xpos, h.ypos);
 			Utils.WriteLog("Dig");
 		}
-		NewerWizard.DrawTaskFinger(TaskName.Dig, TaskTipFinger.DigBtn, rcBtn26);
+		NewerWizard.DrawTaskFinger(TaskName.Dig, TaskTipFinger.DigBtn, rcDigBtn);
 		GUI.EndGroup();
 	}
     private bool CanBuildCity()
@@ -1681,29 +1681,29 @@ public class SceneMap : GameScene
         {
             for (int z = 0; z < CommonGlobals.Y_Desktop; z++)
             {
-                MovingHero obj = mapAgent.CurrentMapBlock.GetHeroInPos(x,z);
-                if (obj == null)
+                MovingHero mh = mapAgent.CurrentMapBlock.GetHeroInPos(x,z);
+                if (mh == null)
                 {
                     continue;
                 }
-                Hero res = obj.h;
+                Hero hero = mh.h;
                 // A hero that is currently moving is skipped here because drawMovingHeros draws it
                 // along its path.
-                if (res != null && !Globals.movingHeros.Contains(res.id))
+                if (hero != null && !Globals.movingHeros.Contains(hero.id))
                 {
                     Rect rcRes = new Rect(rcMapRegion.x + x * w, rcMapRegion.y + z * h, w, h);
                     
-                    if (res.bPlayer)
+                    if (hero.bPlayer)
                     {
                         // Player-type heroes are drawn on the grid only when they belong to this
                         // user and the user has exactly one hero.
-                        if (res.ownerid != Globals.Me.guidUser || Globals.Me.hashHeros.Count != 1)
+                        if (hero.ownerid != Globals.Me.guidUser || Globals.Me.hashHeros.Count != 1)
                         {
                             continue;
                         }
                     }
-                    obj.UI_Draw(rcRes, true);
-					if (res.bInBattle && res.id != Globals.Me.activeHeroId)
+                    mh.UI_Draw(rcRes, true);
+					if (hero.bInBattle && hero.id != Globals.Me.activeHeroId)
                     {
 						Texture imgB = (Texture)Globals.LoadResource("menus/inbattle");
 						GUI.DrawTexture(rcRes, imgB);
@@ -1716,39 +1716,39 @@ public class SceneMap : GameScene
     private void drawMovingHeros()
     {
 
-        ArrayList temp = new ArrayList();
+        ArrayList toRemove = new ArrayList();
         lock (Globals.movingHeros.SyncRoot)
         {
             foreach (DictionaryEntry de in Globals.movingHeros)
             {
-                MovingHero obj = (MovingHero)de.Value;
+                MovingHero mh = (MovingHero)de.Value;
                 // A hero is finished when its draw step reports no further motion, or when it
                 // belongs to a different block than the one shown. Either way it is handed to
                 // OnArrivePosition and queued for removal.
-                if (!obj.UI_Draw() || obj.mapid != Globals.mapAgent.CurrentMapBlock.MapId)
+                if (!mh.UI_Draw() || mh.mapid != Globals.mapAgent.CurrentMapBlock.MapId)
                 {
-                    temp.Add(obj);
-                    Globals.mapAgent.OnArrivePosition(obj);
+                    toRemove.Add(mh);
+                    Globals.mapAgent.OnArrivePosition(mh);
                 }
             }
         }
         // Removal happens after the enumeration ends, because removing entries from a Hashtable
         // while iterating it throws.
-        for (int i = 0; i < temp.Count; i++)
+        for (int i = 0; i < toRemove.Count; i++)
         {
-            MovingHero obj = (MovingHero)temp[i];
+            MovingHero mh = (MovingHero)toRemove[i];
             lock (Globals.movingHeros.SyncRoot)
             {
-                Globals.movingHeros.Remove(obj.Id);
+                Globals.movingHeros.Remove(mh.Id);
             }
         }
-        temp.Clear();
+        toRemove.Clear();
         lock (Globals.waiting4Move.SyncRoot)
         {
             for (int i = 0; i < Globals.waiting4Move.Count; i++)
             {
-                WaitingMoveHero hsi = (WaitingMoveHero)Globals.waiting4Move[i];
-                MovingHero h = hsi.mh;
+                WaitingMoveHero waiting = (WaitingMoveHero)Globals.waiting4Move[i];
+                MovingHero h = waiting.mh;
                 // A hero that is already moving keeps its queued request, and the request is
                 // retried on a later frame once the current move ends.
                 if (!Globals.movingHeros.Contains(h.Id))
@@ -1757,26 +1757,26 @@ public class SceneMap : GameScene
                     // The hero is taken off its old grid cell before its target is set. This stops
                     // drawHeros from drawing it both at the cell and in motion.
                     Globals.mapAgent.CurrentMapBlock.RemoveHeroPos(h, h.h.xpos, h.h.ypos);
-                    h.targetX = hsi.xpos;
-                    h.targetY = hsi.ypos;
-                    h.mapid = hsi.mapid;
+                    h.targetX = waiting.xpos;
+                    h.targetY = waiting.ypos;
+                    h.mapid = waiting.mapid;
                     // The target is set first and the current position second. Both come after
                     // targetX, targetY and mapid have been assigned.
                     h.SetTargetPos();
                     h.SetCurrentPos();
-                    temp.Add(hsi);
+                    toRemove.Add(waiting);
                 }
             }
         }
-        for (int i = 0; i < temp.Count; i++)
+        for (int i = 0; i < toRemove.Count; i++)
         {
-            WaitingMoveHero hsi = (WaitingMoveHero)temp[i];
+            WaitingMoveHero waiting = (WaitingMoveHero)toRemove[i];
             lock (Globals.waiting4Move.SyncRoot)
             {
-                Globals.waiting4Move.Remove(hsi);
+                Globals.waiting4Move.Remove(waiting);
             }
         }
-        temp.Clear();
+        toRemove.Clear();
     }
 	private void drawResources()
 	{
@@ -1784,7 +1784,7 @@ public class SceneMap : GameScene
         {
             return;
         }
-		Rect rcCenter = new Rect(0f, 0f, 0f, 0f);
+		Rect rcFortified = new Rect(0f, 0f, 0f, 0f);
         
         float w = rcMapRegion.width / CommonGlobals.X_Desktop;
 		float h = rcMapRegion.height / CommonGlobals.Y_Desktop;
@@ -1802,7 +1802,7 @@ public class SceneMap : GameScene
                 }
                 Rect rcRect;
                 Rect rcFlag;
-                Rect rcTextName = rcCenter;
+                Rect rcTextName = rcFortified;
                 // Cities and fortified points cover a larger footprint centred on their cell.
                 // Every other object, and an empty cell that still has a texture, takes exactly
                 // one cell.
@@ -1842,9 +1842,9 @@ public class SceneMap : GameScene
                     }
                     rcTextName = new Rect(rcRect.x , rcRect.y , rcRect.width, rcRect.height * 0.25f);
 
-                    // rcCenter stores the last fortified point drawn. The occupy hint after the
+                    // rcFortified stores the last fortified point drawn. The occupy hint after the
                     // loop points at it, and it stays an empty rect if the block has none.
-                    rcCenter = rcRect;
+                    rcFortified = rcRect;
                     strName = Globals.mapAgent.CurrentMapBlock.name;
                 }
                 else
@@ -1896,7 +1896,7 @@ public class SceneMap : GameScene
 		{
 			if (mapAgent.CurrentMapBlock.CanBeAttacked() && string.IsNullOrEmpty(Globals.mapAgent.CurrentMapBlock.ownerId))
 			{
-				NewerWizard.DrawTaskFinger(TaskName.OccupyFortified, TaskTipFinger.FortifiedRgn, rcCenter);
+				NewerWizard.DrawTaskFinger(TaskName.OccupyFortified, TaskTipFinger.FortifiedRgn, rcFortified);
 			}
 			else
 			{
