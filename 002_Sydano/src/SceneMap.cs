@@ -1808,7 +1808,7 @@ public class SceneMap : GameScene
                 // one cell.
                 if (res == null || (res.GetType() != typeof(City) && res.GetType() != typeof(GameCity) && res.GetType() != typeof(FortifiedPoint)))
 				{
-                    rcRect = new Rect(rcMapRegion.x + x * w, rcMapRegion.y + z * h, (float)w, (float)h);
+                    rcRect = new Rect(rcMapRegion.x + x * w, rcMapRegion.y + z * h, w, h);
 					rcFlag = new Rect(rcRect.x + rcRect.width - 15, rcRect.y, 15, 15);
 					if (res != null && res.GetType() == typeof(Monster))
 					{
