@@ -1929,8 +1929,7 @@ public class SceneMap : GameScene
                 }
             }
 
-            Texture imgFlag = (Texture)Globals.LoadResource("menus/" + flagName);
-            return imgFlag;
+            return (Texture)Globals.LoadResource("menus/" + flagName);
         }
         if (res.GetType() == typeof(FortifiedPoint) || res.GetType() == typeof(MagicMaterial))
         {
@@ -1962,8 +1961,7 @@ public class SceneMap : GameScene
             {
                 flagName = "redflag";
             }
-            Texture imgFort = (Texture)Globals.LoadResource("menus/" + flagName);
-            return imgFort;
+            return (Texture)Globals.LoadResource("menus/" + flagName);
         }
         return null;
     }
