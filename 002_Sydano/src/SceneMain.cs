@@ -175,7 +175,7 @@ public class SceneMain : MonoBehaviour
         {
             case MessageType.WM_SHOW_BATTLE:
                 {
-                    // The combat object is loaded only when inactive, so repeated COMBAT_START
+                    // The combat object is loaded only when inactive, so repeated WM_SHOW_BATTLE
                     // messages do not load it again.
                     if (!Globals.goCombat.activeSelf)
                     {
