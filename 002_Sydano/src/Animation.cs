@@ -108,8 +108,7 @@ public class AnimationObj
 			}
 			
 			object pic = alPics[indexPic];
-			Texture img = (pic is Texture) ? (Texture)pic : (Texture)Globals.LoadResource((string)pic);
-			return img;
+			return (pic is Texture) ? (Texture)pic : (Texture)Globals.LoadResource((string)pic);
 		}
 	}
 	
@@ -119,7 +118,7 @@ public class AnimationObj
 	/// Returns true while still playing. Returning false also releases WaitForDone.
 	/// </summary>
 	public virtual bool Play(){
-		bool bPlayDone = true;
+		bool bContinue = true;
 		// The waiting spinner first draws a full-screen box behind itself.
 		if(Name == "waiting"){
 			Rect rcFullScreen = new Rect(0, 0, Screen.width, Screen.height);
@@ -128,31 +127,31 @@ public class AnimationObj
 			
 		GUI.DrawTexture(rcPos, Image);
 		if(mode ==AnimationMode.PlayOnce)
-			bPlayDone = (indexPic < alPics.Count-1);
+			bContinue = (indexPic < alPics.Count-1);
 		else if(mode == AnimationMode.PlayTimeout){
-			int timeSpan = (int)DateTime.Now.Subtract(startTime).TotalSeconds;
-			if(timeSpan <= secondTimeout){
-				bPlayDone = true;				
+			int elapsedSeconds = (int)DateTime.Now.Subtract(startTime).TotalSeconds;
+			if(elapsedSeconds <= secondTimeout){
+				bContinue = true;				
 			}else{
 				MessageBox.Show(Globals.locHelper.ToLoc(Name+"Timeout"));
-				bPlayDone = false;
+				bContinue = false;
 			}
 		}else if(mode == AnimationMode.PlayMove){
 			
 			// Tenth-size steps need not land exactly on the end, so a move counts as done within 3
 			// pixels on both axes.
 			if(Math.Abs(nowPos.x - endPos.x) < 3 && Math.Abs(nowPos.y - endPos.y) < 3){
-				bPlayDone= false;
+				bContinue= false;
 			}else{
-				bPlayDone = true;
+				bContinue = true;
 			}
 		}else{ //always play
-			bPlayDone = true;
+			bContinue = true;
 		}
-		if(!bPlayDone){
+		if(!bContinue){
 			animationDone.Set();
 		}
-		return bPlayDone;
+		return bContinue;
 		
 	}
 	
@@ -198,23 +197,23 @@ public class CardCommandResultAnimation : AnimationObj{
 		string strCmdName = Globals.locHelper.ToLoc(cmdResult.commandField.ToString()) +":";
 		string strCmdVal = GetCmdValue(cmdResult.commandValue);
 		
-		Color cr ;
+		Color color ;
 		
 		if(cmdResult.type == Sydano.Common.ResultType.Immune || cmdResult.type == Sydano.Common.ResultType.resultdodge){
-			cr = Color.green;
+			color = Color.green;
 			strCmdName = Globals.locHelper.ToLoc("Immune");
 		}else if(cmdResult.type == Sydano.Common.ResultType.HitMiss){
-			cr = Color.green;
+			color = Color.green;
 			strCmdName = Globals.locHelper.ToLoc("HitMiss");
 		}else if(!strCmdVal.Contains("-")){
-			cr = Color.green;
-			strCmdName += ("+"+strCmdVal.ToString());
+			color = Color.green;
+			strCmdName += ("+"+strCmdVal);
 		}else {
-			cr = Color.red;
-			strCmdName += strCmdVal.ToString();
+			color = Color.red;
+			strCmdName += strCmdVal;
 		}
 		if(Math.Abs(rc.y - endPos.y) >3){
-			XGUI.Label(rc, strCmdName, TextAlignment.Left, Globals.MFont, cr);
+			XGUI.Label(rc, strCmdName, TextAlignment.Left, Globals.MFont, color);
 			result = true;
 		}else{
 			animationDone.Set();
@@ -468,8 +467,8 @@ public class AnimationHelper:MonoBehaviour{
 		hashAnimations = new Hashtable();
 		// Only "waiting" is registered, so PlayOnce, Play and PlayTimeout do nothing for other
 		// names. The one shared object has its position and mode overwritten on each call.
-		AnimationObj waitingAst = new AnimationObj("waiting", 7);
-		hashAnimations.Add("waiting", waitingAst);
+		AnimationObj waiting = new AnimationObj("waiting", 7);
+		hashAnimations.Add("waiting", waiting);
 		audioEffect = (AudioSource)GetComponent("AudioSource");
 	}
 	
@@ -488,8 +487,8 @@ public class AnimationHelper:MonoBehaviour{
 			
 			// Always animations ignore Play's result and stay until Stop.
 			foreach(DictionaryEntry de in animationPlayAlways){
-				AnimationObj animation2 = (AnimationObj)de.Value;
-				animation2.Play();
+				AnimationObj ani = (AnimationObj)de.Value;
+				ani.Play();
 			}
 			
 		}
@@ -497,15 +496,15 @@ public class AnimationHelper:MonoBehaviour{
 		lock(animationPlayOnce.SyncRoot){
 			
 			foreach(DictionaryEntry de in animationPlayOnce){
-				AnimationObj animation1 = (AnimationObj)de.Value;
-					if(!animation1.Play())
-						alRemoving.Add(animation1);
+				AnimationObj ani = (AnimationObj)de.Value;
+					if(!ani.Play())
+						alRemoving.Add(ani);
 			}
 		}
 		for(int i=0; i<alRemoving.Count;i++){
-			AnimationObj obj = (AnimationObj)alRemoving[i];
+			AnimationObj ani = (AnimationObj)alRemoving[i];
 			lock(animationPlayOnce.SyncRoot){
-				animationPlayOnce.Remove(obj.Name);
+				animationPlayOnce.Remove(ani.Name);
 			}
 		}
 		alRemoving.Clear();
@@ -513,15 +512,15 @@ public class AnimationHelper:MonoBehaviour{
 	
 	public static AnimationObj PlayOnce(string name, Rect rcPos){
 		if(hashAnimations.ContainsKey(name)){
-			AnimationObj obj = (AnimationObj)hashAnimations[name];
-			obj.rcPos = rcPos;
-			obj.mode = AnimationMode.PlayOnce;
+			AnimationObj ani = (AnimationObj)hashAnimations[name];
+			ani.rcPos = rcPos;
+			ani.mode = AnimationMode.PlayOnce;
 			lock(animationPlayOnce.SyncRoot){
 				if(!animationPlayOnce.ContainsKey(name)){
 				animationPlayOnce.Add(name, hashAnimations[name]);
 				}
 			}
-			return obj;
+			return ani;
 		}
 		return null;
 	}
@@ -535,9 +534,9 @@ public class AnimationHelper:MonoBehaviour{
 	//播放永久动画
 	public static void Play(string name, Rect rcPos){
 		if(hashAnimations.ContainsKey(name)){
-			AnimationObj obj = (AnimationObj)hashAnimations[name];
-			obj.rcPos = rcPos;
-			obj.mode = AnimationMode.PlayAlways;
+			AnimationObj ani = (AnimationObj)hashAnimations[name];
+			ani.rcPos = rcPos;
+			ani.mode = AnimationMode.PlayAlways;
 			lock(animationPlayAlways.SyncRoot){
 				if(!animationPlayAlways.ContainsKey(name)){
 				animationPlayAlways.Add(name, hashAnimations[name]);
@@ -559,11 +558,11 @@ public class AnimationHelper:MonoBehaviour{
 		if(hashAnimations == null)
 			return;
 		if(hashAnimations.ContainsKey(name)){
-			AnimationObj obj = (AnimationObj)hashAnimations[name];
-			obj.rcPos = rcPos;
-			obj.startTime = DateTime.Now;
-			obj.secondTimeout = secondTimeout;
-			obj.mode = AnimationMode.PlayTimeout;
+			AnimationObj ani = (AnimationObj)hashAnimations[name];
+			ani.rcPos = rcPos;
+			ani.startTime = DateTime.Now;
+			ani.secondTimeout = secondTimeout;
+			ani.mode = AnimationMode.PlayTimeout;
 			lock(animationPlayOnce.SyncRoot){
 				if(!animationPlayOnce.ContainsKey(name)){
 					animationPlayOnce.Add(name, hashAnimations[name]);
@@ -623,10 +622,10 @@ public class AnimationHelper:MonoBehaviour{
 	public static void AwardTBox(BoxType box, Rect rcPos){
 		Rect rcStart = new Rect(rcPos.x, rcPos.y + rcPos.height-30, rcPos.width, 30);
 		Rect rcEnd = new Rect(rcPos.x, rcPos.y-rcPos.height, rcStart.width, rcStart.height);
-		AwardTBoxAnimation amAni = new AwardTBoxAnimation(box, rcStart, rcEnd);	
+		AwardTBoxAnimation tboxAni = new AwardTBoxAnimation(box, rcStart, rcEnd);	
 		lock(animationPlayOnce.SyncRoot){
-		if(!animationPlayOnce.ContainsKey(amAni.Name))
-			animationPlayOnce.Add(amAni.Name, amAni);
+		if(!animationPlayOnce.ContainsKey(tboxAni.Name))
+			animationPlayOnce.Add(tboxAni.Name, tboxAni);
 		}
 	}
 	
@@ -688,19 +687,19 @@ public class AnimationHelper:MonoBehaviour{
 	public static void ShowHeroLevelUp(long heroid){
 		if(!Globals.Me.hashHeros.Contains(heroid))
 			return;
-		Hero hObj = (Hero)Globals.Me.hashHeros[heroid];
-		if(!hObj.bPlayer){
-			Rect rcStart = MapBlock.GetMapCellRect(hObj.xpos, hObj.ypos);
+		Hero hero = (Hero)Globals.Me.hashHeros[heroid];
+		if(!hero.bPlayer){
+			Rect rcStart = MapBlock.GetMapCellRect(hero.xpos, hero.ypos);
 			// The start band is two cells wide and centred on the hero's cell, e.g. a 40-wide cell
 			// at x 200 gives x 180 and width 80.
 			rcStart.x =  rcStart.x- rcStart.width*0.5f;
 			rcStart.width = rcStart.width *2;
-			Rect rcEnd = MapBlock.GetMapCellRect(hObj.xpos, hObj.ypos -1);
+			Rect rcEnd = MapBlock.GetMapCellRect(hero.xpos, hero.ypos -1);
 			
 			rcEnd.x = rcStart.x;
 			rcEnd.width = rcStart.width;
 			
-			LevelupAnimation levelupAnimation = new LevelupAnimation(hObj, rcStart, rcEnd);	
+			LevelupAnimation levelupAnimation = new LevelupAnimation(hero, rcStart, rcEnd);	
 			lock(animationPlayOnce.SyncRoot){
 				if(!animationPlayOnce.ContainsKey(levelupAnimation.Name))
 					animationPlayOnce.Add(levelupAnimation.Name, levelupAnimation);
@@ -708,7 +707,7 @@ public class AnimationHelper:MonoBehaviour{
 		}else{
 			Rect rcStart = MapBlock.GetMapCellRect(CommonGlobals.X_Desktop/2, CommonGlobals.Y_Desktop/2);
 			Rect rcEnd = new Rect(Screen.width*0.1f, Screen.height*0.1f, Screen.width*0.8f, Screen.height*0.8f);
-			LevelupAnimation levelupAnimation = new LevelupAnimation(hObj, rcStart, rcEnd);	
+			LevelupAnimation levelupAnimation = new LevelupAnimation(hero, rcStart, rcEnd);	
 			lock(animationPlayOnce.SyncRoot){
 				if(!animationPlayOnce.ContainsKey(levelupAnimation.Name))
 					animationPlayOnce.Add(levelupAnimation.Name, levelupAnimation);

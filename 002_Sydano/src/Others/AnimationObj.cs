@@ -98,9 +98,7 @@ namespace Others
 				}
 				
 				object pic = alPics [indexPic];
-				Texture t = (pic is Texture) ? (Texture)pic : (Texture)Resources.Load ((string)pic);
-
-				return t;
+				return (pic is Texture) ? (Texture)pic : (Texture)Resources.Load ((string)pic);
 			}
 		}
 		
@@ -119,9 +117,9 @@ namespace Others
 			if (mode == AnimationMode.PlayOnce) {
 				bContinue = indexPic < ((alPics.Count) - 1);
 			} else if (mode == AnimationMode.PlayTimeout) {
-				int s = (int)DateTime.Now.Subtract (startTime).TotalSeconds; //因现在比以前大
+				int seconds = (int)DateTime.Now.Subtract (startTime).TotalSeconds; //因现在比以前大
 				
-				if (s <= secondTimeout) {
+				if (seconds <= secondTimeout) {
 					bContinue = true;
 				} else {
 					MessageBox_Init.Show (Name + "超时");
