@@ -184,7 +184,7 @@ namespace Sydano.Common.Client
                 if (thAgent != null)
                 {
                     waitingForReady = false;
-                    // No Abort on .NET: the thread is interrupted (that ends a wait for an animation)
+                    // The thread is interrupted (that ends a wait for an animation)
                     // and waited for, so it is gone before the next JoinCombat sets the flags again.
                     thAgent.Interrupt();
                     thAgent.Join();
@@ -281,7 +281,7 @@ namespace Sydano.Common.Client
                     Globals.Me.guidUser,
                     My.combatId,
                     My.Id,
-                    (CombatHeroType)(this.My.chType));
+                    this.My.chType);
 
                 Utils.SendBigPacket(clientCombat, pdu.ToBytes());
             }
@@ -323,7 +323,7 @@ namespace Sydano.Common.Client
 		/// <summary>
 		/// process message from port: combat_session_start
 		/// </summary>
-        private void HandleCombatSessionStart(CombatSessionStartPdu csrpdu)
+        private void HandleCombatSessionStart(CombatSessionStartPdu csspdu)
         {
             Turns = 0;
             // In BOSS fights the Enemies list and MyFriend are never filled from Others.
@@ -366,27 +366,27 @@ namespace Sydano.Common.Client
 				return;
 			}
 
-            CombatHero actch = jcspdu.combatHero;
-            actch.mapid = Me.mapid;
+            CombatHero joinedHero = jcspdu.combatHero;
+            joinedHero.mapid = Me.mapid;
             // Our own hero is recognised by its Hero key.
             String myKey = CombatHeroType.Hero+"_"+Me.id;
-            if (actch.Key == myKey)
+            if (joinedHero.Key == myKey)
             {
-                this.My = new ClientCombatHero(actch);
+                this.My = new ClientCombatHero(joinedHero);
             }
             else
             {
-                ClientCombatHero ch = new ClientCombatHero(actch);
+                ClientCombatHero ch = new ClientCombatHero(joinedHero);
                 lock (this.Others.SyncRoot)
                 {
                     // A repeated join for a known key replaces the stored hero with the new data.
-                    if (!this.Others.ContainsKey(actch.Key))
+                    if (!this.Others.ContainsKey(joinedHero.Key))
                     {
-                        this.Others.Add(actch.Key, ch);
+                        this.Others.Add(joinedHero.Key, ch);
                     }
                     else
                     {
-                        this.Others[actch.Key] = ch;
+                        this.Others[joinedHero.Key] = ch;
                     }
                 }
             }
@@ -518,8 +518,8 @@ namespace Sydano.Common.Client
 				catch (SocketException e)
 				{
                     Utils.WriteLog("Got SE:" + e, LogLevel.Error);
-					// LINK_FAILED is posted only if the loop was still running, so a socket error
-					// caused by Cleanup or QuitCombat stays silent.
+					// WM_BATTLE_NETWORKDISCONNECT is posted only if the loop was still running, so
+					// a socket error caused by Cleanup or QuitCombat stays silent.
 					if( isRunning )
 					{
 						isRunning = false;
@@ -554,7 +554,7 @@ namespace Sydano.Common.Client
             }
             if (h == null)
             {
-                Utils.WriteLog("HandleCombatAward awardedHero is null. heroid=" + (long)awardedId + "\npdu=" + pdu.ToString(),
+                Utils.WriteLog("HandleCombatAward awardedHero is null. heroid=" + awardedId + "\npdu=" + pdu.ToString(),
                     LogLevel.Error);
                 return;
             }
@@ -567,15 +567,15 @@ namespace Sydano.Common.Client
 
             // AwardId means different things for each award type: a 1-based box type for BOX (so 1
             // becomes box type 0), and a card id to load for CARD.
-            int count = awardpdu.AwardId;
+            int awardId = awardpdu.AwardId;
             int awardType = awardpdu.AwardType;
             switch (awardType)
             {
                 case (int)DropType.BOX:
-                    Globals.Me.AddTBox((BoxType)(count-1), 1);
+                    Globals.Me.AddTBox((BoxType)(awardId-1), 1);
                     break;
                 case (int)DropType.CARD:
-                    Card c = LoadCard(count);
+                    Card c = LoadCard(awardId);
                     if (c != null)
                     {
                         h.AddCard(c);
@@ -609,8 +609,7 @@ namespace Sydano.Common.Client
                 Utils.WriteLog("LoadCard returns:" + res + "\ndata=" + data, LogLevel.Error);
                 return null;
             }
-            Card card = new Card(res);
-            return card;
+            return new Card(res);
         }
 
         /// <summary>
@@ -712,7 +711,7 @@ namespace Sydano.Common.Client
             try
             {
                 // The flag is cleared before sending so the receive loop ends without posting
-                // LINK_FAILED when the socket closes.
+                // WM_BATTLE_NETWORKDISCONNECT when the socket closes.
                 isRunning = false;
 
                 pdu = QuitCombatSessionPdu.createRequestPDU(
@@ -726,8 +725,8 @@ namespace Sydano.Common.Client
             }
             finally
             {
-                // This always runs, even if the send failed; a null pdu still posts QUIT_COMBAT to
-                // the UI.
+                // This always runs, even if the send failed; a null pdu still posts
+                // WM_BATTLE_QUITSESSION to the UI.
                 HandleQuitCombat(pdu);
             }
         }
@@ -935,16 +934,14 @@ namespace Sydano.Common.Client
         {
             get
             {                
-                // The card is sized from the screen height. For example, a height of 1000 gives w
-                // = 350 and h ≈ 291.7; h is used as the width and w as the height, and the
-                // rectangle is centred horizontally.
-                float w = Screen.height * 0.35f;
-                float h = w / 1.2f;
-                Rect rc = new Rect(
-                        Screen.width / 2.0f - h / 2.0f, 
+                // The card is sized from the screen height. For example, a screen height of 1000
+                // gives height = 350 and width ≈ 291.7, and the rectangle is centred horizontally.
+                float height = Screen.height * 0.35f;
+                float width = height / 1.2f;
+                return new Rect(
+                        Screen.width / 2.0f - width / 2.0f, 
                         (float)(Screen.height / 3+ offset), 
-                        h, w);
-                return rc;
+                        width, height);
             }
         }
 		
