@@ -236,8 +236,8 @@ namespace Sydano.Common.Client
             // The stars strip covers 80% of the width, is centred, and lies between 80% and 95% of
             // the height. Example: a 100x150 button gets stars at (x+10, y+120), 80 wide and 22.5
             // high.
-            Rect rcStart = new Rect(rcPos.x + rcPos.width * 0.1f, rcPos.y + rcPos.height * 0.8f, rcPos.width * 0.8f, rcPos.height * 0.15f);
-            XGUI.Stars(rcStart, Rank);
+            Rect rcStars = new Rect(rcPos.x + rcPos.width * 0.1f, rcPos.y + rcPos.height * 0.8f, rcPos.width * 0.8f, rcPos.height * 0.15f);
+            XGUI.Stars(rcStars, Rank);
             return ret;
         }
 
@@ -267,8 +267,8 @@ namespace Sydano.Common.Client
             // height. Example: a 110 wide button gives a 100x20 strip starting 8.8 pixels in.
             float width = rcPos.width - 10;
             float height = width / 5;
-            Rect rcStart = new Rect(rcPos.x + rcPos.width * 0.08f, rcPos.y + rcPos.height * 0.8f, width, height);
-            XGUI.Stars(rcStart, h.rank);
+            Rect rcStars = new Rect(rcPos.x + rcPos.width * 0.08f, rcPos.y + rcPos.height * 0.8f, width, height);
+            XGUI.Stars(rcStars, h.rank);
             return ret;
         }
 
@@ -341,25 +341,25 @@ namespace Sydano.Common.Client
                 Rect rcBg = new Rect(rcline.x, rcline.y + rcline.height, rcline.width, Screen.height * 0.05f);
                 GUI.DrawTexture(rcBg, timg);
 
-                Rect rcLV = new Rect(rcHero.x + 5, rcline.y + rcline.height, rcPos.width * 0.2f, Screen.height * 0.05f);
-                XGUI.Label(rcLV, Globals.locHelper.ToLoc("Royalty") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
-                rcLV.x += rcLV.width;
-                rcLV.width = rcPos.width * 0.25f;
-                XGUI.Label(rcLV, Globals.Me.royalScore.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
+                Rect rcRoyalty = new Rect(rcHero.x + 5, rcline.y + rcline.height, rcPos.width * 0.2f, Screen.height * 0.05f);
+                XGUI.Label(rcRoyalty, Globals.locHelper.ToLoc("Royalty") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
+                rcRoyalty.x += rcRoyalty.width;
+                rcRoyalty.width = rcPos.width * 0.25f;
+                XGUI.Label(rcRoyalty, Globals.Me.royalScore.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
 
-                Rect rcJudian = new Rect(rcLV.x + rcLV.width, rcLV.y, rcPos.width * 0.2f, rcLV.height);
-                XGUI.Label(rcJudian, Globals.locHelper.ToLoc("AchieveScore") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
-                rcJudian.x += rcJudian.width;
-                rcJudian.width = rcPos.width * 0.25f;
-                XGUI.Label(rcJudian, Globals.Me.achieveScore.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
+                Rect rcAchieveScore = new Rect(rcRoyalty.x + rcRoyalty.width, rcRoyalty.y, rcPos.width * 0.2f, rcRoyalty.height);
+                XGUI.Label(rcAchieveScore, Globals.locHelper.ToLoc("AchieveScore") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
+                rcAchieveScore.x += rcAchieveScore.width;
+                rcAchieveScore.width = rcPos.width * 0.25f;
+                XGUI.Label(rcAchieveScore, Globals.Me.achieveScore.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
 
-                Rect rcPower = new Rect(rcHero.x + 5, rcLV.y + rcLV.height, rcPos.width - 10, Screen.height * 0.0625f);
+                Rect rcPower = new Rect(rcHero.x + 5, rcRoyalty.y + rcRoyalty.height, rcPos.width - 10, Screen.height * 0.0625f);
                 XGUI.Label(rcPower, Globals.locHelper.ToLoc("Power"), TextAlignment.Left, Globals.MFont, Color.blue);
 
                 rcline.y = rcPower.y + rcPower.height;
                 XGUI.Line(rcline);
 
-                Rect rcJudianLable = new Rect(rcHero.x + 5, rcline.y + rcline.height, rcPos.width * 0.2f, rcJudian.height);
+                Rect rcJudianLable = new Rect(rcHero.x + 5, rcline.y + rcline.height, rcPos.width * 0.2f, rcAchieveScore.height);
                 XGUI.Label(rcJudianLable, Globals.locHelper.ToLoc("Judian") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
                 rcJudianLable.x += rcJudianLable.width;
                 rcJudianLable.width = rcPos.width * 0.25f;
@@ -383,32 +383,32 @@ namespace Sydano.Common.Client
                 // Globals.Me.hashHeros.
                 XGUI.Label(rcHeroLabel, (Globals.Me.hashHeros.Count - 1).ToString(), TextAlignment.Left, Globals.SFont, valueColor);
 
-                Rect rcKuangLabel = new Rect(rcHero.x + 5, rcHeroLabel.y + rcHeroLabel.height, rcPos.width * 0.2f, rcJudianLable.height);
-                XGUI.Label(rcKuangLabel, Globals.locHelper.ToLoc("woodKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
-                rcKuangLabel.x += rcKuangLabel.width;
-                rcKuangLabel.width = rcPos.width * 0.25f;
-                XGUI.Label(rcKuangLabel, Globals.Me.AllResources.woodKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
+                Rect rcWoodKuang = new Rect(rcHero.x + 5, rcHeroLabel.y + rcHeroLabel.height, rcPos.width * 0.2f, rcJudianLable.height);
+                XGUI.Label(rcWoodKuang, Globals.locHelper.ToLoc("woodKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
+                rcWoodKuang.x += rcWoodKuang.width;
+                rcWoodKuang.width = rcPos.width * 0.25f;
+                XGUI.Label(rcWoodKuang, Globals.Me.AllResources.woodKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
 
-                Rect rcKuangLabel1 = new Rect(rcKuangLabel.x + rcKuangLabel.width, rcKuangLabel.y, rcPos.width * 0.2f, rcKuangLabel.height);
-                XGUI.Label(rcKuangLabel1, Globals.locHelper.ToLoc("stoneKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
-                rcKuangLabel1.x += rcKuangLabel1.width;
-                rcKuangLabel1.width = rcPos.width * 0.25f;
-                XGUI.Label(rcKuangLabel1, Globals.Me.AllResources.stoneKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
-                rcBg.y = rcKuangLabel.y + rcKuangLabel.height;
+                Rect rcStoneKuang = new Rect(rcWoodKuang.x + rcWoodKuang.width, rcWoodKuang.y, rcPos.width * 0.2f, rcWoodKuang.height);
+                XGUI.Label(rcStoneKuang, Globals.locHelper.ToLoc("stoneKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
+                rcStoneKuang.x += rcStoneKuang.width;
+                rcStoneKuang.width = rcPos.width * 0.25f;
+                XGUI.Label(rcStoneKuang, Globals.Me.AllResources.stoneKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
+                rcBg.y = rcWoodKuang.y + rcWoodKuang.height;
                 GUI.DrawTexture(rcBg, timg);
-                Rect rcKuang2Label = new Rect(rcHero.x + 5, rcKuangLabel.y + rcKuangLabel.height, rcPos.width * 0.2f, rcKuangLabel.height);
-                XGUI.Label(rcKuang2Label, Globals.locHelper.ToLoc("ironKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
-                rcKuang2Label.x += rcKuang2Label.width;
-                rcKuang2Label.width = rcPos.width * 0.25f;
-                XGUI.Label(rcKuang2Label, Globals.Me.AllResources.ironKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
+                Rect rcIronKuang = new Rect(rcHero.x + 5, rcWoodKuang.y + rcWoodKuang.height, rcPos.width * 0.2f, rcWoodKuang.height);
+                XGUI.Label(rcIronKuang, Globals.locHelper.ToLoc("ironKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
+                rcIronKuang.x += rcIronKuang.width;
+                rcIronKuang.width = rcPos.width * 0.25f;
+                XGUI.Label(rcIronKuang, Globals.Me.AllResources.ironKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
 
-                Rect rcKuang2Label1 = new Rect(rcKuang2Label.x + rcKuang2Label.width, rcKuang2Label.y, rcPos.width * 0.2f, rcKuangLabel.height);
-                XGUI.Label(rcKuang2Label1, Globals.locHelper.ToLoc("crystalKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
-                rcKuang2Label1.x += rcKuang2Label1.width;
-                rcKuang2Label1.width = rcPos.width * 0.25f;
-                XGUI.Label(rcKuang2Label1, Globals.Me.AllResources.crystallKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
+                Rect rcCrystalKuang = new Rect(rcIronKuang.x + rcIronKuang.width, rcIronKuang.y, rcPos.width * 0.2f, rcWoodKuang.height);
+                XGUI.Label(rcCrystalKuang, Globals.locHelper.ToLoc("crystalKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
+                rcCrystalKuang.x += rcCrystalKuang.width;
+                rcCrystalKuang.width = rcPos.width * 0.25f;
+                XGUI.Label(rcCrystalKuang, Globals.Me.AllResources.crystallKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
 
-                Rect rcMainDetails = new Rect(rcPower.x, rcKuang2Label.y + rcKuangLabel.height, rcPower.width, rcPower.height);
+                Rect rcMainDetails = new Rect(rcPower.x, rcIronKuang.y + rcWoodKuang.height, rcPower.width, rcPower.height);
                 XGUI.Label(rcMainDetails, Globals.locHelper.ToLoc("MainHero"), TextAlignment.Left, Globals.MFont, Color.blue);
                 rcline.y = rcMainDetails.y + rcMainDetails.height;
                 XGUI.Line(rcline);
@@ -658,12 +658,12 @@ namespace Sydano.Common.Client
                 // In this panel the player's own level takes the place of the royalty row.
                 XGUI.Label(rcLV, Globals.Me.Level.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
 
-                Rect rcJudian = new Rect(rcLV.x + rcLV.width, rcLV.y, rcPos.width * 0.2f, rcLV.height);
-                XGUI.Label(rcJudian, Globals.locHelper.ToLoc("Royalty") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
-                rcJudian.x += rcJudian.width;
-                rcJudian.width = rcPos.width * 0.25f;
-                // Royalty is shown against Exp3NextLevel as "current/needed".
-                XGUI.Label(rcJudian, Globals.Me.royalScore + "/" + Globals.Me.Exp3NextLevel, TextAlignment.Left, Globals.SFont, valueColor);
+                Rect rcRoyalty = new Rect(rcLV.x + rcLV.width, rcLV.y, rcPos.width * 0.2f, rcLV.height);
+                XGUI.Label(rcRoyalty, Globals.locHelper.ToLoc("Royalty") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
+                rcRoyalty.x += rcRoyalty.width;
+                rcRoyalty.width = rcPos.width * 0.25f;
+                // Royalty is shown against Exp4NextLevel as "current/needed".
+                XGUI.Label(rcRoyalty, Globals.Me.royalScore + "/" + Globals.Me.Exp4NextLevel, TextAlignment.Left, Globals.SFont, valueColor);
 
                 Rect rcPower = new Rect(rcHero.x + 5, rcLV.y + rcLV.height, rcPos.width - 10, Screen.height * 0.0625f);
                 XGUI.Label(rcPower, Globals.locHelper.ToLoc("Power"), TextAlignment.Left, Globals.MFont, Color.blue);
@@ -671,7 +671,7 @@ namespace Sydano.Common.Client
                 rcline.y = rcPower.y + rcPower.height;
                 XGUI.Line(rcline);
 
-                Rect rcJudianLable = new Rect(rcHero.x + 5, rcline.y + rcline.height, rcPos.width * 0.2f, rcJudian.height);
+                Rect rcJudianLable = new Rect(rcHero.x + 5, rcline.y + rcline.height, rcPos.width * 0.2f, rcRoyalty.height);
                 XGUI.Label(rcJudianLable, Globals.locHelper.ToLoc("Judian") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
                 rcJudianLable.x += rcJudianLable.width;
                 rcJudianLable.width = rcPos.width * 0.25f;
@@ -692,30 +692,30 @@ namespace Sydano.Common.Client
                 rcHeroLabel.width = rcPos.width * 0.25f;
                 XGUI.Label(rcHeroLabel, (Globals.Me.hashHeros.Count - 1).ToString(), TextAlignment.Left, Globals.SFont, valueColor);
 
-                Rect rcKuangLabel = new Rect(rcHero.x + 5, rcHeroLabel.y + rcHeroLabel.height, rcPos.width * 0.2f, rcJudianLable.height);
-                XGUI.Label(rcKuangLabel, Globals.locHelper.ToLoc("woodKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
-                rcKuangLabel.x += rcKuangLabel.width;
-                rcKuangLabel.width = rcPos.width * 0.25f;
-                XGUI.Label(rcKuangLabel, Globals.Me.AllResources.woodKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
+                Rect rcWoodKuang = new Rect(rcHero.x + 5, rcHeroLabel.y + rcHeroLabel.height, rcPos.width * 0.2f, rcJudianLable.height);
+                XGUI.Label(rcWoodKuang, Globals.locHelper.ToLoc("woodKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
+                rcWoodKuang.x += rcWoodKuang.width;
+                rcWoodKuang.width = rcPos.width * 0.25f;
+                XGUI.Label(rcWoodKuang, Globals.Me.AllResources.woodKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
 
-                Rect rcKuangLabel1 = new Rect(rcKuangLabel.x + rcKuangLabel.width, rcKuangLabel.y, rcPos.width * 0.2f, rcKuangLabel.height);
-                XGUI.Label(rcKuangLabel1, Globals.locHelper.ToLoc("stoneKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
-                rcKuangLabel1.x += rcKuangLabel1.width;
-                rcKuangLabel1.width = rcPos.width * 0.25f;
-                XGUI.Label(rcKuangLabel1, Globals.Me.AllResources.stoneKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
-                rcBg.y = rcKuangLabel.y + rcKuangLabel.height;
+                Rect rcStoneKuang = new Rect(rcWoodKuang.x + rcWoodKuang.width, rcWoodKuang.y, rcPos.width * 0.2f, rcWoodKuang.height);
+                XGUI.Label(rcStoneKuang, Globals.locHelper.ToLoc("stoneKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
+                rcStoneKuang.x += rcStoneKuang.width;
+                rcStoneKuang.width = rcPos.width * 0.25f;
+                XGUI.Label(rcStoneKuang, Globals.Me.AllResources.stoneKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
+                rcBg.y = rcWoodKuang.y + rcWoodKuang.height;
                 GUI.DrawTexture(rcBg, timg);
-                Rect rcKuang2Label = new Rect(rcHero.x + 5, rcKuangLabel.y + rcKuangLabel.height, rcPos.width * 0.2f, rcKuangLabel.height);
-                XGUI.Label(rcKuang2Label, Globals.locHelper.ToLoc("ironKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
-                rcKuang2Label.x += rcKuang2Label.width;
-                rcKuang2Label.width = rcPos.width * 0.25f;
-                XGUI.Label(rcKuang2Label, Globals.Me.AllResources.ironKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
+                Rect rcIronKuang = new Rect(rcHero.x + 5, rcWoodKuang.y + rcWoodKuang.height, rcPos.width * 0.2f, rcWoodKuang.height);
+                XGUI.Label(rcIronKuang, Globals.locHelper.ToLoc("ironKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
+                rcIronKuang.x += rcIronKuang.width;
+                rcIronKuang.width = rcPos.width * 0.25f;
+                XGUI.Label(rcIronKuang, Globals.Me.AllResources.ironKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
 
-                Rect rcKuang2Label1 = new Rect(rcKuang2Label.x + rcKuang2Label.width, rcKuang2Label.y, rcPos.width * 0.2f, rcKuangLabel.height);
-                XGUI.Label(rcKuang2Label1, Globals.locHelper.ToLoc("crystalKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
-                rcKuang2Label1.x += rcKuang2Label1.width;
-                rcKuang2Label1.width = rcPos.width * 0.25f;
-                XGUI.Label(rcKuang2Label1, Globals.Me.AllResources.crystallKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
+                Rect rcCrystalKuang = new Rect(rcIronKuang.x + rcIronKuang.width, rcIronKuang.y, rcPos.width * 0.2f, rcWoodKuang.height);
+                XGUI.Label(rcCrystalKuang, Globals.locHelper.ToLoc("crystalKuang") + " : ", TextAlignment.Left, Globals.SFont, Color.black);
+                rcCrystalKuang.x += rcCrystalKuang.width;
+                rcCrystalKuang.width = rcPos.width * 0.25f;
+                XGUI.Label(rcCrystalKuang, Globals.Me.AllResources.crystallKuang.ToString(), TextAlignment.Left, Globals.SFont, valueColor);
 
             }
             else
@@ -907,8 +907,7 @@ namespace Sydano.Common.Client
         Rect Convert2ScreenRect(Rect rc)
         {
             Vector2 v = GUIUtility.GUIToScreenPoint(new Vector2(rc.x, rc.y));
-            Rect rc2 = new Rect(v.x, v.y, rc.width, rc.height);
-            return rc2;
+            return new Rect(v.x, v.y, rc.width, rc.height);
         }
 
 
@@ -932,7 +931,6 @@ namespace Sydano.Common.Client
                     // Keys are stored as ints and cast back to HeroStatus to build the texture
                     // path.
                     HeroStatus hs = (HeroStatus)((int)kv.Key);
-                    string key = hs.ToString() + "_" + Key;
                     Texture tex = HeroStatusAnimation.Load("status/" + hs.ToString());
 
                     if (tex != null)

@@ -2406,7 +2406,7 @@ namespace Sydano.Common.Client
             return list;
         }
 
-        public int Exp3NextLevel
+        public int Exp4NextLevel
         {
             get
             {
