@@ -21,9 +21,9 @@ public class GPSHelper : MonoBehaviour {
         string mapid;
         int xpos, ypos;
 
-        string[] lots = loc.Split('#');
-        double longitude = double.Parse(lots[0]);
-        double latitude = double.Parse(lots[1]);
+        string[] parts = loc.Split('#');
+        double longitude = double.Parse(parts[0]);
+        double latitude = double.Parse(parts[1]);
         Utils.WriteLog("UpdateGPS=" + loc, LogLevel.Info);
         Utils.LonLat2MapIdxPos(latitude, longitude, out mapid, out xpos, out ypos);
 

@@ -56,7 +56,7 @@ public class GameLoader : MonoBehaviour {
 	public static AssetBundle abPatch;
 
 	public static Assembly assemblyPatch;
-	public static Type Globals;
+	public static Type globalsType;
 		
     void Start () {
 		Screen.sleepTimeout = SleepTimeout.NeverSleep;
@@ -149,28 +149,28 @@ public class GameLoader : MonoBehaviour {
         {
 			Type type = assemblyPatch.GetType("Sydano.Common.Client.Globals");
 			//反射获取方法
-			Globals = type;
+			globalsType = type;
 
 			currentStatus = LoadingStatus.Step1;
 			yield return null;
-			object re = type.InvokeMember("InitStep1", BindingFlags.InvokeMethod, null, null,new object[]{colWebGlobals});
-			if(!(bool)re){
+			object result = type.InvokeMember("InitStep1", BindingFlags.InvokeMethod, null, null,new object[]{colWebGlobals});
+			if(!(bool)result){
 					currentStatus = LoadingStatus.Fail;
 				yield break;
 			}
 
 			currentStatus = LoadingStatus.Step2;
 			yield return null;
-			re = type.InvokeMember("InitStep2", BindingFlags.InvokeMethod, null, null,new object[]{colWebGlobals});
-			if(!(bool)re){
+			result = type.InvokeMember("InitStep2", BindingFlags.InvokeMethod, null, null,new object[]{colWebGlobals});
+			if(!(bool)result){
 					currentStatus = LoadingStatus.Fail;
 				yield break;
 			}
 			
 			currentStatus = LoadingStatus.Step3;
 			yield return null;
-			re = type.InvokeMember("InitStep3", BindingFlags.InvokeMethod, null, null,new object[]{colWebGlobals});
-			if(!(bool)re){
+			result = type.InvokeMember("InitStep3", BindingFlags.InvokeMethod, null, null,new object[]{colWebGlobals});
+			if(!(bool)result){
 					currentStatus = LoadingStatus.Fail;
 				yield break;
 			}
@@ -598,11 +598,11 @@ public class GameLoader : MonoBehaviour {
 		if(www.error != null){
 			Sydano.Common.Utils.WriteLog("InitGPS with web:"+www.error);
 		}else{
-			String[] tmp = www.text.Split('#');
+			String[] parts = www.text.Split('#');
 			// The reply is "lat#lon" with a point for the decimals whatever the device's locale; any
 			// other reply leaves both at 0.
-			if(tmp.Length < 2 || !Double.TryParse(tmp[0], NumberStyles.Float, CultureInfo.InvariantCulture, out lat)
-				|| !Double.TryParse(tmp[1], NumberStyles.Float, CultureInfo.InvariantCulture, out lon)){
+			if(parts.Length < 2 || !Double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out lat)
+				|| !Double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out lon)){
 				lat = 0;
 				Sydano.Common.Utils.WriteLog("InitGPS with web:"+www.text);
 			}
@@ -655,7 +655,7 @@ public class GameLoader : MonoBehaviour {
 					AnimationHelper_Init.Waiting();
 
 					
-					bool bNewUser = (bool)Globals.InvokeMember("IsNewUser", BindingFlags.InvokeMethod, null, null,null);
+					bool bNewUser = (bool)globalsType.InvokeMember("IsNewUser", BindingFlags.InvokeMethod, null, null,null);
 					if(!bNewUser)
 						Application.LoadLevel("Game");
 					else
@@ -687,9 +687,9 @@ public class GameLoader : MonoBehaviour {
 	}
 
 	void OnApplicationQuit () {
-		if (Globals != null)
+		if (globalsType != null)
 		{
-			Globals.InvokeMember("QuitApp", BindingFlags.InvokeMethod, null, null, null);
+			globalsType.InvokeMember("QuitApp", BindingFlags.InvokeMethod, null, null, null);
 		}
 		Resources.UnloadUnusedAssets();
 		if (abPatch != null)

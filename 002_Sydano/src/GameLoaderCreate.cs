@@ -25,9 +25,9 @@ public class GameLoaderCreate : MonoBehaviour {
 	}
 	
 	void OnApplicationQuit () {
-		if (GameLoader.Globals != null)
+		if (GameLoader.globalsType != null)
 		{
-			GameLoader.Globals.InvokeMember("QuitApp", BindingFlags.InvokeMethod, null, null, null);
+			GameLoader.globalsType.InvokeMember("QuitApp", BindingFlags.InvokeMethod, null, null, null);
 		}
 		Resources.UnloadUnusedAssets();
 		if (GameLoader.abPatch != null)

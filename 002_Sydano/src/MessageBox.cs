@@ -45,10 +45,10 @@ public class MessageBox : MonoBehaviour
 
         // A full-screen window is drawn whenever any message is pending, so while a dialog is up
         // the whole screen belongs to it.
-        GUI.Window(101, new Rect(0, 0, Screen.width, Screen.height), OnGUI2, string.Empty);
+        GUI.Window(101, new Rect(0, 0, Screen.width, Screen.height), OnMessageWindow, string.Empty);
     }
 
-    void OnGUI2(int id)
+    void OnMessageWindow(int id)
     {
         // No null check is needed here because OnGUI opens this window only after seeing a
         // non-null head message.
@@ -98,7 +98,7 @@ public class MessageBox : MonoBehaviour
 
     private void showTBoxAward(MessageQueue.Message msg, Rect rcMsgBox)
     {
-        string tp = (string)msg.wparam;
+        string awardType = (string)msg.wparam;
         string param = (string)msg.lparam;
         Rect rcTmp;
         int id;
@@ -112,15 +112,15 @@ public class MessageBox : MonoBehaviour
         Rect rect = new Rect(rcMsgBox.width * 0.1f, rcMsgBox.height * 0.1f, rcMsgBox.width * 0.8f, rcMsgBox.height * 0.2f);
         XGUI.Label(rect, Globals.locHelper.ToLoc("Congrats4Award"), TextAnchor.UpperLeft, Globals.MFont, Color.black);
 
-        switch (tp)
+        switch (awardType)
         {
             case "resource":
                 {
                     // For "resource" the value is "resourceId#amount", for example "3#500" shows
                     // the materials/3 icon with "  x 500".
-                    string[] strs = param.Split('#');
-                    int rid = int.Parse(strs[0]);
-                    int val = int.Parse(strs[1]);
+                    string[] parts = param.Split('#');
+                    int rid = int.Parse(parts[0]);
+                    int val = int.Parse(parts[1]);
 
                     rcTmp = new Rect(rcMsgBox.width * 0.2f, rect.y + rect.height + offset, 40, 40);
                     Texture imgTp = (Texture)Globals.LoadResource("materials/" + rid);
@@ -156,9 +156,9 @@ public class MessageBox : MonoBehaviour
                 {
                     // For "card" the value is "star#cardId", for example "4#1021"; the star part
                     // is parsed, but the stars drawn come from the card's levelInternal.
-                    string[] strs = param.Split('#');
-                    int star = int.Parse(strs[0]);
-                    id = int.Parse(strs[1]);
+                    string[] parts = param.Split('#');
+                    int star = int.Parse(parts[0]);
+                    id = int.Parse(parts[1]);
 
                     if (selectedCard == null || selectedCard.cardId != id)
                     {
@@ -219,7 +219,7 @@ public class MessageBox : MonoBehaviour
     private void showConfirmMsgBox(MessageQueue.Message msg, Rect rcMsgBox)
     {
         string msgStr = (string)msg.wparam;
-        CallbackState CallState = (CallbackState)msg.lparam;
+        CallbackState state = (CallbackState)msg.lparam;
         Rect rcTmp;
         XGUI.DialogResult result = XGUI.ConfirmPopupWindow(rcMsgBox, "Confirm", out rcMsgBox);
         // Text is inset by offset on every side of the area returned by ConfirmPopupWindow.
@@ -230,8 +230,8 @@ public class MessageBox : MonoBehaviour
             MsgQueue.GetMessage();
             // The callback runs only on OK and after the message is dequeued, so a callback that
             // posts a new dialog queues it behind any messages already waiting.
-            if (CallState.callbackFunc != null)
-                CallState.callbackFunc(CallState.Arg);
+            if (state.callbackFunc != null)
+                state.callbackFunc(state.Arg);
         }
         if (result == XGUI.DialogResult.Cancel)
         {
@@ -299,7 +299,7 @@ public class MessageBox : MonoBehaviour
         CardOnSale card = (CardOnSale)msg.wparam;
         // Unlike the general confirm box, lparam here is the bare callback, and it receives the
         // CardOnSale itself as its argument.
-        MessageBox.DialogCallback CallState = (MessageBox.DialogCallback)msg.lparam;
+        MessageBox.DialogCallback callback = (MessageBox.DialogCallback)msg.lparam;
         XGUI.DialogResult result = XGUI.PopupWindow(rcMsgBox, "BuyConfirm", out rcMsgBox);
         if (result == XGUI.DialogResult.Cancel)
         {
@@ -336,8 +336,8 @@ public class MessageBox : MonoBehaviour
             // Dequeue before the purchase callback so the callback can post its own follow-up
             // dialog.
             MsgQueue.GetMessage();
-            if (CallState != null)
-                CallState(card);
+            if (callback != null)
+                callback(card);
         }
         if (XGUI.Button(rcBtnCancel, texBtnCancel))
         {
@@ -410,14 +410,14 @@ public class MessageBox : MonoBehaviour
     }
 
     /// <summary>
-    /// tp chooses the layout: "resource", "piece", "card" or "money"; any other value shows only
+    /// awardType chooses the layout: "resource", "piece", "card" or "money"; any other value shows only
     /// the congratulation text.
     /// </summary>
-    public static void ShowTBoxAward(string tp, string val)
+    public static void ShowTBoxAward(string awardType, string val)
     {
         MessageQueue.Message msg = new MessageQueue.Message();
         msg.message = MessageQueue.MessageType.WM_SHOW_TBOXAWARD;
-        msg.wparam = tp;
+        msg.wparam = awardType;
         msg.lparam = val;
         MsgQueue.PostMessage(msg);
     }

@@ -43,10 +43,10 @@ public class MessageBox_Init : MonoBehaviour
 
         GUI.depth = 0;
 
-        float iWidth = 350;
-        float iHeight = 220;
+        float boxWidth = 350;
+        float boxHeight = 220;
         Rect rcMsgBox;
-        rcMsgBox = new Rect((Screen.width - iWidth) / 2, (Screen.height - iHeight) / 2, iWidth, iHeight);
+        rcMsgBox = new Rect((Screen.width - boxWidth) / 2, (Screen.height - boxHeight) / 2, boxWidth, boxHeight);
 
         
         // Prohibit touch events in mask rect

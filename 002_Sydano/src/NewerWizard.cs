@@ -76,8 +76,8 @@ public class NewerWizard : MonoBehaviour
                 {
                     for (int y = 0; y < CommonGlobals.Y_Desktop && rc.width == 0; y++)
                     {
-                        object obj = Globals.mapAgent.CurrentMapBlock.Matrix[x, y];
-                        if (obj != null && obj.GetType() == target)
+                        object cell = Globals.mapAgent.CurrentMapBlock.Matrix[x, y];
+                        if (cell != null && cell.GetType() == target)
                         {
                             rc = MapBlock.GetMapCellRect(x, y);
                         }

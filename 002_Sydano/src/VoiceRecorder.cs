@@ -94,12 +94,12 @@ public class VoiceRecorder : MonoBehaviour
     }
 
     /// <summary>
-    /// text is the voice id of a Voice chat message.
+    /// voiceId is the voice id of a Voice chat message.
     /// </summary>
-    public static void Play(string text)
+    public static void Play(string voiceId)
     {
         string requestURI = CommonGlobals.serverRouter.voiceStorage_Url;
-        string requestParams = "id=" + text;
+        string requestParams = "id=" + voiceId;
         string data = Utils.PostWebRequest(requestURI, requestParams, CommonGlobals.commKey, CommonGlobals.token);
         if (data.Contains("error") || data.Contains("invalid"))
         {

@@ -89,9 +89,9 @@ namespace Others
 			
 			lock (stringTable.SyncRoot) {
 				foreach (XmlNode node in nodeList) {
-					string s = node.SelectSingleNode ("item").InnerText;
-					string t = node.SelectSingleNode ("content").InnerText;
-					stringTable.Add (s, t);
+					string key = node.SelectSingleNode ("item").InnerText;
+					string value = node.SelectSingleNode ("content").InnerText;
+					stringTable.Add (key, value);
 				}
 			}
 		}

@@ -21,9 +21,9 @@ namespace Others
 
 		public static string EncodeMD5 (string source)
 		{
-			MD5 MD5 = MD5.Create ();
+			MD5 md5 = MD5.Create ();
 			
-			byte[] bResult = MD5.ComputeHash (System.Text.Encoding.UTF8.GetBytes (source));
+			byte[] bResult = md5.ComputeHash (System.Text.Encoding.UTF8.GetBytes (source));
 			
 			StringBuilder strResult = new StringBuilder ();
 			for (int i = 0; i < bResult.Length; i++) {
@@ -35,7 +35,7 @@ namespace Others
 
 		public static string PostWebRequest (string url, string data, string commKey, string token)
 		{
-			Stream output = null;
+			Stream stream = null;
 			StreamReader input = null;
 			WebRequest webReq = null;
 			WebResponse webRes = null;
@@ -53,17 +53,17 @@ namespace Others
 				webReq.ContentType = "application/x-www-form-urlencoded";
 				webReq.ContentLength = bPostData.Length;
 
-				output = webReq.GetRequestStream ();
-				output.Write (bPostData, 0, bPostData.Length);
-				output.Close ();
+				stream = webReq.GetRequestStream ();
+				stream.Write (bPostData, 0, bPostData.Length);
+				stream.Close ();
 
 				webRes = webReq.GetResponse ();
-				output = webRes.GetResponseStream ();
+				stream = webRes.GetResponseStream ();
 				
-				input = new StreamReader (output);
+				input = new StreamReader (stream);
 				strResult = input.ReadToEnd ();
 				input.Close ();
-				output.Close ();
+				stream.Close ();
 				webRes.Close ();
 			} catch (Exception ex) {
 				strResult = "PostWebRequest returns:" + ex.Message;
@@ -329,8 +329,8 @@ namespace Others
 			XGUI.XSkin.label.normal.textColor = color;
 			GUI.skin = XSkin;
 			
-			GUIStyle _tempLabel = (GUIStyle)"Label";
-			Vector2 size = _tempLabel.CalcSize(new GUIContent(text));
+			GUIStyle labelStyle = (GUIStyle)"Label";
+			Vector2 size = labelStyle.CalcSize(new GUIContent(text));
 			//Truncate too long title
 			string txt = string.Empty;
 			if(size.x > position.width)
@@ -366,13 +366,13 @@ namespace Sydano.Common.Client
         public AStarPoint father = null;
 
         public AStarPoint() { }
-        public AStarPoint(int x0, int y0, int G0, int H0, AStarPoint F)
+        public AStarPoint(int x0, int y0, int G0, int H0, AStarPoint father0)
         {
             x = x0;
             y = y0;
             G = G0;
             H = H0;
-            father = F;
+            father = father0;
         }
     }
 }

@@ -91,11 +91,11 @@ namespace Sydano.Common
             Texture t2 = (Texture)(Globals.LoadResource("cards/" + cp.cardId));
             bool ret = XGUI.Button(rcPos, t2);
             
-            float s = rcPos.width * 0.9f;
+            float starsWidth = rcPos.width * 0.9f;
             // The star strip is 90% of the card's width, inset 5% on each side, and one fifth as
             // tall as it is wide. It sits at the card's bottom.
-            float ch = s / 5f;
-            Rect rc3 = new Rect(rcPos.x + rcPos.width * 0.05f, rcPos.y + rcPos.height - ch, s, ch);
+            float starsHeight = starsWidth / 5f;
+            Rect rc3 = new Rect(rcPos.x + rcPos.width * 0.05f, rcPos.y + rcPos.height - starsHeight, starsWidth, starsHeight);
             if (cp.cardType != CardType.Magic && bShowStars) {
                 XGUI.Stars(rc3, cp.levelInternal);
             }
@@ -112,9 +112,9 @@ namespace Sydano.Common
             Texture t2 = (Texture)(Globals.LoadResource("cards/" + c.cardId));
             bool ret = XGUI.Button(rcPos, t2);
             
-            float s = rcPos.width * 0.9f;
-            float ch = s / 5f;
-            Rect rc3 = new Rect(rcPos.x + rcPos.width * 0.05f, rcPos.y + rcPos.height - ch, s, ch);
+            float starsWidth = rcPos.width * 0.9f;
+            float starsHeight = starsWidth / 5f;
+            Rect rc3 = new Rect(rcPos.x + rcPos.width * 0.05f, rcPos.y + rcPos.height - starsHeight, starsWidth, starsHeight);
             if (c.cardType != CardType.Magic && bShowStars) {
                 XGUI.Stars(rc3, c.levelInternal);
             }

@@ -373,8 +373,8 @@ namespace Sydano.Common.Client
 			for (int i = 0; i < text.Length; i++) 
 			{
 				Rect rcPos = new Rect(position.x + FromX + i * width, position.y + FromY, width, height);
-				char c1 = text[i];
-				Texture digit = (Texture)Globals.LoadResource("text/" + c.ToString() + "/" + c1);
+				char character = text[i];
+				Texture digit = (Texture)Globals.LoadResource("text/" + c.ToString() + "/" + character);
 				GUI.DrawTexture(rcPos, digit, ScaleMode.ScaleToFit);
 			}
 		}
@@ -672,9 +672,9 @@ namespace Sydano.Common.Client
 		/// </summary>
 		public static Rect DumpRect(Rect rc)
 		{
-			Vector2 v1 = new Vector2(rc.x, rc.y);
-			Vector2 vDiff = GUIUtility.GUIToScreenPoint(v1);
-			Rect rcNew = new Rect(vDiff.x, vDiff.y, rc.width, rc.height);
+			Vector2 guiPoint = new Vector2(rc.x, rc.y);
+			Vector2 screenPoint = GUIUtility.GUIToScreenPoint(guiPoint);
+			Rect rcNew = new Rect(screenPoint.x, screenPoint.y, rc.width, rc.height);
 
 			return rcNew;
 		}
