@@ -15,8 +15,7 @@ namespace Others
 		
 		static string webKeyEncode (string commKey, string data)
 		{
-			string key = EncodeMD5 (commKey + data);
-			return key;
+			return EncodeMD5 (commKey + data);
 		}
 
 		public static string EncodeMD5 (string source)

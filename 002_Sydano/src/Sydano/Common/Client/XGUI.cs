@@ -674,9 +674,8 @@ namespace Sydano.Common.Client
 		{
 			Vector2 guiPoint = new Vector2(rc.x, rc.y);
 			Vector2 screenPoint = GUIUtility.GUIToScreenPoint(guiPoint);
-			Rect rcNew = new Rect(screenPoint.x, screenPoint.y, rc.width, rc.height);
 
-			return rcNew;
+			return new Rect(screenPoint.x, screenPoint.y, rc.width, rc.height);
 		}
 
 	}
