@@ -359,7 +359,7 @@ public class SceneMap : GameScene
                 {
                     MovingHero mh = (MovingHero)de.Value;
                     arrayResult.Add(mh);
-                    Texture imgHero = (Texture)Globals.LoadResource(mh.h.iconPic);
+                    Texture imgHero = (Texture)Globals.LoadResource(mh.hero.iconPic);
                     Rect rcHero = new Rect(rcPos.x + i * offsetx, rcPos.y + rcPos.height * 0.1f, width, size);
                     GUI.DrawTexture(rcHero, imgHero);
                     if (!firstHero && mb.MapId != Globals.mapAgent.CurrentMapBlock.MapId)
@@ -727,14 +727,14 @@ public class SceneMap : GameScene
 			{
 				Rect rcPos = new Rect(width * (float)i, 0f, width, height);
 				MovingHero mh = (MovingHero)alMainHerosInMB[i];
-				bool bSelect = ClientCombatHero.UI_DrawHeroSimple(mh.h, new Rect(rcPos.x + rcPos.width * 0.07f, rcPos.y, rcPos.width * 0.85f, rcPos.height), true);
+				bool bSelect = ClientCombatHero.UI_DrawHeroSimple(mh.hero, new Rect(rcPos.x + rcPos.width * 0.07f, rcPos.y, rcPos.width * 0.85f, rcPos.height), true);
 				if (bSelect)
 				{
-					selectedHero4Info = mh.h;
+					selectedHero4Info = mh.hero;
 					stackPopup.Push(SubWindowType.HeroInfo);
 				}
                 Rect heroLableRect = new Rect(rcPos.x, rcPos.y + rcPos.height, rcPos.width, 20f);
-                XGUI.Label(heroLableRect, mh.h.ownerName, TextAlignment.Center, Globals.SFont, Color.black);
+                XGUI.Label(heroLableRect, mh.hero.ownerName, TextAlignment.Center, Globals.SFont, Color.black);
             }
 		}
 		XGUI.EndScrollView();
@@ -1686,7 +1686,7 @@ public class SceneMap : GameScene
                 {
                     continue;
                 }
-                Hero hero = mh.h;
+                Hero hero = mh.hero;
                 // A hero that is currently moving is skipped here because drawMovingHeros draws it
                 // along its path.
                 if (hero != null && !Globals.movingHeros.Contains(hero.id))
@@ -1748,22 +1748,22 @@ public class SceneMap : GameScene
             for (int i = 0; i < Globals.waiting4Move.Count; i++)
             {
                 WaitingMoveHero waiting = (WaitingMoveHero)Globals.waiting4Move[i];
-                MovingHero h = waiting.mh;
+                MovingHero mh = waiting.mh;
                 // A hero that is already moving keeps its queued request, and the request is
                 // retried on a later frame once the current move ends.
-                if (!Globals.movingHeros.Contains(h.Id))
+                if (!Globals.movingHeros.Contains(mh.Id))
                 {
-                    Globals.movingHeros.Add(h.Id, h);
+                    Globals.movingHeros.Add(mh.Id, mh);
                     // The hero is taken off its old grid cell before its target is set. This stops
                     // drawHeros from drawing it both at the cell and in motion.
-                    Globals.mapAgent.CurrentMapBlock.RemoveHeroPos(h, h.h.xpos, h.h.ypos);
-                    h.targetX = waiting.xpos;
-                    h.targetY = waiting.ypos;
-                    h.mapid = waiting.mapid;
+                    Globals.mapAgent.CurrentMapBlock.RemoveHeroPos(mh, mh.hero.xpos, mh.hero.ypos);
+                    mh.targetX = waiting.xpos;
+                    mh.targetY = waiting.ypos;
+                    mh.mapid = waiting.mapid;
                     // The target is set first and the current position second. Both come after
                     // targetX, targetY and mapid have been assigned.
-                    h.SetTargetPos();
-                    h.SetCurrentPos();
+                    mh.SetTargetPos();
+                    mh.SetCurrentPos();
                     toRemove.Add(waiting);
                 }
             }

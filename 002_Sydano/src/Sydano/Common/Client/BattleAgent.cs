@@ -969,7 +969,7 @@ namespace Sydano.Common.Client
                 // This assumes our hero is present in the current block's table; if it is missing,
                 // mh is null and this line throws.
                 MovingHero mh = (MovingHero)mb.hashHeros[Me.id];
-                Hero h = mh.h;
+                Hero h = mh.hero;
                 if (h != null)
                 {
                     h.bInBattle = false;

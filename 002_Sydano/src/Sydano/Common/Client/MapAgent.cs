@@ -297,7 +297,7 @@ namespace Sydano.Common.Client
 			}
 			else
 			{
-				h = ((MovingHero)CurrentMapBlock.hashHeros[heroid]).h;
+				h = ((MovingHero)CurrentMapBlock.hashHeros[heroid]).hero;
 			}
 			StartMoveHero(h, CurrentMapBlock.MapId, targetX, targetY);
 		}
@@ -764,7 +764,7 @@ namespace Sydano.Common.Client
 				if(CurrentMapBlock.hashHeros.Contains(heroid))
 				{	
 					MovingHero mh = (MovingHero)CurrentMapBlock.hashHeros[heroid];
-					StartMoveHero(mh.h, mapid, xpos, ypos);
+					StartMoveHero(mh.hero, mapid, xpos, ypos);
 				}
 				else
 				{
@@ -1041,7 +1041,7 @@ namespace Sydano.Common.Client
 				{
 					if (mb.hashHeros.ContainsKey(heroid))
 					{
-						Hero tmpHero = ((MovingHero)mb.hashHeros[heroid]).h;
+						Hero tmpHero = ((MovingHero)mb.hashHeros[heroid]).hero;
 						tmpHero.SetFightStatus(false, false, string.Empty, string.Empty, 0);
 					}
 				}
@@ -1504,7 +1504,7 @@ namespace Sydano.Common.Client
                 lock (mb.hashHeros.SyncRoot)
                 {
                     MovingHero mh = (MovingHero)mb.hashHeros[heroid];
-                    Hero h = (mh != null) ? mh.h : null;
+                    Hero h = (mh != null) ? mh.hero : null;
                     if (h != null)
                     {
                         h.bInBattle = hfPdu.isFight;
@@ -1759,7 +1759,7 @@ namespace Sydano.Common.Client
 			MapBlock targetMapBlock = GetMapBlock(mh.mapid);	//包含mapblock
 
             // Fake "test" heroes are removed as soon as they reach a gate.
-            if (mh.h.ownerid.StartsWith("test"))
+            if (mh.hero.ownerid.StartsWith("test"))
             {
 				if (CurrentMapBlock.Matrix [xpos, ypos] != null)
 				{
@@ -1816,7 +1816,7 @@ namespace Sydano.Common.Client
 								//自已的民居 or 设防点
 								if(target is City)
 								{
-									if (xpos == mh.h.targetX && ypos == mh.h.targetY)
+									if (xpos == mh.hero.targetX && ypos == mh.hero.targetY)
 									{
 										msg.wparam = target;
 										msg.lparam = heroid;
@@ -1826,7 +1826,7 @@ namespace Sydano.Common.Client
 								}
 								else if(target.GetType() == typeof(FortifiedPoint))
 								{
-									if (xpos == mh.h.targetX && ypos == mh.h.targetY 
+									if (xpos == mh.hero.targetX && ypos == mh.hero.targetY 
 									    && Globals.Me.hashMapCities.Contains(CurrentMapBlock.MapId))
 									{
 										msg.wparam = Globals.Me.hashMapCities[CurrentMapBlock.MapId];

@@ -253,13 +253,13 @@ namespace Sydano.Common.Client
                 Debug.Log("Current map block doesn't have such hero id=" + heroid);
                 return;
             }
-            MovingHero h;
+            MovingHero mh;
             lock (this.hashHeros.SyncRoot)
             {
-                h = (MovingHero)this.hashHeros[heroid];
+                mh = (MovingHero)this.hashHeros[heroid];
                 this.hashHeros.Remove(heroid);
             }
-            ArrayList arr = (ArrayList)matrixHeros[h.h.xpos, h.h.ypos];
+            ArrayList arr = (ArrayList)matrixHeros[mh.hero.xpos, mh.hero.ypos];
             if (arr != null)
             {
                 lock (arr.SyncRoot)
@@ -267,7 +267,7 @@ namespace Sydano.Common.Client
                     for (int n = 0; n < arr.Count; n++)
                     {
                         MovingHero m = (MovingHero)arr[n];
-                        if (h.Id == m.Id)
+                        if (mh.Id == m.Id)
                         {
                             arr.Remove(m);
                             n--;
@@ -279,7 +279,7 @@ namespace Sydano.Common.Client
 
         public void StartMoveHero(long heroid, string mapid, int xpos, int ypos)
         {
-            MovingHero h;
+            MovingHero mh;
             lock (this.hashHeros.SyncRoot)
             {
                 if (!this.hashHeros.ContainsKey(heroid))
@@ -287,14 +287,14 @@ namespace Sydano.Common.Client
                     Debug.Log("StartMoveHero:Current map block doesn't have such hero id=" + heroid);
                     return;
                 }
-                h = (MovingHero)this.hashHeros[heroid];
+                mh = (MovingHero)this.hashHeros[heroid];
             }
             // The hero leaves its cell but stays in hashHeros until the queued move is processed
             // through Globals.waiting4Move.
-            RemoveHeroPos(h, h.h.xpos, h.h.ypos);
-            if (h != null)
+            RemoveHeroPos(mh, mh.hero.xpos, mh.hero.ypos);
+            if (mh != null)
             {
-                WaitingMoveHero wmh = new WaitingMoveHero(h, mapid, xpos, ypos);
+                WaitingMoveHero wmh = new WaitingMoveHero(mh, mapid, xpos, ypos);
                 lock (Globals.waiting4Move.SyncRoot)
                 {
                     Globals.waiting4Move.Add(wmh);
@@ -303,12 +303,12 @@ namespace Sydano.Common.Client
             else
             {
                 Debug.Log("StartMoveHero: get null from RemoveHeroPos");
-                Utils.WriteLog("StartMoveHero: get null from RemoveHeroPos. heroid=" + h.Id
-                            + ",xpos=" + h.h.xpos + ",ypos=" + h.h.ypos,LogLevel.Error);
+                Utils.WriteLog("StartMoveHero: get null from RemoveHeroPos. heroid=" + mh.Id
+                            + ",xpos=" + mh.hero.xpos + ",ypos=" + mh.hero.ypos,LogLevel.Error);
             }
         }
 
-        public void RemoveHeroPos(MovingHero h, int xpos, int ypos)
+        public void RemoveHeroPos(MovingHero mh, int xpos, int ypos)
         {
             ArrayList arr = (ArrayList)matrixHeros[xpos, ypos];
             if (arr != null)
@@ -321,7 +321,7 @@ namespace Sydano.Common.Client
                     for (int n = 0; n < arr.Count; n++)
                     {
                         MovingHero m = (MovingHero)arr[n];
-                        if (m.Id == h.Id)
+                        if (m.Id == mh.Id)
                         {
                             matches.Add(m);
                         }
@@ -358,8 +358,8 @@ namespace Sydano.Common.Client
                     matrixHeros[xpos, ypos] = new ArrayList();
                 }
                 arr = (ArrayList)matrixHeros[xpos, ypos];
-                mh.h.xpos = xpos;
-                mh.h.ypos = ypos;
+                mh.hero.xpos = xpos;
+                mh.hero.ypos = ypos;
                 mh.SetCurrentPos();
             }
             lock (arr.SyncRoot)
@@ -493,11 +493,11 @@ namespace Sydano.Common.Client
                 foreach (DictionaryEntry de in this.hashHeros)
                 {
                     MovingHero mh = (MovingHero)de.Value;
-                    if (matrixHeros[mh.h.xpos, mh.h.ypos] == null)
+                    if (matrixHeros[mh.hero.xpos, mh.hero.ypos] == null)
                     {
-                        matrixHeros[mh.h.xpos, mh.h.ypos] = new ArrayList();
+                        matrixHeros[mh.hero.xpos, mh.hero.ypos] = new ArrayList();
                     }
-                    ArrayList arr = (ArrayList)matrixHeros[mh.h.xpos, mh.h.ypos];
+                    ArrayList arr = (ArrayList)matrixHeros[mh.hero.xpos, mh.hero.ypos];
                     lock (arr.SyncRoot)
                     {
                         if (!arr.Contains(mh))
@@ -542,9 +542,9 @@ namespace Sydano.Common.Client
                 }
                 MovingHero mh = (MovingHero)de.Value;
                 //自己不会显示。
-                if (mh.h.ownerid != Globals.Me.guidUser)
+                if (mh.hero.ownerid != Globals.Me.guidUser)
                 {
-                    otherHeros.Add(mh.h);
+                    otherHeros.Add(mh.hero);
                 }
                 n++;
             }
@@ -567,7 +567,7 @@ namespace Sydano.Common.Client
                 {
                     found = (MovingHero)arr[i];
                     //如果遇到可挑战目标则优先挑战
-                    if (found.h.id == Globals.Me.activeHeroId)
+                    if (found.hero.id == Globals.Me.activeHeroId)
                     {
                         break;
                     }
@@ -609,7 +609,7 @@ namespace Sydano.Common.Client
                 {
                     MovingHero mh = (MovingHero)this.hashHeros[id];
                     this.hashHeros.Remove(id);
-                    ArrayList arr = (ArrayList)matrixHeros[mh.h.xpos, mh.h.ypos];
+                    ArrayList arr = (ArrayList)matrixHeros[mh.hero.xpos, mh.hero.ypos];
                     if (arr != null)
                     {
                         arr.Remove(mh);

@@ -5,7 +5,7 @@ namespace Sydano.Common.Client
 {
     public class MovingHero
     {
-        public Hero h;
+        public Hero hero;
         string direction = "left";//left , right
         public string mapid;
         public int targetX;
@@ -22,7 +22,7 @@ namespace Sydano.Common.Client
             imgIndex = 0;
             if (h.ownerid != Globals.Me.guidUser)
             {
-                this.h = h;
+                this.hero = h;
             }
             else
             {
@@ -31,9 +31,9 @@ namespace Sydano.Common.Client
                 lock (Globals.Me.hashHeros.SyncRoot)
                 {
                     if (Globals.Me.hashHeros.Contains(h.id))
-                        this.h = (Hero)Globals.Me.hashHeros[h.id];
+                        this.hero = (Hero)Globals.Me.hashHeros[h.id];
                     else
-                        this.h = h;
+                        this.hero = h;
                 }
             }
             SetTargetPos(mapid, xpos, ypos);
@@ -45,8 +45,8 @@ namespace Sydano.Common.Client
         {
             get
             {
-                if (h != null)
-                    return h.id;
+                if (hero != null)
+                    return hero.id;
                 return 0;
             }
         }
@@ -99,9 +99,9 @@ namespace Sydano.Common.Client
             get
             {
                 string rs;
-                if (h.ownerid == Globals.Me.guidUser)
+                if (hero.ownerid == Globals.Me.guidUser)
                     rs = "animations/TroopMove/green";
-                else if (h.raceId == Globals.Me.raceid)
+                else if (hero.raceId == Globals.Me.raceid)
                     rs = "animations/TroopMove/blue";
                 else
                     rs = "animations/TroopMove/red";
@@ -121,9 +121,9 @@ namespace Sydano.Common.Client
                 imgIndex = imgIndex % 3;
                 // When the columns are equal the previous facing is kept, so vertical moves don't
                 // flip the sprite.
-                if (h.xpos > targetX)
+                if (hero.xpos > targetX)
                     direction = "left";
-                else if (h.xpos < targetX)
+                else if (hero.xpos < targetX)
                     direction = "right";
 
                 Texture img = (Texture)Globals.LoadResource(movingPic + "/" + direction + "/" + imgIndex);
@@ -150,7 +150,7 @@ namespace Sydano.Common.Client
 
         public void SetCurrentPos()
         {
-            rcCurrent = MapBlock.GetMapCellRect(h.xpos, h.ypos);
+            rcCurrent = MapBlock.GetMapCellRect(hero.xpos, hero.ypos);
             lastTime = System.DateTime.Now;
         }
 
@@ -168,13 +168,13 @@ namespace Sydano.Common.Client
             
             Texture img = bStopImg ? imgHeroStop : imgHero;
             GUI.DrawTexture(rc, img); 
-            if (h.ownerid == Globals.Me.guidUser)
+            if (hero.ownerid == Globals.Me.guidUser)
             {
-                Color c = h.id == Globals.Me.activeHeroId ? Color.red : Color.white;
+                Color c = hero.id == Globals.Me.activeHeroId ? Color.red : Color.white;
                 // Three cell widths wide, starting one width to the left, so the name is centred
                 // over the figure.
                 Rect rcTitle = new Rect(rc.x - rc.width, rc.y - 30, rc.width * 3, 30);
-                XGUI.Label(rcTitle, h.name, TextAlignment.Center, Globals.MFont, c);
+                XGUI.Label(rcTitle, hero.name, TextAlignment.Center, Globals.MFont, c);
                 drawFoodHP(rc);
             }
             // The hero counts as arrived only when the drawn rect is within 1 pixel of the target
@@ -182,8 +182,8 @@ namespace Sydano.Common.Client
             // signal that the move is done.
             if (Math.Abs(rc.x - rcTarget.x) < 1 && Math.Abs(rc.y - rcTarget.y) < 1)
             {
-                h.xpos = targetX;
-                h.ypos = targetY;
+                hero.xpos = targetX;
+                hero.ypos = targetY;
                 return false;
             }
             else return true;
@@ -198,7 +198,7 @@ namespace Sydano.Common.Client
             Texture img = (Texture)Globals.LoadResource(@"materials/3");
             GUI.DrawTexture(new Rect(rcProg.x + rcProg.width - rcProg.height,rcProg.y,rcProg.height,rcProg.height), img, ScaleMode.ScaleToFit);
 
-            float p = (float)h.food / (float)h.maxFoodNum;
+            float p = (float)hero.food / (float)hero.maxFoodNum;
             // The bar is anchored at the right edge and shrinks from the left. For example, width
             // 40 and p = 0.25 give x + 30 and width 10.
             rcProg.x = rcProg.x + (1 - p) * rcProg.width;
@@ -209,10 +209,10 @@ namespace Sydano.Common.Client
             //hp
             Rect rcHp = new Rect(rc.x, rc.y - barHeight, rc.width, barHeight);
             // With no troop the bar has zero width.
-            if (h.Troop == null)
+            if (hero.Troop == null)
                 p = 0f;
             else
-                p = (float)h.Troop.num / (float)h.maxTroopNum;
+                p = (float)hero.Troop.num / (float)hero.maxTroopNum;
             rcHp.x = rcHp.x + (1 - p) * rcHp.width;
             rcHp.width = rcHp.width * p;
             Texture imgHp = (Texture)Globals.LoadResource(@"menus/hp");
