@@ -14,7 +14,7 @@ namespace Sydano.Common
 	    {
 	        get
 	        {
-    	        return Environment.GetEnvironmentVariable("SYDANO_GEOCODER") ?? "http://api.map.baidu.com/geocoder?output=xml&key=YOUR_BAIDU_MAP_KEY";
+	            return Environment.GetEnvironmentVariable("SYDANO_GEOCODER") ?? "http://api.map.baidu.com/geocoder?output=xml&key=YOUR_BAIDU_MAP_KEY";
 	        }
 	    }
 	    /// <summary>
