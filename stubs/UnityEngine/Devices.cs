@@ -1,7 +1,7 @@
 // Plain stand-in for Unity 4's device and asset side (Screen, Input, location, SystemInfo,
 // Resources, textures, audio, microphone, Android bridge), not Unity. Devices read the
 // environment: UNITY_DEVICE_ID, UNITY_LOCATION ("lat,lon"), UNITY_SCREEN ("WxH", default
-// 800x480); assets come from the game's 002_Sydano/Resources folder (or UNITY_RESOURCES).
+// 800x480); assets come from the game's Sydano/Resources folder (or UNITY_RESOURCES).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -479,7 +479,7 @@ namespace UnityEngine
 		static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
 		static string root;
 
-		/// <summary>UNITY_RESOURCES, else the 002_Sydano/Resources folder above the program or the working folder.</summary>
+		/// <summary>UNITY_RESOURCES, else the Sydano/Resources folder above the program or the working folder.</summary>
 		public static string Root
 		{
 			get
@@ -501,7 +501,7 @@ namespace UnityEngine
 		{
 			for (DirectoryInfo d = new DirectoryInfo(dir); d != null; d = d.Parent)
 			{
-				string candidate = Path.Combine(d.FullName, "002_Sydano", "Resources");
+				string candidate = Path.Combine(d.FullName, "Sydano", "Resources");
 				if (Directory.Exists(candidate))
 				{
 					return candidate;
